@@ -4,6 +4,7 @@ using System.Security.Principal;
 using System.Linq;
 using Microsoft.Management.Infrastructure;
 using System.Collections.ObjectModel;
+using CimInstanceCollection = System.Collections.Generic.IEnumerable<Microsoft.Management.Infrastructure.CimInstance>;
 
 namespace GarsaRel
 {
@@ -208,7 +209,7 @@ namespace GarsaRel
         {
             // A fresh local session is opened for each ProcessRecord call, so piped input creates
             // one session per record.
-            CimSession LocalCimSession = CimSession.Create("localhost");
+            CimSession LocalCimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 
             CimInstanceCollection col = LocalCimSession.EnumerateInstances(cimNamespace, className);
 
@@ -591,7 +592,7 @@ namespace GarsaRel
          **/
         private void ExecuteLocalCimsession()
         {
-            CimSession LocalCimSession = CimSession.Create("localhost");
+            CimSession LocalCimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 
             CimInstanceCollection col = LocalCimSession.EnumerateInstances(cimNamespace, className);
 

@@ -233,7 +233,7 @@ namespace GarsaRel
         /// </summary>
         private void ExecuteLocalCimsession()
         {
-            CimSession cimSession = CimSession.Create("localhost");
+            CimSession cimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> cimInstanceEnumerator = cimSession.EnumerateInstances("root\\qlgcfc", className);
 
             CimInstance cimInstance = null;

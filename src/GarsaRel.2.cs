@@ -134,7 +134,7 @@ namespace GarsaRel
 			Collection<PSObject> collection = Utils.ExecuteRESTMethod(ComputerName, this.credential, "host", text, "Get");
 			if (collection != null)
 			{
-				using (Collection<PSObject>.Enumerator enumerator = collection.GetEnumerator())
+				using (IEnumerator<PSObject> enumerator = collection.GetEnumerator())
 				{
 					while (enumerator.MoveNext())
 					{

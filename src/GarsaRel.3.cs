@@ -202,7 +202,7 @@ namespace GarsaRel
         {
             // A local session is opened here and closed below. A terminating error or an exception
             // from the calls in between skips the close.
-            CimSession cimsession = CimSession.Create("localhost");
+            CimSession cimsession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> cimInstanceObjects = cimsession.EnumerateInstances("root\\qlgcfc", className);
             CimInstance cimInstanceofclass = null;
 
@@ -560,7 +560,7 @@ namespace GarsaRel
         ///</summary>
         private void ExecuteLocalCimsession()
         {
-            CimSession cimsession = CimSession.Create("localhost");
+            CimSession cimsession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> cimInstanceObjects = cimsession.EnumerateInstances("root\\qlgcfc", className);
             CimInstance cimInstanceofclass = null;
 

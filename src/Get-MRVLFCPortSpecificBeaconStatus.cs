@@ -190,7 +190,7 @@ namespace GarsaRel
         /// </summary>
         private void ExecuteLocalCimsession()
         {
-            CimSession cs = CimSession.Create("localhost");
+            CimSession cs = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> _qlgchba = cs.EnumerateInstances("root\\qlgcfc", this.className);
             CimInstance selectedObject = null;
             // No break here, so if several instances match, the last one wins.

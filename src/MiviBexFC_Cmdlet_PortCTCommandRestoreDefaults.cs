@@ -266,7 +266,7 @@ namespace GarsaRel
         /// </summary>
         void ExecuteLocalCimsession()
         {
-            CimSession lcmsession = CimSession.Create("localhost");
+            CimSession lcmsession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> cmI = lcmsession.EnumerateInstances("root\\qlgcfc",
                                                                          this.className);
 

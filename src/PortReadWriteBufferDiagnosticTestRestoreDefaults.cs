@@ -238,7 +238,7 @@ namespace GarsaRel
         /// </summary>
         private void ExecuteLocalCimsession()
         {
-            CimSession localCimSession = CimSession.Create("localhost");
+            CimSession localCimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 
             IEnumerable<CimInstance> enumeratedInstances = localCimSession.EnumerateInstances("root\\qlgcfc", className);
             CimInstance cimInstance = null;

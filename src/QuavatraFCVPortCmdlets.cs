@@ -294,7 +294,7 @@ namespace GarsaRel
             // count checks are made, so any extra handles are ignored.
             string computerName = "localhost";
 
-            CimSession cimSessionLocal = CimSession.Create(computerName);
+            CimSession cimSessionLocal = Microsoft.Management.Infrastructure.CimSession.Create(computerName);
             IEnumerable<CimInstance> enumeratedInstancesLocal =
                 cimSessionLocal.EnumerateInstances(cimNamespace, className);
             CimInstance matchedInstanceLocal = null;

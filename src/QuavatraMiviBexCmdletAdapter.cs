@@ -569,27 +569,18 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Creates the domain once per invocation. EndProcessing unloads it.
+        /// Runs once per invocation, before any record.
         /// </summary>
         protected override void BeginProcessing()
         {
-            domain = AppDomain.CreateDomain("MyDomain");
 
         }
 
         /// <summary>
-        /// Runs once after all records. An already-unloaded domain is reported to the console only.
+        /// Runs once after all records.
         /// </summary>
         protected override void EndProcessing()
         {
-            try
-            {
-                AppDomain.Unload(domain);
-            }
-            catch(AppDomainUnloadedException e)
-            {
-                Console.WriteLine(e.GetType().FullName);
-            }
             GC.Collect();
         }
 
@@ -1827,7 +1818,7 @@ namespace GarsaRel
         /// </summary>
         private void ExecuteLocalCimsession()
         {
-            CimSession localhost = CimSession.Create("localhost");
+            CimSession localhost = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             // The enumeration is lazy; instances are fetched while the loop runs. A connection or
             // namespace failure surfaces there as a CimException.
             IEnumerable<CimInstance> enumeratedInstances = localhost.EnumerateInstances("root\\qlgcfc", "MiviBexFC_Adapter");

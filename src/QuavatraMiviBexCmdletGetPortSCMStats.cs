@@ -258,7 +258,7 @@ namespace GarsaRel
         {
             // A new session to the local machine is opened on every call and is not shared with
             // other records.
-            CimSession cimsession = CimSession.Create("localhost");
+            CimSession cimsession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> enumeratedInstances = cimsession.EnumerateInstances("root\\qlgcfc", className);
             CimInstance instance = null;
             // There is no break here, so the whole enumeration is always walked and the last

@@ -1039,28 +1039,17 @@ namespace GarsaRel
         AppDomain domain;
 
         /// <summary>
-        /// This creates one AppDomain per pipeline run, and EndProcessing unloads it. No other
-        /// member uses it.
+        /// Runs once per pipeline run, before any record.
         /// </summary>
         protected override void BeginProcessing()
         {
-            domain = AppDomain.CreateDomain("MyDomain");
         }
 
         /// <summary>
-        /// An AppDomainUnloadedException from the unload is written to the console instead of the
-        /// error stream, so it never fails the pipeline.
+        /// Runs once after all records.
         /// </summary>
         protected override void EndProcessing()
         {
-            try
-            {
-                AppDomain.Unload(domain);
-            }
-            catch (AppDomainUnloadedException ex)
-            {
-                 Console.WriteLine(ex.GetType().FullName);
-            }
             GC.Collect();
         }
         /// <summary>
@@ -2631,7 +2620,7 @@ namespace GarsaRel
         /// </summary>
         private void ExecuteLocalCimsession()
         {
-            CimSession localsession = CimSession.Create("localhost");
+            CimSession localsession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             // The enumeration is lazy and runs inside the foreach. The session must therefore stay
             // open until the loop ends, which is why Close and Dispose come after it.
             var enumeratedInstances = localsession.EnumerateInstances("root\\qlgcfc", "MiviBexFC_Port");

@@ -257,7 +257,7 @@ namespace GarsaRel
         /// </summary>
         private void ExecuteLocalCimsession()
         {
-            CimSession mySession = CimSession.Create("localhost");
+            CimSession mySession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 
             foreach (CimInstance cimInstance in mySession.EnumerateInstances("root\\qlgcfc", "MiviBexFC_Port_Stats"))
             {

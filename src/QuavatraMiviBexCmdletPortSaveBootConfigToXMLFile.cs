@@ -15,7 +15,7 @@ namespace GarsaRel
     /// of host handle and physical port handle. The CIM parameter set is the default, so a call
     /// with neither CimSession nor ComputerName falls through to a local CIM session.
     /// </summary>
-    [Cmdlet(VerbsCommon.Save, "MRVLFCBootConfigToXMLFile")]
+    [Cmdlet(VerbsData.Save, "MRVLFCBootConfigToXMLFile")]
     [OutputType(typeof(QuavatraMiviBexPortOperation))]
     [CmdletBinding(DefaultParameterSetName = "CIM")]
     public class QuavatraMiviBexCmdletPortSaveBootConfigToXMLFile : PSCmdlet

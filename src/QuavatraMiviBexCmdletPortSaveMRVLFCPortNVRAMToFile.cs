@@ -200,7 +200,7 @@ namespace GarsaRel
         /// </summary>
         private void ExecuteLocalCimsession()
         {
-            CimSession csession = CimSession.Create("localhost");
+            CimSession csession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> instanceList = csession.EnumerateInstances("root\\qlgcfc", className);
             CimInstance enumeratedInstance = null;
             foreach(CimInstance wmiInst in instanceList)

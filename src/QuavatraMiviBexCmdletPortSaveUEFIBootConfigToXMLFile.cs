@@ -18,7 +18,7 @@ namespace GarsaRel
     /// port.
     /// </summary>
     [CmdletBinding(DefaultParameterSetName = "CIM")]
-    [Cmdlet(VerbsCommon.Save, "MRVLFCUEFIBootConfigToXMLFile")]
+    [Cmdlet(VerbsData.Save, "MRVLFCUEFIBootConfigToXMLFile")]
     [OutputType(typeof(QuavatraMiviBexPortOperation))]
     public class QuavatraMiviBexCmdletPortSaveUEFIBootConfigToXMLFile : PSCmdlet
     {
@@ -233,7 +233,7 @@ namespace GarsaRel
         /// </summary>
         private void ExecuteLocalCimsession()
         {
-            CimSession session = CimSession.Create("localhost");
+            CimSession session = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> enumeratedInstances = session.EnumerateInstances("root\\qlgcfc", className);
 
             CimInstance adapterObject = null;

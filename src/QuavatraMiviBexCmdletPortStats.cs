@@ -829,7 +829,7 @@ namespace GarsaRel
 
             // This session is created here and closed and disposed after enumeration. If
             // enumeration throws, the Close and Dispose lines are not reached.
-            CimSession sessionLocal = CimSession.Create("localhost");
+            CimSession sessionLocal = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             string interfaceName = "root\\qlgcfc";
 
             // Enumeration is lazy: the query runs as the foreach pulls instances, so CimException

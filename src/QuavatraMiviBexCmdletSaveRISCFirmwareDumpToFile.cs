@@ -21,7 +21,7 @@ namespace GarsaRel
 
     */
     [CmdletBinding(DefaultParameterSetName = "CIM")]
-    [Cmdlet(VerbsCommon.Save, "MRVLFCRISCFirmwareDumpToFile")]
+    [Cmdlet(VerbsData.Save, "MRVLFCRISCFirmwareDumpToFile")]
     [OutputType(typeof(QuavatraMiviBexSaveAdapterConfigToFile))]
 
     public class QuavatraMiviBexCmdletSaveRISCFirmwareDumpToFile : PSCmdlet
@@ -330,7 +330,7 @@ namespace GarsaRel
         private void ExecuteLocalCimsession()
         {
             //make cimsession to localhost
-            CimSession localMachine = CimSession.Create("localhost");
+            CimSession localMachine = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 
             //enumerate instances on localhost to get adapter operations instance
             IEnumerable<CimInstance> enumeratedInstances =

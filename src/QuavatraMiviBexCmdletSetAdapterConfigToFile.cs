@@ -198,7 +198,7 @@ namespace GarsaRel
         void ExecuteLocalCimsession()
         {
 
-                CimSession cimSession = CimSession.Create("localhost");
+                CimSession cimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
                 IEnumerable<CimInstance> enumeratedInstances =  cimSession.EnumerateInstances(@"root\qlgcfc", className);
 
                 CimInstance cimInstance = null;

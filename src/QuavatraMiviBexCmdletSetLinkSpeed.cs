@@ -270,7 +270,7 @@ namespace GarsaRel
         private void ExecuteLocalCimsession()
         {
 
-            CimSession cimsession = CimSession.Create("localhost");
+            CimSession cimsession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> ret_chd = cimsession.EnumerateInstances("root\\qlgcfc", className);
 
             // find the proper CimInstance for this HostHandle and PortHandle and TargetHandle

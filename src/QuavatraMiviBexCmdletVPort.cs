@@ -1000,27 +1000,17 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Creates an AppDomain once per pipeline invocation. EndProcessing unloads it.
+        /// Runs once per pipeline invocation, before any record.
         /// </summary>
         protected override void BeginProcessing()
         {
-            domain = AppDomain.CreateDomain("MyDomain");
         }
 
         /// <summary>
-        /// Runs once after all records. An already-unloaded domain is tolerated: its exception type
-        /// name goes to the console instead of stopping the cmdlet.
+        /// Runs once after all records.
         /// </summary>
         protected override void EndProcessing()
         {
-            try
-            {
-                AppDomain.Unload(domain);
-            }
-            catch (AppDomainUnloadedException e)
-            {
-                Console.WriteLine(e.GetType().FullName);
-            }
             GC.Collect();
         }
 
@@ -2662,7 +2652,7 @@ namespace GarsaRel
         /// </summary>
         void ExecuteLocalCimsession()
         {
-            CimSession session = CimSession.Create("localhost");
+            CimSession session = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             // Namespace root\qlgcfc, class MiviBexFC_VPort. Instances are streamed as the loop
             // runs, so the session must stay open until the loop ends.
             IEnumerable<CimInstance> ports = session.EnumerateInstances("root\\qlgcfc", "MiviBexFC_VPort");

@@ -203,23 +203,10 @@ namespace GarsaRel
         /// </summary>
         protected override void BeginProcessing()
         {
-            // Created once before any record is processed, and unloaded in EndProcessing.
-            domain = AppDomain.CreateDomain("MyDomain");
         }
         protected override void EndProcessing()
         {
-            // An AppDomain that is already unloaded is reported to the console and not rethrown,
-            // so EndProcessing still completes.
-            try
-            {
-                AppDomain.Unload(domain);
-            }
-            catch (AppDomainUnloadedException e)
-            {
-                // Only the exception type name is printed; the message is not.
-                Console.WriteLine(e.GetType().FullName);
-            }
-            // Forces a collection after the unload, once per command invocation rather than per
+            // Forces a collection once per command invocation rather than per
             // record.
             GC.Collect();
         }

@@ -168,8 +168,6 @@ namespace GarsaRel
         //
         protected override void BeginProcessing()
         {
-            // The domain created here is unloaded in EndProcessing.
-            domain = AppDomain.CreateDomain("MyDomain");
         }   // BeginProcessing
 
         //
@@ -178,16 +176,6 @@ namespace GarsaRel
         //
         protected override void EndProcessing()
         {
-            try
-            {
-                // An unload exception of this type is reported only by its type name, and cleanup
-                // continues.
-                AppDomain.Unload(domain);
-            }
-            catch (AppDomainUnloadedException e)
-            {
-                System.Console.WriteLine(e.GetType().FullName);
-            }
             System.GC.Collect();
         }   // EndProcessing
 
@@ -684,7 +672,7 @@ namespace GarsaRel
         /// </summary>
         private void ExecuteLocalCimsession()
         {
-            var cimSession = CimSession.Create("localhost");
+            var cimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             var instances = cimSession.EnumerateInstances(@"root\qlgcfc", "MiviBexFC_Port_Target_LUN");
             foreach (var entry in instances)
             {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Collections.ObjectModel;
 using System.Management.Automation;
 using Microsoft.Management.Infrastructure;
+using Microsoft.Management.Infrastructure.Generic;
 
 namespace GarsaRel
 {
@@ -197,7 +198,7 @@ namespace GarsaRel
         /// </summary>
         private void ExecuteLocalCimsession()
         {
-            CimSession qtobjCimSession = CimSession.Create("localhost");
+            CimSession qtobjCimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 
             IEnumerable<CimInstance> namedInstanceEnumeration = qtobjCimSession.EnumerateInstances("root\\qlgcfc", className);
             CimInstance matchFoundObj = null;

@@ -184,7 +184,7 @@ namespace GarsaRel
         /// </summary>
         private void ExecuteLocalCimsession()
         {
-            CimSession localSession = CimSession.Create("localhost");
+            CimSession localSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             var instances = localSession.EnumerateInstances("root\\qlgcfc", className);
             CimInstance cimObject = null;
             foreach (CimInstance item in instances)

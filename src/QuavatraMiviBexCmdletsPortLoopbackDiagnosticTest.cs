@@ -400,7 +400,7 @@ namespace GarsaRel
         private void ExecuteLocalCimsession()
         {
             CimSession lCimSession;
-            lCimSession = CimSession.Create("localhost");
+            lCimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 
 
 

@@ -203,7 +203,7 @@ namespace GarsaRel
         /// </summary>
         void ExecuteLocalCimsession()
         {
-            CimSession LocalSession = CimSession.Create("localhost");
+            CimSession LocalSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 
             string nameSpaceBeingQueried = "root\\qlgcfc";
 

@@ -246,7 +246,7 @@ namespace GarsaRel
         private void ExecuteLocalCimsession()
         {
             //Local execution
-            CimSession session = CimSession.Create("localhost");
+            CimSession session = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> enumeratedInstances = session.EnumerateInstances("root\\qlgcfc", className);
             CimInstance instance = null;
             foreach (CimInstance element in enumeratedInstances)

@@ -236,7 +236,7 @@ namespace GarsaRel
         /// </summary>
         private void ExecuteLocalCimsession()
         {
-            CimSession localSession = CimSession.Create("localhost");
+            CimSession localSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 
             IEnumerable<CimInstance> cimInstanceCollection = localSession.EnumerateInstances("root\\qlgcfc", className);
             CimInstance classInstance1 = null;

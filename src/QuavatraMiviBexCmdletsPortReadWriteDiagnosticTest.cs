@@ -688,7 +688,7 @@ namespace GarsaRel
 
         // The session is closed only after the whole method succeeds. A terminating error thrown
         // below leaves it open.
-        CimSession session = CimSession.Create("localhost");
+        CimSession session = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 		var iReadWriteDiagTestInfo = session.EnumerateInstances("root\\qlgcfc", className);
 		CimInstance iReadWriteDiagTestInstance = null;
 		foreach (var ob in iReadWriteDiagTestInfo)

@@ -307,30 +307,17 @@ namespace GarsaRel
         AppDomain domain;
 
         /// <summary>
-        /// Creates a separate application domain for the duration of the command. EndProcessing
-        /// unloads it.
+        /// Runs once per command, before any record.
         /// </summary>
         protected override void BeginProcessing()
         {
-            domain = AppDomain.CreateDomain("MyDomain");
         }
 
         /// <summary>
-        /// Runs once after all pipeline input is handled. It releases the domain created in
-        /// BeginProcessing and then forces a collection.
+        /// Runs once after all pipeline input is handled, and forces a collection.
         /// </summary>
         protected override void EndProcessing()
         {
-            // If the domain has already been unloaded, the exception is reported on the console
-            // instead of failing the command.
-            try
-            {
-                AppDomain.Unload(domain);
-            }
-            catch (AppDomainUnloadedException e)
-            {
-                Console.WriteLine(e.GetType().FullName);
-            }
             GC.Collect();
         }
 
@@ -1119,7 +1106,7 @@ namespace GarsaRel
         //
         void ExecuteLocalCimsession()
         {
-            CimSession cimSessions = CimSession.Create("localhost");
+            CimSession cimSessions = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> enumeratedInstances = cimSessions.EnumerateInstances("root\\qlgcfc", "MiviBexFC_Port_Target");
 
             foreach (CimInstance cimInstance in enumeratedInstances)

@@ -206,7 +206,7 @@ namespace GarsaRel
 
             string computerName = "localhost";
 
-            CimSession cimSession = CimSession.Create(computerName);
+            CimSession cimSession = Microsoft.Management.Infrastructure.CimSession.Create(computerName);
 
             // Getting access of CIM Instance.
             IEnumerable<CimInstance> cimInstanceEnumerator = cimSession.EnumerateInstances(this.cimNamespace, this.className);

@@ -265,7 +265,7 @@ namespace GarsaRel
         /// </summary>
         private void ExecuteLocalCimsession()
         {
-            CimSession CimSessions = CimSession.Create("localhost");
+            CimSession CimSessions = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             //Enumerate All CIM instances of the Class
             IEnumerable<CimInstance> enumeratedInstances = CimSessions.EnumerateInstances(Utils.xmlNS, className);
 

@@ -190,7 +190,7 @@ namespace GarsaRel
         /// </summary>
         private void ExecuteLocalCimsession()
         {
-            CimSession session = CimSession.Create("localhost");
+            CimSession session = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             var instanceNames = session.EnumerateInstances("root\\qlgcfc", className);
             CimInstance instance = null;
             foreach (CimInstance inst in instanceNames)

@@ -198,7 +198,7 @@ namespace GarsaRel
         /// </summary>
         private void ExecuteLocalCimsession()
         {
-            CimSession cSession = CimSession.Create("localhost");
+            CimSession cSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             var query = cSession.EnumerateInstances(cimNamespace, className);
             CimInstance mrInstance = null;
             foreach (CimInstance n in query)

@@ -252,7 +252,7 @@ namespace GarsaRel
         // query, so filtering happens afterwards in filterPortObjectsOnSelections.
         void ExecuteLocalCimsession()
         {
-            CimSession cimsession = CimSession.Create("localhost");
+            CimSession cimsession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             foreach (CimInstance cimInstance in cimsession.EnumerateInstances("root\\qlgcfc", className))
             {
                 QuavatraMiviBexPortDriverStatsInternal tempObject = new QuavatraMiviBexPortDriverStatsInternal();

@@ -226,7 +226,7 @@ namespace GarsaRel
         /// </summary>
         private void ExecuteLocalCimsession()
         {
-            CimSession cSession = CimSession.Create("localhost");
+            CimSession cSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             var query = cSession.EnumerateInstances("root\\qlgcfc", "MiviBexFC_Adapter_Operations");
             CimInstance mrInstance = null;
             foreach (CimInstance n in query)

@@ -287,7 +287,7 @@ namespace GarsaRel
 		{
 			// The session is closed only after a result is written. A terminating error or an
 			// exception skips Close and Dispose.
-			CimSession session = CimSession.Create("localhost");
+			CimSession session = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 			IEnumerable<CimInstance> instances = session.EnumerateInstances("root\\qlgcfc", className);
 			CimInstance instance = null;
 			foreach (CimInstance c in instances)

@@ -197,7 +197,7 @@ namespace GarsaRel
         /// </summary>
         private void ExecuteLocalCimsession()
         {
-            CimSession cs = CimSession.Create("localhost");
+            CimSession cs = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> _qlgchba = cs.EnumerateInstances("root\\qlgcfc", this.className);
             CimInstance selectedObject = null;
             // Without a break, the last matching instance is the one updated.
