@@ -79,7 +79,7 @@ namespace GarsaRel
 
     private static ErrorRecord Record(Exception exception, string errorId, ErrorCategory category, object target, Cmdlet cmdlet)
     {
-      return new ErrorRecord(exception, errorId + "," + cmdlet.GetType().FullName, category, target);
+      return new ErrorRecord(exception, errorId, category, target);
     }
 
     /// <summary>

@@ -40,12 +40,12 @@ public sealed class HostFixture : IDisposable
     /// <summary>host.json as the tests read it.</summary>
     public JsonObject Model { get; }
 
-    /// <summary>Runs script text in the module's runspace; a terminating error is thrown as RuntimeException.</summary>
+    /// <summary>Runs script text in the module's runspace; any error stops it and is thrown as RuntimeException.</summary>
     public Collection<PSObject> Run(string script)
     {
         using var ps = PowerShell.Create();
         ps.Runspace = runspace;
-        ps.AddScript(script);
+        ps.AddScript("$ErrorActionPreference = 'Stop'\n" + script);
         return ps.Invoke();
     }
 
