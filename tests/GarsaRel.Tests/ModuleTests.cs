@@ -8,9 +8,8 @@ public sealed class ModuleTests(HostFixture host)
     [Fact]
     public void ModuleExposesTheCmdletsOfJobsTsv()
     {
-        var names = host.Run("Get-Command -Module GarsaRel | ForEach-Object Name").Select(o => o.ToString()).ToHashSet();
-        Assert.Equal(82, names.Count);
-        foreach (var name in new[] { "Get-MRVLFCAdapter", "Sync-MRVLFCHost", "Set-MRVLFCFECMode", "Start-MRVLFCDPortDiagTest", "Save-MRVLFCBootConfigToXMLFile" })
-            Assert.Contains(name, names);
+        var expected = File.ReadLines(Path.Combine(HostFixture.Root, "../shared/jobs.tsv")).Skip(1).Select(l => l.Split('\t')[1]).Order();
+        var names = host.Run("Get-Command -Module GarsaRel | ForEach-Object Name").Select(o => o.ToString()).Order();
+        Assert.Equal(expected, names);
     }
 }
