@@ -262,9 +262,7 @@ namespace GarsaRel
 
                     WriteVerbose("Done Invoke Method");
 
-                    // The remote result is written as a QuavatraMiviBexPortResetFECCounters
-                    // object, not as the type declared in OutputType.
-                    QuavatraMiviBexPortResetFECCounters instanceFCAdapter = new QuavatraMiviBexPortResetFECCounters();
+                    QuavatraMiviBexNewVPort instanceFCAdapter = new QuavatraMiviBexNewVPort();
                     instanceFCAdapter.ReturnValue = Convert.ToUInt32(rslt.ReturnValue.Value);
                     // Reads ResultMessage from the out parameters without a null check, so the
                     // method must return that out parameter.
