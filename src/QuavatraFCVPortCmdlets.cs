@@ -327,7 +327,7 @@ namespace GarsaRel
 
                 WriteVerbose("Done Invoke Method");
 
-                QuavatraMiviBexGetVPortAliasLocal returnData = new QuavatraMiviBexGetVPortAliasLocal();
+                QuavatraMiviBexGetPortAliasLocal returnData = new QuavatraMiviBexGetPortAliasLocal();
                 returnData.Alias = Convert.ToString(cimMethodResult.OutParameters["AliasName"].Value);
                 returnData.ResultMessage = Convert.ToString(cimMethodResult.OutParameters["ResultMessage"].Value);
                 returnData.ReturnValue = Convert.ToUInt32(cimMethodResult.ReturnValue.Value);

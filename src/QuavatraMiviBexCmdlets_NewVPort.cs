@@ -262,7 +262,9 @@ namespace GarsaRel
 
                     WriteVerbose("Done Invoke Method");
 
-                    QuavatraMiviBexNewVPort instanceFCAdapter = new QuavatraMiviBexNewVPort();
+                    // The remote result is written as a QuavatraMiviBexPortResetFECCounters
+                    // object, not as the type declared in OutputType.
+                    QuavatraMiviBexPortResetFECCounters instanceFCAdapter = new QuavatraMiviBexPortResetFECCounters();
                     instanceFCAdapter.ReturnValue = Convert.ToUInt32(rslt.ReturnValue.Value);
                     // Reads ResultMessage from the out parameters without a null check, so the
                     // method must return that out parameter.
