@@ -134,8 +134,9 @@ public sealed class Server
         if (parts.Length < 3 || !string.Equals(parts[0] + "/" + parts[1], "root/qlgcfc", StringComparison.OrdinalIgnoreCase))
             throw new NotFoundException("Invalid namespace: " + string.Join("/", parts.Take(2)));
         string className = parts[2];
+        var instances = Instances(className);
         if (request.HttpMethod == "GET")
-            return (200, Instances(className).Select(i => i.Props.Select(p => new { p.Name, p.Type, p.Value, p.Key })).ToList());
+            return (200, instances.Select(i => i.Props.Select(p => new { p.Name, p.Type, p.Value, p.Key })).ToList());
         if (parts.Length < 4) throw new NotFoundException("No method named");
         if (!methods.TryGetValue(className + "." + parts[3], out var body))
             throw new NotFoundException("Method " + parts[3] + " not found in class " + className);
