@@ -154,27 +154,25 @@ public sealed class Diagnostics : IOperations
             .With("uElapsedTime", "UInt32", target == null ? 0 : iterations * type * 4);
     }
 
-    /// <summary>One row for each device the port sees; each run counts one I/O for each device.</summary>
+    /// <summary>One row for each device the port sees, with the counters the class keeps; each run counts one I/O for each device.</summary>
     Result RunLinkStatus(Instance t)
     {
         var targets = Targets(t).ToList();
         var port = Port(t);
         t["lIOCount"] = t.Get<uint>("lIOCount") + (uint)targets.Count;
-        t["lMegabyteCount"] = t.Get<uint>("lIOCount") / 1024;
         bool up = (string)port["HBAStatus"] == "Online";
         uint[] Each(string name) => targets.Select(_ => t.Get<uint>(name)).ToArray();
+        uint[] zeros = targets.Select(_ => 0u).ToArray();
         return new Result(up ? 0u : 1u)
             .With("ResultMessage", "String", $"Link status of {targets.Count} devices read")
             .With("LinkStatus", "String", up ? "Up" : "Down")
             .With("iLinkStatus", "SInt32Array", targets.Select(x => (string)x["LinkStatus"] == "Up" ? 1 : 0).ToArray())
             .With("iLoopID", "UInt32Array", targets.Select(x => (uint)x.Get<int>("TargetID")).ToArray())
-            .With("lControllerErrorCount", "UInt32Array", Each("lInvalidCRCCount"))
-            .With("lDeviceErrorCount", "UInt32Array", targets.Select(_ => 0u).ToArray())
+            .With("lControllerErrorCount", "UInt32Array", zeros).With("lDeviceErrorCount", "UInt32Array", zeros)
             .With("lIOCount", "UInt32Array", Each("lIOCount")).With("lMegabyteCount", "UInt32Array", Each("lMegabyteCount"))
-            .With("lLipResetCount", "UInt32Array", Each("lLinkFailureCount")).With("lInterruptCount", "UInt32Array", Each("lIOCount"))
+            .With("lLipResetCount", "UInt32Array", zeros).With("lInterruptCount", "UInt32Array", zeros)
             .With("lLossOfSyncCount", "UInt32Array", Each("lLossOfSyncCount")).With("lLossOfSignalCount", "UInt32Array", Each("lLossOfSignalCount"))
-            .With("lPrimitiveSeqProtocolErrorCount", "UInt32Array", targets.Select(_ => 0u).ToArray())
-            .With("lInvalidTranmissionWordCount", "UInt32Array", targets.Select(_ => 0u).ToArray())
+            .With("lPrimitiveSeqProtocolErrorCount", "UInt32Array", zeros).With("lInvalidTranmissionWordCount", "UInt32Array", zeros)
             .With("lInvalidCRCCount", "UInt32Array", Each("lInvalidCRCCount"))
             .With("acPortID", "StringArray", targets.Select(x => (string)x["PortID"]).ToArray())
             .With("acNodeWWN", "StringArray", targets.Select(x => (string)x["NodeWWN"]).ToArray())
