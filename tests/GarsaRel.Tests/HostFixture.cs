@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Xunit;
 
@@ -26,8 +25,9 @@ public sealed class HostFixture : IDisposable
         Model = JsonNode.Parse(File.ReadAllText(Path.Combine(Root, "stubs/FcHost/host.json"))).AsObject();
         string fcHost = Path.Combine(Root, "stubs/FcHost/bin", Configuration, "net10.0/FcHost.dll");
         server = Process.Start(new ProcessStartInfo("dotnet", $"\"{fcHost}\"") { RedirectStandardOutput = true, UseShellExecute = false });
-        WaitForPort(5985);
-        WaitForPort(8080);
+        // FcHost says where it listens once both fronts are open; a port in use ends it first.
+        string started = server.StandardOutput.ReadLine();
+        if (started == null || !started.StartsWith("FcHost:")) throw new InvalidOperationException("FcHost did not start: " + started);
         string bin = Path.Combine(Root, "src/bin", Configuration, "netstandard2.0");
         var state = InitialSessionState.CreateDefault2();
         runspace = RunspaceFactory.CreateRunspace(state);
@@ -62,16 +62,6 @@ public sealed class HostFixture : IDisposable
         runspace.Dispose();
         server.Kill();
         server.Dispose();
-    }
-
-    static void WaitForPort(int port)
-    {
-        for (int i = 0; i < 300; i++)
-        {
-            try { using var c = new TcpClient("127.0.0.1", port); return; }
-            catch (SocketException) { Thread.Sleep(100); }
-        }
-        throw new TimeoutException("FcHost did not open port " + port);
     }
 
     static string FindRoot()
