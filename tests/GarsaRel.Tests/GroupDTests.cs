@@ -164,11 +164,11 @@ public sealed class GroupDTests(HostFixture host)
             string name = command.Split(' ')[0], rest = command[name.Length..];
             foreach (var (way, args) in Ways)
             {
-                var e = Assert.ThrowsAny<RuntimeException>(() => host.Run($"try {{ {name} -HostHandle 1 -PhyPortHandle 2999{rest}{args} }} catch {{ throw }}"));
+                var e = Assert.ThrowsAny<RuntimeException>(() => host.Run($"{name} -HostHandle 1 -PhyPortHandle 2999{rest}{args}"));
                 Assert.StartsWith(way == "rest" ? "NoObjectFoundREST," : "NoObjectFound,", e.ErrorRecord.FullyQualifiedErrorId);
                 Assert.Contains("2999", e.Message);
             }
-            var count = Assert.ThrowsAny<RuntimeException>(() => host.Run($"try {{ {name} -HostHandle 1 -PhyPortHandle 2001{rest} -CimSession $s,$s }} catch {{ throw }}"));
+            var count = Assert.ThrowsAny<RuntimeException>(() => host.Run($"{name} -HostHandle 1 -PhyPortHandle 2001{rest} -CimSession $s,$s"));
             Assert.StartsWith("InvalidArgumentCount,", count.ErrorRecord.FullyQualifiedErrorId);
         }
     }

@@ -27,7 +27,7 @@ public sealed class GroupETests(HostFixture host)
 
     /// <summary>Runs a command whose terminating error must end the script, so that Run throws it.</summary>
     void Throws(string command, string message)
-        => Assert.Contains(message, Assert.ThrowsAny<RuntimeException>(() => host.Run("try { " + command + " } catch { throw }")).Message);
+        => Assert.Contains(message, Assert.ThrowsAny<RuntimeException>(() => host.Run(command)).Message);
 
     static void Succeeded(PSObject o) => Assert.Equal(0u, o.Properties["ReturnValue"].Value);
 

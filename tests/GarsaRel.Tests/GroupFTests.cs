@@ -114,7 +114,7 @@ public sealed class GroupFTests(HostFixture host)
     }
 
     /// <summary>The message of the terminating error that a command gives; a script would go on past it.</summary>
-    string Failure(string command) => Assert.ThrowsAny<RuntimeException>(() => host.Run("try { " + command + " } catch { throw $_ }")).Message;
+    string Failure(string command) => Assert.ThrowsAny<RuntimeException>(() => host.Run(command)).Message;
 
     [Fact]
     public void UnknownHandleOrCountMismatchIsATerminatingError()

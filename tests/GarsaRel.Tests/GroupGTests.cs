@@ -31,8 +31,8 @@ public sealed class GroupGTests(HostFixture host)
         return output[0];
     }
 
-    /// <summary>The message of the terminating error a command gives; try/catch makes the statement's error stop the script.</summary>
-    string Error(string command) => Assert.ThrowsAny<RuntimeException>(() => host.Run($"try {{ {command} }} catch {{ throw }}")).Message;
+    /// <summary>The message of the terminating error a command gives.</summary>
+    string Error(string command) => Assert.ThrowsAny<RuntimeException>(() => host.Run(command)).Message;
 
     static string TempFile(string kind, string name) => Path.Combine(Path.GetTempPath(), $"groupG-{kind}-{name}.xml");
 

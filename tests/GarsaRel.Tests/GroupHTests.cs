@@ -166,7 +166,7 @@ public sealed class GroupHTests(HostFixture host)
 
     /// <summary>The message of the terminating error that a command ends with.</summary>
     string Fails(string command)
-        => Assert.ThrowsAny<RuntimeException>(() => host.Run("& { $ErrorActionPreference = 'Stop'; " + command + " }")).Message;
+        => Assert.ThrowsAny<RuntimeException>(() => host.Run(command)).Message;
 
     [Fact]
     public void UnknownHandleAndCountMismatchEndTheCommand()

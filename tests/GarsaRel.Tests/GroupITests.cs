@@ -61,7 +61,7 @@ public sealed class GroupITests(HostFixture host)
     }
 
     /// <summary>The message of the terminating error of a command (rethrown, as a script would see it).</summary>
-    string Error(string command) => Assert.ThrowsAny<RuntimeException>(() => host.Run("try { " + command + " } catch { throw }")).Message;
+    string Error(string command) => Assert.ThrowsAny<RuntimeException>(() => host.Run(command)).Message;
 
     [Fact]
     public void UnknownHandleOrCountMismatchIsTerminating()

@@ -101,7 +101,7 @@ public sealed class GroupJTests(HostFixture host)
             $"Set-MRVLFCPortNVRAMFromFile 1 9 -FilePath '{Temp("x.txt")}'", "Reset-MRVLFCDefaultNVRAM 1 9" })
             foreach (var (way, c) in Ways)
             {
-                var e = Assert.ThrowsAny<RuntimeException>(() => host.Run("try { " + command + c + " } catch { throw }"));
+                var e = Assert.ThrowsAny<RuntimeException>(() => host.Run(command + c));
                 Assert.StartsWith("NoObjectFound", e.ErrorRecord.FullyQualifiedErrorId);
             }
     }
