@@ -6,7 +6,7 @@ namespace GarsaRel.Tests;
 
 /// <summary>Port operations: alias, beacon, VPD/DMI data, trace, FEC and BB credit recovery, each the three ways.</summary>
 [Collection("FcHost")]
-public sealed class GroupDTests(HostFixture host)
+public sealed class PortOperationsTests(HostFixture host)
 {
     static readonly (string Way, string Args)[] Ways =
         [("local", ""), ("cim", " -CimSession $s"), ("rest", " -ComputerName 127.0.0.1 -Credential $cred")];

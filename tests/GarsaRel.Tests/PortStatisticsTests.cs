@@ -6,7 +6,7 @@ namespace GarsaRel.Tests;
 
 /// <summary>Port statistics and port SCM cmdlets, each run the three ways.</summary>
 [Collection("FcHost")]
-public sealed class GroupETests(HostFixture host)
+public sealed class PortStatisticsTests(HostFixture host)
 {
     static readonly string[] Ways = { "", " -CimSession $s", " -ComputerName 127.0.0.1 -Credential $cred" };
 

@@ -6,7 +6,7 @@ namespace GarsaRel.Tests;
 
 /// <summary>Port parameters and NVRAM: show, save to a file, set from a file, restore defaults.</summary>
 [Collection("FcHost")]
-public sealed class GroupJTests(HostFixture host)
+public sealed class NvramAndParametersTests(HostFixture host)
 {
     static readonly (string Way, string Args)[] Ways =
         { ("local", ""), ("cim", " -CimSession $s"), ("rest", " -ComputerName 127.0.0.1 -Credential $cred") };

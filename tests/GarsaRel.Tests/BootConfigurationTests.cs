@@ -6,7 +6,7 @@ namespace GarsaRel.Tests;
 
 /// <summary>BIOS, UEFI and NVMe boot configuration: get, save to an XML file, set from one.</summary>
 [Collection("FcHost")]
-public sealed class GroupGTests(HostFixture host)
+public sealed class BootConfigurationTests(HostFixture host)
 {
     static readonly string[] Ways = { "", " -CimSession $s", " -ComputerName 127.0.0.1 -Credential $cred" };
 

@@ -6,7 +6,7 @@ namespace GarsaRel.Tests;
 
 /// <summary>D_Port: Enable-/Disable-MRVLFCDPort, Get-MRVLFCAdapterNVRAMVarEnableDPortValue, Start-MRVLFCDPortDiagTest.</summary>
 [Collection("FcHost")]
-public sealed class GroupITests(HostFixture host)
+public sealed class DPortTests(HostFixture host)
 {
     static readonly string[] Ways = { "", " -CimSession $s", " -ComputerName 127.0.0.1 -Credential $cred" };
 

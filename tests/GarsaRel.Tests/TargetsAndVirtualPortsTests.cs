@@ -5,7 +5,7 @@ namespace GarsaRel.Tests;
 
 /// <summary>Target link speed and SCM, and virtual ports: each cmdlet the three ways.</summary>
 [Collection("FcHost")]
-public sealed class GroupFTests(HostFixture host)
+public sealed class TargetsAndVirtualPortsTests(HostFixture host)
 {
     const string Target = "-HostHandle 1 -PortHandle 2002 -TargetHandle 4002";
     const string Rest = " -ComputerName 127.0.0.1 -Credential $cred";

@@ -6,7 +6,7 @@ namespace GarsaRel.Tests;
 
 /// <summary>The port diagnostic tests (Start-/Reset-...DiagnosticTest) and the RDP read, each run the three ways.</summary>
 [Collection("FcHost")]
-public sealed class GroupHTests(HostFixture host)
+public sealed class DiagnosticsTests(HostFixture host)
 {
     const string Wwpn = "50:06:01:68:08:20:1a:01"; // the target of port 2001 in host.json
 

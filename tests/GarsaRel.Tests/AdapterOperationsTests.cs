@@ -6,7 +6,7 @@ namespace GarsaRel.Tests;
 
 /// <summary>Adapter operations: alias, personality type, flash, configuration files and firmware dumps.</summary>
 [Collection("FcHost")]
-public sealed class GroupCTests(HostFixture host)
+public sealed class AdapterOperationsTests(HostFixture host)
 {
     static readonly (string Way, string Args)[] Ways =
         { ("local", ""), ("cim", " -CimSession $s"), ("rest", " -ComputerName 127.0.0.1 -Credential $cred") };
