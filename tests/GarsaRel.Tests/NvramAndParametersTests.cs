@@ -11,7 +11,7 @@ public sealed class NvramAndParametersTests(HostFixture host)
     static readonly (string Way, string Args)[] Ways =
         { ("local", ""), ("cim", " -CimSession $s"), ("rest", " -ComputerName 127.0.0.1 -Credential $cred") };
 
-    static string Temp(string name) => Path.Combine(Path.GetTempPath(), "groupj-" + name);
+    static string Temp(string name) => Path.Combine(Path.GetTempPath(), "nvram-parameters-" + name);
 
     string Default(string port, string name) => host.Model["PortParameters"][port][name].ToString();
 
