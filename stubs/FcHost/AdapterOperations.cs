@@ -35,7 +35,7 @@ public sealed class AdapterOperations : IOperations
     /// <summary>An operation as a method of the operations class and, when an action is named, as a REST path of fcadapter.</summary>
     void Both(string method, string http, string action, Func<Instance, Args, Result> op)
     {
-        server.Method(Ops, method, (target, a) => op(Adapter(new Args(target.Props.Select(p => KeyValuePair.Create(p.Name, p.Value)))), a));
+        server.Method(Ops, method, (target, a) => op(Adapter(target.ToArgs()), a));
         if (action != null) server.Rest(http, "fcadapter", action, q => op(Adapter(q), q).ToRecord());
     }
 
@@ -44,20 +44,19 @@ public sealed class AdapterOperations : IOperations
 
     JsonObject State(Instance a) => server.Model.Json["AdapterOperations"][a["AdapterHandle"].ToString()].AsObject();
 
-    static Result Done(uint returnValue, string message) => new Result(returnValue).With("ResultMessage", "String", message);
 
-    Result GetAlias(Instance a, Args q) => Done(0, "Alias of adapter " + a["AdapterHandle"] + " read").With("AliasName", "String", a["HBAAlias"]);
+    Result GetAlias(Instance a, Args q) => Result.Message(0, "Alias of adapter " + a["AdapterHandle"] + " read").With("AliasName", "String", a["HBAAlias"]);
 
     Result UpdateAlias(Instance a, Args q)
     {
         string alias = q.Str("AliasName");
         a["HBAAlias"] = alias;
         foreach (var port in server.Instances(Inventory.Port).Where(p => Equals(p["AdapterHandle"], a["AdapterHandle"]))) port["HBAAlias"] = alias;
-        return Done(0, "Alias of adapter " + a["AdapterHandle"] + " set to " + alias);
+        return Result.Message(0, "Alias of adapter " + a["AdapterHandle"] + " set to " + alias);
     }
 
     Result GetPersonality(Instance a, Args q)
-        => Done(0, "Personality type of adapter " + a["AdapterHandle"] + " read").With("PersonalityType", "String", (string)State(a)["PersonalityType"]);
+        => Result.Message(0, "Personality type of adapter " + a["AdapterHandle"] + " read").With("PersonalityType", "String", (string)State(a)["PersonalityType"]);
 
     /// <summary>The CIM front sends the type's number, the REST front its name.</summary>
     Result UpdatePersonality(Instance a, Args q)
@@ -65,9 +64,9 @@ public sealed class AdapterOperations : IOperations
         string value = q.Str("PersonalityType");
         int i = Array.FindIndex(Personalities, n => n.Equals(value, StringComparison.OrdinalIgnoreCase));
         if (i < 0 && int.TryParse(value, out int n) && n >= 0 && n < Personalities.Length) i = n;
-        if (i < 0) return Done(1, "Invalid personality type: " + value);
+        if (i < 0) return Result.Message(1, "Invalid personality type: " + value);
         State(a)["PersonalityType"] = Personalities[i];
-        return Done(0, "Personality type of adapter " + a["AdapterHandle"] + " set to " + Personalities[i]);
+        return Result.Message(0, "Personality type of adapter " + a["AdapterHandle"] + " set to " + Personalities[i]);
     }
 
     Dictionary<string, string> Flash(Instance a)
@@ -79,7 +78,7 @@ public sealed class AdapterOperations : IOperations
 
     Result GetFlash(Instance a, Args q)
     {
-        var result = Done(0, "Flash memo block of adapter " + a["AdapterHandle"] + " read");
+        var result = Result.Message(0, "Flash memo block of adapter " + a["AdapterHandle"] + " read");
         foreach (var (name, value) in Flash(a)) result.With(name, "String", value);
         return result;
     }
@@ -87,11 +86,11 @@ public sealed class AdapterOperations : IOperations
     Result UpdateFlash(Instance a, Args q)
     {
         string path = q.Str("FileName");
-        if (!File.Exists(path)) return Done(1, "Flash image file not found: " + path);
+        if (!File.Exists(path)) return Result.Message(1, "Flash image file not found: " + path);
         byte[] image = File.ReadAllBytes(path);
-        if (image.Length == 0) return Done(2, "Flash image file is empty: " + path);
+        if (image.Length == 0) return Result.Message(2, "Flash image file is empty: " + path);
         State(a)["FlashMemoBlock"]["LastUpdateTime"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-        return Done(0, $"Flash of adapter {a["AdapterHandle"]} updated from {path}: {image.Length} bytes written, checksum 0x{image.Sum(b => (int)b) & 0xFFFF:X4}");
+        return Result.Message(0, $"Flash of adapter {a["AdapterHandle"]} updated from {path}: {image.Length} bytes written, checksum 0x{image.Sum(b => (int)b) & 0xFFFF:X4}");
     }
 
     /// <summary>The settings of a configuration region: SERDES_REGION from the state, FIRMWARE_TABLE is the flash memo block.</summary>
@@ -102,30 +101,30 @@ public sealed class AdapterOperations : IOperations
     {
         uint type = q.U32("ConfigType");
         string path = q.Str("ConfigFileName") ?? q.Str("FileName");
-        if (type >= ConfigTypes.Length) return Done(1, "Invalid configuration type: " + type);
+        if (type >= ConfigTypes.Length) return Result.Message(1, "Invalid configuration type: " + type);
         var lines = new[] { "ConfigType=" + ConfigTypes[type], "AdapterHandle=" + a["AdapterHandle"] }.Concat(Region(a, type).Select(s => s.Key + "=" + s.Value));
         try { File.WriteAllLines(path, lines); }
-        catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentException) { return Done(2, "Cannot write " + path + ": " + e.Message); }
-        return Done(0, ConfigTypes[type] + " of adapter " + a["AdapterHandle"] + " saved to " + path);
+        catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentException) { return Result.Message(2, "Cannot write " + path + ": " + e.Message); }
+        return Result.Message(0, ConfigTypes[type] + " of adapter " + a["AdapterHandle"] + " saved to " + path);
     }
 
     Result SetConfig(Instance a, Args q)
     {
         uint type = q.U32("ConfigType");
         string path = q.Str("ConfigFileName") ?? q.Str("FileName");
-        if (type >= ConfigTypes.Length) return Done(1, "Invalid configuration type: " + type);
-        if (!File.Exists(path)) return Done(2, "Configuration file not found: " + path);
+        if (type >= ConfigTypes.Length) return Result.Message(1, "Invalid configuration type: " + type);
+        if (!File.Exists(path)) return Result.Message(2, "Configuration file not found: " + path);
         var values = File.ReadAllLines(path).Where(l => l.Contains('=')).Select(l => l.Split('=', 2)).ToDictionary(p => p[0].Trim(), p => p[1].Trim());
-        if (values.GetValueOrDefault("ConfigType") != ConfigTypes[type]) return Done(3, path + " is not a " + ConfigTypes[type] + " file");
+        if (values.GetValueOrDefault("ConfigType") != ConfigTypes[type]) return Result.Message(3, path + " is not a " + ConfigTypes[type] + " file");
         values.Remove("ConfigType");
         values.Remove("AdapterHandle");
         var region = Region(a, type);
         var unknown = values.Keys.Where(k => !region.ContainsKey(k)).ToList();
-        if (unknown.Count > 0) return Done(4, "Unknown settings in " + path + ": " + string.Join(", ", unknown));
+        if (unknown.Count > 0) return Result.Message(4, "Unknown settings in " + path + ": " + string.Join(", ", unknown));
         foreach (var (name, value) in values)
             if (type == 1 && OnAdapter.TryGetValue(name, out string prop)) a[prop] = value;
             else State(a)[type == 0 ? "SerdesRegion" : "FlashMemoBlock"][name] = value;
-        return Done(0, $"{values.Count} settings of {ConfigTypes[type]} applied to adapter {a["AdapterHandle"]} from {path}");
+        return Result.Message(0, $"{values.Count} settings of {ConfigTypes[type]} applied to adapter {a["AdapterHandle"]} from {path}");
     }
 
     /// <summary>A dump file of the adapter's firmware state and of each of its ports.</summary>
@@ -139,10 +138,10 @@ public sealed class AdapterOperations : IOperations
         try { File.WriteAllText(path, text.ToString()); }
         catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentException)
         {
-            return Done(1, "Cannot write " + path + ": " + e.Message).With("PhyPortHandles", "StringArray", handles)
+            return Result.Message(1, "Cannot write " + path + ": " + e.Message).With("PhyPortHandles", "StringArray", handles)
                 .With("ResultPerPort", "StringArray", handles.Select(_ => "Failed").ToArray());
         }
-        return Done(0, $"{kind} firmware dump of adapter {a["AdapterHandle"]} written to {path} ({text.Length} bytes)")
+        return Result.Message(0, $"{kind} firmware dump of adapter {a["AdapterHandle"]} written to {path} ({text.Length} bytes)")
             .With("PhyPortHandles", "StringArray", handles).With("ResultPerPort", "StringArray", handles.Select(_ => "Dumped").ToArray());
     }
 }

@@ -35,14 +35,10 @@ public sealed class BootConfiguration : IOperations
 
     /// <summary>A REST call: the port's instance of the class named by the query's handles, or a failure.</summary>
     object OnPort(string className, Args q, Func<Instance, Result> operation)
-    {
-        var port = server.Find(className, q, "HostHandle", "PhyPortHandle");
-        return (port == null ? Message(1, "No port with HostHandle " + q.Str("HostHandle") + " and PhyPortHandle " + q.Str("PhyPortHandle")) : operation(port)).ToRecord();
-    }
+        => server.OnInstance(className, q, operation, "HostHandle", "PhyPortHandle").ToRecord();
 
     static IEnumerable<Prop> Settings(Instance port) => port.Props.Where(p => !p.Key);
 
-    static Result Message(uint code, string text) => new Result(code).With("ResultMessage", "String", text);
 
     static Result Get(Instance port, string kind)
     {
@@ -53,34 +49,34 @@ public sealed class BootConfiguration : IOperations
 
     static Result Save(Instance port, string kind, string file)
     {
-        if (string.IsNullOrEmpty(file)) return Message(1, "No file name given");
+        if (string.IsNullOrEmpty(file)) return Result.Message(1, "No file name given");
         try
         {
             new XElement(port.Class, Settings(port).Select(p => new XElement(p.Name, p.Value))).Save(file);
-            return Message(0, $"{kind} boot configuration of port {port["PhyPortHandle"]} saved to {file}");
+            return Result.Message(0, $"{kind} boot configuration of port {port["PhyPortHandle"]} saved to {file}");
         }
         catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
         {
-            return Message(2, $"Cannot write {file}: {e.Message}");
+            return Result.Message(2, $"Cannot write {file}: {e.Message}");
         }
     }
 
     /// <summary>Reads every setting from the file first, so that a bad file changes nothing.</summary>
     static Result Set(Instance port, string kind, string file)
     {
-        if (string.IsNullOrEmpty(file)) return Message(1, "No file name given");
-        if (!File.Exists(file)) return Message(2, $"File not found: {file}");
+        if (string.IsNullOrEmpty(file)) return Result.Message(1, "No file name given");
+        if (!File.Exists(file)) return Result.Message(2, $"File not found: {file}");
         XElement root;
         try { root = XElement.Load(file); }
         catch (Exception e) when (e is XmlException || e is IOException || e is UnauthorizedAccessException)
         {
-            return Message(3, $"Cannot read {file}: {e.Message}");
+            return Result.Message(3, $"Cannot read {file}: {e.Message}");
         }
-        if (root.Name.LocalName != port.Class) return Message(3, $"{file} holds {root.Name.LocalName}, not {port.Class}");
+        if (root.Name.LocalName != port.Class) return Result.Message(3, $"{file} holds {root.Name.LocalName}, not {port.Class}");
         var names = Settings(port).Select(p => p.Name).ToHashSet();
         var unknown = root.Elements().FirstOrDefault(e => !names.Contains(e.Name.LocalName));
-        if (unknown != null) return Message(3, $"{file}: unknown setting {unknown.Name.LocalName}");
+        if (unknown != null) return Result.Message(3, $"{file}: unknown setting {unknown.Name.LocalName}");
         foreach (var e in root.Elements()) port[e.Name.LocalName] = e.Value;
-        return Message(0, $"{kind} boot configuration of port {port["PhyPortHandle"]} set from {file}");
+        return Result.Message(0, $"{kind} boot configuration of port {port["PhyPortHandle"]} set from {file}");
     }
 }

@@ -29,18 +29,15 @@ public sealed class DPort : IOperations
 
     /// <summary>The REST record of an operation on the D_Port instance that the query's handles name.</summary>
     Dictionary<string, object> Rest(Args q, Func<Instance, Result> op)
-    {
-        var t = server.Find(Class, q, "HostHandle", "PhyPortHandle");
-        return (t == null ? new Result(1).With("ResultMessage", "String", "No port with these handles") : op(t)).ToRecord();
-    }
+        => server.OnInstance(Class, q, op, "HostHandle", "PhyPortHandle").ToRecord();
 
     Instance PortOf(Instance t) => server.Instances(Inventory.Port).First(p => Equals(p["PhyPortHandle"], t["PhyPortHandle"]));
 
     Result Set(Instance t, uint value)
     {
-        if (value > 1) return new Result(1).With("ResultMessage", "String", "Invalid value " + value + ": 0 disables D_Port, 1 enables it");
+        if (value > 1) return Result.Message(1, "Invalid value " + value + ": 0 disables D_Port, 1 enables it");
         t["NVRAMVarEnableDPort"] = value;
-        return new Result().With("ResultMessage", "String", "D_Port " + (value == 1 ? "enabled" : "disabled") + " on port " + PortOf(t)["PortName"]);
+        return Result.Message(0, "D_Port " + (value == 1 ? "enabled" : "disabled") + " on port " + PortOf(t)["PortName"]);
     }
 
     Result Value(Instance t)

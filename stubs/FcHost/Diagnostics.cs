@@ -25,17 +25,12 @@ public sealed class Diagnostics : IOperations
         {
             server.Method(cls, "RunDiagTest", (t, args) => Start(t, args, run));
             server.Method(cls, "ResetToDefaultSettings", (t, _) => Reset(t));
-            server.Rest("POST", "fcport", action, q => Record(Target(cls, q) is { } t ? Start(t, q, run) : Missing(cls, q), list));
-            server.Rest("PUT", "fcport", action, q => Record(Target(cls, q) is { } t ? Reset(t) : Missing(cls, q), null));
+            server.Rest("POST", "fcport", action, q => Record(server.OnInstance(cls, q, t => Start(t, q, run), "HostHandle", "PhyPortHandle"), list));
+            server.Rest("PUT", "fcport", action, q => Record(server.OnInstance(cls, q, Reset, "HostHandle", "PhyPortHandle"), null));
         }
         server.Method(Rdp, "RunDiagTest", (t, _) => RunRdp(t));
-        server.Rest("GET", "fcport", "rdpdata", q => Record(Target(Rdp, q) is { } t ? RunRdp(t) : Missing(Rdp, q), null));
+        server.Rest("GET", "fcport", "rdpdata", q => Record(server.OnInstance(Rdp, q, RunRdp, "HostHandle", "PhyPortHandle"), null));
     }
-
-    Instance Target(string cls, Args q) => server.Find(cls, q, "HostHandle", "PhyPortHandle");
-
-    static Result Missing(string cls, Args q)
-        => new Result(1).With("ResultMessage", "String", $"No {cls} for HostHandle {q.Str("HostHandle")}, PhyPortHandle {q.Str("PhyPortHandle")}");
 
     /// <summary>The REST record; with a list name, the array out-parameters become one row for each element.</summary>
     static Dictionary<string, object> Record(Result result, string list)
@@ -62,7 +57,7 @@ public sealed class Diagnostics : IOperations
         var defaults = server.Model.StoredDefaults(t.Class).First(d => Equals(d["HostHandle"], t["HostHandle"]) && Equals(d["PhyPortHandle"], t["PhyPortHandle"]));
         var settings = t.Props.Where(p => !p.Key).ToList();
         foreach (var p in settings) p.Value = defaults[p.Name];
-        var result = new Result().With("ResultMessage", "String",
+        var result = Result.Message(0,
             $"Settings of port {t["PhyPortHandle"]} reset to defaults: " + string.Join(", ", settings.Select(p => p.Name + "=" + p.Value)));
         foreach (var p in settings) result.With(p.Name, p.Type, p.Value);
         return result;
@@ -95,7 +90,7 @@ public sealed class Diagnostics : IOperations
         uint tests = t.Get<uint>("iNumberOfTest");
         bool online = (string)Port(t)["HBAStatus"] == "Online";
         if (Pattern(type, (string)t["acTestPattern"], 0) == null || tests == 0)
-            return new Result(1).With("ResultMessage", "String", "Invalid test parameters: iNumberOfTest must be above 0 and a USER pattern must be hex")
+            return Result.Message(1, "Invalid test parameters: iNumberOfTest must be above 0 and a USER pattern must be hex")
                 .With("iLoopbackTestStatus", "SInt32", 2).With("lCRCError", "SInt32", 0).With("lDisparityError", "SInt32", 0).With("lFrameLengthError", "SInt32", 0);
         int mismatches = 0, lengthErrors = 0;
         for (int pass = 0; pass < tests && online; pass++)
@@ -147,7 +142,7 @@ public sealed class Diagnostics : IOperations
         string wwpn = (string)t["TargetWWPN"];
         var target = FindTarget(t, wwpn);
         if (type != 1 && type != 2)
-            return new Result(1).With("ResultMessage", "String", $"Invalid CTDiagType {type}").With("uElapsedTime", "UInt32", 0);
+            return Result.Message(1, $"Invalid CTDiagType {type}").With("uElapsedTime", "UInt32", 0);
         string kind = type == 1 ? "CT ping" : "CT fabric trace route";
         return new Result(target == null ? 2u : 0u)
             .With("ResultMessage", "String", target == null ? $"No target {wwpn} on port {t["PhyPortHandle"]}" : $"{kind} to {wwpn}: {iterations} of {iterations} answered")
@@ -191,7 +186,7 @@ public sealed class Diagnostics : IOperations
         int type = t.Get<int>("iPatternType"), size = t.Get<int>("iDataSize");
         uint tests = t.Get<uint>("iNumberOfTest"), step = t.Get<uint>("iTestIncrement");
         if (Pattern(type, (string)t["acTestPattern"], 0) == null)
-            return new Result(1).With("ResultMessage", "String", "Invalid test parameters: a USER pattern must be hex")
+            return Result.Message(1, "Invalid test parameters: a USER pattern must be hex")
                 .With("iReadWriteBufferTestStatus", "UInt32Array", new uint[0]).With("acReadWriteBufferTestMessage", "StringArray", new string[0])
                 .With("lDataMiscompare", "UInt32Array", new uint[0]).With("lLinkFailure", "UInt32Array", new uint[0]).With("lSyncLoss", "UInt32Array", new uint[0])
                 .With("lSignalLoss", "UInt32Array", new uint[0]).With("lInvalidCRC", "UInt32Array", new uint[0]).With("iStatus", "SInt32Array", new int[0]);
@@ -207,7 +202,7 @@ public sealed class Diagnostics : IOperations
             messages.Add($"Test {pass + 1}: {length} bytes written and read back, {miscompares[^1]} differed");
         }
         uint[] zeros = miscompares.Select(_ => 0u).ToArray();
-        return new Result().With("ResultMessage", "String", $"Read/write buffer test complete: {tests} tests")
+        return Result.Message(0, $"Read/write buffer test complete: {tests} tests")
             .With("iReadWriteBufferTestStatus", "UInt32Array", miscompares.Select(m => m == 0 ? 1u : 4u).ToArray())
             .With("acReadWriteBufferTestMessage", "StringArray", messages.ToArray())
             .With("lDataMiscompare", "UInt32Array", miscompares.ToArray()).With("lLinkFailure", "UInt32Array", zeros)
@@ -221,6 +216,6 @@ public sealed class Diagnostics : IOperations
         var port = Port(t);
         var data = new[] { "PortName", "PortID", "ActualDataRate", "SupportedSpeed" }.Select(n => $"{n}: {port[n]}")
             .Concat(t.Props.Where(p => !p.Key).Select(p => $"{p.Name}: {p.Value}")).ToArray();
-        return new Result().With("ResultMessage", "String", $"RDP data of port {port["PortName"]}").With("RdpData", "StringArray", data);
+        return Result.Message(0, $"RDP data of port {port["PortName"]}").With("RdpData", "StringArray", data);
     }
 }

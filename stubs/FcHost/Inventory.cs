@@ -86,6 +86,6 @@ public sealed class Inventory : IOperations
             t["NamespaceList"] = spaces.Select(l => l["NSID"]).ToArray();
             t["NamespaceInfo"] = spaces.Select(l => l["NSID"] + " " + l["WWULN"]).ToArray();
         }
-        return new Result().With("ResultMessage", "String", $"Host refreshed: {adapters.Count()} adapters, {ports.Count()} ports, {targets.Count()} targets, {luns.Count()} LUNs");
+        return Result.Message(0, $"Host refreshed: {adapters.Count()} adapters, {ports.Count()} ports, {targets.Count()} targets, {luns.Count()} LUNs");
     }
 }

@@ -41,6 +41,9 @@ public sealed class Instance
 
     public T Get<T>(string name) => (T)System.Convert.ChangeType(this[name], typeof(T));
 
+    /// <summary>The properties as arguments, e.g. to find the instances of other classes with the same handles.</summary>
+    public Args ToArgs() => new(Props.Select(p => KeyValuePair.Create(p.Name, p.Value)));
+
     /// <summary>The properties as a record for the REST front, in their CIM types.</summary>
     public Dictionary<string, object> ToRecord() => Props.ToDictionary(p => p.Name, p => p.Value);
 }

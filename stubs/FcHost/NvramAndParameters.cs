@@ -33,14 +33,10 @@ public sealed class NvramAndParameters : IOperations
 
     /// <summary>A REST call: the operation on the port that the query's handles name.</summary>
     object OnPort(Args q, Func<Instance, Result> operation)
-    {
-        var port = server.Find(Inventory.Port, q, "HostHandle", "PhyPortHandle");
-        return (port == null ? Fail("No port has HostHandle " + q.Str("HostHandle") + " and PhyPortHandle " + q.Str("PhyPortHandle")) : operation(port)).ToRecord();
-    }
+        => server.OnInstance(Inventory.Port, q, operation, "HostHandle", "PhyPortHandle").ToRecord();
 
     JsonObject Params(Instance port, JsonObject root = null) => (root ?? server.Model.Json)[Section][port["PhyPortHandle"].ToString()].AsObject();
 
-    static Result Fail(string message) => new Result(1).With("ResultMessage", "String", message);
 
     static string Type(JsonNode value) => value.GetValueKind() == JsonValueKind.Number ? "UInt32" : "String";
 
@@ -64,14 +60,14 @@ public sealed class NvramAndParameters : IOperations
         }
         catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentException || e is NotSupportedException)
         {
-            return Fail("Cannot write " + path + ": " + e.Message);
+            return Result.Message(1, "Cannot write " + path + ": " + e.Message);
         }
-        return new Result().With("ResultMessage", "String", "Saved " + values.Count + " parameters of port " + port["PhyPortHandle"] + " to " + path);
+        return Result.Message(0, "Saved " + values.Count + " parameters of port " + port["PhyPortHandle"] + " to " + path);
     }
 
     Result Load(Instance port, string path, bool xml)
     {
-        if (!File.Exists(path)) return Fail("File not found: " + path);
+        if (!File.Exists(path)) return Result.Message(1, "File not found: " + path);
         List<(string Name, string Value)> read;
         try
         {
@@ -80,24 +76,24 @@ public sealed class NvramAndParameters : IOperations
         }
         catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is System.Xml.XmlException)
         {
-            return Fail("Cannot read " + path + ": " + e.Message);
+            return Result.Message(1, "Cannot read " + path + ": " + e.Message);
         }
         var values = Params(port);
         var parsed = new List<(string, JsonNode)>();
         foreach (var (name, text) in read)
         {
-            if (!values.ContainsKey(name) || text == null) return Fail("Not a port parameter in " + path + ": " + name);
+            if (!values.ContainsKey(name) || text == null) return Result.Message(1, "Not a port parameter in " + path + ": " + name);
             if (Type(values[name]) == "String") parsed.Add((name, JsonValue.Create(text)));
             else if (uint.TryParse(text, out uint n)) parsed.Add((name, JsonValue.Create(n)));
-            else return Fail("Not a number in " + path + ": " + name + "=" + text);
+            else return Result.Message(1, "Not a number in " + path + ": " + name + "=" + text);
         }
         foreach (var (name, value) in parsed) values[name] = value;
-        return new Result().With("ResultMessage", "String", "Set " + parsed.Count + " parameters of port " + port["PhyPortHandle"] + " from " + path);
+        return Result.Message(0, "Set " + parsed.Count + " parameters of port " + port["PhyPortHandle"] + " from " + path);
     }
 
     Result Restore(Instance port)
     {
         server.Model.Json[Section][port["PhyPortHandle"].ToString()] = Params(port, server.Model.Defaults).DeepClone();
-        return new Result().With("ResultMessage", "String", "NVRAM of port " + port["PhyPortHandle"] + " restored to defaults");
+        return Result.Message(0, "NVRAM of port " + port["PhyPortHandle"] + " restored to defaults");
     }
 }

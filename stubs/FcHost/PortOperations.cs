@@ -32,70 +32,68 @@ public sealed class PortOperations : IOperations
     /// <summary>Registers one operation on the port it is called for: as a CIM method and, if a REST path is given, there.</summary>
     void Both(string method, string httpMethod, string action, Func<Instance, Args, Result> op)
     {
-        server.Method(Ops, method, (target, inArgs) => op(Port(new Args(target.Props.Select(p => new KeyValuePair<string, object>(p.Name, p.Value)))), inArgs));
+        server.Method(Ops, method, (target, inArgs) => op(Port(target.ToArgs()), inArgs));
         if (action != null)
-            server.Rest(httpMethod, "fcport", action, q => (Port(q) is Instance port ? op(port, q) : Fail("No port with HostHandle " + q.Str("HostHandle") + " and PhyPortHandle " + q.Str("PhyPortHandle"))).ToRecord());
+            server.Rest(httpMethod, "fcport", action, q => server.OnInstance(Inventory.Port, q, port => op(port, q), "HostHandle", "PhyPortHandle").ToRecord());
     }
 
     Instance Port(Args handles) => server.Find(Inventory.Port, handles, "HostHandle", "PhyPortHandle");
 
-    static Result Fail(string why) => new Result(1).With("ResultMessage", "String", why);
 
-    static Result Ok(string message) => new Result().With("ResultMessage", "String", message);
 
     JsonObject State(Instance port) => server.Model.Json["PortOperations"][port["PhyPortHandle"].ToString()].AsObject();
 
     static string[] Strings(JsonNode node) => node.AsArray().Select(n => (string)n).ToArray();
 
     Result GetPortAlias(Instance port, Args a)
-        => Ok("Alias of port " + port["PhyPortHandle"] + " read").With("AliasName", "String", port["PortAlias"]);
+        => Result.Message(0, "Alias of port " + port["PhyPortHandle"] + " read").With("AliasName", "String", port["PortAlias"]);
 
     Result UpdatePortAlias(Instance port, Args a)
     {
         string alias = a.Str("AliasName");
-        if (string.IsNullOrWhiteSpace(alias)) return Fail("The alias name is empty");
+        if (string.IsNullOrWhiteSpace(alias)) return Result.Message(1, "The alias name is empty");
         port["PortAlias"] = alias;
         foreach (var v in server.Instances(Inventory.VPort).Where(v => Equals(v["PhyPortHandle"], port["PhyPortHandle"]))) v["PortAlias"] = alias;
-        return Ok("Alias of port " + port["PhyPortHandle"] + " set to " + alias);
+        return Result.Message(0, "Alias of port " + port["PhyPortHandle"] + " set to " + alias);
     }
 
     Result GetBeacon(Instance port, Args a)
-        => Ok("Beacon status of port " + port["PhyPortHandle"] + " read").With("BeaconStatus", "UInt32", (uint)State(port)["BeaconStatus"]);
+        => Result.Message(0, "Beacon status of port " + port["PhyPortHandle"] + " read").With("BeaconStatus", "UInt32", (uint)State(port)["BeaconStatus"]);
 
     Result UpdateBeacon(Instance port, Args a)
     {
         uint status = a.U32("BeaconStatus");
-        if (status > 1) return Fail("Invalid beacon status " + status + ": 0 is off, 1 is on");
+        if (status > 1) return Result.Message(1, "Invalid beacon status " + status + ": 0 is off, 1 is on");
         State(port)["BeaconStatus"] = status;
-        return Ok("Beacon of port " + port["PhyPortHandle"] + " turned " + (status == 1 ? "on" : "off"));
+        return Result.Message(0, "Beacon of port " + port["PhyPortHandle"] + " turned " + (status == 1 ? "on" : "off"));
     }
 
     Result Lines(Instance port, string name)
-        => Ok(name + " of port " + port["PhyPortHandle"] + " read").With(name, "StringArray", Strings(State(port)[name]));
+        => Result.Message(0, name + " of port " + port["PhyPortHandle"] + " read").With(name, "StringArray", Strings(State(port)[name]));
 
     Result GetTraceBuffer(Instance port, Args a)
     {
         string path = a.Str("FilePath");
         try { File.WriteAllLines(path, Strings(State(port)["TraceBuffer"])); }
         catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentException)
-        { return Fail("Cannot write the trace buffer to " + path + ": " + e.Message); }
-        return Ok("Trace buffer of port " + port["PhyPortHandle"] + " saved to " + path);
+        { return Result.Message(1, "Cannot write the trace buffer to " + path + ": " + e.Message); }
+        return Result.Message(0, "Trace buffer of port " + port["PhyPortHandle"] + " saved to " + path);
     }
 
     Result GetFec(Instance port, Args a)
-        => Ok("FEC mode of port " + port["PhyPortHandle"] + " read").With("Mode", "UInt8", (byte)State(port)["FECMode"]);
+        => Result.Message(0, "FEC mode of port " + port["PhyPortHandle"] + " read").With("Mode", "UInt8", (byte)State(port)["FECMode"]);
 
     Result SetFec(Instance port, Args a)
     {
         byte mode = a.Get<byte>("Mode");
-        if (mode > 1) return Fail("Invalid FEC mode " + mode + ": 0 disables, 1 enables");
-        if ((string)port["FECSupport"] != "Supported") return Fail("Port " + port["PhyPortHandle"] + " does not support FEC");
+        if (mode > 1) return Result.Message(1, "Invalid FEC mode " + mode + ": 0 disables, 1 enables");
+        if ((string)port["FECSupport"] != "Supported") return Result.Message(1, "Port " + port["PhyPortHandle"] + " does not support FEC");
         State(port)["FECMode"] = mode;
-        return Ok("FEC of port " + port["PhyPortHandle"] + (mode == 1 ? " enabled" : " disabled"));
+        return Result.Message(0, "FEC of port " + port["PhyPortHandle"] + (mode == 1 ? " enabled" : " disabled"));
     }
 
     Result GetFecStats(Instance port, Args a)
-        => Ok("FEC statistics of port " + port["PhyPortHandle"] + " read")
+        => Result.Message(0, "FEC statistics of port " + port["PhyPortHandle"] + " read")
             .With("StatsNames", "StringArray", Strings(State(port)["FECStatsNames"]))
             .With("StatsValues", "StringArray", Strings(State(port)["FECStatsValues"]));
 
@@ -103,14 +101,14 @@ public sealed class PortOperations : IOperations
     {
         var values = State(port)["FECStatsValues"].AsArray();
         for (int i = 0; i < values.Count; i++) values[i] = "0";
-        return Ok(values.Count + " FEC counters of port " + port["PhyPortHandle"] + " reset");
+        return Result.Message(0, values.Count + " FEC counters of port " + port["PhyPortHandle"] + " reset");
     }
 
     Result GetBbcr(Instance port, Args a)
     {
         bool on = (string)State(port)["BBCRecovery"] == "Enabled";
         bool online = on && (string)port["HBAStatus"] == "Online";
-        return Ok("BB credit recovery status of port " + port["PhyPortHandle"] + " read")
+        return Result.Message(0, "BB credit recovery status of port " + port["PhyPortHandle"] + " read")
             .With("BBCRRecoveryStatus", "String", on ? "Enabled" : "Disabled")
             .With("BBCRRecoveryConfigured", "String", port["BBCRConfiguredSCN"])
             .With("BBCRRecoveryState", "String", online ? "Online" : "Offline")
@@ -121,16 +119,16 @@ public sealed class PortOperations : IOperations
     Result EnableBbcr(Instance port, Args a)
     {
         ushort count = a.Get<ushort>("BBCreditRecoveryCount");
-        if ((string)port["BBCRSupport"] != "Supported") return Fail("Port " + port["PhyPortHandle"] + " does not support BB credit recovery");
-        if (count < 1 || count > 15) return Fail("Invalid BB credit recovery count " + count + ": it must be 1 to 15");
+        if ((string)port["BBCRSupport"] != "Supported") return Result.Message(1, "Port " + port["PhyPortHandle"] + " does not support BB credit recovery");
+        if (count < 1 || count > 15) return Result.Message(1, "Invalid BB credit recovery count " + count + ": it must be 1 to 15");
         State(port)["BBCRecovery"] = "Enabled";
         port["BBCRConfiguredSCN"] = count.ToString();
-        return Ok("BB credit recovery of port " + port["PhyPortHandle"] + " enabled with count " + count);
+        return Result.Message(0, "BB credit recovery of port " + port["PhyPortHandle"] + " enabled with count " + count);
     }
 
     Result DisableBbcr(Instance port, Args a)
     {
         State(port)["BBCRecovery"] = "Disabled";
-        return Ok("BB credit recovery of port " + port["PhyPortHandle"] + " disabled");
+        return Result.Message(0, "BB credit recovery of port " + port["PhyPortHandle"] + " disabled");
     }
 }

@@ -19,7 +19,7 @@ public sealed class PortStatistics : IOperations
         this.server = server;
         foreach (var s in server.Model.Stored(Stats))
         {
-            var port = server.Find(Inventory.Port, Handles(s), "HostHandle", "PhyPortHandle");
+            var port = server.Find(Inventory.Port, s.ToArgs(), "HostHandle", "PhyPortHandle");
             foreach (var name in new[] { "PortName", "NodeName", "PortID" }) s[name] = port[name];
         }
         server.Rest("GET", "fcportstats", "", _ => new Dictionary<string, object> { ["FcPortStatsData"] = server.Instances(Stats).Select(i => i.ToRecord()).ToList() });
@@ -45,18 +45,14 @@ public sealed class PortStatistics : IOperations
     static Args With(Instance target, Args inArgs)
         => new(target.Props.Select(p => KeyValuePair.Create(p.Name, p.Value)).Concat(inArgs.Names.Select(n => KeyValuePair.Create(n, inArgs[n]))));
 
-    static Args Handles(Instance i) => new(new[] { KeyValuePair.Create("HostHandle", i["HostHandle"]), KeyValuePair.Create("PhyPortHandle", i["PhyPortHandle"]) });
 
-    static Result Fail(string message) => new Result(1).With("ResultMessage", "String", message);
-
-    static Result Done(string message) => new Result().With("ResultMessage", "String", message);
 
     Result ResetFWStats(Args a)
     {
         var stats = server.Find(Stats, a, "HostHandle", "PhyPortHandle");
-        if (stats == null) return Fail($"No statistics for port {a.Str("PhyPortHandle")} of host {a.Str("HostHandle")}");
+        if (stats == null) return Result.Message(1, $"No statistics for port {a.Str("PhyPortHandle")} of host {a.Str("HostHandle")}");
         foreach (var name in FWCounters) stats[name] = 0u;
-        return Done($"Firmware statistics of port {stats["PortName"]} reset");
+        return Result.Message(0, $"Firmware statistics of port {stats["PortName"]} reset");
     }
 
     /// <summary>The port and its SCM record, or null when the handles name no port.</summary>
@@ -72,7 +68,7 @@ public sealed class PortStatistics : IOperations
     Result OnPort(Args a, Func<Instance, JsonObject, Result> op)
     {
         var (port, scm) = Port(a);
-        return scm == null ? Fail($"No SCM port with HostHandle {a.Str("HostHandle")} and PhyPortHandle {a.Str("PhyPortHandle")}") : op(port, scm);
+        return scm == null ? Result.Message(1, $"No SCM port with HostHandle {a.Str("HostHandle")} and PhyPortHandle {a.Str("PhyPortHandle")}") : op(port, scm);
     }
 
     static Result Named(Instance port, Result result, params string[] names)
@@ -86,7 +82,7 @@ public sealed class PortStatistics : IOperations
     Result Check(Args a) => OnPort(a, (port, scm) =>
     {
         var stats = scm["Stats"].AsObject();
-        return Named(port, Done("Operation Successful"), "NodeName", "PortName", "PortID", "HBAStatus", "CongestionCurrentState",
+        return Named(port, Result.Message(0, "Operation Successful"), "NodeName", "PortName", "PortID", "HBAStatus", "CongestionCurrentState",
                 "CongestionSeverity", "SecondsSinceLastEvent", "FabricConnectionFlags")
             .With("LinkIntegrityEvents", "String", (Sum(stats, "Link") + Sum(stats, "Loss") + Sum(stats, "Primitive") + Sum(stats, "Invalid")).ToString())
             .With("DeliveryNotificationEvents", "String", Sum(stats, "Delivery").ToString())
@@ -96,7 +92,7 @@ public sealed class PortStatistics : IOperations
 
     Result GetStats(Args a) => OnPort(a, (port, scm) =>
     {
-        var result = Named(port, Done("Operation Successful"), "NodeName", "PortName", "PortID", "HBAStatus").With("TimeStamp", "String", (string)scm["TimeStamp"]);
+        var result = Named(port, Result.Message(0, "Operation Successful"), "NodeName", "PortName", "PortID", "HBAStatus").With("TimeStamp", "String", (string)scm["TimeStamp"]);
         foreach (var (name, value) in scm["Stats"].AsObject()) result.With(name, "UInt32", (uint)value);
         return result;
     });
@@ -106,11 +102,11 @@ public sealed class PortStatistics : IOperations
         var stats = scm["Stats"].AsObject();
         foreach (var name in stats.Select(s => s.Key).ToList()) stats[name] = 0u;
         scm["TimeStamp"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-        return Done($"SCM counters of port {port["PortName"]} reset");
+        return Result.Message(0, $"SCM counters of port {port["PortName"]} reset");
     });
 
     Result Profile(Args a) => OnPort(a, (port, scm) =>
-        Named(port, Done("Operation Successful"), "NodeName", "PortName", "PortID")
+        Named(port, Result.Message(0, "Operation Successful"), "NodeName", "PortName", "PortID")
             .With("USCMConfigurationStatus", "String", (string)scm["USCMConfigurationStatus"])
             .With("USCMCongestionProfileManagement", "String", (string)scm["USCMCongestionProfileManagement"])
             .With("USCMCongestionProfileActivation", "String", (string)scm["USCMCongestionProfileActivation"]));
@@ -119,9 +115,9 @@ public sealed class PortStatistics : IOperations
     static Result SetProfile(Instance port, JsonObject scm, string name, string value)
     {
         if ((string)scm["USCMConfigurationStatus"] != "Enabled")
-            return Fail($"SCM is {scm["USCMConfigurationStatus"]} on port {port["PortName"]}");
+            return Result.Message(1, $"SCM is {scm["USCMConfigurationStatus"]} on port {port["PortName"]}");
         scm[name] = value;
-        return Done($"{name} of port {port["PortName"]} set to {value}");
+        return Result.Message(0, $"{name} of port {port["PortName"]} set to {value}");
     }
 
     Result SetDriverSettings(Args a) => OnPort(a, (port, scm) => SetProfile(port, scm, "USCMCongestionProfileManagement", "Driver"));
@@ -130,6 +126,6 @@ public sealed class PortStatistics : IOperations
     {
         byte level = a.Get<byte>("CongestionProfileActivation");
         return level < Activations.Length ? SetProfile(port, scm, "USCMCongestionProfileActivation", Activations[level])
-            : Fail($"Invalid CongestionProfileActivation {level}");
+            : Result.Message(1, $"Invalid CongestionProfileActivation {level}");
     });
 }

@@ -35,6 +35,9 @@ public sealed class Result
     public uint ReturnValue { get; }
     public List<Prop> Out { get; } = new();
 
+    /// <summary>A result that says why in its ResultMessage out-parameter.</summary>
+    public static Result Message(uint returnValue, string message) => new Result(returnValue).With("ResultMessage", "String", message);
+
     public Result With(string name, string type, object value) { Out.Add(new Prop(name, type, value)); return this; }
 
     public object this[string name] => Out.First(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)).Value;
@@ -90,6 +93,11 @@ public sealed class Server
     /// <summary>The instance of a class whose properties equal every argument given that the class has.</summary>
     public Instance Find(string className, Args keys, params string[] names)
         => Instances(className).FirstOrDefault(i => names.All(n => keys.Has(n) && i.Has(n) && Equals(i[n], CimTypes.Convert(keys[n], i.Prop(n).Type))));
+
+    /// <summary>A REST call's operation on the instance of a class that the query's handles name; ReturnValue 1 when none does.</summary>
+    public Result OnInstance(string className, Args query, Func<Instance, Result> operation, params string[] handles)
+        => Find(className, query, handles) is { } target ? operation(target)
+            : Result.Message(1, $"No {className} has " + string.Join(" and ", handles.Select(h => h + " " + query.Str(h))));
 
     public void Start()
     {

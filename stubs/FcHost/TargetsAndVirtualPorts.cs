@@ -28,7 +28,7 @@ public sealed class TargetsAndVirtualPorts : IOperations
         server.Method(VPortOps, "UpdateVPortAlias", (ops, args) => WithVPort(ops, v =>
         {
             v["VPortAlias"] = args.Str("AliasName");
-            return Message(0, $"Alias of virtual port {v["VirtualPortHandle"]} set to '{v["VPortAlias"]}'");
+            return Result.Message(0, $"Alias of virtual port {v["VirtualPortHandle"]} set to '{v["VPortAlias"]}'");
         }));
     }
 
@@ -36,14 +36,9 @@ public sealed class TargetsAndVirtualPorts : IOperations
     void Both(string method, string httpMethod, string action, Func<Instance, Args, Result> operation)
     {
         server.Method(Inventory.Target, method, operation);
-        server.Rest(httpMethod, "fctarget", action, q =>
-        {
-            var target = server.Find(Inventory.Target, q, TargetKeys);
-            return (target == null ? Message(1, "No target has the handles given") : operation(target, q)).ToRecord();
-        });
+        server.Rest(httpMethod, "fctarget", action, q => server.OnInstance(Inventory.Target, q, target => operation(target, q), TargetKeys).ToRecord());
     }
 
-    static Result Message(uint code, string text) => new Result(code).With("ResultMessage", "String", text);
 
     JsonNode Section(string name, object handle) => server.Model.Json[name][handle.ToString()];
 
@@ -55,7 +50,7 @@ public sealed class TargetsAndVirtualPorts : IOperations
     {
         ushort speed = args.Get<ushort>("LinkSpeed");
         server.Model.Json["TargetLinkSpeed"][target["TargetHandle"].ToString()] = speed;
-        return Message(0, $"Link speed of target {target["TargetHandle"]} set to {speed}");
+        return Result.Message(0, $"Link speed of target {target["TargetHandle"]} set to {speed}");
     }
 
     /// <summary>The target's names, then each value of its section in host.json "TargetUSCM".</summary>
@@ -83,8 +78,8 @@ public sealed class TargetsAndVirtualPorts : IOperations
     {
         uint count = args.Has("NoOfVPortsToBeCreated") ? args.U32("NoOfVPortsToBeCreated") : 1;
         if (count > Available(ops))
-            return Message(1, $"Cannot create {count} virtual ports on port {ops["PhyPortHandle"]}: {Available(ops)} available");
-        var port = server.Find(Inventory.Port, Keys(ops), "HostHandle", "PhyPortHandle");
+            return Result.Message(1, $"Cannot create {count} virtual ports on port {ops["PhyPortHandle"]}: {Available(ops)} available");
+        var port = server.Find(Inventory.Port, ops.ToArgs(), "HostHandle", "PhyPortHandle");
         var vports = server.Model.Stored(Inventory.VPort);
         var types = server.Model.Json["Classes"][Inventory.VPort]["Types"].AsObject();
         var keys = server.Model.Json["Classes"][Inventory.VPort]["Keys"].AsArray().Select(k => (string)k).ToList();
@@ -103,7 +98,7 @@ public sealed class TargetsAndVirtualPorts : IOperations
             vports.Add(vport);
             made.Add((string)vport["PortName"]);
         }
-        return Message(0, $"Created {count} virtual ports on port {port["PhyPortHandle"]}: {string.Join(", ", made)}");
+        return Result.Message(0, $"Created {count} virtual ports on port {port["PhyPortHandle"]}: {string.Join(", ", made)}");
     }
 
     /// <summary>A physical port's WWN with its second byte set to the virtual port number.</summary>
@@ -113,16 +108,11 @@ public sealed class TargetsAndVirtualPorts : IOperations
     {
         string wwpn = args.Str("WWPN");
         var vport = VPortsOn(ops).FirstOrDefault(v => string.Equals((string)v["PortName"], wwpn, StringComparison.OrdinalIgnoreCase));
-        if (vport == null) return Message(1, $"No virtual port with WWPN {wwpn} on port {ops["PhyPortHandle"]}");
+        if (vport == null) return Result.Message(1, $"No virtual port with WWPN {wwpn} on port {ops["PhyPortHandle"]}");
         server.Model.Stored(Inventory.VPort).Remove(vport);
-        return Message(0, $"Deleted virtual port {wwpn} (handle {vport["VirtualPortHandle"]}) from port {ops["PhyPortHandle"]}");
+        return Result.Message(0, $"Deleted virtual port {wwpn} (handle {vport["VirtualPortHandle"]}) from port {ops["PhyPortHandle"]}");
     }
-
-    static Args Keys(Instance instance) => new(instance.Props.Select(p => new KeyValuePair<string, object>(p.Name, p.Value)));
 
     Result WithVPort(Instance ops, Func<Instance, Result> operation)
-    {
-        var vport = server.Find(Inventory.VPort, Keys(ops), "HostHandle", "PhyPortHandle", "VirtualPortHandle");
-        return vport == null ? Message(1, "No virtual port has the handles given") : operation(vport);
-    }
+        => server.OnInstance(Inventory.VPort, ops.ToArgs(), operation, "HostHandle", "PhyPortHandle", "VirtualPortHandle");
 }
