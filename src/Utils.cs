@@ -40,46 +40,41 @@ namespace GarsaRel
     public static ErrorRecord TerminateException(string className, string property, string value, Cmdlet cmdlet)
     {
       string message = "No " + className + " instance has " + property + " '" + value + "'.";
-      return Record(new ItemNotFoundException(message), "NoMatchingObject," + property, ErrorCategory.ObjectNotFound, value, cmdlet);
+      return new ErrorRecord(new ItemNotFoundException(message), "NoMatchingObject," + property, ErrorCategory.ObjectNotFound, value);
     }
 
     /// <summary>Parameter arrays whose lengths do not pair up.</summary>
     public static ErrorRecord TerminateExceptionInvalidArgumentCount(string className, string message, Cmdlet cmdlet)
     {
-      return Record(new ArgumentException(message + " (" + className + ")."), "InvalidArgumentCount", ErrorCategory.InvalidArgument, className, cmdlet);
+      return new ErrorRecord(new ArgumentException(message + " (" + className + ")."), "InvalidArgumentCount", ErrorCategory.InvalidArgument, className);
     }
 
     /// <summary>No instance on a CIM server matches the handles given.</summary>
     public static ErrorRecord TerminateExceptionNoObjectFoundInOperation(string className, string computerName, string filter, Cmdlet cmdlet)
     {
       string message = "No " + className + " instance on " + computerName + " matches " + filter + ".";
-      return Record(new ItemNotFoundException(message), "NoObjectFound", ErrorCategory.ObjectNotFound, filter, cmdlet);
+      return new ErrorRecord(new ItemNotFoundException(message), "NoObjectFound", ErrorCategory.ObjectNotFound, filter);
     }
 
     /// <summary>The REST server does not know the handles given.</summary>
     public static ErrorRecord TerminateExceptionNoObjectFoundInOperationREST(string computerName, string filter, Cmdlet cmdlet)
     {
       string message = "No object on the REST server " + computerName + " matches " + filter + ".";
-      return Record(new ItemNotFoundException(message), "NoObjectFoundREST", ErrorCategory.ObjectNotFound, filter, cmdlet);
+      return new ErrorRecord(new ItemNotFoundException(message), "NoObjectFoundREST", ErrorCategory.ObjectNotFound, filter);
     }
 
     /// <summary>A parameter that the chosen way needs was not given.</summary>
     public static ErrorRecord TerminateExceptionParamertNotFound(string className, string parameter, Cmdlet cmdlet)
     {
       string message = "The parameter '" + parameter + "' is required to reach " + className + ".";
-      return Record(new ArgumentException(message), "ParameterNotFound," + parameter, ErrorCategory.InvalidArgument, parameter, cmdlet);
+      return new ErrorRecord(new ArgumentException(message), "ParameterNotFound," + parameter, ErrorCategory.InvalidArgument, parameter);
     }
 
     /// <summary>A parameter whose value is not valid, such as a ComputerName that is no IPv4 address.</summary>
     public static ErrorRecord TerminateExceptionInvalidArgument(string className, string parameter, Cmdlet cmdlet)
     {
       string message = "The value of the parameter '" + parameter + "' is not valid for " + className + ".";
-      return Record(new ArgumentException(message), "InvalidArgument," + parameter, ErrorCategory.InvalidArgument, parameter, cmdlet);
-    }
-
-    private static ErrorRecord Record(Exception exception, string errorId, ErrorCategory category, object target, Cmdlet cmdlet)
-    {
-      return new ErrorRecord(exception, errorId, category, target);
+      return new ErrorRecord(new ArgumentException(message), "InvalidArgument," + parameter, ErrorCategory.InvalidArgument, parameter);
     }
 
     /// <summary>

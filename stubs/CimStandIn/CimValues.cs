@@ -64,7 +64,7 @@ namespace Microsoft.Management.Infrastructure
         public CimReadOnlyKeyedCollection<CimMethodParameter> OutParameters { get; }
     }
 
-    public sealed class CimInstance : IDisposable
+    public sealed class CimInstance
     {
         readonly string sessionComputerName;
 
@@ -81,7 +81,6 @@ namespace Microsoft.Management.Infrastructure
         public CimKeyedCollection<CimProperty> CimInstanceProperties { get; }
         public string GetCimSessionComputerName() => sessionComputerName;
         public override string ToString() => ClassName;
-        public void Dispose() { }
     }
 }
 

@@ -110,7 +110,6 @@ public static class CimTypes
         if (value == null) return null;
         Type clr = Clr(type);
         if (clr.IsInstanceOfType(value)) return value;
-        if (value is JsonElement e) return FromJson(JsonNode.Parse(e.GetRawText()), type);
         if (clr.IsArray)
         {
             var items = value is System.Collections.IEnumerable list && value is not string
