@@ -220,7 +220,7 @@ namespace GarsaRel
             // Any selection parameter being bound switches on filtering. When none is bound, every
             // collected host is returned as is.
             if ((hostHandle != null) || (isAdmin != null) || (operatingSystem != null) || (architecture != null) || (majorVersion != null) || (minorVersion != null) || (productType != null) || (osVersion != null) || (buildNumber != null)
-                || (servicePackMajor != null) || (servicePackMinor != null) || (suiteMask != null) || (providerVersion != null) || (hostName != null) || (hostVersion != null) || (agentVersion != null))
+                || (servicePackMajor != null) || (servicePackMinor != null) || (suiteMask != null) || (providerVersion != null) || (hostName != null) || (hostVersion != null) || (agentVersion != null) || (platformId != null))
             {
                 filterRequired = true;
             }
@@ -461,8 +461,8 @@ namespace GarsaRel
                     hostObjectsUnfiltered = new List<QuavatraMiviBexHost>(hostObjects);
                     base.WriteVerbose(hostObjectsUnfiltered.ToString());
                 }
-                // PlatformId is applied only when filtering is already switched on by another
-                // parameter in the check at the top of the method.
+                // PlatformId, like every selection, switches on filtering in the check at the top of
+                // the method.
                 if (platformId != null)
                 {
                     hostObjects.Clear();

@@ -333,7 +333,7 @@ namespace GarsaRel
             bool enableFilter = false;
             if ((hostHandle != null) || (portHandle != null) ||
                  (targetHandle != null) ||(nodeWWN != null) || (portWWN != null) || (portID != null) ||
-                (targetID != null) || (path != null) || (targetVendorID != null) || (targetProductID != null) ||
+                (targetID != null) || (path != null) || (targetVendorID != null) || (targetProductID != null) || (targetRevision != null) ||
                 (deviceID != null) || (targetBaseLunNumber != null) || (targetType != null) || (serialNumber != null) ||
                 (congestionCurrentState != null) || (remoteType != null) || (sessionState != null) || (secureMode != null) ||
                 (status != null) || (linkStatus != null) || (virtualLane != null) || (ioThrottling != null))
@@ -635,6 +635,33 @@ namespace GarsaRel
                         if (query.Count() == 0)
                         {
                             var error = Utils.TerminateException("MiviBexFC_Port_Target", "TargetProductID", Convert.ToString(productid), this);
+                            ThrowTerminatingError(error);
+                        }
+
+                        foreach (var tgt in query)
+                        {
+                            targetObjects.Add(tgt);
+                        }
+                    }
+
+                    targetObjectsUnfiltered.Clear();
+                    targetObjectsUnfiltered = new List<QuavatraMiviBexTarget>(targetObjects);
+                    WriteVerbose(targetObjectsUnfiltered.ToString());
+                }
+
+                if (targetRevision != null)
+                {
+                    targetObjects.Clear();
+                    foreach (string revision in this.targetRevision)
+                    {
+                        IEnumerable<QuavatraMiviBexTarget> query =
+                            from obj in targetObjectsUnfiltered
+                            where obj.TargetRevision.Equals(revision)
+                            select obj;
+
+                        if (query.Count() == 0)
+                        {
+                            var error = Utils.TerminateException("MiviBexFC_Port_Target", "TargetRevision", Convert.ToString(revision), this);
                             ThrowTerminatingError(error);
                         }
 

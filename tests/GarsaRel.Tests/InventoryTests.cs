@@ -43,6 +43,16 @@ public sealed class InventoryTests(HostFixture host)
             Assert.Equal(new[] { "san-b", "backup" }, output.Select(o => Value(o, "PortAlias")));
     }
 
+    [Theory]
+    [InlineData("Get-MRVLFCManagedLocalHost -CimSession $s", "PlatformId", "2", "HostHandle", "1")]
+    [InlineData("Get-MRVLFCPortTarget", "TargetRevision", "H9C1", "TargetHandle", "4002")]
+    public void SelectionGivenAloneKeepsOnlyItsMatch(string command, string selection, string value, string handle, string expected)
+    {
+        Assert.Equal(new[] { expected }, host.Run($"{command} -{selection} {value}").Select(o => Value(o, handle)));
+        var e = Assert.ThrowsAny<RuntimeException>(() => host.Run($"{command} -{selection} nope"));
+        Assert.Equal("NoMatchingObject," + selection, e.ErrorRecord.FullyQualifiedErrorId.Split(",GarsaRel")[0]);
+    }
+
     [Fact]
     public void SyncRebuildsTheHostListsFromTheModel()
     {
