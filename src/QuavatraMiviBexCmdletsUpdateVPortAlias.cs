@@ -331,9 +331,7 @@ namespace GarsaRel
 
                             if (!ValidateHandlesOnRESTServer(ComputerName[i], HostHandle[i], PhyPortHandle[i], VirtualPortHandle[i]))
                             {
-                                // Unlike the other queries this one ends without the closing quote
-                                // and brackets, so the text differs in the error message.
-                                string query = "((HostHandle LIKE '" + this.hostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" + this.phyPortHandle[i].ToString() + "')) AND ((VirtualPortHandle LIKE '" + this.virtualPortHandle[i].ToString();
+                                string query = "((HostHandle LIKE '" + this.hostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" + this.phyPortHandle[i].ToString() + "')) AND ((VirtualPortHandle LIKE '" + this.virtualPortHandle[i].ToString() + "'))";
                                 ErrorRecord errorRecord = Utils.TerminateExceptionNoObjectFoundInOperationREST(Convert.ToString(this.ComputerName[i]), query, this);
                                 this.ThrowTerminatingError(errorRecord);
                             }

@@ -223,9 +223,9 @@ namespace GarsaRel
                 // entries as HostHandle.
                 cimParams.Add(CimMethodParameter.Create("WWPN", wwpn[i], CimFlags.In));
 
-                // DoNotRefreshHost is sent only when i equals its last index. For example, one
-                // value with 3 handles applies only to index 0.
-                if (DoNotRefreshHost != null && doNotRefreshHost.Length - 1 == i)
+                // DoNotRefreshHost is sent whenever it holds index i. For example, one value with
+                // 3 handles applies only to index 0.
+                if (DoNotRefreshHost != null && i <= doNotRefreshHost.Length - 1)
                 {
                     cimParams.Add(CimMethodParameter.Create("DoNotRefreshHost", doNotRefreshHost[i], CimFlags.In));
 

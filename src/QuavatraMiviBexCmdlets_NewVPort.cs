@@ -238,15 +238,15 @@ namespace GarsaRel
                 }
 
                 CimMethodParametersCollection cimParams = new CimMethodParametersCollection();
-                // An optional value is sent only on the iteration whose index equals that array's
-                // last index. For example, with 3 handles and one NoOfVPortsToBeCreated value,
-                // only index 0 gets it, and indexes 1 and 2 are invoked without it.
-                if (NoOfVPortsToBeCreated != null && noOfVPortsToBeCreated.Length - 1 == i)
+                // An optional value is sent on every iteration whose index the array holds. For
+                // example, with 3 handles and one NoOfVPortsToBeCreated value, only index 0 gets it,
+                // and indexes 1 and 2 are invoked without it.
+                if (NoOfVPortsToBeCreated != null && i <= noOfVPortsToBeCreated.Length - 1)
                 {
                     cimParams.Add(CimMethodParameter.Create("NoOfVPortsToBeCreated", noOfVPortsToBeCreated[i], CimFlags.In));
                 }
-                // The same last-index rule as above applies to DoNotRefreshHost.
-                if (DoNotRefreshHost != null && doNotRefreshHost.Length - 1 == i)
+                // The same rule as above applies to DoNotRefreshHost.
+                if (DoNotRefreshHost != null && i <= doNotRefreshHost.Length - 1)
                 {
                     cimParams.Add(CimMethodParameter.Create("DoNotRefreshHost", doNotRefreshHost[i], CimFlags.In));
 

@@ -37,7 +37,7 @@ public sealed class Inventory : IOperations
 
     /// <summary>The instance of a class that every handle of the query that the class has names; null if none.</summary>
     public Instance Resolve(string className, Args query)
-        => server.Find(className, query, query.Names.Where(n => server.Instances(className).First().Has(n)).ToArray());
+        => server.Find(className, query, query.Names.Where(n => server.Instances(className).FirstOrDefault()?.Has(n) == true).ToArray());
 
     /// <summary>Key-only instances, one for each instance of another class: how the operation classes are found.</summary>
     public IEnumerable<Instance> Keys(string className, params string[] keys)

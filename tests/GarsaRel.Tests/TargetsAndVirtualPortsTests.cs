@@ -83,6 +83,19 @@ public sealed class TargetsAndVirtualPortsTests(HostFixture host)
     }
 
     [Fact]
+    public void NewVPortSendsEachPortItsOwnCountOverCimSessions()
+    {
+        var before = VPortNames(2001);
+        host.Run("New-MRVLFCVPort -HostHandle 1,1 -PhyPortHandle 2001,2002 -NoOfVPortsToBeCreated 2,1 -CimSession $s,$s");
+        var made = VPortNames(2001).Except(before).ToArray();
+        Assert.Equal(2, made.Length);
+        Assert.Single(VPortNames(2002));
+        foreach (var wwpn in made) host.Run($"Remove-MRVLFCVPort -HostHandle 1 -PhyPortHandle 2001 -WWPN {wwpn}");
+        host.Run($"Remove-MRVLFCVPort -HostHandle 1 -PhyPortHandle 2002 -WWPN {VPortNames(2002)[0]}");
+        Assert.Equal(before, VPortNames(2001));
+    }
+
+    [Fact]
     public void RemoveVPortTakesTheNamedVPortAway()
     {
         host.Run("New-MRVLFCVPort -HostHandle 1 -PhyPortHandle 2002 -NoOfVPortsToBeCreated 2");
