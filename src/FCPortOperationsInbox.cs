@@ -358,11 +358,10 @@ namespace GarsaRel
             }
             catch (CimException e)
             {
-                // Only CimException is caught and its message goes to the console rather than the
-                // error stream, so callers see no error record and the pipeline continues;
-                // terminating errors raised by ThrowTerminatingError are not CimException and
-                // still propagate.
-                Console.WriteLine(e.Message);
+                // Only CimException is caught and written to the error stream as a non-terminating
+                // error, so the pipeline continues; terminating errors raised by
+                // ThrowTerminatingError are not CimException and still propagate.
+                WriteError(new ErrorRecord(e, "CimException", ErrorCategory.NotSpecified, className));
             }
 
         }
@@ -727,9 +726,9 @@ namespace GarsaRel
             }
             catch (CimException e)
             {
-                // Only CimException is caught and printed to the console; other failures still end
+                // Only CimException is caught and written to the error stream; other failures still end
                 // the command.
-                Console.WriteLine(e.Message);
+                WriteError(new ErrorRecord(e, "CimException", ErrorCategory.NotSpecified, className));
             }
 
         }
