@@ -362,7 +362,7 @@ namespace GarsaRel
             }
             catch (CimException ce)
             {
-                System.Console.WriteLine(ce.Message);
+                WriteError(new ErrorRecord(ce, "CimException", ErrorCategory.NotSpecified, className));
             }
         }
     }
