@@ -329,7 +329,7 @@ namespace GarsaRel
 			}
 			catch (CimException ex)
 			{
-				Console.WriteLine(ex.Message);
+				base.WriteError(new ErrorRecord(ex, "CimException", ErrorCategory.NotSpecified, this.className));
 			}
 		}
 
