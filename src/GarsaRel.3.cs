@@ -342,9 +342,9 @@ namespace GarsaRel
             }
             catch (Microsoft.Management.Infrastructure.CimException e)
             {
-                // CIM failures are printed to the console and not sent to the PowerShell error
-                // stream. The cmdlet therefore ends without an error record, and $? stays true.
-                Console.WriteLine(e.Message);
+                // CIM failures are written to the PowerShell error stream, so the cmdlet ends
+                // with an error record and $? is false.
+                WriteError(new ErrorRecord(e, "CimException", ErrorCategory.NotSpecified, null));
             }
         }
     }
@@ -701,9 +701,9 @@ namespace GarsaRel
             }
             catch (Microsoft.Management.Infrastructure.CimException e)
             {
-                // As in the other cmdlet, CIM failures only reach the console, and the remaining
-                // pairs are skipped.
-                Console.WriteLine(e.Message);
+                // As in the other cmdlet, CIM failures are written to the error stream, and the
+                // remaining pairs are skipped.
+                WriteError(new ErrorRecord(e, "CimException", ErrorCategory.NotSpecified, null));
             }
         }
     }
