@@ -294,7 +294,7 @@ namespace GarsaRel
       }
       catch (Microsoft.Management.Infrastructure.CimException e)
       {
-        Console.WriteLine(e.Message);
+        WriteError(new ErrorRecord(e, "CimException", ErrorCategory.NotSpecified, null));
       }
     }
   }
@@ -435,8 +435,8 @@ namespace GarsaRel
         ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, errMsg, this);
         ThrowTerminatingError(err);
       }
-      // Only the CIM path checks PersonalityType length; the REST path indexes personalityType[i]
-      // without that check.
+      // Both the CIM and REST paths check PersonalityType length before indexing
+      // personalityType[i].
       if (hostHandle.Count() != personalityType.Count())
       {
         string errMsg = "Number of 'HostHandle' arguments, 'AdapterHandle' arguments and 'PersonalityType' arguments does not match";
@@ -560,6 +560,12 @@ namespace GarsaRel
               ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, errMsg, this);
               ThrowTerminatingError(err);
             }
+            if (hostHandle.Count() != personalityType.Count())
+            {
+              string errMsg = "Number of 'HostHandle' arguments, 'AdapterHandle' arguments and 'PersonalityType' arguments does not match";
+              ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, errMsg, this);
+              ThrowTerminatingError(err);
+            }
             for (UInt16 i = 0; i < this.ComputerName.Count(); i++)
             {
               if (!Utils.ValidateIPAddress(ComputerName[i]))
@@ -598,7 +604,7 @@ namespace GarsaRel
       }
       catch (Microsoft.Management.Infrastructure.CimException e)
       {
-        Console.WriteLine(e.Message);
+        WriteError(new ErrorRecord(e, "CimException", ErrorCategory.NotSpecified, null));
       }
     }
   }
