@@ -431,10 +431,10 @@ namespace GarsaRel
             }
             catch (CimException ex)
             {
-                        // A CimException from any path is written to the console, not to the error
-                        // stream, and ends the record without a terminating error. Other
+                        // A CimException from any path is written to the error stream and ends the
+                        // record without a terminating error. Other
                         // exceptions propagate.
-                        System.Console.WriteLine(ex.Message);
+                        WriteError(new ErrorRecord(ex, "CimException", ErrorCategory.NotSpecified, null));
             }
         }
     }
