@@ -403,7 +403,7 @@ namespace GarsaRel
             {
 
 
-                Console.WriteLine(myException.Message);
+                WriteError(new ErrorRecord(myException, "CimException", ErrorCategory.NotSpecified, null));
 
             }
 
