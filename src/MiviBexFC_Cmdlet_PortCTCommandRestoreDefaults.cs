@@ -400,9 +400,9 @@ namespace GarsaRel
             }
             catch (CimException cimEx)
             {
-                // A CIM failure goes to the console, not the error stream, so the pipeline sees no
-                // error record and the remaining handles in this call are not processed.
-                Console.WriteLine(cimEx.Message);
+                // A CIM failure is written to the error stream; the remaining handles in this call
+                // are not processed.
+                this.WriteError(new ErrorRecord(cimEx, "CimException", ErrorCategory.NotSpecified, null));
             }
 
         }
