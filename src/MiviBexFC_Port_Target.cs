@@ -397,7 +397,7 @@ namespace GarsaRel
             }
             catch (Microsoft.Management.Infrastructure.CimException ex)
             {
-                Console.WriteLine(ex.Message);
+                WriteError(new ErrorRecord(ex, "CimException", ErrorCategory.NotSpecified, null));
             }
         }
     }
