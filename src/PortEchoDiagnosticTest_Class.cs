@@ -344,8 +344,8 @@ namespace GarsaRel
         /// <summary>
         /// Picks the transport per pipeline record. A non-null CimSession means remote CIM.
         /// Otherwise a non-null ComputerName means REST. With neither, the local CIM path runs and
-        /// only element 0 of each array is used. Only CimException is caught, and its message goes
-        /// to the console, not to the error stream. Terminating errors from the validation steps
+        /// only element 0 of each array is used. Only CimException is caught, and it is written
+        /// to the error stream. Terminating errors from the validation steps
         /// are not CimException, so they still stop the pipeline.
         /// </summary>
         protected override void ProcessRecord()
@@ -425,7 +425,7 @@ namespace GarsaRel
             }
             catch (CimException ex)
             {
-                Console.WriteLine(ex.Message);
+                WriteError(new ErrorRecord(ex, "CimException", ErrorCategory.NotSpecified, null));
             }
         }
     }
