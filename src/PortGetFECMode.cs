@@ -345,9 +345,8 @@ namespace GarsaRel
 			}
 			catch (Microsoft.Management.Infrastructure.CimException ex)
 			{
-				// CIM failures are printed to the console rather than written as PowerShell
-				// errors. The pipeline sees no error record for them.
-				Console.WriteLine(ex.Message);
+				// CIM failures are written as PowerShell error records.
+				WriteError(new ErrorRecord(ex, "CimException", ErrorCategory.NotSpecified, null));
 			}
 		}
 	} // class() QuavatraMiviBexCmdletsPortGetFECMode
