@@ -89,8 +89,8 @@ namespace GarsaRel
 		}
 
 		/// <summary>
-		/// Mode is matched by index with the handle arrays. Its length is never compared to them,
-		/// so a shorter Mode array throws IndexOutOfRange inside the loop.
+		/// Mode is matched by index with the handle arrays. Its length is compared to them
+		/// before the CIM and REST loops run.
 		/// </summary>
 		private EnumSetFECMode[] mode;
 		[Parameter(
@@ -163,6 +163,13 @@ namespace GarsaRel
 			if (hostHandle.Count() != CimSession.Count())
 			{
 				string str = "Number of 'CimSession', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+				ErrorRecord error = Utils.TerminateExceptionInvalidArgumentCount(className, str, this);
+				ThrowTerminatingError(error);
+			}
+
+			if (hostHandle.Count() != mode.Count())
+			{
+				string str = "Number of 'Mode', 'HostHandle' and 'PhyPortHandle' arguments does not match";
 				ErrorRecord error = Utils.TerminateExceptionInvalidArgumentCount(className, str, this);
 				ThrowTerminatingError(error);
 			}
@@ -308,6 +315,14 @@ namespace GarsaRel
 							ThrowTerminatingError(error);
 						}
 
+						if (hostHandle.Count() != mode.Count())
+						{
+							string str =
+								"Number of 'Mode', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+							ErrorRecord error = Utils.TerminateExceptionInvalidArgumentCount(className, str, this);
+							ThrowTerminatingError(error);
+						}
+
 						for (ushort i = 0; i < ComputerName.Count(); i++)
 						{
 							if (!Utils.ValidateIPAddress(ComputerName[i]))
@@ -355,7 +370,7 @@ namespace GarsaRel
 			}
 			catch (Microsoft.Management.Infrastructure.CimException ex)
 			{
-				Console.WriteLine(ex.Message);
+				WriteError(new ErrorRecord(ex, "CimException", ErrorCategory.NotSpecified, null));
 			}
 		}
 	} // class() QuavatraMiviBexCmdletsPortSetFECMode
