@@ -749,7 +749,7 @@ namespace GarsaRel
                     foreach (string hbaals in hbaAlias)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.HBAAlias.Equals(hbaals)
+                                                                    where string.Equals(obj.HBAAlias, hbaals)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -2076,7 +2076,7 @@ namespace GarsaRel
             }
             catch (CimException e)
             {
-                System.Console.WriteLine(e.Message);
+                WriteError(new ErrorRecord(e, "CimException", ErrorCategory.NotSpecified, null));
             }
         }
     }
