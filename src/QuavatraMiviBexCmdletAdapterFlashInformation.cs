@@ -49,10 +49,9 @@ namespace GarsaRel
 
         private Microsoft.Management.Infrastructure.CimSession[] cimSession;
         /// <summary>
-        /// Shares position 1 with AdapterHandle, so a second positional value binds to
-        /// AdapterHandle, not here.
+        /// Takes position 2, so a second positional value binds to AdapterHandle, not here.
         /// </summary>
-        [Parameter(Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true, ParameterSetName = "CIM")]
+        [Parameter(Position = 2, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true, ParameterSetName = "CIM")]
         [ValidateNotNull]
         public Microsoft.Management.Infrastructure.CimSession[] CimSession
         {
@@ -361,9 +360,8 @@ namespace GarsaRel
             }
             catch (Microsoft.Management.Infrastructure.CimException e)
             {
-                // CIM failures are printed to the console and swallowed, so the command does not
-                // report an error record for them.
-                Console.WriteLine(e.Message);
+                // CIM failures are reported as error records.
+                WriteError(new ErrorRecord(e, "CimException", ErrorCategory.NotSpecified, className));
             }
 
 
