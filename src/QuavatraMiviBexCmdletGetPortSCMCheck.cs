@@ -426,9 +426,8 @@ namespace GarsaRel{
             }
             catch (CimException cimException)
             {
-                // A CimException is printed to the console instead of being written as an error
-                // record, so the cmdlet ends without an error in the error stream.
-                Console.WriteLine(cimException.Message);
+                // A CimException is written as an error record to the error stream.
+                WriteError(new ErrorRecord(cimException, "CimException", ErrorCategory.NotSpecified, className));
             }
         }
         // This name serves both as the CIM class that is enumerated and as the target name in
