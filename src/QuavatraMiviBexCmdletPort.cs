@@ -1220,7 +1220,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in hbaAlias)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.HBAAlias.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.HBAAlias, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "HBAAlias", Convert.ToString(val), this);
@@ -2780,7 +2780,7 @@ namespace GarsaRel
                     // Array-valued properties may come back as a single scalar. Those are wrapped
                     // into a one-element array, so each of the three fields is always a string
                     // array here.
-                    bool lIsArray = cimInstance.CimInstanceProperties["ValidFWImage"].Value.GetType().IsArray;
+                    bool lIsArray = cimInstance.CimInstanceProperties["ValidFWImage"].Value is Array;
                     WriteDebug(" Creating list for Target String ");
                     var list = new List<string>();
                     if (lIsArray)
@@ -2798,7 +2798,7 @@ namespace GarsaRel
                         list.Add(Convert.ToString(cimInstance.CimInstanceProperties["ValidFWImage"].Value));
                     }
 
-                    bool isArray = cimInstance.CimInstanceProperties["TargetInfo"].Value.GetType().IsArray;
+                    bool isArray = cimInstance.CimInstanceProperties["TargetInfo"].Value is Array;
                     WriteDebug(" Creating list for Target String ");
                     var targetlist = new List<string>();
                     if (isArray)
@@ -2816,7 +2816,7 @@ namespace GarsaRel
                         targetlist.Add(Convert.ToString(cimInstance.CimInstanceProperties["TargetInfo"].Value));
                     }
 
-                    bool listIsArray = cimInstance.CimInstanceProperties["TargetList"].Value.GetType().IsArray;
+                    bool listIsArray = cimInstance.CimInstanceProperties["TargetList"].Value is Array;
                     WriteDebug(" Creating list for Target List");
                     var llist = new List<string>();
                     if (listIsArray)
