@@ -553,9 +553,9 @@ namespace GarsaRel
             }
             catch (CimException ex)
             {
-                // Only CimException is caught, and its message goes to the console rather than the
-                // error stream. Terminating errors and other exceptions still propagate.
-                Console.WriteLine(ex.Message);
+                // Only CimException is caught, and it is written to the error stream. Terminating
+                // errors and other exceptions still propagate.
+                WriteError(new ErrorRecord(ex, "CimException", ErrorCategory.NotSpecified, null));
             }
         }
     }
