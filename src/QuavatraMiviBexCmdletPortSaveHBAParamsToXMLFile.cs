@@ -336,7 +336,7 @@ namespace GarsaRel
 				                 ExecuteRemoteCimsession(); // Native PowerShell Remoting
 			    }
 			    catch (Microsoft.Management.Infrastructure.CimException excptobj)
-			    {  Console.WriteLine(excptobj.Message); }
+			    {  WriteError(new ErrorRecord(excptobj, "CimException", ErrorCategory.NotSpecified, null)); }
 
 		 }
 
