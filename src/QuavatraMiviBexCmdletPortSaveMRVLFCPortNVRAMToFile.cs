@@ -332,7 +332,7 @@ namespace GarsaRel
             }
             catch(CimException e)
             {
-                System.Console.WriteLine(e.Message);
+                WriteError(new ErrorRecord(e, "CimException", ErrorCategory.NotSpecified, className));
             }
         }
     }
