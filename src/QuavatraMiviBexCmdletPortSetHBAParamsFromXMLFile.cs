@@ -128,6 +128,12 @@ namespace GarsaRel
                         ErrorRecord tmer = Utils.TerminateExceptionInvalidArgumentCount(className,returnErrorString,this);
 		                   ThrowTerminatingError(tmer);
                 }
+                if (hostHandle.Count() != hbaConfigXMLFile.Count())
+                {
+                        String returnErrorString = "Number of 'hbaConfigXMLFile', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                        ErrorRecord tmer = Utils.TerminateExceptionInvalidArgumentCount(className,returnErrorString,this);
+		                   ThrowTerminatingError(tmer);
+                }
 
                 // A UInt16 index would wrap past 65535 entries and never end the loop.
                 for(UInt16 index=0;index < hostHandle.Count();index++)
@@ -259,6 +265,12 @@ namespace GarsaRel
 						                      ErrorRecord tmer = Utils.TerminateExceptionInvalidArgumentCount(className,returnErrorString,this);
 						                      ThrowTerminatingError(tmer);
 				                       }
+				                       if (hostHandle.Count() != hbaConfigXMLFile.Count())
+				                       {
+						                      String returnErrorString = "Number of 'hbaConfigXMLFile', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+						                      ErrorRecord tmer = Utils.TerminateExceptionInvalidArgumentCount(className,returnErrorString,this);
+						                      ThrowTerminatingError(tmer);
+				                       }
 				                       for(UInt16 index=0;index < ComputerName.Count();index++)
 				                       {
 						                      if (!Utils.ValidateIPAddress(ComputerName[index]))
@@ -300,7 +312,7 @@ namespace GarsaRel
 				                 ExecuteRemoteCimsession(); // Native PowerShell Remoting
 			    }
 			    catch (Microsoft.Management.Infrastructure.CimException excptobj)
-			    {  Console.WriteLine(excptobj.Message); }
+			    {  WriteError(new ErrorRecord(excptobj, "CimException", ErrorCategory.NotSpecified, null)); }
 
 		 }
 
