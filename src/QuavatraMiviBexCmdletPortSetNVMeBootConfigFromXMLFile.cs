@@ -201,6 +201,13 @@ namespace GarsaRel
                 ThrowTerminatingError(errRecord);
             }
 
+            if (hostHandle.Count() != nvmeConfigXMLFile.Count())
+            {
+                string msg = "Number of 'NVMeConfigXMLFile', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                ErrorRecord errRecord = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                ThrowTerminatingError(errRecord);
+            }
+
             // Each position either writes one result or ends the whole command with a terminating
             // error. Results already written for earlier positions stay in the output.
             for (UInt16 i = 0; i < hostHandle.Count(); i++)
@@ -357,6 +364,13 @@ namespace GarsaRel
                             ThrowTerminatingError(errRecord);
                         }
 
+                        if (hostHandle.Count() != nvmeConfigXMLFile.Count())
+                        {
+                            string msg = "Number of 'NVMeConfigXMLFile', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord errRecord = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                            ThrowTerminatingError(errRecord);
+                        }
+
 
                         // For each address, the IP format is checked first, then the handle pair
                         // is verified on the server. Only after both pass is the change sent, so
@@ -401,7 +415,7 @@ namespace GarsaRel
             }
             catch (CimException ex)
             {
-                Console.WriteLine(ex.Message);
+                WriteError(new ErrorRecord(ex, "CimException", ErrorCategory.NotSpecified, null));
 
             }
 
