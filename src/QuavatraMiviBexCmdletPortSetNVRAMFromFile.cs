@@ -127,7 +127,13 @@ namespace GarsaRel
                 ThrowTerminatingError(ec);
             }
             
-            // FilePath length is not compared, so a short FilePath array throws inside the loop.
+            // FilePath must supply one entry per port, like CimSession.
+            if ((hostHandle.Count()) != filePath.Count())
+            {
+                string msg = "Number of 'FilePath', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                var ec = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                ThrowTerminatingError(ec);
+            }
             if ((hostHandle.Count()) != CimSession.Count())
             {
                 string msg = "Number of 'CimSession', 'HostHandle' and 'PhyPortHandle' arguments does not match";
@@ -312,7 +318,7 @@ namespace GarsaRel
             }
             catch (CimException e)
             {
-                System.Console.WriteLine(e.Message);
+                WriteError(new ErrorRecord(e, "CimException", ErrorCategory.NotSpecified, null));
             }
         }
 
