@@ -335,7 +335,7 @@ namespace GarsaRel
             {
                 // A CIM failure ends the whole pipeline call, and any remaining targets are left
                 // unreset.
-                System.Console.WriteLine(e.Message);
+                WriteError(new ErrorRecord(e, "CimException", ErrorCategory.NotSpecified, null));
             }
 
         }
