@@ -170,6 +170,20 @@ namespace GarsaRel
                 ThrowTerminatingError(err);
             }
 
+            if (hostHandle.Count() != configFileName.Count())
+            {
+                string msg = "Number of 'HostHandle', 'AdapterHandle' and 'ConfigFileName' arguments does not match";
+                ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                ThrowTerminatingError(err);
+            }
+
+            if (hostHandle.Count() != configType.Count())
+            {
+                string msg = "Number of 'HostHandle', 'AdapterHandle', 'ConfigFileName' and 'ConfigType' arguments does not match";
+                ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                ThrowTerminatingError(err);
+            }
+
             for (UInt16 i = 0; i < hostHandle.Count(); i++)
             {
 
@@ -383,7 +397,7 @@ namespace GarsaRel
             }
             catch (CimException Ex)
             {
-                Console.WriteLine(Ex.Message);
+                WriteError(new ErrorRecord(Ex, "CimException", ErrorCategory.NotSpecified, null));
             }
         }
     }
