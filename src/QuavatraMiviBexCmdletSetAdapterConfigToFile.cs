@@ -342,7 +342,7 @@ namespace GarsaRel
                     ExecuteRemoteCimsession();
                 }
             } catch (CimException ex) {
-                Console.WriteLine(ex.Message);
+                WriteError(new ErrorRecord(ex, "CimException", ErrorCategory.NotSpecified, className));
             }
 
         }
