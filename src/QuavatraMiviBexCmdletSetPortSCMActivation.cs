@@ -435,7 +435,7 @@ namespace GarsaRel
             }
             catch (Microsoft.Management.Infrastructure.CimException ce)
             {
-                Console.WriteLine(ce.Message);
+                WriteError(new ErrorRecord(ce, "CimException", ErrorCategory.NotSpecified, className));
             }
         }
     }
