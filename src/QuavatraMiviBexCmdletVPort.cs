@@ -1172,7 +1172,7 @@ namespace GarsaRel
                     {
                         // String filters use String.Equals, so the match is exact and
                         // case-sensitive. "Port1" does not match "port1".
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.HBADescription.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.HBADescription, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "HBADescription", Convert.ToString(val), this);
