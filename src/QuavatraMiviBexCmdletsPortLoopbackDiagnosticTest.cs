@@ -575,9 +575,9 @@ namespace GarsaRel
             }
             catch (CimException e)
             {
-                // CIM failures end up only as text on the console, not as a PowerShell error
-                // record, so -ErrorAction and $Error do not see them.
-                Console.WriteLine(e.Message);
+                // CIM failures are reported as a PowerShell error record, so -ErrorAction and
+                // $Error see them.
+                this.WriteError(new ErrorRecord(e, "CimException", ErrorCategory.NotSpecified, this.className));
             }
         }
     }
