@@ -339,10 +339,9 @@ namespace GarsaRel
             }
             catch (CimException ex)
             {
-                // Only CimException is caught. Its message goes to the console rather than the
-                // error stream, so the command shows no error record, and other exceptions
-                // propagate.
-                Console.WriteLine(ex.Message);
+                // Only CimException is caught. It is written to the error stream as an error
+                // record, and other exceptions propagate.
+                WriteError(new ErrorRecord(ex, "CimException", ErrorCategory.NotSpecified, null));
             }
         }
     }
