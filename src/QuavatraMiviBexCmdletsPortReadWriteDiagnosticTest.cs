@@ -1027,7 +1027,7 @@ namespace GarsaRel
         }
         catch (CimException e)
         {
-            Console.WriteLine(e.Message);
+            WriteError(new ErrorRecord(e, "CimException", ErrorCategory.NotSpecified, className));
         }
     }
 }
