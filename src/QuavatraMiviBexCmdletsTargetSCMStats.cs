@@ -421,7 +421,7 @@ namespace GarsaRel{
             }
             catch (CimException cmiException)
             {
-                Console.WriteLine(cmiException.Message);
+                WriteError(new ErrorRecord(cmiException, "CimException", ErrorCategory.NotSpecified, className));
             }
         }// ProcessRecord
     }// QuavatraMiviBexCmdletsTargetSCMStats
