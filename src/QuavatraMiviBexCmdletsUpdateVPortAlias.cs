@@ -361,7 +361,7 @@ namespace GarsaRel
             }
             catch (CimException e)
             {
-                Console.WriteLine(e.Message);
+                this.WriteError(new ErrorRecord(e, "CimException", ErrorCategory.NotSpecified, this.className));
             }
 
         }
