@@ -298,8 +298,8 @@ namespace GarsaRel
         /// </summary>
         protected override void ProcessRecord()
         {
-            // Only CimException is caught. Its message goes to the console instead of the error
-            // stream, and the remaining ports are not processed.
+            // Only CimException is caught. It is written to the error stream, and the remaining
+            // ports are not processed.
             try
             {
                 // The set is chosen by which parameter is present: CimSession first, then
@@ -372,7 +372,7 @@ namespace GarsaRel
             }
             catch (CimException ex)
             {
-                Console.WriteLine(ex.Message);
+                WriteError(new ErrorRecord(ex, "CimException", ErrorCategory.NotSpecified, className));
             }
         }
     }
