@@ -240,7 +240,7 @@ namespace GarsaRel
 
         /// <summary>
         /// CimSession takes priority over ComputerName, and the local machine is used when neither
-        /// is given. A caught CimException only reaches the console and never the error stream.
+        /// is given. A caught CimException is written to the error stream.
         /// </summary>
         protected override void ProcessRecord()
         {
@@ -310,7 +310,7 @@ namespace GarsaRel
             }
             catch (CimException ex)
             {
-                Console.WriteLine(ex.Message);
+                WriteError(new ErrorRecord(ex, "CimException", ErrorCategory.NotSpecified, className));
             }
         }
     }
