@@ -375,10 +375,9 @@ namespace GarsaRel
             }
             catch (CimException e)
             {
-                // Only CIM failures are caught here, and they are printed to the console rather
-                // than written to the error stream. Terminating errors raised above still
-                // propagate.
-                System.Console.WriteLine(e.Message);
+                // Only CIM failures are caught here, and they are written to the error stream.
+                // Terminating errors raised above still propagate.
+                WriteError(new ErrorRecord(e, "CimException", ErrorCategory.NotSpecified, null));
             }
 
         }
