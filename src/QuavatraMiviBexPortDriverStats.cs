@@ -96,6 +96,27 @@ namespace GarsaRel
         List<QuavatraMiviBexPortDriverStatsInternal> portDriverStatsObjectsUnfiltered;
         List<QuavatraMiviBexPortDriverStatsInternal> portDriverStatsObjects;
 
+        // True when obj matches the HostHandle and computer requested at the given index, where
+        // those are given for that index.
+        Boolean matchesRequestedPair(QuavatraMiviBexPortDriverStatsInternal obj, int index)
+        {
+            Boolean paired = hostHandle != null && index < hostHandle.Length && (hostHandle.Length == phyPortHandle.Length || computerName != null);
+            if (paired && hostHandle[index] != obj.HostHandle)
+            {
+                return false;
+            }
+            String requestedComputer = null;
+            if (cimSession != null && index < cimSession.Length)
+            {
+                requestedComputer = cimSession[index].ComputerName;
+            }
+            else if (computerName != null && index < computerName.Length)
+            {
+                requestedComputer = computerName[index];
+            }
+            return requestedComputer == null || String.Equals(requestedComputer, obj.PSComputerName, StringComparison.OrdinalIgnoreCase);
+        }
+
         // Narrows the collected rows to the requested HostHandle values, then to the requested
         // PhyPortHandle values, leaving the result in portDriverStatsObjects; with neither set it
         // copies every row.
@@ -147,12 +168,14 @@ namespace GarsaRel
                     // Clearing is needed because portDriverStatsObjects still holds the HostHandle
                     // result, which has already been copied into the unfiltered list.
                     portDriverStatsObjects.Clear();
-                    foreach (ulong phyPortHandleVal in phyPortHandle)
+                    for (int pairIndex = 0; pairIndex < phyPortHandle.Length; pairIndex++)
                     {
-                        // A row is kept when its PhyPortHandle equals any requested value; host
-                        // and port are filtered independently, not as pairs, so host 1 and port 2
-                        // plus host 3 and port 4 also keep host 1 with port 4.
-                        IEnumerable<QuavatraMiviBexPortDriverStatsInternal> requestedObjects = portDriverStatsObjectsUnfiltered.Where(obj => obj.PhyPortHandle.Equals(phyPortHandleVal));
+                        ulong phyPortHandleVal = phyPortHandle[pairIndex];
+                        int requestedIndex = pairIndex;
+                        // A row is kept when its PhyPortHandle equals the requested value and it
+                        // matches the HostHandle and computer given at the same index, so handles
+                        // are filtered as pairs.
+                        IEnumerable<QuavatraMiviBexPortDriverStatsInternal> requestedObjects = portDriverStatsObjectsUnfiltered.Distinct().Where(obj => obj.PhyPortHandle.Equals(phyPortHandleVal) && matchesRequestedPair(obj, requestedIndex));
                         if (requestedObjects.Count() == 0)
                         {
                             ErrorRecord error = Utils.TerminateException(className, "PhyPortHandle", Convert.ToString(phyPortHandleVal), this);
@@ -480,7 +503,7 @@ namespace GarsaRel
             }
             catch (CimException Ex)
             {
-                System.Console.WriteLine(Ex.Message);
+                WriteError(new ErrorRecord(Ex, "CimException", ErrorCategory.NotSpecified, null));
             }
         }
 
