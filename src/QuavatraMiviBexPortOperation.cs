@@ -434,9 +434,9 @@ namespace GarsaRel
             }
             catch (CimException ex)
             {
-                // A CimException is caught per pipeline record. Its message goes to the console
-                // rather than the error stream, and the next record is still processed.
-                Console.WriteLine(ex.Message);
+                // A CimException is caught per pipeline record. It is written to the error stream
+                // as a non-terminating error, and the next record is still processed.
+                WriteError(new ErrorRecord(ex, "CimException", ErrorCategory.NotSpecified, null));
             }
         }
     }
