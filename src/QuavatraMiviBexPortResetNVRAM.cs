@@ -263,8 +263,8 @@ namespace GarsaRel
 
         /// <summary>
         /// The choice of path depends only on which parameters were bound. CimSession is checked
-        /// first, then ComputerName. A CimException is written to the console instead of the error
-        /// stream, so the command ends without a PowerShell error record.
+        /// first, then ComputerName. A CimException is written to the error stream as a PowerShell
+        /// error record.
         /// </summary>
         protected override void ProcessRecord()
         {
@@ -347,7 +347,7 @@ namespace GarsaRel
             }
             catch (CimException cimErr)
             {
-                System.Console.WriteLine(cimErr.Message);
+                WriteError(new ErrorRecord(cimErr, "CimException", ErrorCategory.NotSpecified, null));
             }
            
         }
