@@ -291,8 +291,7 @@ namespace GarsaRel
 
         /// <summary>
         /// CimSession takes priority over ComputerName. With neither, only the local machine is
-        /// queried. A CimException is printed to the console instead of being raised as a
-        /// PowerShell error.
+        /// queried. A CimException is reported as a PowerShell error record.
         /// </summary>
         protected override void ProcessRecord()
         {
@@ -374,7 +373,7 @@ namespace GarsaRel
             }
             catch (CimException cimErr)
             {
-                System.Console.WriteLine(cimErr.Message);
+                WriteError(new ErrorRecord(cimErr, "CimException", ErrorCategory.NotSpecified, className));
             }
            
         }
