@@ -416,7 +416,7 @@ namespace GarsaRel
             }
             catch (CimException ex)
             {
-                System.Console.WriteLine(ex.Message);
+                WriteError(new ErrorRecord(ex, "CimException", ErrorCategory.NotSpecified, null));
             }
         }
     }
