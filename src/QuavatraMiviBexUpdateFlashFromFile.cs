@@ -267,8 +267,8 @@ namespace GarsaRel
 
         /// <summary>
         /// Chooses the path: supplied CimSession objects, then ComputerName through REST, otherwise
-        /// the local machine. Only CimException is caught, and only its message goes to the
-        /// console, so a CIM failure produces no error record.
+        /// the local machine. Only CimException is caught, and it is reported as a non-terminating
+        /// error record.
         /// </summary>
         protected override void ProcessRecord()
         {
@@ -343,7 +343,7 @@ namespace GarsaRel
             }
             catch (CimException ex)
             {
-                Console.WriteLine(ex.Message);
+                WriteError(new ErrorRecord(ex, "CimException", ErrorCategory.NotSpecified, className));
             }
         }
     }
