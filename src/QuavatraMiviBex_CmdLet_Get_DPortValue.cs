@@ -355,7 +355,7 @@ namespace GarsaRel
             }
             catch (CimException ce)
             {
-                System.Console.WriteLine(ce.Message);
+                WriteError(new ErrorRecord(ce, "CimException", ErrorCategory.NotSpecified, className));
             }
         }
     }
