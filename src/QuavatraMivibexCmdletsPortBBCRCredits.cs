@@ -330,6 +330,12 @@ namespace GarsaRel
                             ErrorRecord errorRecord = Utils.TerminateExceptionInvalidArgumentCount(className, message, this);
                             ThrowTerminatingError(errorRecord);
                         }
+                        if (hostHandle.Count() != bbCreditRecoveryCount.Count())
+                        {
+                            String message = "Number of 'ComputerName', 'HostHandle', 'PhyPortHandle' and 'BBCreditRecoveryCount' arguments does not match";
+                            ErrorRecord errorRecord = Utils.TerminateExceptionInvalidArgumentCount(className, message, this);
+                            ThrowTerminatingError(errorRecord);
+                        }
 
                         // For each computer the address is validated first, then the handle pair
                         // is confirmed with a GET. Only after both checks does the PUT change
@@ -382,7 +388,7 @@ namespace GarsaRel
             }
             catch (CimException cimException)
             {
-                Console.WriteLine(cimException.Message);
+                WriteError(new ErrorRecord(cimException, "CimException", ErrorCategory.NotSpecified, null));
             }
         }
 
@@ -736,7 +742,7 @@ namespace GarsaRel
             }
             catch (CimException cimException)
             {
-                Console.WriteLine(cimException.Message);
+                WriteError(new ErrorRecord(cimException, "CimException", ErrorCategory.NotSpecified, null));
             }
         }
 
