@@ -316,7 +316,7 @@ namespace GarsaRel
             }
             catch (CimException e)
             {
-                System.Console.WriteLine(e.Message);
+                WriteError(new ErrorRecord(e, "CimException", ErrorCategory.NotSpecified, this.className));
             }
         }
     }
