@@ -386,7 +386,7 @@ namespace GarsaRel
             }
             catch (Microsoft.Management.Infrastructure.CimException ex)
             {
-                Console.WriteLine(ex.Message);
+                WriteError(new ErrorRecord(ex, "CimException", ErrorCategory.NotSpecified, className));
             }
         }
         #endregion

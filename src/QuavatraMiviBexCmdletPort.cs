@@ -2849,8 +2849,8 @@ namespace GarsaRel
 
         /// <summary>
         /// This runs once per pipeline input. It gathers afresh each time, filters, and writes
-        /// every surviving record. A CimException from any source is caught and only printed to the
-        /// console, so nothing is written for that input and the pipeline continues. Terminating
+        /// every surviving record. A CimException from any source is caught and written to the error
+        /// stream, so nothing else is written for that input and the pipeline continues. Terminating
         /// errors from filtering or validation are not CimExceptions and still stop the pipeline.
         /// </summary>
         protected override void ProcessRecord()
@@ -2933,7 +2933,7 @@ namespace GarsaRel
             }
             catch (CimException ex)
             {
-                Console.WriteLine(ex.Message);
+                WriteError(new ErrorRecord(ex, "CimException", ErrorCategory.NotSpecified, null));
             }
         }
     }

@@ -519,7 +519,7 @@ namespace GarsaRel
             }
             catch (CimException e)
             {
-                Console.WriteLine(e.Message);
+                WriteError(new ErrorRecord(e, "CimException", ErrorCategory.NotSpecified, className));
             }
         }
     }

@@ -359,7 +359,7 @@ namespace GarsaRel
             }
             catch (CimException cimException)
             {
-                Console.WriteLine(cimException.Message);
+                WriteError(new ErrorRecord(cimException, "CimException", ErrorCategory.NotSpecified, className));
             }
         }
     }

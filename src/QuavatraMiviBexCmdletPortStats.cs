@@ -1055,9 +1055,9 @@ namespace GarsaRel
             }
             catch (Microsoft.Management.Infrastructure.CimException cim)
             {
-                // CIM failures go to the console rather than the error stream. The command ends
-                // without a PowerShell error record, and collected records are not written.
-                Console.WriteLine(cim.Message);
+                // CIM failures are written to the error stream, and collected records are not
+                // written.
+                WriteError(new ErrorRecord(cim, "CimException", ErrorCategory.NotSpecified, className));
             }
         }
 

@@ -492,7 +492,7 @@ namespace GarsaRel
             }
             catch (CimException e)
             {
-                System.Console.WriteLine(e.Message);
+                WriteError(new ErrorRecord(e, "CimException", ErrorCategory.NotSpecified, className));
             }
         }
     }

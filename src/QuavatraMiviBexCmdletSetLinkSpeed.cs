@@ -415,10 +415,9 @@ namespace GarsaRel
             }
             catch (CimException ex)
             {
-                // Only CIM errors are caught. They go to the console rather than the error stream,
-                // so the command does not report them as failures, and the remaining indexes are
-                // skipped.
-                Console.WriteLine(ex.Message);
+                // Only CIM errors are caught. They are written to the error stream, and the
+                // remaining indexes are skipped.
+                WriteError(new ErrorRecord(ex, "CimException", ErrorCategory.NotSpecified, className));
             }
         }
     }

@@ -2941,7 +2941,7 @@ namespace GarsaRel
             }
             catch (CimException ex)
             {
-                Console.WriteLine(ex.Message);
+                WriteError(new ErrorRecord(ex, "CimException", ErrorCategory.NotSpecified, null));
             }
         }
     }

@@ -959,7 +959,7 @@ namespace GarsaRel
              }
             catch (Microsoft.Management.Infrastructure.CimException e)
             {
-                Console.WriteLine(e.Message);
+                WriteError(new ErrorRecord(e, "CimException", ErrorCategory.NotSpecified, null));
             }
         }
     }

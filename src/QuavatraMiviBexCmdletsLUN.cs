@@ -816,7 +816,7 @@ namespace GarsaRel
             }
             catch (CimException e)
             {
-                System.Console.WriteLine(e.Message);
+                WriteError(new ErrorRecord(e, "CimException", ErrorCategory.NotSpecified, null));
             }
         }   // ProcessRecord
 

@@ -317,7 +317,7 @@ namespace GarsaRel
             }
             catch (CimException e)
             {
-                Console.WriteLine(e.Message);
+                WriteError(new ErrorRecord(e, "CimException", ErrorCategory.NotSpecified, className));
             }
         }
     }

@@ -368,9 +368,8 @@ namespace GarsaRel
             }
             catch (CimException ex)
             {
-                // CIM failures from any path end up here. They are printed to the console instead
-                // of the error stream, so callers see no error record.
-                Console.WriteLine(ex.Message);
+                // CIM failures from any path end up here and are written to the error stream.
+                WriteError(new ErrorRecord(ex, "CimException", ErrorCategory.NotSpecified, className));
             }
         }
     }

@@ -388,9 +388,9 @@ namespace GarsaRel
             }
             catch (Microsoft.Management.Infrastructure.CimException ex)
             {
-                // A CimException is written to the console only. Terminating errors thrown above
+                // A CimException is written to the error stream. Terminating errors thrown above
                 // are not caught here.
-                Console.WriteLine(ex.Message);
+                WriteError(new ErrorRecord(ex, "CimException", ErrorCategory.NotSpecified, className));
             }
         }
     }

@@ -424,10 +424,9 @@ namespace GarsaRel
             }
             catch (Microsoft.Management.Infrastructure.CimException ex)
             {
-                // Only CimException is caught here. It is written to the console, not to the error
-                // stream, so the cmdlet ends without an error record. Terminating errors raised
-                // above are not this type, so they still propagate.
-                Console.WriteLine(ex.Message);
+                // Only CimException is caught here. It is written to the error stream. Terminating
+                // errors raised above are not this type, so they still propagate.
+                WriteError(new ErrorRecord(ex, "CimException", ErrorCategory.NotSpecified, className));
             }
         }
     }

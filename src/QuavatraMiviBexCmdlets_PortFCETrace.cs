@@ -236,8 +236,7 @@ namespace GarsaRel
         /// </summary>
         protected override void ProcessRecord()
         {
-            // Only CimException is caught. Its message goes to the console instead of the error
-            // stream.
+            // Only CimException is caught. It is written to the error stream.
             try
             {
                 if (CimSession == null)
@@ -309,7 +308,7 @@ namespace GarsaRel
             }
             catch (CimException ex)
             {
-                Console.WriteLine(ex.Message);
+                WriteError(new ErrorRecord(ex, "CimException", ErrorCategory.NotSpecified, className));
             }
         }
     }

@@ -440,7 +440,7 @@ namespace GarsaRel
 			}
 			catch (CimException ex)
 			{
-				Console.WriteLine(ex.Message);
+				WriteError(new ErrorRecord(ex, "CimException", ErrorCategory.NotSpecified, className));
 			}
 		}
 
