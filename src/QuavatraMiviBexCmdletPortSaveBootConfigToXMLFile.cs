@@ -132,8 +132,7 @@ namespace GarsaRel
 
         /// <summary>
         /// Element i of each array belongs together: HostHandle[i], PhyPortHandle[i], CimSession[i]
-        /// and bootConfigXMLFile[i]. Lengths are checked for the handles and sessions only, so a
-        /// shorter file array throws IndexOutOfRangeException partway through the loop.
+        /// and bootConfigXMLFile[i]. Lengths of all four arrays are checked before the loop starts.
         /// </summary>
         private void ExecuteRemoteCimsession()
         {
@@ -148,6 +147,13 @@ namespace GarsaRel
             if (hostHandle.Count() != CimSession.Count())
             {
                 string err = "Number of 'CimSession', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                ErrorRecord error = Utils.TerminateExceptionInvalidArgumentCount(className, err, this);
+                ThrowTerminatingError(error);
+            }
+
+            if (hostHandle.Count() != bootconfigXMLFile.Count())
+            {
+                string err = "Number of 'bootConfigXMLFile', 'HostHandle' and 'PhyPortHandle' arguments does not match";
                 ErrorRecord error = Utils.TerminateExceptionInvalidArgumentCount(className, err, this);
                 ThrowTerminatingError(error);
             }
@@ -308,6 +314,13 @@ namespace GarsaRel
                         if (hostHandle.Count() != ComputerName.Count())
                         {
                             string err = "Number of 'ComputerName', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord error = Utils.TerminateExceptionInvalidArgumentCount(className, err, this);
+                            ThrowTerminatingError(error);
+                        }
+
+                        if (hostHandle.Count() != bootconfigXMLFile.Count())
+                        {
+                            string err = "Number of 'bootConfigXMLFile', 'HostHandle' and 'PhyPortHandle' arguments does not match";
                             ErrorRecord error = Utils.TerminateExceptionInvalidArgumentCount(className, err, this);
                             ThrowTerminatingError(error);
                         }

@@ -150,6 +150,13 @@ namespace GarsaRel
 		                   ThrowTerminatingError(tmer);
                 }
 
+                if (hostHandle.Count() != hbaConfigXMLFile.Count())
+                {
+                        String returnErrorString = "Number of 'hbaConfigXMLFile', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                        ErrorRecord tmer = Utils.TerminateExceptionInvalidArgumentCount(className,returnErrorString,this);
+		                   ThrowTerminatingError(tmer);
+                }
+
                 // Index is UInt16. More than 65535 entries would wrap it and the loop would never
                 // end.
                 for(UInt16 index=0;index < hostHandle.Count();index++)
@@ -290,6 +297,12 @@ namespace GarsaRel
 				                       if (hostHandle.Count() != ComputerName.Count())
 				                       {
 						                      String returnErrorString = "Number of 'ComputerName', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+						                      ErrorRecord tmer = Utils.TerminateExceptionInvalidArgumentCount(className,returnErrorString,this);
+						                      ThrowTerminatingError(tmer);
+				                       }
+				                       if (hostHandle.Count() != hbaConfigXMLFile.Count())
+				                       {
+						                      String returnErrorString = "Number of 'hbaConfigXMLFile', 'HostHandle' and 'PhyPortHandle' arguments does not match";
 						                      ErrorRecord tmer = Utils.TerminateExceptionInvalidArgumentCount(className,returnErrorString,this);
 						                      ThrowTerminatingError(tmer);
 				                       }

@@ -131,11 +131,15 @@ namespace GarsaRel
                 ThrowTerminatingError(ec);
             }
             
-            // FilePath length is never checked, so a shorter FilePath array makes filePath[index]
-            // throw IndexOutOfRangeException.
             if ((hostHandle.Count()) != CimSession.Count())
             {
                 string msg = "Number of 'CimSession', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                var ec = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                ThrowTerminatingError(ec);
+            }
+            if ((hostHandle.Count()) != filePath.Count())
+            {
+                string msg = "Number of 'FilePath', 'HostHandle' and 'PhyPortHandle' arguments does not match";
                 var ec = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
                 ThrowTerminatingError(ec);
             }
@@ -280,6 +284,12 @@ namespace GarsaRel
                         if (hostHandle.Count() != ComputerName.Count())
                         {
                             string msg = "Number of 'ComputerName', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                            var ec = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                            ThrowTerminatingError(ec);
+                        }
+                        if (hostHandle.Count() != filePath.Count())
+                        {
+                            string msg = "Number of 'FilePath', 'HostHandle' and 'PhyPortHandle' arguments does not match";
                             var ec = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
                             ThrowTerminatingError(ec);
                         }

@@ -318,6 +318,13 @@ namespace GarsaRel
                             ThrowTerminatingError(error);
                         }
 
+                        if (hostHandle.Count() != bootconfigXMLFile.Count())
+                        {
+                            string err = "Number of 'bootConfigXMLFile', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord error = Utils.TerminateExceptionInvalidArgumentCount(className, err, this);
+                            ThrowTerminatingError(error);
+                        }
+
                         UInt16 sessionIndex = 0;
                         while (sessionIndex < (UInt16)ComputerName.Count())
                         {

@@ -271,6 +271,12 @@ namespace GarsaRel
                             var ec = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
                             ThrowTerminatingError(ec);
                         }
+                        if (hostHandle.Count() != filePath.Count())
+                        {
+                            string msg = "Number of 'FilePath', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                            var ec = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                            ThrowTerminatingError(ec);
+                        }
                         UInt16 index = 0;
                         while (index < ComputerName.Count())
                         {

@@ -92,8 +92,7 @@ namespace GarsaRel
 
 
         /// <summary>
-        /// Indexed in step with the handles but never length-checked, so a shorter array throws
-        /// IndexOutOfRangeException after earlier ports were already changed.
+        /// Indexed in step with the handles, so it must have one entry per handle pair.
         /// </summary>
         private string[] uefiConfigXMLFile;
         [Parameter(Position = 5, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true, Mandatory = true)]
@@ -172,6 +171,14 @@ namespace GarsaRel
             if (hostHandle.Count() != CimSession.Count())
             {
                 string errorMsg = "Number of 'CimSession', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className,
+                    errorMsg, this);
+                ThrowTerminatingError(err);
+            }
+
+            if (hostHandle.Count() != uefiConfigXMLFile.Count())
+            {
+                string errorMsg = "Number of 'UEFIConfigXMLFile', 'HostHandle' and 'PhyPortHandle' arguments does not match";
                 ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className,
                     errorMsg, this);
                 ThrowTerminatingError(err);
@@ -310,6 +317,14 @@ namespace GarsaRel
                         if (hostHandle.Count() != ComputerName.Count())
                         {
                             string errorMsg = "Number of 'ComputerName', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className,
+                                errorMsg, this);
+                            ThrowTerminatingError(err);
+                        }
+
+                        if (hostHandle.Count() != uefiConfigXMLFile.Count())
+                        {
+                            string errorMsg = "Number of 'UEFIConfigXMLFile', 'HostHandle' and 'PhyPortHandle' arguments does not match";
                             ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className,
                                 errorMsg, this);
                             ThrowTerminatingError(err);

@@ -208,12 +208,18 @@ namespace GarsaRel
             }
 
             // Each pair of handles is sent to the CimSession at the same index, so the three
-            // arrays must be the same length; FirmwareDumpFile is indexed the same way but its
-            // length is not checked here.
+            // arrays must be the same length; FirmwareDumpFile is indexed the same way.
             if (hostHandle.Count() != CimSession.Count())
             {
                 // Arg Count Error 
                 string msg = "Number of 'CimSession', 'HostHandle' arguments and 'AdapterHandle' arguments does not match";
+                ErrorRecord errOut = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                ThrowTerminatingError(errOut);
+            }
+
+            if (hostHandle.Count() != firmwareDumpFile.Count())
+            {
+                string msg = "Number of 'FirmwareDumpFile', 'HostHandle' arguments and 'AdapterHandle' arguments does not match";
                 ErrorRecord errOut = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
                 ThrowTerminatingError(errOut);
             }
@@ -438,6 +444,13 @@ namespace GarsaRel
                         {
                             // Arg Count Error 
                             string msg = "Number of 'ComputerName', 'HostHandle' arguments and 'AdapterHandle' arguments does not match";
+                            ErrorRecord errOut = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                            ThrowTerminatingError(errOut);
+                        }
+
+                        if (hostHandle.Count() != firmwareDumpFile.Count())
+                        {
+                            string msg = "Number of 'FirmwareDumpFile', 'HostHandle' arguments and 'AdapterHandle' arguments does not match";
                             ErrorRecord errOut = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
                             ThrowTerminatingError(errOut);
                         }

@@ -142,6 +142,19 @@ namespace GarsaRel
                 ThrowTerminatingError(error);
             }
 
+            if(hostHandle.Count() != configFileName.Count())
+            {
+                string message = "Number of 'ConfigFileName', 'HostHandle' arguments and 'AdapterHandle' arguments does not match";
+                ErrorRecord error = Utils.TerminateExceptionInvalidArgumentCount(className,message,this);
+                ThrowTerminatingError(error);
+            }
+            if(hostHandle.Count() != configType.Count())
+            {
+                string message = "Number of 'ConfigType', 'HostHandle' arguments and 'AdapterHandle' arguments does not match";
+                ErrorRecord error = Utils.TerminateExceptionInvalidArgumentCount(className,message,this);
+                ThrowTerminatingError(error);
+            }
+
             for(UInt16 i=0;i<hostHandle.Count(); i++)
             {
                     // Every adapter instance on the session is enumerated and matched in memory;

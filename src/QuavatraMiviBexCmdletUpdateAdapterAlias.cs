@@ -146,6 +146,12 @@ namespace GarsaRel
                 ErrorRecord invalidArgumentCimsessionCountRecord = Utils.TerminateExceptionInvalidArgumentCount(className, invalidArgumentCimsessionCountMessage, this);
                 ThrowTerminatingError(invalidArgumentCimsessionCountRecord);
             }
+            if (hostHandle.Count() != aliasName.Count())
+            {
+                string invalidArgumentAliasNameCountMessage = "Number of 'AliasName', 'HostHandle' arguments and 'AdapterHandle' arguments does not match.";
+                ErrorRecord invalidArgumentAliasNameCountRecord = Utils.TerminateExceptionInvalidArgumentCount(className, invalidArgumentAliasNameCountMessage, this);
+                ThrowTerminatingError(invalidArgumentAliasNameCountRecord);
+            }
             for (UInt16 index = 0; index < hostHandle.Count(); index++)
             {
                 IEnumerable<CimInstance> operationInstanceEnumerator = CimSession[index].EnumerateInstances(cimNamespace, className);

@@ -135,8 +135,7 @@ namespace GarsaRel
     /// <summary>
     /// Every per-run array must have the same length as HostHandle, because element i of each array
     /// describes run i. Each failed check throws a terminating error, so nothing is sent to any
-    /// target until all counts agree. The checks do not cover iTestIncrement, but later loops index
-    /// it with i in the same way.
+    /// target until all counts agree.
     /// </summary>
     void ValidateInputArguments()
     {
@@ -164,6 +163,13 @@ namespace GarsaRel
         if(hostHandle.Count() != iDataSize.Count())
         {
             String message  = "Number of 'HostHandle', 'PhyPortHandle', 'iNumberOfTest', 'iPatternType' and 'iDataSize' arguments does not match";
+            ErrorRecord error = Utils.TerminateExceptionInvalidArgumentCount(className, message, this);
+            this.ThrowTerminatingError(error);
+            
+        }
+        if(hostHandle.Count() != iTestIncrement.Count())
+        {
+            String message  = "Number of 'HostHandle', 'PhyPortHandle' and 'iTestIncrement' arguments does not match";
             ErrorRecord error = Utils.TerminateExceptionInvalidArgumentCount(className, message, this);
             this.ThrowTerminatingError(error);
             

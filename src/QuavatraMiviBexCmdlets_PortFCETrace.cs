@@ -142,6 +142,12 @@ namespace GarsaRel
                 ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, errString, this);
                 ThrowTerminatingError(err);
             }
+            if (hostHandle.Count() != filePath.Count())
+            {
+                string errString = "Number of \'FilePath\', \'HostHandle\' arguments and \'PhyPortHandle\' arguments does not match";
+                ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, errString, this);
+                ThrowTerminatingError(err);
+            }
             for (UInt16 i = 0; i < hostHandle.Count(); i++)
             {
                 var instanceNames = CimSession[i].EnumerateInstances("root\\qlgcfc", className);

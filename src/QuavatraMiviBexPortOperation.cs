@@ -267,6 +267,12 @@ namespace GarsaRel
                 ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, strMessage, this);
                 ThrowTerminatingError(err);
             }
+            if (hostHandle.Count() != nvmeConfigXMLFile.Count())
+            {
+                String strMessage = "Number of 'NVMeConfigXMLFile', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, strMessage, this);
+                ThrowTerminatingError(err);
+            }
             // The index is a ushort, so it can count only up to 65535 pairs.
             for (ushort i = 0; i < hostHandle.Count(); i++)
             {
@@ -387,6 +393,13 @@ namespace GarsaRel
                         if (hostHandle.Count() != ComputerName.Count())
                         {
                             String strMessage = "Number of 'ComputerName', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, strMessage, this);
+                            ThrowTerminatingError(err);
+                        }
+
+                        if (hostHandle.Count() != nvmeConfigXMLFile.Count())
+                        {
+                            String strMessage = "Number of 'NVMeConfigXMLFile', 'HostHandle' and 'PhyPortHandle' arguments does not match";
                             ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, strMessage, this);
                             ThrowTerminatingError(err);
                         }

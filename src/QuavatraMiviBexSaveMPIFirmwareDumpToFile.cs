@@ -149,7 +149,7 @@ namespace GarsaRel
 
         /// <summary>
         /// Index j pairs CimSession[j] with HostHandle[j], AdapterHandle[j] and
-        /// FirmwareDumpFile[j]. Both count checks run before any session is queried.
+        /// FirmwareDumpFile[j]. All count checks run before any session is queried.
         /// </summary>
         private void ExecuteRemoteCimsession()
         {
@@ -162,6 +162,12 @@ namespace GarsaRel
             if (hostHandle.Count() != CimSession.Count())
             {
                 string message = "Number of 'CimSession', 'HostHandle' arguments and 'AdapterHandle' arguments does not match";
+                ErrorRecord record = Utils.TerminateExceptionInvalidArgumentCount(className, message, this);
+                ThrowTerminatingError(record);
+            }
+            if (hostHandle.Count() != firmwareDumpFile.Count())
+            {
+                string message = "Number of 'FirmwareDumpFile', 'HostHandle' arguments and 'AdapterHandle' arguments does not match";
                 ErrorRecord record = Utils.TerminateExceptionInvalidArgumentCount(className, message, this);
                 ThrowTerminatingError(record);
             }
@@ -357,6 +363,12 @@ namespace GarsaRel
                         if (hostHandle.Count() != ComputerName.Count())
                         {
                             string message = "Number of 'ComputerName', 'HostHandle' arguments and 'AdapterHandle' arguments does not match";
+                            ErrorRecord record = Utils.TerminateExceptionInvalidArgumentCount(className, message, this);
+                            ThrowTerminatingError(record);
+                        }
+                        if (hostHandle.Count() != firmwareDumpFile.Count())
+                        {
+                            string message = "Number of 'FirmwareDumpFile', 'HostHandle' arguments and 'AdapterHandle' arguments does not match";
                             ErrorRecord record = Utils.TerminateExceptionInvalidArgumentCount(className, message, this);
                             ThrowTerminatingError(record);
                         }

@@ -179,8 +179,12 @@ namespace GarsaRel
                 ErrorRecord errRecord = Utils.TerminateExceptionInvalidArgumentCount(className, error, this);
                 ThrowTerminatingError(errRecord);
             }
-            // FileName is indexed with i but its count is never checked, so it needs at least as
-            // many entries as HostHandle or the lookup fails.
+            if (hostHandle.Count() != fileName.Count())
+            {
+                string error = "Number of 'FileName', 'HostHandle' arguments and 'AdapterHandle' arguments does not match";
+                ErrorRecord errRecord = Utils.TerminateExceptionInvalidArgumentCount(className, error, this);
+                ThrowTerminatingError(errRecord);
+            }
             for (UInt16 i = 0; i < hostHandle.Count(); ++i)
             {
                 var query = CimSession[i].EnumerateInstances("root\\qlgcfc", className);
@@ -299,6 +303,12 @@ namespace GarsaRel
                         if (hostHandle.Count() != ComputerName.Count())
                         {
                             string error = "Number of 'ComputerName', 'HostHandle' arguments and 'AdapterHandle' arguments does not match";
+                            ErrorRecord errRecord = Utils.TerminateExceptionInvalidArgumentCount(className, error, this);
+                            ThrowTerminatingError(errRecord);
+                        }
+                        if (hostHandle.Count() != fileName.Count())
+                        {
+                            string error = "Number of 'FileName', 'HostHandle' arguments and 'AdapterHandle' arguments does not match";
                             ErrorRecord errRecord = Utils.TerminateExceptionInvalidArgumentCount(className, error, this);
                             ThrowTerminatingError(errRecord);
                         }

@@ -275,6 +275,13 @@ namespace GarsaRel
                             ThrowTerminatingError(_error);
                         }
 
+                        if (hostHandle.Count() != beaconStatus.Count())
+                        {
+                            string _message = "Number of 'BeaconStatus', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord _error = Utils.TerminateExceptionInvalidArgumentCount(this.className, _message, this);
+                            ThrowTerminatingError(_error);
+                        }
+
                         // Machines are updated one at a time; an invalid address or unknown handle
                         // at index i stops the run with earlier machines already changed.
                         for (UInt16 i = 0; i < ComputerName.Count(); i++)
