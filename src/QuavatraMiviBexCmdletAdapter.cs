@@ -720,7 +720,7 @@ namespace GarsaRel
                         // For string properties, string.Equals is an exact, case-sensitive ordinal
                         // match.
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.HBADescription.Equals(hbadesc)
+                                                                    where string.Equals(obj.HBADescription, hbadesc)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -778,7 +778,7 @@ namespace GarsaRel
                     foreach (string serial in serialNumber)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.SerialNumber.Equals(serial)
+                                                                    where string.Equals(obj.SerialNumber, serial)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -807,7 +807,7 @@ namespace GarsaRel
                     foreach (string manuftr in manufacturer)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.Manufacturer.Equals(manuftr)
+                                                                    where string.Equals(obj.Manufacturer, manuftr)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -836,7 +836,7 @@ namespace GarsaRel
                     foreach (string deviceisp in deviceISPID)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.DeviceISPID.Equals(deviceisp)
+                                                                    where string.Equals(obj.DeviceISPID, deviceisp)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -925,7 +925,7 @@ namespace GarsaRel
                     foreach (string adptrModel in adapterModel)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.AdapterModel.Equals(adptrModel)
+                                                                    where string.Equals(obj.AdapterModel, adptrModel)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -954,7 +954,7 @@ namespace GarsaRel
                     foreach (string chipRev in chipRevision)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.ChipRevision.Equals(chipRev)
+                                                                    where string.Equals(obj.ChipRevision, chipRev)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -983,7 +983,7 @@ namespace GarsaRel
                     foreach (string subSystem in subSystemID)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.SubSystemID.Equals(subSystem)
+                                                                    where string.Equals(obj.SubSystemID, subSystem)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -1012,7 +1012,7 @@ namespace GarsaRel
                     foreach (string vendor in vendorID)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.VendorID.Equals(vendor)
+                                                                    where string.Equals(obj.VendorID, vendor)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -1041,7 +1041,7 @@ namespace GarsaRel
                     foreach (string deviceid in deviceID)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.DeviceID.Equals(deviceid)
+                                                                    where string.Equals(obj.DeviceID, deviceid)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -1070,7 +1070,7 @@ namespace GarsaRel
                     foreach (string subVendor in subVendorID)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.SubVendorID.Equals(subVendor)
+                                                                    where string.Equals(obj.SubVendorID, subVendor)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -1128,7 +1128,7 @@ namespace GarsaRel
                     foreach (string fcode in fcodeVersion)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.FCodeVersion.Equals(fcode)
+                                                                    where string.Equals(obj.FCodeVersion, fcode)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -1157,7 +1157,7 @@ namespace GarsaRel
                     foreach (string flashver in flashBIOSVersion)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.FlashBIOSVersion.Equals(flashver)
+                                                                    where string.Equals(obj.FlashBIOSVersion, flashver)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -1186,7 +1186,7 @@ namespace GarsaRel
                     foreach (string efi in efiVersion)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.EFIVersion.Equals(efi)
+                                                                    where string.Equals(obj.EFIVersion, efi)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -1215,7 +1215,7 @@ namespace GarsaRel
                     foreach (string flashFirmware in flashFirmwareVersion)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.FlashFirmwareVersion.Equals(flashFirmware)
+                                                                    where string.Equals(obj.FlashFirmwareVersion, flashFirmware)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -1244,7 +1244,7 @@ namespace GarsaRel
                     foreach (string activeFirmware in activeFirmwareVersion)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.ActiveFirmwareVersion.Equals(activeFirmware)
+                                                                    where string.Equals(obj.ActiveFirmwareVersion, activeFirmware)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -1273,7 +1273,7 @@ namespace GarsaRel
                     foreach (string flashMultiBoot in flashMultiBootVersion)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.FlashMultiBootVersion.Equals(flashMultiBoot)
+                                                                    where string.Equals(obj.FlashMultiBootVersion, flashMultiBoot)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -1302,7 +1302,7 @@ namespace GarsaRel
                     foreach (string driverVer in driverVersion)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.DriverVersion.Equals(driverVer)
+                                                                    where string.Equals(obj.DriverVersion, driverVer)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -1331,7 +1331,7 @@ namespace GarsaRel
                     foreach (string mpiFirmware in mpiFirmwareVersion)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.MPIFirmwareVersion.Equals(mpiFirmware)
+                                                                    where string.Equals(obj.MPIFirmwareVersion, mpiFirmware)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -1360,7 +1360,7 @@ namespace GarsaRel
                     foreach (string mpiSoftROM in mpiSoftROMVersion)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.MPISoftROMVersion.Equals(mpiSoftROM)
+                                                                    where string.Equals(obj.MPISoftROMVersion, mpiSoftROM)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -1389,7 +1389,7 @@ namespace GarsaRel
                     foreach (string pepFirmware in pepFirmwareVersion)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.PEPFirmwareVersion.Equals(pepFirmware)
+                                                                    where string.Equals(obj.PEPFirmwareVersion, pepFirmware)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -1418,7 +1418,7 @@ namespace GarsaRel
                     foreach (string pepSoftROM in pepSoftROMVersion)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.PEPSoftROMVersion.Equals(pepSoftROM)
+                                                                    where string.Equals(obj.PEPSoftROMVersion, pepSoftROM)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -1447,7 +1447,7 @@ namespace GarsaRel
                     foreach (string pepBrdCfg in pepBrdCfgVersion)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.PEPBrdCfgVersion.Equals(pepBrdCfg)
+                                                                    where string.Equals(obj.PEPBrdCfgVersion, pepBrdCfg)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -1476,7 +1476,7 @@ namespace GarsaRel
                     foreach (string preLoadFirmware in preLoadFirmwareVersion)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.PreLoadFirmwareVersion.Equals(preLoadFirmware)
+                                                                    where string.Equals(obj.PreLoadFirmwareVersion, preLoadFirmware)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -1505,7 +1505,7 @@ namespace GarsaRel
                     foreach (string fcBrdCfg in fcBrdCfgVersion)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.FCBrdCfgVersion.Equals(fcBrdCfg)
+                                                                    where string.Equals(obj.FCBrdCfgVersion, fcBrdCfg)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -1534,7 +1534,7 @@ namespace GarsaRel
                     foreach (string pcieSerdes in pcieSerdesVersion)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.PCIeSerdesVersion.Equals(pcieSerdes)
+                                                                    where string.Equals(obj.PCIeSerdesVersion, pcieSerdes)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -1563,7 +1563,7 @@ namespace GarsaRel
                     foreach (string flashImage in flashImageVersion)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.FlashImageVersion.Equals(flashImage)
+                                                                    where string.Equals(obj.FlashImageVersion, flashImage)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -1592,7 +1592,7 @@ namespace GarsaRel
                     foreach (string familyFirmware in familyFirmwareVersion)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.FamilyFirmwareVersion.Equals(familyFirmware)
+                                                                    where string.Equals(obj.FamilyFirmwareVersion, familyFirmware)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -1621,7 +1621,7 @@ namespace GarsaRel
                     foreach (string crbinit in crbinitVersion)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.CrbinitVersion.Equals(crbinit)
+                                                                    where string.Equals(obj.CrbinitVersion, crbinit)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -1650,7 +1650,7 @@ namespace GarsaRel
                     foreach (string pegtune in pegtuneVersion)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.PegtuneVersion.Equals(pegtune)
+                                                                    where string.Equals(obj.PegtuneVersion, pegtune)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {
@@ -1679,7 +1679,7 @@ namespace GarsaRel
                     foreach (string firmwareUpdate in firmwareUpdateLockdown)
                     {
                         IEnumerable<QuavatraMiviBexAdapter> adptObj = from obj in adapterObjectsUnfiltered
-                                                                    where obj.FirmwareUpdateLockdown.Equals(firmwareUpdate)
+                                                                    where string.Equals(obj.FirmwareUpdateLockdown, firmwareUpdate)
                                                                     select obj;
                         if (adptObj.Count() == 0)
                         {

@@ -1197,7 +1197,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in hbaDescription)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.HBADescription.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.HBADescription, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "HBADescription", Convert.ToString(val), this);
@@ -1243,7 +1243,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in portAlias)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.PortAlias.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.PortAlias, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "PortAlias", Convert.ToString(val), this);
@@ -1406,7 +1406,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in nodeName)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.NodeName.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.NodeName, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "NodeName", Convert.ToString(val), this);
@@ -1429,7 +1429,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in portName)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.PortName.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.PortName, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "PortName", Convert.ToString(val), this);
@@ -1452,7 +1452,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in portID)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.PortID.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.PortID, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "PortID", Convert.ToString(val), this);
@@ -1475,7 +1475,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in hbaStatus)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.HBAStatus.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.HBAStatus, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "HBAStatus", Convert.ToString(val), this);
@@ -1498,7 +1498,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in hbaTemperature)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.HBATemperature.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.HBATemperature, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "HBATemperature", Convert.ToString(val), this);
@@ -1521,7 +1521,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in actualDataRate)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.ActualDataRate.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.ActualDataRate, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "ActualDataRate", Convert.ToString(val), this);
@@ -1544,7 +1544,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in supportedSpeed)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.SupportedSpeed.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.SupportedSpeed, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "SupportedSpeed", Convert.ToString(val), this);
@@ -1567,7 +1567,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in principalFabricWWN)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.PrincipalFabricWWN.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.PrincipalFabricWWN, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "PrincipalFabricWWN", Convert.ToString(val), this);
@@ -1590,7 +1590,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in adjacentFabricWWN)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.AdjacentFabricWWN.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.AdjacentFabricWWN, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "AdjacentFabricWWN", Convert.ToString(val), this);
@@ -1613,7 +1613,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in chipModelName)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.ChipModelName.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.ChipModelName, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "ChipModelName", Convert.ToString(val), this);
@@ -1636,7 +1636,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in chipRevision)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.ChipRevision.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.ChipRevision, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "ChipRevision", Convert.ToString(val), this);
@@ -1659,7 +1659,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in serialNumber)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.SerialNumber.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.SerialNumber, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "SerialNumber", Convert.ToString(val), this);
@@ -1682,7 +1682,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in driverVersion)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.DriverVersion.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.DriverVersion, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "DriverVersion", Convert.ToString(val), this);
@@ -1705,7 +1705,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in biosVersion)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.BIOSVersion.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.BIOSVersion, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "BIOSVersion", Convert.ToString(val), this);
@@ -1728,7 +1728,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in runningFirmwareVersion)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.RunningFirmwareVersion.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.RunningFirmwareVersion, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "RunningFirmwareVersion", Convert.ToString(val), this);
@@ -1751,7 +1751,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in runningMPIFirmwareVersion)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.RunningMPIFirmwareVersion.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.RunningMPIFirmwareVersion, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "RunningMPIFirmwareVersion", Convert.ToString(val), this);
@@ -1774,7 +1774,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in runningPEPFirmwareVersion)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.RunningPEPFirmwareVersion.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.RunningPEPFirmwareVersion, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "RunningPEPFirmwareVersion", Convert.ToString(val), this);
@@ -1797,7 +1797,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in fCodeVersion)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.FCodeVersion.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.FCodeVersion, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "FCodeVersion", Convert.ToString(val), this);
@@ -1820,7 +1820,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in flashBIOSVersion)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.FlashBIOSVersion.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.FlashBIOSVersion, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "FlashBIOSVersion", Convert.ToString(val), this);
@@ -1843,7 +1843,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in efiVersion)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.EFIVersion.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.EFIVersion, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "EFIVersion", Convert.ToString(val), this);
@@ -1866,7 +1866,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in flashFirmwareVersion)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.FlashFirmwareVersion.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.FlashFirmwareVersion, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "FlashFirmwareVersion", Convert.ToString(val), this);
@@ -1889,7 +1889,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in mpiFirmwareVersion)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.MPIFirmwareVersion.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.MPIFirmwareVersion, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "MPIFirmwareVersion", Convert.ToString(val), this);
@@ -1912,7 +1912,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in pepFirmwareVersion)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.PEPFirmwareVersion.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.PEPFirmwareVersion, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "PEPFirmwareVersion", Convert.ToString(val), this);
@@ -1958,7 +1958,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in pciDeviceID)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.PCIDeviceID.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.PCIDeviceID, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "PCIDeviceID", Convert.ToString(val), this);
@@ -1981,7 +1981,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in vendorID)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.VendorID.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.VendorID, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "VendorID", Convert.ToString(val), this);
@@ -2004,7 +2004,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in subsystemDeviceID)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.SubsystemDeviceID.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.SubsystemDeviceID, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "SubsystemDeviceID", Convert.ToString(val), this);
@@ -2027,7 +2027,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in subsystemVendorID)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.SubsystemVendorID.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.SubsystemVendorID, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "SubsystemVendorID", Convert.ToString(val), this);
@@ -2050,7 +2050,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in pcieMaxBusWidth)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.PCIeMaxBusWidth.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.PCIeMaxBusWidth, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "PCIeMaxBusWidth", Convert.ToString(val), this);
@@ -2073,7 +2073,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in pcieNegotiatedWidth)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.PCIeNegotiatedWidth.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.PCIeNegotiatedWidth, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "PCIeNegotiatedWidth", Convert.ToString(val), this);
@@ -2096,7 +2096,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in pcieMaxBusSpeed)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.PCIeMaxBusSpeed.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.PCIeMaxBusSpeed, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "PCIeMaxBusSpeed", Convert.ToString(val), this);
@@ -2119,7 +2119,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in pcieNegotiatedSpeed)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.PCIeNegotiatedSpeed.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.PCIeNegotiatedSpeed, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "PCIeNegotiatedSpeed", Convert.ToString(val), this);
@@ -2142,7 +2142,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in fwPreloadTablesVersion)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.FwPreloadTablesVersion.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.FwPreloadTablesVersion, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "FwPreloadTablesVersion", Convert.ToString(val), this);
@@ -2190,7 +2190,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in fecSupport)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.FECSupport.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.FECSupport, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "FECSupport", Convert.ToString(val), this);
@@ -2213,7 +2213,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in bbcrSupport)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.BBCRSupport.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.BBCRSupport, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "BBCRSupport", Convert.ToString(val), this);
@@ -2236,7 +2236,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in bbcrConfiguredSCN)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.BBCRConfiguredSCN.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.BBCRConfiguredSCN, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "BBCRConfiguredSCN", Convert.ToString(val), this);
@@ -2259,7 +2259,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in configLockdown)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.ConfigLockdown.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.ConfigLockdown, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "ConfigLockdown", Convert.ToString(val), this);
@@ -2282,7 +2282,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in firmwareUpdateLockdown)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.FirmwareUpdateLockdown.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.FirmwareUpdateLockdown, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "firmwareUpdateLockdown", Convert.ToString(val), this);
@@ -2305,7 +2305,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in mpiLockdown)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.MPILockdown.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.MPILockdown, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "MPILockdown", Convert.ToString(val), this);
@@ -2328,7 +2328,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in congestionCurrentState)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.CongestionCurrentState.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.CongestionCurrentState, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "CongestionCurrentState", Convert.ToString(val), this);
@@ -2351,7 +2351,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in secondsSinceLastEvent)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.SecondsSinceLastEvent.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.SecondsSinceLastEvent, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "SecondsSinceLastEvent", Convert.ToString(val), this);
@@ -2374,7 +2374,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in congestionSeverity)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.CongestionSeverity.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.CongestionSeverity, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "CongestionSeverity", Convert.ToString(val), this);
@@ -2397,7 +2397,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in fabricConnectionFlags)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.FabricConnectionFlags.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.FabricConnectionFlags, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "FabricConnectionFlags", Convert.ToString(val), this);
@@ -2421,7 +2421,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in hostID)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.HostID.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.HostID, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "HostID", Convert.ToString(val), this);
@@ -2443,7 +2443,7 @@ namespace GarsaRel
                     portObjects.Clear();
                     foreach (String val in hostNQN)
                     {
-                        var temp = portObjectsUnfiltered.Where(obj => obj.HostNQN.Equals(val));
+                        var temp = portObjectsUnfiltered.Where(obj => String.Equals(obj.HostNQN, val));
                         if (temp.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_Port", "HostNQN", Convert.ToString(val), this);

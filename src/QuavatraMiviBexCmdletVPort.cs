@@ -1196,7 +1196,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.HBAAlias)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.HBAAlias.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.HBAAlias, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "HBAAlias", Convert.ToString(val), this);
@@ -1220,7 +1220,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.PortAlias)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.PortAlias.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.PortAlias, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "portAlias", Convert.ToString(val), this);
@@ -1244,7 +1244,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.VPortAlias)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.VPortAlias.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.VPortAlias, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "vPortAlias", Convert.ToString(val), this);
@@ -1414,7 +1414,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.NodeName)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.NodeName.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.NodeName, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "NodeName", Convert.ToString(val), this);
@@ -1438,7 +1438,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.PortName)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.PortName.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.PortName, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "PortName", Convert.ToString(val), this);
@@ -1462,7 +1462,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.PortID)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.PortID.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.PortID, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "PortID", Convert.ToString(val), this);
@@ -1486,7 +1486,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.HBAStatus)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.HBAStatus.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.HBAStatus, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "HBAStatus", Convert.ToString(val), this);
@@ -1510,7 +1510,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.HBATemperature)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.HBATemperature.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.HBATemperature, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "HBATemperature", Convert.ToString(val), this);
@@ -1534,7 +1534,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.ActualDataRate)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.ActualDataRate.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.ActualDataRate, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "ActualDataRate", Convert.ToString(val), this);
@@ -1558,7 +1558,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.SupportedSpeed)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.SupportedSpeed.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.SupportedSpeed, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "SupportedSpeed", Convert.ToString(val), this);
@@ -1582,7 +1582,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.PrincipalFabricWWN)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.PrincipalFabricWWN.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.PrincipalFabricWWN, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "PrincipalFabricWWN", Convert.ToString(val), this);
@@ -1606,7 +1606,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.AdjacentFabricWWN)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.AdjacentFabricWWN.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.AdjacentFabricWWN, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "AdjacentFabricWWN", Convert.ToString(val), this);
@@ -1630,7 +1630,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.ChipModelName)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.ChipModelName.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.ChipModelName, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "ChipModelName", Convert.ToString(val), this);
@@ -1654,7 +1654,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.ChipRevision)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.ChipRevision.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.ChipRevision, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "ChipRevision", Convert.ToString(val), this);
@@ -1678,7 +1678,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.SerialNumber)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.SerialNumber.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.SerialNumber, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "SerialNumber", Convert.ToString(val), this);
@@ -1702,7 +1702,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.DriverVersion)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.DriverVersion.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.DriverVersion, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "DriverVersion", Convert.ToString(val), this);
@@ -1726,7 +1726,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.BIOSVersion)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.BIOSVersion.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.BIOSVersion, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "BIOSVersion", Convert.ToString(val), this);
@@ -1750,7 +1750,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.RunningFirmwareVersion)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.RunningFirmwareVersion.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.RunningFirmwareVersion, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "RunningFirmwareVersion", Convert.ToString(val), this);
@@ -1774,7 +1774,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.RunningMPIFirmwareVersion)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.RunningMPIFirmwareVersion.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.RunningMPIFirmwareVersion, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "RunningMPIFirmwareVersion", Convert.ToString(val), this);
@@ -1798,7 +1798,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.RunningPEPFirmwareVersion)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.RunningPEPFirmwareVersion.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.RunningPEPFirmwareVersion, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "RunningPEPFirmwareVersion", Convert.ToString(val), this);
@@ -1822,7 +1822,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.FCodeVersion)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.FCodeVersion.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.FCodeVersion, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "FCodeVersion", Convert.ToString(val), this);
@@ -1846,7 +1846,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.FlashBIOSVersion)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.FlashBIOSVersion.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.FlashBIOSVersion, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "FlashBIOSVersion", Convert.ToString(val), this);
@@ -1870,7 +1870,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.EFIVersion)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.EFIVersion.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.EFIVersion, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "EFIVersion", Convert.ToString(val), this);
@@ -1894,7 +1894,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.FlashFirmwareVersion)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.FlashFirmwareVersion.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.FlashFirmwareVersion, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "FlashFirmwareVersion", Convert.ToString(val), this);
@@ -1918,7 +1918,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.MPIFirmwareVersion)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.MPIFirmwareVersion.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.MPIFirmwareVersion, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "MPIFirmwareVersion", Convert.ToString(val), this);
@@ -1942,7 +1942,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.PEPFirmwareVersion)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.PEPFirmwareVersion.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.PEPFirmwareVersion, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "PEPFirmwareVersion", Convert.ToString(val), this);
@@ -1990,7 +1990,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.PCIDeviceID)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.PCIDeviceID.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.PCIDeviceID, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "PCIDeviceID", Convert.ToString(val), this);
@@ -2014,7 +2014,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.VendorID)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.VendorID.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.VendorID, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "VendorID", Convert.ToString(val), this);
@@ -2038,7 +2038,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.SubsystemDeviceID)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.SubsystemDeviceID.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.SubsystemDeviceID, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "SubsystemDeviceID", Convert.ToString(val), this);
@@ -2062,7 +2062,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.SubsystemVendorID)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.SubsystemVendorID.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.SubsystemVendorID, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "SubsystemVendorID", Convert.ToString(val), this);
@@ -2086,7 +2086,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.PCIeMaxBusWidth)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.PCIeMaxBusWidth.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.PCIeMaxBusWidth, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "PCIeMaxBusWidth", Convert.ToString(val), this);
@@ -2110,7 +2110,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.PCIeNegotiatedWidth)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.PCIeNegotiatedWidth.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.PCIeNegotiatedWidth, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "PCIeNegotiatedWidth", Convert.ToString(val), this);
@@ -2134,7 +2134,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.PCIeMaxBusSpeed)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.PCIeMaxBusSpeed.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.PCIeMaxBusSpeed, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "PCIeMaxBusSpeed", Convert.ToString(val), this);
@@ -2158,7 +2158,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.PCIeNegotiatedSpeed)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.PCIeNegotiatedSpeed.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.PCIeNegotiatedSpeed, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "PCIeNegotiatedSpeed", Convert.ToString(val), this);
@@ -2182,7 +2182,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.FwPreloadTablesVersion)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.FwPreloadTablesVersion.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.FwPreloadTablesVersion, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "FwPreloadTablesVersion", Convert.ToString(val), this);
@@ -2232,7 +2232,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.FECSupport)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.FECSupport.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.FECSupport, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "FECSupport", Convert.ToString(val), this);
@@ -2256,7 +2256,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.BBCRSupport)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.BBCRSupport.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.BBCRSupport, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "BBCRSupport", Convert.ToString(val), this);
@@ -2280,7 +2280,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.BBCRConfiguredSCN)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.BBCRConfiguredSCN.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.BBCRConfiguredSCN, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "BBCRConfiguredSCN", Convert.ToString(val), this);
@@ -2304,7 +2304,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.ConfigLockdown)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.ConfigLockdown.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.ConfigLockdown, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "ConfigLockdown", Convert.ToString(val), this);
@@ -2328,7 +2328,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.FirmwareUpdateLockdown)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.FirmwareUpdateLockdown.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.FirmwareUpdateLockdown, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "firmwareUpdateLockdown", Convert.ToString(val), this);
@@ -2352,7 +2352,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.MPILockdown)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.MPILockdown.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.MPILockdown, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "MPILockdown", Convert.ToString(val), this);
@@ -2376,7 +2376,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.CongestionCurrentState)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.CongestionCurrentState.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.CongestionCurrentState, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "CongestionCurrentState", Convert.ToString(val), this);
@@ -2400,7 +2400,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.SecondsSinceLastEvent)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.SecondsSinceLastEvent.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.SecondsSinceLastEvent, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "SecondsSinceLastEvent", Convert.ToString(val), this);
@@ -2424,7 +2424,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.CongestionSeverity)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.CongestionSeverity.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.CongestionSeverity, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "CongestionSeverity", Convert.ToString(val), this);
@@ -2448,7 +2448,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.FabricConnectionFlags)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.FabricConnectionFlags.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.FabricConnectionFlags, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "FabricConnectionFlags", Convert.ToString(val), this);
@@ -2471,7 +2471,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.HostID)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.HostID.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.HostID, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "HostID", Convert.ToString(val), this);
@@ -2494,7 +2494,7 @@ namespace GarsaRel
                     this.portObjects.Clear();
                     foreach (String val in this.HostNQN)
                     {
-                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => obj.HostNQN.Equals(val));
+                        IEnumerable<QuavatraMiviBexVPort> foundObjects = this.portObjectsUnfiltered.Where(obj => String.Equals(obj.HostNQN, val));
                         if (foundObjects.Count() == 0)
                         {
                             ErrorRecord errRecord = Utils.TerminateException("MiviBexFC_VPort", "HostNQN", Convert.ToString(val), this);

@@ -422,7 +422,7 @@ namespace GarsaRel
                         // makes this call throw.
                         IEnumerable<QuavatraMiviBexHost> ie =
                         from obj in hostObjectsUnfiltered
-                        where obj.OsVersion.Equals(osv)
+                        where String.Equals(obj.OsVersion, osv)
                         select obj;
                         if (ie.Count() == 0)
                         {
@@ -445,7 +445,7 @@ namespace GarsaRel
                     {
                         IEnumerable<QuavatraMiviBexHost> ie =
                         from obj in hostObjectsUnfiltered
-                        where obj.BuildNumber.Equals(bld)
+                        where String.Equals(obj.BuildNumber, bld)
                         select obj;
                         if (ie.Count() == 0)
                         {
@@ -470,7 +470,7 @@ namespace GarsaRel
                     {
                         IEnumerable<QuavatraMiviBexHost> ie =
                         from obj in hostObjectsUnfiltered
-                        where obj.PlatformId.Equals(ptf)
+                        where String.Equals(obj.PlatformId, ptf)
                         select obj;
                         if (ie.Count() == 0)
                         {
@@ -493,7 +493,7 @@ namespace GarsaRel
                     {
                         IEnumerable<QuavatraMiviBexHost> ie =
                         from obj in hostObjectsUnfiltered
-                        where obj.ServicePackMajor.Equals(service)
+                        where String.Equals(obj.ServicePackMajor, service)
                         select obj;
                         if (ie.Count() == 0)
                         {
@@ -516,7 +516,7 @@ namespace GarsaRel
                     {
                         IEnumerable<QuavatraMiviBexHost> ie =
                         from obj in hostObjectsUnfiltered
-                        where obj.ServicePackMinor.Equals(service)
+                        where String.Equals(obj.ServicePackMinor, service)
                         select obj;
                         if (ie.Count() == 0)
                         {
@@ -539,7 +539,7 @@ namespace GarsaRel
                     {
                         IEnumerable<QuavatraMiviBexHost> ie =
                         from obj in hostObjectsUnfiltered
-                        where obj.SuiteMask.Equals(suite)
+                        where String.Equals(obj.SuiteMask, suite)
                         select obj;
                         if (ie.Count() == 0)
                         {
@@ -562,7 +562,7 @@ namespace GarsaRel
                     {
                         IEnumerable<QuavatraMiviBexHost> ie =
                         from obj in hostObjectsUnfiltered
-                        where obj.ProviderVersion.Equals(prvdrver)
+                        where String.Equals(obj.ProviderVersion, prvdrver)
                         select obj;
                         if (ie.Count() == 0)
                         {
@@ -585,7 +585,7 @@ namespace GarsaRel
                     {
                         IEnumerable<QuavatraMiviBexHost> ie =
                         from obj in hostObjectsUnfiltered
-                        where obj.HostName.Equals(name)
+                        where String.Equals(obj.HostName, name)
                         select obj;
                         if (ie.Count() == 0)
                         {
@@ -608,7 +608,7 @@ namespace GarsaRel
                     {
                         IEnumerable<QuavatraMiviBexHost> ie =
                         from obj in hostObjectsUnfiltered
-                        where obj.HostVersion.Equals(hver)
+                        where String.Equals(obj.HostVersion, hver)
                         select obj;
                         if (ie.Count() == 0)
                         {
@@ -632,7 +632,7 @@ namespace GarsaRel
                     {
                         IEnumerable<QuavatraMiviBexHost> ie =
                         from obj in hostObjectsUnfiltered
-                        where obj.AgentVersion.Equals(agent)
+                        where String.Equals(obj.AgentVersion, agent)
                         select obj;
                         if (ie.Count() == 0)
                         {

@@ -459,7 +459,7 @@ namespace GarsaRel
                         // the value as it is.
                         IEnumerable<QuavatraMiviBexTarget> query =
                             from obj in targetObjectsUnfiltered
-                            where obj.NodeWWN.Equals(nwn)
+                            where String.Equals(obj.NodeWWN, nwn)
                             select obj;
 
                         if (query.Count() == 0)
@@ -487,7 +487,7 @@ namespace GarsaRel
                     {
                         IEnumerable<QuavatraMiviBexTarget> query =
                             from obj in targetObjectsUnfiltered
-                            where obj.PortWWN.Equals(pwn)
+                            where String.Equals(obj.PortWWN, pwn)
                             select obj;
 
                         if (query.Count() == 0)
@@ -516,7 +516,7 @@ namespace GarsaRel
                     {
                         IEnumerable<QuavatraMiviBexTarget> query =
                             from obj in targetObjectsUnfiltered
-                            where obj.PortID.Equals(pid)
+                            where String.Equals(obj.PortID, pid)
                             select obj;
 
                         if (query.Count() == 0)
@@ -601,7 +601,7 @@ namespace GarsaRel
                     {
                         IEnumerable<QuavatraMiviBexTarget> query =
                             from obj in targetObjectsUnfiltered
-                            where obj.TargetVendorID.Equals(vendorid)
+                            where String.Equals(obj.TargetVendorID, vendorid)
                             select obj;
 
                         if (query.Count() == 0)
@@ -629,7 +629,7 @@ namespace GarsaRel
                     {
                         IEnumerable<QuavatraMiviBexTarget> query =
                             from obj in targetObjectsUnfiltered
-                            where obj.TargetProductID.Equals(productid)
+                            where String.Equals(obj.TargetProductID, productid)
                             select obj;
 
                         if (query.Count() == 0)
@@ -656,7 +656,7 @@ namespace GarsaRel
                     {
                         IEnumerable<QuavatraMiviBexTarget> query =
                             from obj in targetObjectsUnfiltered
-                            where obj.TargetRevision.Equals(revision)
+                            where String.Equals(obj.TargetRevision, revision)
                             select obj;
 
                         if (query.Count() == 0)
@@ -771,7 +771,7 @@ namespace GarsaRel
                     {
                         IEnumerable<QuavatraMiviBexTarget> query =
                             from obj in targetObjectsUnfiltered
-                            where obj.SerialNumber.Equals(sno)
+                            where String.Equals(obj.SerialNumber, sno)
                             select obj;
 
                         if (query.Count() == 0)
@@ -800,7 +800,7 @@ namespace GarsaRel
                     {
                         IEnumerable<QuavatraMiviBexTarget> query =
                             from obj in targetObjectsUnfiltered
-                            where obj.CongestionCurrentState.Equals(css)
+                            where String.Equals(obj.CongestionCurrentState, css)
                             select obj;
 
                         if (query.Count() == 0)
@@ -827,7 +827,7 @@ namespace GarsaRel
                     {
                         IEnumerable<QuavatraMiviBexTarget> query =
                             from obj in targetObjectsUnfiltered
-                            where obj.RemoteType.Equals(rtype)
+                            where String.Equals(obj.RemoteType, rtype)
                             select obj;
 
                         if (query.Count() == 0)
@@ -854,7 +854,7 @@ namespace GarsaRel
                     {
                         IEnumerable<QuavatraMiviBexTarget> query =
                             from obj in targetObjectsUnfiltered
-                            where obj.SessionState.Equals(ss)
+                            where String.Equals(obj.SessionState, ss)
                             select obj;
 
                         if (query.Count() == 0)
@@ -881,7 +881,7 @@ namespace GarsaRel
                     {
                         IEnumerable<QuavatraMiviBexTarget> query =
                             from obj in targetObjectsUnfiltered
-                            where obj.SecureMode.Equals(smode)
+                            where String.Equals(obj.SecureMode, smode)
                             select obj;
 
                         if (query.Count() == 0)
@@ -910,7 +910,7 @@ namespace GarsaRel
                     {
                         IEnumerable<QuavatraMiviBexTarget> query =
                             from obj in targetObjectsUnfiltered
-                            where obj.Status.Equals(statuss)
+                            where String.Equals(obj.Status, statuss)
                             select obj;
 
                         if (query.Count() == 0)
@@ -936,7 +936,7 @@ namespace GarsaRel
                     {
                         IEnumerable<QuavatraMiviBexTarget> query =
                             from obj in targetObjectsUnfiltered
-                            where obj.LinkStatus.Equals(lstatus)
+                            where String.Equals(obj.LinkStatus, lstatus)
                             select obj;
 
                         if (query.Count() == 0)
@@ -962,7 +962,7 @@ namespace GarsaRel
                     {
                         IEnumerable<QuavatraMiviBexTarget> query =
                             from obj in targetObjectsUnfiltered
-                            where obj.VirtualLane.Equals(vlane)
+                            where String.Equals(obj.VirtualLane, vlane)
                             select obj;
 
                         if (query.Count() == 0)
@@ -988,7 +988,7 @@ namespace GarsaRel
                     {
                         IEnumerable<QuavatraMiviBexTarget> query =
                             from obj in targetObjectsUnfiltered
-                            where obj.IOThrottling.Equals(iots)
+                            where String.Equals(obj.IOThrottling, iots)
                             select obj;
 
                         if (query.Count() == 0)
