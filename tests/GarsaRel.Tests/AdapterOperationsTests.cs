@@ -165,6 +165,12 @@ public sealed class AdapterOperationsTests(HostFixture host)
                 var e = Assert.ThrowsAny<RuntimeException>(() => host.Run($"{command} -HostHandle 1,1 -AdapterHandle 1001,1002{args}"));
                 Assert.StartsWith("InvalidArgumentCount", e.ErrorRecord.FullyQualifiedErrorId);
             }
+            // one value for two adapters is refused before the first adapter is changed
+            foreach (var two in command.Contains(" -") ? new[] { " -CimSession $s,$s", " -ComputerName 127.0.0.1,127.0.0.1 -Credential $cred" } : [])
+            {
+                var e = Assert.ThrowsAny<RuntimeException>(() => host.Run($"{command} -HostHandle 1,1 -AdapterHandle 1001,1002{two}"));
+                Assert.StartsWith("InvalidArgumentCount", e.ErrorRecord.FullyQualifiedErrorId);
+            }
         }
     }
 }

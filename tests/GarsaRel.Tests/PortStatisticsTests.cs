@@ -58,6 +58,15 @@ public sealed class PortStatisticsTests(HostFixture host)
         });
 
     [Fact]
+    public void GetPortDriverStatsGivesEachRequestedPairOnceFromItsOwnSession()
+    {
+        var rows = host.Run("$localhost = ([type]'Microsoft.Management.Infrastructure.CimSession, CimStandIn')::Create('localhost')\n"
+            + "Get-MRVLFCPortDriverStats -HostHandle 1,1 -PhyPortHandle 2001,2002 -CimSession $s,$localhost");
+        Assert.Equal(new[] { $"{Port(2001)["PortName"]} 127.0.0.1", $"{Port(2002)["PortName"]} localhost" },
+            rows.Select(o => Value(o, "PortName") + " " + Value(o, "PSComputerName")));
+    }
+
+    [Fact]
     public void ResetPortFWStatsZeroesTheFirmwareCounters()
     {
         Assert.NotEqual("0", Stats(2003)["LinkFailureCount"].ToString());
