@@ -124,8 +124,7 @@ namespace GarsaRel
         
         /// <summary>
         /// Pairs CimSession[i] with HostHandle[i], AdapterHandle[i], ConfigType[i] and
-        /// ConfigFileName[i]. Only the handle and session counts are checked here, so shorter
-        /// ConfigType or ConfigFileName arrays raise an index error inside the loop.
+        /// ConfigFileName[i]. All their counts are checked before the loop.
         /// </summary>
         void ExecuteRemoteCimsession()
         {

@@ -285,8 +285,6 @@ namespace GarsaRel
                             ErrorRecord invalidArgumentCNCountRecord = Utils.TerminateExceptionInvalidArgumentCount(className, invalidArgumentCNCountMessage, this);
                             ThrowTerminatingError(invalidArgumentCNCountRecord);
                         }
-                        // Only the REST path compares the AliasName count against the handle
-                        // count.
                         if (hostHandle.Count() != aliasName.Count())
                         {
                             string invalidArgumentAliasNameCountMessage = "Number of 'ComputerName', 'HostHandle', 'AdapterHandle' and 'AliasName' arguments does not match";

@@ -135,8 +135,6 @@ namespace GarsaRel
                 ErrorRecord _error = Utils.TerminateExceptionInvalidArgumentCount(this.className, _message, this);
                 ThrowTerminatingError(_error);
             }
-            // The state count is checked here but not on the REST path, where a shorter
-            // BeaconStatus array throws an index error inside the loop.
             if (hostHandle.Count() != beaconStatus.Count())
             {
                 string _message = "Number of 'CimSession', 'HostHandle', 'PhyPortHandle' and 'BeaconStatus' arguments does not match";
