@@ -4,7 +4,7 @@ using System.Security.Principal;
 using System.Linq;
 using Microsoft.Management.Infrastructure;
 using System.Collections.ObjectModel;
-using CimInstanceCollection = System.Collections.Generic.IEnumerable<Microsoft.Management.Infrastructure.CimInstance>;
+using System.Collections.Generic;
 
 namespace GarsaRel
 {
@@ -152,7 +152,7 @@ namespace GarsaRel
             // the loop would never end.
             for (UInt16 i = 0; i < hostHandle.Count(); i++)
             {
-                CimInstanceCollection col = CimSession[i].EnumerateInstances(cimNamespace, className);
+                IEnumerable<CimInstance> col = CimSession[i].EnumerateInstances(cimNamespace, className);
 
                 CimInstance cimInst = null;
                 foreach (CimInstance s in col)
@@ -211,7 +211,7 @@ namespace GarsaRel
             // one session per record.
             CimSession LocalCimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 
-            CimInstanceCollection col = LocalCimSession.EnumerateInstances(cimNamespace, className);
+            IEnumerable<CimInstance> col = LocalCimSession.EnumerateInstances(cimNamespace, className);
 
             CimInstance cimInst = null;
             // This loop has no break, so when several instances share both handles the last match
@@ -540,7 +540,7 @@ namespace GarsaRel
 
             for (UInt16 i = 0; i < hostHandle.Count(); i++)
             {
-                CimInstanceCollection col = CimSession[i].EnumerateInstances(cimNamespace, className);
+                IEnumerable<CimInstance> col = CimSession[i].EnumerateInstances(cimNamespace, className);
 
                 CimInstance cimInst = null;
                 foreach (CimInstance s in col)
@@ -593,7 +593,7 @@ namespace GarsaRel
         {
             CimSession LocalCimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 
-            CimInstanceCollection col = LocalCimSession.EnumerateInstances(cimNamespace, className);
+            IEnumerable<CimInstance> col = LocalCimSession.EnumerateInstances(cimNamespace, className);
 
             CimInstance cimInst = null;
             foreach (CimInstance s in col)
