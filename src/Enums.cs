@@ -14,7 +14,7 @@ namespace GarsaRel
     /// Values 5 to 10 are fixed byte patterns; the bits in each name are the byte repeated, for
     /// example 0x55 is 01010101.
     /// </summary>
-    public enum EnumPatternType      //Refer [MAX-79899]
+    public enum EnumPatternType
     {
         RANDOM = 0,
         CRPAT = 1,

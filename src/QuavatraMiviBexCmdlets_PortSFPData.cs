@@ -45,7 +45,7 @@ namespace GarsaRel
         /// </summary>
         [Parameter(Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true, Mandatory = true)]
         /// <summary>
-        /// WMI/CIM PPhysicalPortHandlehysPortHandle property value of MiviBexFC_Adapter_V2 class
+        /// WMI/CIM PhyPortHandle property value of MiviBexFC_Adapter_V2 class
         /// </summary>
         [ValidateNotNull]
         public UInt64[] PhyPortHandle
