@@ -274,8 +274,8 @@ namespace GarsaRel
 						if (this.credential == null)
 						{
 							base.WriteDebug("credential is null");
-							ErrorRecord sync = Utils.TerminateExceptionParamertNotFound("MiviBexFC_Adapter", "Credential", this);
-							base.ThrowTerminatingError(sync);
+							ErrorRecord errorRecord = Utils.TerminateExceptionParamertNotFound("MiviBexFC_Adapter", "Credential", this);
+							base.ThrowTerminatingError(errorRecord);
 						}
 						else
 						{

@@ -141,11 +141,11 @@ namespace GarsaRel
                     // Convert is used here, while the local path uses a direct cast. Convert
                     // accepts any numeric CIM type for the property, but a cast throws
                     // InvalidCastException unless the boxed type is exactly UInt32 or UInt64.
-                    UInt32 tmpUniqueAdapterId = Convert.ToUInt32(cimInstance.CimInstanceProperties["HostHandle"].Value);
-                    UInt64 tmpUniqueTargetPortId = Convert.ToUInt64(cimInstance.CimInstanceProperties["PhyPortHandle"].Value);
+                    UInt32 instHostHandle = Convert.ToUInt32(cimInstance.CimInstanceProperties["HostHandle"].Value);
+                    UInt64 instPhyPortHandle = Convert.ToUInt64(cimInstance.CimInstanceProperties["PhyPortHandle"].Value);
                     // The first instance that matches both handles wins, and the break stops the
                     // search.
-                    if (tmpUniqueAdapterId == HostHandle[i] && tmpUniqueTargetPortId == PhyPortHandle[i])
+                    if (instHostHandle == HostHandle[i] && instPhyPortHandle == PhyPortHandle[i])
                     {
                         cimInstanceofclass = cimInstance;
                         break;
@@ -212,13 +212,13 @@ namespace GarsaRel
             {
                 // A direct unboxing cast throws if the provider returns the property with another
                 // numeric type.
-                UInt32 tmpUniqueAdapterId = (UInt32)cimInstance.CimInstanceProperties["HostHandle"].Value;
-                UInt64 tmpUniqueTargetPortId = (UInt64)cimInstance.CimInstanceProperties["PhyPortHandle"].Value;
+                UInt32 instHostHandle = (UInt32)cimInstance.CimInstanceProperties["HostHandle"].Value;
+                UInt64 instPhyPortHandle = (UInt64)cimInstance.CimInstanceProperties["PhyPortHandle"].Value;
                 /* 
                  * Select appropriate instance of MiviBexFC_Port_Operations from enumerated instance based on HostHandle, PhyPortHandle 
                  * value selected by the user.
                  * */
-                if (tmpUniqueAdapterId == HostHandle[0] && tmpUniqueTargetPortId == PhyPortHandle[0])
+                if (instHostHandle == HostHandle[0] && instPhyPortHandle == PhyPortHandle[0])
                 {
                     cimInstanceofclass = cimInstance;
                 }
@@ -511,9 +511,9 @@ namespace GarsaRel
                 CimInstance cimInstanceofclass = null;
                 foreach (var cimInstance in cimInstanceObjects)
                 {
-                    UInt32 tmpUniqueAdapterId = Convert.ToUInt32(cimInstance.CimInstanceProperties["HostHandle"].Value);
-                    UInt64 tmpUniqueTargetPortId = Convert.ToUInt64(cimInstance.CimInstanceProperties["PhyPortHandle"].Value);
-                    if (tmpUniqueAdapterId == HostHandle[i] && tmpUniqueTargetPortId == PhyPortHandle[i])
+                    UInt32 instHostHandle = Convert.ToUInt32(cimInstance.CimInstanceProperties["HostHandle"].Value);
+                    UInt64 instPhyPortHandle = Convert.ToUInt64(cimInstance.CimInstanceProperties["PhyPortHandle"].Value);
+                    if (instHostHandle == HostHandle[i] && instPhyPortHandle == PhyPortHandle[i])
                     {
                         cimInstanceofclass = cimInstance;
                         break;
@@ -568,13 +568,13 @@ namespace GarsaRel
             // handle array is read.
             foreach (var cimInstance in cimInstanceObjects)
             {
-                UInt32 tmpUniqueAdapterId = (UInt32)cimInstance.CimInstanceProperties["HostHandle"].Value;
-                UInt64 tmpUniqueTargetPortId = (UInt64)cimInstance.CimInstanceProperties["PhyPortHandle"].Value;
+                UInt32 instHostHandle = (UInt32)cimInstance.CimInstanceProperties["HostHandle"].Value;
+                UInt64 instPhyPortHandle = (UInt64)cimInstance.CimInstanceProperties["PhyPortHandle"].Value;
                 /* 
                  * Select appropriate instance of MiviBexFC_DPort_DiagTest from enumerated instance based on HostHandle, PhyPortHandle 
                  * value selected by the user.
                  * */
-                if (tmpUniqueAdapterId == HostHandle[0] && tmpUniqueTargetPortId == PhyPortHandle[0])
+                if (instHostHandle == HostHandle[0] && instPhyPortHandle == PhyPortHandle[0])
                 {
                     cimInstanceofclass = cimInstance;
                 }

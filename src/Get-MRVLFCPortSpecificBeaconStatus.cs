@@ -98,10 +98,10 @@ namespace GarsaRel
             {
                 WriteDebug(_obj.ToString());
                 QuavatraMiviBexPortGetBeaconStatus _prop = new QuavatraMiviBexPortGetBeaconStatus();
-                int _retType = Convert.ToInt32(_obj.Properties["ReturnCode"].Value);
+                int _retCode = Convert.ToInt32(_obj.Properties["ReturnCode"].Value);
                 // ReturnCode arrives as a signed int; unchecked keeps the bit pattern, so -1
                 // becomes 4294967295 and does not throw.
-                _prop.ReturnValue = unchecked((UInt32)_retType);
+                _prop.ReturnValue = unchecked((UInt32)_retCode);
                 _prop.ResultMessage = Convert.ToString(_obj.Properties["ResultMessage"].Value);
                 // The numeric status is cast straight to EnumBeacon; a value outside the enum is
                 // kept as that number, not rejected.

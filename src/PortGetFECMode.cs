@@ -160,7 +160,7 @@ namespace GarsaRel
 			{
 				IEnumerable<CimInstance> enumeratedInstances =
 					CimSession[i].EnumerateInstances(@"root\qlgcfc", className);
-				CimInstance existingInstanceToModify = null;
+				CimInstance portInstance = null;
 				foreach (CimInstance cimInstance in enumeratedInstances)
 				{
 					uint qhhdl = Convert.ToUInt32(cimInstance.CimInstanceProperties["HostHandle"].Value);
@@ -168,7 +168,7 @@ namespace GarsaRel
 					// Both handles must match. The same host handle can appear on several ports.
 					if (qhhdl == HostHandle[i] && qphdl == PhyPortHandle[i])
 					{
-						existingInstanceToModify = cimInstance;
+						portInstance = cimInstance;
 						break;
 					}
 				} // foreach(CimInstance..)
@@ -179,14 +179,14 @@ namespace GarsaRel
 
 				WriteVerbose("Added CIM Method Paramters");
 
-				if (existingInstanceToModify != null)
+				if (portInstance != null)
 				{
-					CimMethodResult cimRebootResult = CimSession[i].InvokeMethod(@"root\qlgcfc", existingInstanceToModify, operationName, methodParams);
+					CimMethodResult cimMethodResult = CimSession[i].InvokeMethod(@"root\qlgcfc", portInstance, operationName, methodParams);
 					WriteVerbose("Done Invoke Method");
 					QuavatraMiviBexPortGetFECMode result = new QuavatraMiviBexPortGetFECMode();
-					result.ReturnValue = Convert.ToUInt32(cimRebootResult.ReturnValue.Value);
-					result.ResultMessage = Convert.ToString(cimRebootResult.OutParameters["ResultMessage"].Value);
-					result.Mode = (EnumGetFECMode) Convert.ToByte(cimRebootResult.OutParameters["Mode"].Value);
+					result.ReturnValue = Convert.ToUInt32(cimMethodResult.ReturnValue.Value);
+					result.ResultMessage = Convert.ToString(cimMethodResult.OutParameters["ResultMessage"].Value);
+					result.Mode = (EnumGetFECMode) Convert.ToByte(cimMethodResult.OutParameters["Mode"].Value);
 					result.PSComputerName = Convert.ToString(CimSession[i].ComputerName);
 					WriteObject(result);
 				}
@@ -213,7 +213,7 @@ namespace GarsaRel
 			CimSession localSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 			IEnumerable<CimInstance> enumeratedInstances =
 				localSession.EnumerateInstances(@"root\qlgcfc", className);
-			CimInstance existingInstanceToModify = null;
+			CimInstance portInstance = null;
 			foreach (CimInstance cimInstance in enumeratedInstances)
 			{
 				// These are direct casts, not Convert calls as on the remote path. They throw if
@@ -223,7 +223,7 @@ namespace GarsaRel
 				if (qhhdl == HostHandle[0] && qphdl == PhyPortHandle[0])
 				{
 					// There is no break here, so when several instances match, the last one wins.
-					existingInstanceToModify = cimInstance;
+					portInstance = cimInstance;
 				}
 			} // foreach(CimInstance..)
 
@@ -232,16 +232,16 @@ namespace GarsaRel
 
 			WriteVerbose("Added CIM Method Paramters");
 
-			if (existingInstanceToModify != null)
+			if (portInstance != null)
 			{
-				CimMethodResult cimRebootResult = localSession.InvokeMethod(@"root\qlgcfc", existingInstanceToModify, operationName, methodParams);
+				CimMethodResult cimMethodResult = localSession.InvokeMethod(@"root\qlgcfc", portInstance, operationName, methodParams);
 				WriteVerbose("Done Invoke Method");
 
 				// The local result type has no PSComputerName.
 				QuavatraMiviBexPortGetFECModeLocal result = new QuavatraMiviBexPortGetFECModeLocal();
-				result.ReturnValue = Convert.ToUInt32(cimRebootResult.ReturnValue.Value);
-				result.ResultMessage = Convert.ToString(cimRebootResult.OutParameters["ResultMessage"].Value);
-				result.Mode = (EnumGetFECMode)Convert.ToByte(cimRebootResult.OutParameters["Mode"].Value);
+				result.ReturnValue = Convert.ToUInt32(cimMethodResult.ReturnValue.Value);
+				result.ResultMessage = Convert.ToString(cimMethodResult.OutParameters["ResultMessage"].Value);
+				result.Mode = (EnumGetFECMode)Convert.ToByte(cimMethodResult.OutParameters["Mode"].Value);
 				WriteObject(result);
 			}
 			else

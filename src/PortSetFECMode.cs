@@ -201,11 +201,11 @@ namespace GarsaRel
 
 				if (existingInstanceToModify != null)
 				{
-					CimMethodResult cimRebootResult = CimSession[i].InvokeMethod(@"root\qlgcfc", existingInstanceToModify, operationName, methodParams);
+					CimMethodResult cimMethodResult = CimSession[i].InvokeMethod(@"root\qlgcfc", existingInstanceToModify, operationName, methodParams);
 					WriteVerbose("Done Invoke Method");
 					QuavatraMiviBexPortSetFECMode result = new QuavatraMiviBexPortSetFECMode();
-					result.ReturnValue = Convert.ToUInt32(cimRebootResult.ReturnValue.Value);
-					result.ResultMessage = Convert.ToString(cimRebootResult.OutParameters["ResultMessage"].Value);
+					result.ReturnValue = Convert.ToUInt32(cimMethodResult.ReturnValue.Value);
+					result.ResultMessage = Convert.ToString(cimMethodResult.OutParameters["ResultMessage"].Value);
 					result.PSComputerName = Convert.ToString(CimSession[i].ComputerName);
 					WriteObject(result);
 				}
@@ -253,12 +253,12 @@ namespace GarsaRel
 
 			if (existingInstanceToModify != null)
 			{
-				CimMethodResult cimRebootResult = localSession.InvokeMethod(@"root\qlgcfc", existingInstanceToModify, operationName, methodParams);
+				CimMethodResult cimMethodResult = localSession.InvokeMethod(@"root\qlgcfc", existingInstanceToModify, operationName, methodParams);
 				WriteVerbose("Done Invoke Method");
 
 				QuavatraMiviBexPortSetFECModeLocal result = new QuavatraMiviBexPortSetFECModeLocal();
-				result.ReturnValue = Convert.ToUInt32(cimRebootResult.ReturnValue.Value);
-				result.ResultMessage = Convert.ToString(cimRebootResult.OutParameters["ResultMessage"].Value);
+				result.ReturnValue = Convert.ToUInt32(cimMethodResult.ReturnValue.Value);
+				result.ResultMessage = Convert.ToString(cimMethodResult.OutParameters["ResultMessage"].Value);
 				WriteObject(result);
 			}
 			else

@@ -194,11 +194,11 @@ namespace GarsaRel
 
             if (responseObj != null)
             {
-                foreach (PSObject alias in responseObj)
+                foreach (PSObject outputItem in responseObj)
                 {
                     // Convert.ToInt32 turns a null ReturnCode value into 0, so a response without
                     // a value counts as a match.
-                    if (Convert.ToInt32(alias.Properties["ReturnCode"].Value) == 0)
+                    if (Convert.ToInt32(outputItem.Properties["ReturnCode"].Value) == 0)
                     {
                         handlesFound = true;
                         break;

@@ -1786,7 +1786,7 @@ namespace GarsaRel
                             }
                             WriteDebug(" Created list for Port String ");
                             WriteDebug(" Creating list for Port List Int64 ");
-                            List<string> tempPortListUInt64s = new List<string>();
+                            List<string> tempPortListStrs = new List<string>();
 
                             // The loop variable unboxes each element as long, so PortList items
                             // must be boxed Int64 values. Any other numeric type throws
@@ -1794,13 +1794,13 @@ namespace GarsaRel
                             // the string[] PortList of the CIM paths.
                             foreach (long prop1 in (object[])adapter.Properties["PortList"].Value)
                             {
-                                tempPortListUInt64s.Add(Convert.ToString(prop1));
+                                tempPortListStrs.Add(Convert.ToString(prop1));
                             }
 
                             WriteDebug(" Created list for Adapetr List Int64 ");
                             WriteDebug("Copying array");
                             adaptr.PortInfo = tempPortInfoStrs.ToArray();
-                            adaptr.PortList = tempPortListUInt64s.ToArray();
+                            adaptr.PortList = tempPortListStrs.ToArray();
                             WriteDebug("Copied array");
                             // Adapters from all addresses accumulate in one list, so filters apply
                             // across every host together.
@@ -1955,7 +1955,7 @@ namespace GarsaRel
 
                     Boolean isArray2 = cimInstance.CimInstanceProperties["PortList"].Value.GetType().IsArray;
                     WriteDebug(" Creating list for Port List UInt64 ");
-                    List<string> tempPortListUInt64s = new List<string>();
+                    List<string> tempPortListStrs = new List<string>();
                     if (isArray2)
                     {
                         WriteDebug(cimInstance.CimInstanceProperties["PortList"].GetType().ToString());
@@ -1963,18 +1963,18 @@ namespace GarsaRel
                         // numbers here would throw InvalidCastException.
                         foreach (string prop1 in (string[])cimInstance.CimInstanceProperties["PortList"].Value)
                         {
-                            tempPortListUInt64s.Add(Convert.ToString(prop1));
+                            tempPortListStrs.Add(Convert.ToString(prop1));
                         }
                         WriteDebug(" Created list for Adapetr List UInt64 ");
                     }
                     else
                     {
                         // A scalar PortList is wrapped as a single string.
-                        tempPortListUInt64s.Add(Convert.ToString(cimInstance.CimInstanceProperties["PortList"].Value));
+                        tempPortListStrs.Add(Convert.ToString(cimInstance.CimInstanceProperties["PortList"].Value));
                     }
                     WriteDebug("Copying array");
                     adaptr.PortInfo = tempPortInfoStrs.ToArray();
-                    adaptr.PortList = tempPortListUInt64s.ToArray();
+                    adaptr.PortList = tempPortListStrs.ToArray();
                     WriteDebug("Copied array");
                     adapterObjectsUnfiltered.Add(adaptr);
                     WriteVerbose(adapterObjectsUnfiltered.ToString());

@@ -133,19 +133,19 @@ namespace GarsaRel
             foreach (PSObject item in output)
             {
                 WriteDebug(item.ToString());
-                QuavatraMiviBexAdapterFlashInformation hbaPortStatistics = new QuavatraMiviBexAdapterFlashInformation();
+                QuavatraMiviBexAdapterFlashInformation flashInformation = new QuavatraMiviBexAdapterFlashInformation();
                 // The signed code is cast to uint unchecked, so -1 would show as 4294967295.
                 int rt = Convert.ToInt32(item.Properties["ReturnCode"].Value);
 
-                hbaPortStatistics.ReturnValue = (uint)rt;
-                hbaPortStatistics.FamilyFWVersion = Convert.ToString(item.Properties["FamilyFWVersion"].Value);
-                hbaPortStatistics.MBIVersion = Convert.ToString(item.Properties["MBIVersion"].Value);
-                hbaPortStatistics.MBIBuildDate = Convert.ToString(item.Properties["MBIBuildDate"].Value);
-                hbaPortStatistics.FlashToolID = Convert.ToString(item.Properties["FlashToolID"].Value);
-                hbaPortStatistics.LastUpdateTime = Convert.ToString(item.Properties["LastUpdateTime"].Value);
-                hbaPortStatistics.FlashToolVersion = Convert.ToString(item.Properties["FlashToolVersion"].Value);
-                hbaPortStatistics.PSComputerName = Convert.ToString(ComputerName);             
-                WriteObject(hbaPortStatistics);
+                flashInformation.ReturnValue = (uint)rt;
+                flashInformation.FamilyFWVersion = Convert.ToString(item.Properties["FamilyFWVersion"].Value);
+                flashInformation.MBIVersion = Convert.ToString(item.Properties["MBIVersion"].Value);
+                flashInformation.MBIBuildDate = Convert.ToString(item.Properties["MBIBuildDate"].Value);
+                flashInformation.FlashToolID = Convert.ToString(item.Properties["FlashToolID"].Value);
+                flashInformation.LastUpdateTime = Convert.ToString(item.Properties["LastUpdateTime"].Value);
+                flashInformation.FlashToolVersion = Convert.ToString(item.Properties["FlashToolVersion"].Value);
+                flashInformation.PSComputerName = Convert.ToString(ComputerName);             
+                WriteObject(flashInformation);
             }
         }
         /// <summary>
@@ -192,19 +192,19 @@ namespace GarsaRel
                 {
                     Microsoft.Management.Infrastructure.CimMethodResult cimRetValue = CimSession[uCtr].InvokeMethod(@"root\qlgcfc", target, "GetFlashMemoBlock", inParameters);
                     WriteVerbose("Done Invoke Method");
-                    QuavatraMiviBexAdapterFlashInformation hbaPortStatistics = new QuavatraMiviBexAdapterFlashInformation();
+                    QuavatraMiviBexAdapterFlashInformation flashInformation = new QuavatraMiviBexAdapterFlashInformation();
                     // Convert is used here so a null or differently typed value from a remote
                     // provider still converts; the local path uses direct casts instead.
-                    hbaPortStatistics.ReturnValue = Convert.ToUInt32(cimRetValue.ReturnValue.Value);
-                    hbaPortStatistics.FamilyFWVersion = Convert.ToString(cimRetValue.OutParameters["FamilyFWVersion"].Value);
-                    hbaPortStatistics.MBIVersion = Convert.ToString(cimRetValue.OutParameters["MBIVersion"].Value);
-                    hbaPortStatistics.MBIBuildDate = Convert.ToString(cimRetValue.OutParameters["MBIBuildDate"].Value);
-                    hbaPortStatistics.FlashToolID = Convert.ToString(cimRetValue.OutParameters["FlashToolID"].Value);
-                    hbaPortStatistics.LastUpdateTime = Convert.ToString(cimRetValue.OutParameters["LastUpdateTime"].Value);
-                    hbaPortStatistics.FlashToolVersion = Convert.ToString(cimRetValue.OutParameters["FlashToolVersion"].Value);
-                    hbaPortStatistics.PSComputerName = Convert.ToString(CimSession[uCtr].ComputerName);
+                    flashInformation.ReturnValue = Convert.ToUInt32(cimRetValue.ReturnValue.Value);
+                    flashInformation.FamilyFWVersion = Convert.ToString(cimRetValue.OutParameters["FamilyFWVersion"].Value);
+                    flashInformation.MBIVersion = Convert.ToString(cimRetValue.OutParameters["MBIVersion"].Value);
+                    flashInformation.MBIBuildDate = Convert.ToString(cimRetValue.OutParameters["MBIBuildDate"].Value);
+                    flashInformation.FlashToolID = Convert.ToString(cimRetValue.OutParameters["FlashToolID"].Value);
+                    flashInformation.LastUpdateTime = Convert.ToString(cimRetValue.OutParameters["LastUpdateTime"].Value);
+                    flashInformation.FlashToolVersion = Convert.ToString(cimRetValue.OutParameters["FlashToolVersion"].Value);
+                    flashInformation.PSComputerName = Convert.ToString(CimSession[uCtr].ComputerName);
                     
-                    WriteObject(hbaPortStatistics);
+                    WriteObject(flashInformation);
                 }
                 else
                 {
@@ -251,17 +251,17 @@ namespace GarsaRel
                 WriteVerbose("Done Invoke Method");
                 // The local result type lacks PSComputerName, since the machine is always this
                 // one.
-                QuavatraMiviBexAdapterFlashInformationLocal hbaPortStatistics = new QuavatraMiviBexAdapterFlashInformationLocal();
-                hbaPortStatistics.ReturnValue = (UInt32)cimRetValue.ReturnValue.Value;
+                QuavatraMiviBexAdapterFlashInformationLocal flashInformation = new QuavatraMiviBexAdapterFlashInformationLocal();
+                flashInformation.ReturnValue = (UInt32)cimRetValue.ReturnValue.Value;
                 // ToString on a null out parameter throws, unlike the Convert.ToString used on the
                 // remote path.
-                hbaPortStatistics.FamilyFWVersion = cimRetValue.OutParameters["FamilyFWVersion"].Value.ToString();
-                hbaPortStatistics.MBIVersion = cimRetValue.OutParameters["MBIVersion"].Value.ToString();
-                hbaPortStatistics.MBIBuildDate = cimRetValue.OutParameters["MBIBuildDate"].Value.ToString();
-                hbaPortStatistics.FlashToolID = cimRetValue.OutParameters["FlashToolID"].Value.ToString();
-                hbaPortStatistics.LastUpdateTime = cimRetValue.OutParameters["LastUpdateTime"].Value.ToString();
-                hbaPortStatistics.FlashToolVersion = cimRetValue.OutParameters["FlashToolVersion"].Value.ToString();
-                WriteObject(hbaPortStatistics);
+                flashInformation.FamilyFWVersion = cimRetValue.OutParameters["FamilyFWVersion"].Value.ToString();
+                flashInformation.MBIVersion = cimRetValue.OutParameters["MBIVersion"].Value.ToString();
+                flashInformation.MBIBuildDate = cimRetValue.OutParameters["MBIBuildDate"].Value.ToString();
+                flashInformation.FlashToolID = cimRetValue.OutParameters["FlashToolID"].Value.ToString();
+                flashInformation.LastUpdateTime = cimRetValue.OutParameters["LastUpdateTime"].Value.ToString();
+                flashInformation.FlashToolVersion = cimRetValue.OutParameters["FlashToolVersion"].Value.ToString();
+                WriteObject(flashInformation);
             }
             else
             {

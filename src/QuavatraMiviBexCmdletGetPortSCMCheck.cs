@@ -201,12 +201,12 @@ namespace GarsaRel{
                 CimInstance cimInstance = null;
                 foreach (CimInstance cimInstanceTemp in enumeratedInstances)
                 {
-                    UInt32 instramenationIdValue = Convert.ToUInt32(cimInstanceTemp.CimInstanceProperties["HostHandle"].Value);
-                    UInt64 instramenationNameValue = Convert.ToUInt64(cimInstanceTemp.CimInstanceProperties["PhyPortHandle"].Value);
+                    UInt32 instHostHandle = Convert.ToUInt32(cimInstanceTemp.CimInstanceProperties["HostHandle"].Value);
+                    UInt64 instPhyPortHandle = Convert.ToUInt64(cimInstanceTemp.CimInstanceProperties["PhyPortHandle"].Value);
 
                     // An instance matches only when both handles are equal. A HostHandle match
                     // alone is not enough.
-                    if (instramenationIdValue == (UInt32)hostHandle[arg] && instramenationNameValue == (UInt64)PhyPortHandle[arg])
+                    if (instHostHandle == (UInt32)hostHandle[arg] && instPhyPortHandle == (UInt64)PhyPortHandle[arg])
                     {
                         cimInstance = cimInstanceTemp;
                         break;
@@ -283,12 +283,12 @@ namespace GarsaRel{
                 // A direct unbox requires the property to hold exactly a UInt32 or UInt64. Any
                 // other boxed numeric type throws InvalidCastException, whereas the Convert calls
                 // on the remote path accept it.
-                UInt32 instramenationIdValue = (UInt32)(cimInstanceTemp.CimInstanceProperties["HostHandle"].Value);
-                UInt64 instramenationNameValue = (UInt64)(cimInstanceTemp.CimInstanceProperties["PhyPortHandle"].Value);
+                UInt32 instHostHandle = (UInt32)(cimInstanceTemp.CimInstanceProperties["HostHandle"].Value);
+                UInt64 instPhyPortHandle = (UInt64)(cimInstanceTemp.CimInstanceProperties["PhyPortHandle"].Value);
 
                 // Only the first HostHandle and PhyPortHandle pair is used locally. Extra array
                 // elements are ignored.
-                if (instramenationIdValue == (UInt32)hostHandle[0] && instramenationNameValue ==(UInt64)PhyPortHandle[0])
+                if (instHostHandle == (UInt32)hostHandle[0] && instPhyPortHandle ==(UInt64)PhyPortHandle[0])
                 {
                     cimInstance = cimInstanceTemp;
                 }

@@ -201,47 +201,47 @@ namespace GarsaRel
                     CimMethodResult result = CimSession[i].InvokeMethod("root\\qlgcfc", instance, operationName, cimMethodparams);
                     WriteVerbose("Done Invoke Method");
 
-                    QuavatraMiviBexGetPortSCMStats fooOutput = new QuavatraMiviBexGetPortSCMStats();
+                    QuavatraMiviBexGetPortSCMStats scmStats = new QuavatraMiviBexGetPortSCMStats();
 
-                    fooOutput.NodeName = Convert.ToString(result.OutParameters["NodeName"].Value);
-                    fooOutput.PortName = Convert.ToString(result.OutParameters["PortName"].Value);
-                    fooOutput.PortID = Convert.ToString(result.OutParameters["PortID"].Value);
-                    fooOutput.HBAStatus = Convert.ToString(result.OutParameters["HBAStatus"].Value);
-                    fooOutput.TimeStamp = Convert.ToString(result.OutParameters["TimeStamp"].Value);
-                    fooOutput.CongestionAlarmCount = Convert.ToString(result.OutParameters["CongestionAlarmCount"].Value);
-                    fooOutput.CongestionWarningCount = Convert.ToString(result.OutParameters["CongestionWarningCount"].Value);
-                    fooOutput.ClearedCongestionCount = Convert.ToString(result.OutParameters["ClearedCongestionCount"].Value);
-                    fooOutput.ThrottledUpCount = Convert.ToString(result.OutParameters["ThrottledUpCount"].Value);
-                    fooOutput.ThrottledDownCount = Convert.ToString(result.OutParameters["ThrottledDownCount"].Value);
-                    fooOutput.BottomOutCount = Convert.ToString(result.OutParameters["BottomOutCount"].Value);
-                    fooOutput.ReturnedBusyCount = Convert.ToString(result.OutParameters["ReturnedBusyCount"].Value);
-                    fooOutput.LinkFailureCount = Convert.ToString(result.OutParameters["LinkFailureCount"].Value);
-                    fooOutput.LinkUnknownEvent = Convert.ToString(result.OutParameters["LinkUnknownEvent"].Value);
-                    fooOutput.LossOfSyncCount = Convert.ToString(result.OutParameters["LossOfSyncCount"].Value);
-                    fooOutput.LossOfSignalCount = Convert.ToString(result.OutParameters["LossOfSignalCount"].Value);
-                    fooOutput.LinkDeviceSpecificEvent = Convert.ToString(result.OutParameters["LinkDeviceSpecificEvent"].Value);
-                    fooOutput.PrimitiveSeqProtocolErrorCount = Convert.ToString(result.OutParameters["PrimitiveSeqProtocolErrorCount"].Value);
-                    fooOutput.InvalidTransmissionWordCount = Convert.ToString(result.OutParameters["InvalidTransmissionWordCount"].Value);
-                    fooOutput.InvalidCRCCount = Convert.ToString(result.OutParameters["InvalidCRCCount"].Value);
-                    fooOutput.LinkUncorrectableFECCount = Convert.ToString(result.OutParameters["LinkUncorrectableFECCount"].Value);
-                    fooOutput.DeliveryFailureUnknownCount = Convert.ToString(result.OutParameters["DeliveryFailureUnknownCount"].Value);
-                    fooOutput.DeliveryTimeoutCount = Convert.ToString(result.OutParameters["DeliveryTimeoutCount"].Value);
-                    fooOutput.DeliveryUnableToRouteCount = Convert.ToString(result.OutParameters["DeliveryUnableToRouteCount"].Value);
-                    fooOutput.DeliveryFailureDeviceSpecificCount = Convert.ToString(result.OutParameters["DeliveryFailureDeviceSpecificCount"].Value);
-                    fooOutput.CongestionClearCount = Convert.ToString(result.OutParameters["CongestionClearCount"].Value);
-                    fooOutput.CongestionLostCreditCount = Convert.ToString(result.OutParameters["CongestionLostCreditCount"].Value);
-                    fooOutput.CongestionCreditStallCount = Convert.ToString(result.OutParameters["CongestionCreditStallCount"].Value);
-                    fooOutput.CongestionOversubscriptionCount = Convert.ToString(result.OutParameters["CongestionOversubscriptionCount"].Value);
-                    fooOutput.CongestionDeviceSpecificCount = Convert.ToString(result.OutParameters["CongestionDeviceSpecificCount"].Value);
+                    scmStats.NodeName = Convert.ToString(result.OutParameters["NodeName"].Value);
+                    scmStats.PortName = Convert.ToString(result.OutParameters["PortName"].Value);
+                    scmStats.PortID = Convert.ToString(result.OutParameters["PortID"].Value);
+                    scmStats.HBAStatus = Convert.ToString(result.OutParameters["HBAStatus"].Value);
+                    scmStats.TimeStamp = Convert.ToString(result.OutParameters["TimeStamp"].Value);
+                    scmStats.CongestionAlarmCount = Convert.ToString(result.OutParameters["CongestionAlarmCount"].Value);
+                    scmStats.CongestionWarningCount = Convert.ToString(result.OutParameters["CongestionWarningCount"].Value);
+                    scmStats.ClearedCongestionCount = Convert.ToString(result.OutParameters["ClearedCongestionCount"].Value);
+                    scmStats.ThrottledUpCount = Convert.ToString(result.OutParameters["ThrottledUpCount"].Value);
+                    scmStats.ThrottledDownCount = Convert.ToString(result.OutParameters["ThrottledDownCount"].Value);
+                    scmStats.BottomOutCount = Convert.ToString(result.OutParameters["BottomOutCount"].Value);
+                    scmStats.ReturnedBusyCount = Convert.ToString(result.OutParameters["ReturnedBusyCount"].Value);
+                    scmStats.LinkFailureCount = Convert.ToString(result.OutParameters["LinkFailureCount"].Value);
+                    scmStats.LinkUnknownEvent = Convert.ToString(result.OutParameters["LinkUnknownEvent"].Value);
+                    scmStats.LossOfSyncCount = Convert.ToString(result.OutParameters["LossOfSyncCount"].Value);
+                    scmStats.LossOfSignalCount = Convert.ToString(result.OutParameters["LossOfSignalCount"].Value);
+                    scmStats.LinkDeviceSpecificEvent = Convert.ToString(result.OutParameters["LinkDeviceSpecificEvent"].Value);
+                    scmStats.PrimitiveSeqProtocolErrorCount = Convert.ToString(result.OutParameters["PrimitiveSeqProtocolErrorCount"].Value);
+                    scmStats.InvalidTransmissionWordCount = Convert.ToString(result.OutParameters["InvalidTransmissionWordCount"].Value);
+                    scmStats.InvalidCRCCount = Convert.ToString(result.OutParameters["InvalidCRCCount"].Value);
+                    scmStats.LinkUncorrectableFECCount = Convert.ToString(result.OutParameters["LinkUncorrectableFECCount"].Value);
+                    scmStats.DeliveryFailureUnknownCount = Convert.ToString(result.OutParameters["DeliveryFailureUnknownCount"].Value);
+                    scmStats.DeliveryTimeoutCount = Convert.ToString(result.OutParameters["DeliveryTimeoutCount"].Value);
+                    scmStats.DeliveryUnableToRouteCount = Convert.ToString(result.OutParameters["DeliveryUnableToRouteCount"].Value);
+                    scmStats.DeliveryFailureDeviceSpecificCount = Convert.ToString(result.OutParameters["DeliveryFailureDeviceSpecificCount"].Value);
+                    scmStats.CongestionClearCount = Convert.ToString(result.OutParameters["CongestionClearCount"].Value);
+                    scmStats.CongestionLostCreditCount = Convert.ToString(result.OutParameters["CongestionLostCreditCount"].Value);
+                    scmStats.CongestionCreditStallCount = Convert.ToString(result.OutParameters["CongestionCreditStallCount"].Value);
+                    scmStats.CongestionOversubscriptionCount = Convert.ToString(result.OutParameters["CongestionOversubscriptionCount"].Value);
+                    scmStats.CongestionDeviceSpecificCount = Convert.ToString(result.OutParameters["CongestionDeviceSpecificCount"].Value);
                     // The return value is taken from the method result itself, not from the out
                     // parameters, and Convert.ToUInt32 throws if the provider returns a negative
                     // number.
-                    fooOutput.ReturnValue = Convert.ToUInt32(result.ReturnValue.Value);
-                    fooOutput.ResultMessage = Convert.ToString(result.OutParameters["ResultMessage"].Value);
+                    scmStats.ReturnValue = Convert.ToUInt32(result.ReturnValue.Value);
+                    scmStats.ResultMessage = Convert.ToString(result.OutParameters["ResultMessage"].Value);
                     // The output object records which session it came from, so results from
                     // several machines can be told apart in one pipeline.
-                    fooOutput.PSComputerName = Convert.ToString(CimSession[i].ComputerName);
-                    WriteObject(fooOutput);
+                    scmStats.PSComputerName = Convert.ToString(CimSession[i].ComputerName);
+                    WriteObject(scmStats);
                 }
                 else
                 {
@@ -287,41 +287,41 @@ namespace GarsaRel
                 CimMethodResult result = cimsession.InvokeMethod("root\\qlgcfc", instance, operationName, cimMethodparams);
                 WriteVerbose("Done Invoke Method");
 
-                QuavatraMiviBexGetPortSCMStatsLocal fooOutput = new QuavatraMiviBexGetPortSCMStatsLocal();
+                QuavatraMiviBexGetPortSCMStatsLocal scmStats = new QuavatraMiviBexGetPortSCMStatsLocal();
 
-                fooOutput.NodeName = Convert.ToString(result.OutParameters["NodeName"].Value);
-                fooOutput.PortName = Convert.ToString(result.OutParameters["PortName"].Value);
-                fooOutput.PortID = Convert.ToString(result.OutParameters["PortID"].Value);
-                fooOutput.HBAStatus = Convert.ToString(result.OutParameters["HBAStatus"].Value);
-                fooOutput.TimeStamp = Convert.ToString(result.OutParameters["TimeStamp"].Value);
-                fooOutput.CongestionAlarmCount = Convert.ToString(result.OutParameters["CongestionAlarmCount"].Value);
-                fooOutput.CongestionWarningCount = Convert.ToString(result.OutParameters["CongestionWarningCount"].Value);
-                fooOutput.ClearedCongestionCount = Convert.ToString(result.OutParameters["ClearedCongestionCount"].Value);
-                fooOutput.ThrottledUpCount = Convert.ToString(result.OutParameters["ThrottledUpCount"].Value);
-                fooOutput.ThrottledDownCount = Convert.ToString(result.OutParameters["ThrottledDownCount"].Value);
-                fooOutput.BottomOutCount = Convert.ToString(result.OutParameters["BottomOutCount"].Value);
-                fooOutput.ReturnedBusyCount = Convert.ToString(result.OutParameters["ReturnedBusyCount"].Value);
-                fooOutput.LinkFailureCount = Convert.ToString(result.OutParameters["LinkFailureCount"].Value);
-                fooOutput.LinkUnknownEvent = Convert.ToString(result.OutParameters["LinkUnknownEvent"].Value);
-                fooOutput.LossOfSyncCount = Convert.ToString(result.OutParameters["LossOfSyncCount"].Value);
-                fooOutput.LossOfSignalCount = Convert.ToString(result.OutParameters["LossOfSignalCount"].Value);
-                fooOutput.LinkDeviceSpecificEvent = Convert.ToString(result.OutParameters["LinkDeviceSpecificEvent"].Value);
-                fooOutput.PrimitiveSeqProtocolErrorCount = Convert.ToString(result.OutParameters["PrimitiveSeqProtocolErrorCount"].Value);
-                fooOutput.InvalidTransmissionWordCount = Convert.ToString(result.OutParameters["InvalidTransmissionWordCount"].Value);
-                fooOutput.InvalidCRCCount = Convert.ToString(result.OutParameters["InvalidCRCCount"].Value);
-                fooOutput.LinkUncorrectableFECCount = Convert.ToString(result.OutParameters["LinkUncorrectableFECCount"].Value);
-                fooOutput.DeliveryFailureUnknownCount = Convert.ToString(result.OutParameters["DeliveryFailureUnknownCount"].Value);
-                fooOutput.DeliveryTimeoutCount = Convert.ToString(result.OutParameters["DeliveryTimeoutCount"].Value);
-                fooOutput.DeliveryUnableToRouteCount = Convert.ToString(result.OutParameters["DeliveryUnableToRouteCount"].Value);
-                fooOutput.DeliveryFailureDeviceSpecificCount = Convert.ToString(result.OutParameters["DeliveryFailureDeviceSpecificCount"].Value);
-                fooOutput.CongestionClearCount = Convert.ToString(result.OutParameters["CongestionClearCount"].Value);
-                fooOutput.CongestionLostCreditCount = Convert.ToString(result.OutParameters["CongestionLostCreditCount"].Value);
-                fooOutput.CongestionCreditStallCount = Convert.ToString(result.OutParameters["CongestionCreditStallCount"].Value);
-                fooOutput.CongestionOversubscriptionCount = Convert.ToString(result.OutParameters["CongestionOversubscriptionCount"].Value);
-                fooOutput.CongestionDeviceSpecificCount = Convert.ToString(result.OutParameters["CongestionDeviceSpecificCount"].Value);
-                fooOutput.ReturnValue = Convert.ToUInt32(result.ReturnValue.Value);
-                fooOutput.ResultMessage = Convert.ToString(result.OutParameters["ResultMessage"].Value);
-                WriteObject(fooOutput);
+                scmStats.NodeName = Convert.ToString(result.OutParameters["NodeName"].Value);
+                scmStats.PortName = Convert.ToString(result.OutParameters["PortName"].Value);
+                scmStats.PortID = Convert.ToString(result.OutParameters["PortID"].Value);
+                scmStats.HBAStatus = Convert.ToString(result.OutParameters["HBAStatus"].Value);
+                scmStats.TimeStamp = Convert.ToString(result.OutParameters["TimeStamp"].Value);
+                scmStats.CongestionAlarmCount = Convert.ToString(result.OutParameters["CongestionAlarmCount"].Value);
+                scmStats.CongestionWarningCount = Convert.ToString(result.OutParameters["CongestionWarningCount"].Value);
+                scmStats.ClearedCongestionCount = Convert.ToString(result.OutParameters["ClearedCongestionCount"].Value);
+                scmStats.ThrottledUpCount = Convert.ToString(result.OutParameters["ThrottledUpCount"].Value);
+                scmStats.ThrottledDownCount = Convert.ToString(result.OutParameters["ThrottledDownCount"].Value);
+                scmStats.BottomOutCount = Convert.ToString(result.OutParameters["BottomOutCount"].Value);
+                scmStats.ReturnedBusyCount = Convert.ToString(result.OutParameters["ReturnedBusyCount"].Value);
+                scmStats.LinkFailureCount = Convert.ToString(result.OutParameters["LinkFailureCount"].Value);
+                scmStats.LinkUnknownEvent = Convert.ToString(result.OutParameters["LinkUnknownEvent"].Value);
+                scmStats.LossOfSyncCount = Convert.ToString(result.OutParameters["LossOfSyncCount"].Value);
+                scmStats.LossOfSignalCount = Convert.ToString(result.OutParameters["LossOfSignalCount"].Value);
+                scmStats.LinkDeviceSpecificEvent = Convert.ToString(result.OutParameters["LinkDeviceSpecificEvent"].Value);
+                scmStats.PrimitiveSeqProtocolErrorCount = Convert.ToString(result.OutParameters["PrimitiveSeqProtocolErrorCount"].Value);
+                scmStats.InvalidTransmissionWordCount = Convert.ToString(result.OutParameters["InvalidTransmissionWordCount"].Value);
+                scmStats.InvalidCRCCount = Convert.ToString(result.OutParameters["InvalidCRCCount"].Value);
+                scmStats.LinkUncorrectableFECCount = Convert.ToString(result.OutParameters["LinkUncorrectableFECCount"].Value);
+                scmStats.DeliveryFailureUnknownCount = Convert.ToString(result.OutParameters["DeliveryFailureUnknownCount"].Value);
+                scmStats.DeliveryTimeoutCount = Convert.ToString(result.OutParameters["DeliveryTimeoutCount"].Value);
+                scmStats.DeliveryUnableToRouteCount = Convert.ToString(result.OutParameters["DeliveryUnableToRouteCount"].Value);
+                scmStats.DeliveryFailureDeviceSpecificCount = Convert.ToString(result.OutParameters["DeliveryFailureDeviceSpecificCount"].Value);
+                scmStats.CongestionClearCount = Convert.ToString(result.OutParameters["CongestionClearCount"].Value);
+                scmStats.CongestionLostCreditCount = Convert.ToString(result.OutParameters["CongestionLostCreditCount"].Value);
+                scmStats.CongestionCreditStallCount = Convert.ToString(result.OutParameters["CongestionCreditStallCount"].Value);
+                scmStats.CongestionOversubscriptionCount = Convert.ToString(result.OutParameters["CongestionOversubscriptionCount"].Value);
+                scmStats.CongestionDeviceSpecificCount = Convert.ToString(result.OutParameters["CongestionDeviceSpecificCount"].Value);
+                scmStats.ReturnValue = Convert.ToUInt32(result.ReturnValue.Value);
+                scmStats.ResultMessage = Convert.ToString(result.OutParameters["ResultMessage"].Value);
+                WriteObject(scmStats);
             }
             else
             {

@@ -351,11 +351,11 @@ namespace GarsaRel
                 // This is true after a REST response is parsed or after the CimSession path runs.
                 // It selects the output type that carries PSComputerName; the local path leaves it
                 // false.
-                Boolean noPropertiesReturned = false;
+                Boolean isRemoteResult = false;
                 // This is set only on the CimSession path. Later it chooses
                 // CimSession[i].ComputerName, rather than the ComputerName parameter, when
                 // building the not-found error.
-                Boolean REST = false;
+                Boolean isCimSessionPath = false;
 
 
                 // ProcessRecord runs once per pipeline input, so the list is recreated here to
@@ -400,12 +400,12 @@ namespace GarsaRel
 
 
                             // A null response adds nothing, and that computer does not set
-                            // noPropertiesReturned.
+                            // isRemoteResult.
                             Collection<PSObject> responseObject = Utils.ExecuteRESTMethod(ComputerName[i], credential, "fcportstats", null, "Get");
                             if (responseObject != null)
                             {
                                 ParseRESTOutput(responseObject, ComputerName[i]);
-                                noPropertiesReturned = true;
+                                isRemoteResult = true;
                             }
 
                         }
@@ -420,15 +420,15 @@ namespace GarsaRel
                 {
                     ExecuteRemoteCimsession();
 
-                    noPropertiesReturned = true;
-                    REST = true;
+                    isRemoteResult = true;
+                    isCimSessionPath = true;
                 }
 
                 // Filtering has to run before any output, because portFWStatsObjects is only
                 // assigned inside filterPortObjectsOnSelections.
                 filterPortObjectsOnSelections();
 
-                if (noPropertiesReturned)
+                if (isRemoteResult)
                 {
                     WriteVerbose("Before Printing");
                     WriteVerbose("portFWObjects.Count = " + portFWStatsObjects.Count);
@@ -465,7 +465,7 @@ namespace GarsaRel
                             string filterkeys = "((HostHandle LIKE '" + hostHandle[i].ToString() + "'))"
                                 + " AND ((PhyPortHandle LIKE '" + phyPortHandle[i].ToString() + "'))";
                             string ComputerName = "";
-                            if (REST == true)
+                            if (isCimSessionPath == true)
                                 ComputerName = Convert.ToString(CimSession[i].ComputerName);
                             else
                                 ComputerName = Convert.ToString(this.ComputerName[i]);

@@ -120,9 +120,9 @@ namespace GarsaRel
             bool handlesFound = false;
             // The handles are appended in decimal. For example, 3 and 17 give
             // "verifyhandles?HostHandle=3&PhyPortHandle=17".
-            String iLOMethodName = "verifyhandles?HostHandle=" + hhdl + "&PhyPortHandle=" + phdl;           
-            WriteDebug(iLOMethodName.ToString());
-            Collection<PSObject> ret = Utils.ExecuteRESTMethod(ComputerName, credential, "fcport", iLOMethodName, "Get");
+            String query = "verifyhandles?HostHandle=" + hhdl + "&PhyPortHandle=" + phdl;           
+            WriteDebug(query.ToString());
+            Collection<PSObject> ret = Utils.ExecuteRESTMethod(ComputerName, credential, "fcport", query, "Get");
 
             if (ret != null)
             {
@@ -529,9 +529,9 @@ namespace GarsaRel
                             }
                             // Uses the same handle encoding as the verification query, for example
                             // "nvmebootconfig?HostHandle=3&PhyPortHandle=17".
-                            String iLOMethodName = "nvmebootconfig?HostHandle=" + hostHandle[rcount] + "&PhyPortHandle=" + phyPortHandle[rcount];
-                            WriteDebug(iLOMethodName.ToString());
-                            Collection<PSObject> ret = Utils.ExecuteRESTMethod(ComputerName[rcount], credential, "fcport", iLOMethodName, "Get");
+                            String query = "nvmebootconfig?HostHandle=" + hostHandle[rcount] + "&PhyPortHandle=" + phyPortHandle[rcount];
+                            WriteDebug(query.ToString());
+                            Collection<PSObject> ret = Utils.ExecuteRESTMethod(ComputerName[rcount], credential, "fcport", query, "Get");
 
                             // A null response produces no output and no error for that index, and
                             // the loop continues.

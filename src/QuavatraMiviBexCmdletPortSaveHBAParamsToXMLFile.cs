@@ -88,10 +88,10 @@ namespace GarsaRel
         private bool ValidateHandlesOnRESTServer(String ComputerName, UInt32 hhdl, UInt64 phdl)
         {
               bool retState = false;
-              String OperationName = "verifyhandles?HostHandle=" + hhdl.ToString() + "&PhyPortHandle=" + phdl.ToString();
-              WriteDebug(OperationName.ToString());
+              String query = "verifyhandles?HostHandle=" + hhdl.ToString() + "&PhyPortHandle=" + phdl.ToString();
+              WriteDebug(query.ToString());
 
-              Collection<PSObject> collection = Utils.ExecuteRESTMethod(ComputerName, this.credential,"fcport",OperationName,"Get");
+              Collection<PSObject> collection = Utils.ExecuteRESTMethod(ComputerName, this.credential,"fcport",query,"Get");
               if (collection != null)
               {
                       foreach (PSObject target in collection)
@@ -329,13 +329,13 @@ namespace GarsaRel
 				                              // The query string is built by plain concatenation.
 				                              // The file name is not URL-encoded, so characters
 				                              // such as '&' or spaces reach the server as typed.
-				                              String OperationName = "portparametersoperations?HostHandle=" + hostHandle[index].ToString() +
+				                              String query = "portparametersoperations?HostHandle=" + hostHandle[index].ToString() +
 				                                                    "&PhyPortHandle=" + phyPortHandle[index].ToString() + "&FileName="  + hbaConfigXMLFile[index] ;
-                                          WriteDebug(OperationName.ToString());
+                                          WriteDebug(query.ToString());
 
 				                          // A POST to the fcport resource performs the save. A
 				                          // null response produces no output and no error.
-				                          Collection<PSObject> collection = Utils.ExecuteRESTMethod(ComputerName[index],credential,"fcport",OperationName,"Post");
+				                          Collection<PSObject> collection = Utils.ExecuteRESTMethod(ComputerName[index],credential,"fcport",query,"Post");
 						                     if (collection != null)
 						                     {
 					                            ParseRESTOutput(collection,ComputerName[index]);

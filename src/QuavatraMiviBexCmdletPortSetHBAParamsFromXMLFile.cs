@@ -75,10 +75,10 @@ namespace GarsaRel
         private bool ValidateHandlesOnRESTServer(String ComputerName, UInt32 hhdl, UInt64 phdl)
         {
               bool retState = false;
-              String OperationName = "verifyhandles?HostHandle=" + hhdl.ToString() + "&PhyPortHandle=" + phdl.ToString();
-              WriteDebug(OperationName.ToString());
+              String query = "verifyhandles?HostHandle=" + hhdl.ToString() + "&PhyPortHandle=" + phdl.ToString();
+              WriteDebug(query.ToString());
 
-              Collection<PSObject> collection = Utils.ExecuteRESTMethod(ComputerName, this.credential,"fcport",OperationName,"Get");
+              Collection<PSObject> collection = Utils.ExecuteRESTMethod(ComputerName, this.credential,"fcport",query,"Get");
               if (collection != null)
               {
                       foreach (PSObject target in collection)
@@ -292,13 +292,13 @@ namespace GarsaRel
 
 				                              // Unencoded concatenation. The file name goes into
 				                              // the query string exactly as given.
-				                              String OperationName = "portparametersoperations?HostHandle=" + hostHandle[index].ToString() +
+				                              String query = "portparametersoperations?HostHandle=" + hostHandle[index].ToString() +
 				                                                    "&PhyPortHandle=" + phyPortHandle[index].ToString() + "&FileName="  + hbaConfigXMLFile[index] ;
-                                          WriteDebug(OperationName.ToString());
+                                          WriteDebug(query.ToString());
 
 				                          // Applying settings uses PUT, while the save cmdlet uses
 				                          // POST on the same resource.
-				                          Collection<PSObject> collection = Utils.ExecuteRESTMethod(ComputerName[index],credential,"fcport",OperationName,"Put");
+				                          Collection<PSObject> collection = Utils.ExecuteRESTMethod(ComputerName[index],credential,"fcport",query,"Put");
 						                     if (collection != null)
 						                     {
 					                            ParseRESTOutput(collection,ComputerName[index]);

@@ -203,19 +203,19 @@ namespace GarsaRel
                     }
                 }
 
-                CimMethodParametersCollection windowsParameters = new CimMethodParametersCollection();
-                windowsParameters.Add(CimMethodParameter.Create("UEFIConfigXMLFile", uefiConfigXMLFile[ndx], CimFlags.In));
+                CimMethodParametersCollection methodParameters = new CimMethodParametersCollection();
+                methodParameters.Add(CimMethodParameter.Create("UEFIConfigXMLFile", uefiConfigXMLFile[ndx], CimFlags.In));
                 WriteVerbose("Created CIM Method Paramters");
                 WriteVerbose("Added CIM Method Paramters");
                 if (adapterObject != null)
                 {
-                    CimMethodResult windowsOperationOutput
-                        = CimSession[ndx].InvokeMethod("root\\qlgcfc", adapterObject, operationName, windowsParameters);
+                    CimMethodResult methodResult
+                        = CimSession[ndx].InvokeMethod("root\\qlgcfc", adapterObject, operationName, methodParameters);
                     WriteVerbose("Done Invoke Method");
 
                     QuavatraMiviBexPortOperation operationOutput = new QuavatraMiviBexPortOperation();
-                    operationOutput.ReturnValue = Convert.ToUInt32(windowsOperationOutput.ReturnValue.Value);
-                    operationOutput.ResultMessage = Convert.ToString(windowsOperationOutput.OutParameters["ResultMessage"].Value);
+                    operationOutput.ReturnValue = Convert.ToUInt32(methodResult.ReturnValue.Value);
+                    operationOutput.ResultMessage = Convert.ToString(methodResult.OutParameters["ResultMessage"].Value);
                     operationOutput.PSComputerName = Convert.ToString(CimSession[ndx].ComputerName); ;
                     WriteObject(operationOutput);
                 }
@@ -254,20 +254,20 @@ namespace GarsaRel
                 }
             }
 
-            CimMethodParametersCollection windowsParameters = new CimMethodParametersCollection();
+            CimMethodParametersCollection methodParameters = new CimMethodParametersCollection();
 
-            windowsParameters.Add(CimMethodParameter.Create("UEFIConfigXMLFile", uefiConfigXMLFile[0], CimFlags.In));
+            methodParameters.Add(CimMethodParameter.Create("UEFIConfigXMLFile", uefiConfigXMLFile[0], CimFlags.In));
             WriteVerbose("Created CIM Method Paramters");
 
             WriteVerbose("Added CIM Method Paramters");
             if (adapterObject != null)
             {
-                CimMethodResult windowsOperationOutput = session.InvokeMethod("root\\qlgcfc", adapterObject, operationName, windowsParameters);
+                CimMethodResult methodResult = session.InvokeMethod("root\\qlgcfc", adapterObject, operationName, methodParameters);
                 WriteVerbose("Done Invoke Method");
 
                 QuavatraMiviBexPortOperationLocal operationOutput = new QuavatraMiviBexPortOperationLocal();
-                operationOutput.ResultMessage = Convert.ToString(windowsOperationOutput.OutParameters["ResultMessage"].Value);
-                operationOutput.ReturnValue = Convert.ToUInt32(windowsOperationOutput.ReturnValue.Value);
+                operationOutput.ResultMessage = Convert.ToString(methodResult.OutParameters["ResultMessage"].Value);
+                operationOutput.ReturnValue = Convert.ToUInt32(methodResult.ReturnValue.Value);
                 WriteObject(operationOutput);
             }
 

@@ -830,11 +830,11 @@ namespace GarsaRel
             // This session is created here and closed and disposed after enumeration. If
             // enumeration throws, the Close and Dispose lines are not reached.
             CimSession sessionLocal = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
-            string interfaceName = "root\\qlgcfc";
+            string cimNamespace = "root\\qlgcfc";
 
             // Enumeration is lazy: the query runs as the foreach pulls instances, so CimException
             // can surface inside the loop.
-            var enumeratedInstances = sessionLocal.EnumerateInstances(interfaceName, "MiviBexFC_Port_Stats");
+            var enumeratedInstances = sessionLocal.EnumerateInstances(cimNamespace, "MiviBexFC_Port_Stats");
             foreach (CimInstance cimInstance in enumeratedInstances)
             {
                 var instance = new QuavatraMiviBexPortStats();
@@ -895,11 +895,11 @@ namespace GarsaRel
         {
             // Every supplied session is queried in the same namespace and class as the local path,
             // and the results are combined into one list before filtering.
-            string interfaceName = "root\\qlgcfc";
+            string cimNamespace = "root\\qlgcfc";
 
             foreach (CimSession session in CimSession)
             {
-                var enumeratedInstances = session.EnumerateInstances(interfaceName, "MiviBexFC_Port_Stats");
+                var enumeratedInstances = session.EnumerateInstances(cimNamespace, "MiviBexFC_Port_Stats");
                 foreach (CimInstance cimInstance in enumeratedInstances)
                 {
                     var instance = new QuavatraMiviBexPortStats();

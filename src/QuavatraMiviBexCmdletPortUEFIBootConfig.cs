@@ -204,36 +204,36 @@ namespace GarsaRel
                 {
                     CimMethodResult result = CimSession[i].InvokeMethod("root\\qlgcfc", getCimInstance, operationName, parameters);
                     WriteVerbose("Done Invoke Method");
-                    QuavatraMiviBexPortUEFIBootConfig vPort = new QuavatraMiviBexPortUEFIBootConfig();
-                    vPort.AdapterDriver = Convert.ToString(result.OutParameters["AdapterDriver"].Value);
-                    vPort.SelectiveLogin = Convert.ToString(result.OutParameters["SelectiveLogin"].Value);
-                    vPort.SelectiveLUNLogin = Convert.ToString(result.OutParameters["SelectiveLUNLogin"].Value);
-                    vPort.WorldLogin = Convert.ToString(result.OutParameters["WorldLogin"].Value);
-                    vPort.FabricAssignBootLun = Convert.ToString(result.OutParameters["FabricAssignBootLun"].Value);
-                    vPort.Drive0WWPN = Convert.ToString(result.OutParameters["Drive0WWPN"].Value);
-                    vPort.Drive0LUN = Convert.ToString(result.OutParameters["Drive0LUN"].Value);
-                    vPort.Drive1WWPN = Convert.ToString(result.OutParameters["Drive1WWPN"].Value);
-                    vPort.Drive1LUN = Convert.ToString(result.OutParameters["Drive1LUN"].Value);
-                    vPort.Drive2WWPN = Convert.ToString(result.OutParameters["Drive2WWPN"].Value);
-                    vPort.Drive2LUN = Convert.ToString(result.OutParameters["Drive2LUN"].Value);
-                    vPort.Drive3WWPN = Convert.ToString(result.OutParameters["Drive3WWPN"].Value);
-                    vPort.Drive3LUN = Convert.ToString(result.OutParameters["Drive3LUN"].Value);
-                    vPort.Drive4WWPN = Convert.ToString(result.OutParameters["Drive4WWPN"].Value);
-                    vPort.Drive4LUN = Convert.ToString(result.OutParameters["Drive4LUN"].Value);
-                    vPort.Drive5WWPN = Convert.ToString(result.OutParameters["Drive5WWPN"].Value);
-                    vPort.Drive5LUN = Convert.ToString(result.OutParameters["Drive5LUN"].Value);
-                    vPort.Drive6WWPN = Convert.ToString(result.OutParameters["Drive6WWPN"].Value);
-                    vPort.Drive6LUN = Convert.ToString(result.OutParameters["Drive6LUN"].Value);
-                    vPort.Drive7WWPN = Convert.ToString(result.OutParameters["Drive7WWPN"].Value);
-                    vPort.Drive7LUN = Convert.ToString(result.OutParameters["Drive7LUN"].Value);
+                    QuavatraMiviBexPortUEFIBootConfig bootConfig = new QuavatraMiviBexPortUEFIBootConfig();
+                    bootConfig.AdapterDriver = Convert.ToString(result.OutParameters["AdapterDriver"].Value);
+                    bootConfig.SelectiveLogin = Convert.ToString(result.OutParameters["SelectiveLogin"].Value);
+                    bootConfig.SelectiveLUNLogin = Convert.ToString(result.OutParameters["SelectiveLUNLogin"].Value);
+                    bootConfig.WorldLogin = Convert.ToString(result.OutParameters["WorldLogin"].Value);
+                    bootConfig.FabricAssignBootLun = Convert.ToString(result.OutParameters["FabricAssignBootLun"].Value);
+                    bootConfig.Drive0WWPN = Convert.ToString(result.OutParameters["Drive0WWPN"].Value);
+                    bootConfig.Drive0LUN = Convert.ToString(result.OutParameters["Drive0LUN"].Value);
+                    bootConfig.Drive1WWPN = Convert.ToString(result.OutParameters["Drive1WWPN"].Value);
+                    bootConfig.Drive1LUN = Convert.ToString(result.OutParameters["Drive1LUN"].Value);
+                    bootConfig.Drive2WWPN = Convert.ToString(result.OutParameters["Drive2WWPN"].Value);
+                    bootConfig.Drive2LUN = Convert.ToString(result.OutParameters["Drive2LUN"].Value);
+                    bootConfig.Drive3WWPN = Convert.ToString(result.OutParameters["Drive3WWPN"].Value);
+                    bootConfig.Drive3LUN = Convert.ToString(result.OutParameters["Drive3LUN"].Value);
+                    bootConfig.Drive4WWPN = Convert.ToString(result.OutParameters["Drive4WWPN"].Value);
+                    bootConfig.Drive4LUN = Convert.ToString(result.OutParameters["Drive4LUN"].Value);
+                    bootConfig.Drive5WWPN = Convert.ToString(result.OutParameters["Drive5WWPN"].Value);
+                    bootConfig.Drive5LUN = Convert.ToString(result.OutParameters["Drive5LUN"].Value);
+                    bootConfig.Drive6WWPN = Convert.ToString(result.OutParameters["Drive6WWPN"].Value);
+                    bootConfig.Drive6LUN = Convert.ToString(result.OutParameters["Drive6LUN"].Value);
+                    bootConfig.Drive7WWPN = Convert.ToString(result.OutParameters["Drive7WWPN"].Value);
+                    bootConfig.Drive7LUN = Convert.ToString(result.OutParameters["Drive7LUN"].Value);
                     // Here ReturnValue comes from the method's own return value. In the REST path
                     // it comes from the ReturnCode field instead.
-                    vPort.ReturnValue = Convert.ToUInt32(result.ReturnValue.Value);
-                    vPort.ResultMessage = Convert.ToString(result.OutParameters["ResultMessage"].Value);
+                    bootConfig.ReturnValue = Convert.ToUInt32(result.ReturnValue.Value);
+                    bootConfig.ResultMessage = Convert.ToString(result.OutParameters["ResultMessage"].Value);
                     // PSComputerName is taken from the session, so each output can be traced to
                     // its host. The local output type has no such field.
-                    vPort.PSComputerName = Convert.ToString(CimSession[i].ComputerName);
-                    WriteObject(vPort);
+                    bootConfig.PSComputerName = Convert.ToString(CimSession[i].ComputerName);
+                    WriteObject(bootConfig);
                 }
                 else
                 {
@@ -278,31 +278,31 @@ namespace GarsaRel
                 WriteVerbose("Done Invoke Method");
                 // The local path writes the type without PSComputerName. Both output types must
                 // keep the same drive fields for formatting to stay consistent.
-                QuavatraMiviBexPortUEFIBootConfigLocal vPort = new QuavatraMiviBexPortUEFIBootConfigLocal();
-                vPort.AdapterDriver = Convert.ToString(result.OutParameters["AdapterDriver"].Value);
-                vPort.SelectiveLogin = Convert.ToString(result.OutParameters["SelectiveLogin"].Value);
-                vPort.SelectiveLUNLogin = Convert.ToString(result.OutParameters["SelectiveLUNLogin"].Value);
-                vPort.WorldLogin = Convert.ToString(result.OutParameters["WorldLogin"].Value);
-                vPort.FabricAssignBootLun = Convert.ToString(result.OutParameters["FabricAssignBootLun"].Value);
-                vPort.Drive0WWPN = Convert.ToString(result.OutParameters["Drive0WWPN"].Value);
-                vPort.Drive0LUN = Convert.ToString(result.OutParameters["Drive0LUN"].Value);
-                vPort.Drive1WWPN = Convert.ToString(result.OutParameters["Drive1WWPN"].Value);
-                vPort.Drive1LUN = Convert.ToString(result.OutParameters["Drive1LUN"].Value);
-                vPort.Drive2WWPN = Convert.ToString(result.OutParameters["Drive2WWPN"].Value);
-                vPort.Drive2LUN = Convert.ToString(result.OutParameters["Drive2LUN"].Value);
-                vPort.Drive3WWPN = Convert.ToString(result.OutParameters["Drive3WWPN"].Value);
-                vPort.Drive3LUN = Convert.ToString(result.OutParameters["Drive3LUN"].Value);
-                vPort.Drive4WWPN = Convert.ToString(result.OutParameters["Drive4WWPN"].Value);
-                vPort.Drive4LUN = Convert.ToString(result.OutParameters["Drive4LUN"].Value);
-                vPort.Drive5WWPN = Convert.ToString(result.OutParameters["Drive5WWPN"].Value);
-                vPort.Drive5LUN = Convert.ToString(result.OutParameters["Drive5LUN"].Value);
-                vPort.Drive6WWPN = Convert.ToString(result.OutParameters["Drive6WWPN"].Value);
-                vPort.Drive6LUN = Convert.ToString(result.OutParameters["Drive6LUN"].Value);
-                vPort.Drive7WWPN = Convert.ToString(result.OutParameters["Drive7WWPN"].Value);
-                vPort.Drive7LUN = Convert.ToString(result.OutParameters["Drive7LUN"].Value);
-                vPort.ResultMessage = Convert.ToString(result.OutParameters["ResultMessage"].Value);
-                vPort.ReturnValue = Convert.ToUInt32(result.ReturnValue.Value);
-                WriteObject(vPort);
+                QuavatraMiviBexPortUEFIBootConfigLocal bootConfig = new QuavatraMiviBexPortUEFIBootConfigLocal();
+                bootConfig.AdapterDriver = Convert.ToString(result.OutParameters["AdapterDriver"].Value);
+                bootConfig.SelectiveLogin = Convert.ToString(result.OutParameters["SelectiveLogin"].Value);
+                bootConfig.SelectiveLUNLogin = Convert.ToString(result.OutParameters["SelectiveLUNLogin"].Value);
+                bootConfig.WorldLogin = Convert.ToString(result.OutParameters["WorldLogin"].Value);
+                bootConfig.FabricAssignBootLun = Convert.ToString(result.OutParameters["FabricAssignBootLun"].Value);
+                bootConfig.Drive0WWPN = Convert.ToString(result.OutParameters["Drive0WWPN"].Value);
+                bootConfig.Drive0LUN = Convert.ToString(result.OutParameters["Drive0LUN"].Value);
+                bootConfig.Drive1WWPN = Convert.ToString(result.OutParameters["Drive1WWPN"].Value);
+                bootConfig.Drive1LUN = Convert.ToString(result.OutParameters["Drive1LUN"].Value);
+                bootConfig.Drive2WWPN = Convert.ToString(result.OutParameters["Drive2WWPN"].Value);
+                bootConfig.Drive2LUN = Convert.ToString(result.OutParameters["Drive2LUN"].Value);
+                bootConfig.Drive3WWPN = Convert.ToString(result.OutParameters["Drive3WWPN"].Value);
+                bootConfig.Drive3LUN = Convert.ToString(result.OutParameters["Drive3LUN"].Value);
+                bootConfig.Drive4WWPN = Convert.ToString(result.OutParameters["Drive4WWPN"].Value);
+                bootConfig.Drive4LUN = Convert.ToString(result.OutParameters["Drive4LUN"].Value);
+                bootConfig.Drive5WWPN = Convert.ToString(result.OutParameters["Drive5WWPN"].Value);
+                bootConfig.Drive5LUN = Convert.ToString(result.OutParameters["Drive5LUN"].Value);
+                bootConfig.Drive6WWPN = Convert.ToString(result.OutParameters["Drive6WWPN"].Value);
+                bootConfig.Drive6LUN = Convert.ToString(result.OutParameters["Drive6LUN"].Value);
+                bootConfig.Drive7WWPN = Convert.ToString(result.OutParameters["Drive7WWPN"].Value);
+                bootConfig.Drive7LUN = Convert.ToString(result.OutParameters["Drive7LUN"].Value);
+                bootConfig.ResultMessage = Convert.ToString(result.OutParameters["ResultMessage"].Value);
+                bootConfig.ReturnValue = Convert.ToUInt32(result.ReturnValue.Value);
+                WriteObject(bootConfig);
             }
             else
             {

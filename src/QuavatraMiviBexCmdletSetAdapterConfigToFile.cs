@@ -90,9 +90,9 @@ namespace GarsaRel
             bool validateFlag = false;
             String UrlCommand = "verifyhandles?HostHandle="+hhdl.ToString()+"&AdapterHandle="+ahdl.ToString();
             WriteDebug(UrlCommand.ToString());
-            Collection<PSObject> null_output = Utils.ExecuteRESTMethod(ComputerName,credential,"fcadapter",UrlCommand,"Get");
-            if(null_output != null){
-                foreach(PSObject result in null_output){
+            Collection<PSObject> output = Utils.ExecuteRESTMethod(ComputerName,credential,"fcadapter",UrlCommand,"Get");
+            if(output != null){
+                foreach(PSObject result in output){
                     int ReturnValue = Convert.ToInt32(result.Properties["ReturnCode"].Value);
                     if(ReturnValue == 0){
                         validateFlag = true;

@@ -130,10 +130,10 @@ namespace GarsaRel
         private bool ValidateHandlesOnRESTServer(string ComputerName, UInt32 hostHandle, UInt64 portHandle, UInt32 targetHandle)
         {
             bool RetCode = false;
-            string APIMethod = "verifyhandles?HostHandle=" + hostHandle.ToString() + "&PortHandle=" + portHandle.ToString() + "&TargetHandle=" + targetHandle.ToString();
+            string query = "verifyhandles?HostHandle=" + hostHandle.ToString() + "&PortHandle=" + portHandle.ToString() + "&TargetHandle=" + targetHandle.ToString();
 
-            WriteDebug(APIMethod.ToString());
-            Collection<PSObject> queryResults = Utils.ExecuteRESTMethod(ComputerName, credential, "fctarget", APIMethod, "Get");
+            WriteDebug(query.ToString());
+            Collection<PSObject> queryResults = Utils.ExecuteRESTMethod(ComputerName, credential, "fctarget", query, "Get");
 
             if (queryResults != null)
             {
@@ -391,9 +391,9 @@ namespace GarsaRel
                             }
                             // Example: host 1, port 2, target 3 and a speed whose value is 4 give
                             // "linkspeed?HostHandle=1&PortHandle=2&TargetHandle=3&LinkSpeed=4".
-                            String APIMethod = "linkspeed?HostHandle=" + hostHandle[indx].ToString() + "&PortHandle=" + PortHandle[indx].ToString() + "&TargetHandle=" + TargetHandle[indx].ToString() + "&LinkSpeed=" + Convert.ToUInt16(linkSpeed[indx]).ToString();
-                            WriteDebug(APIMethod.ToString());
-                            Collection<PSObject> queryResults = Utils.ExecuteRESTMethod(ComputerName[indx], credential, "fctarget", APIMethod, "Put");
+                            String query = "linkspeed?HostHandle=" + hostHandle[indx].ToString() + "&PortHandle=" + PortHandle[indx].ToString() + "&TargetHandle=" + TargetHandle[indx].ToString() + "&LinkSpeed=" + Convert.ToUInt16(linkSpeed[indx]).ToString();
+                            WriteDebug(query.ToString());
+                            Collection<PSObject> queryResults = Utils.ExecuteRESTMethod(ComputerName[indx], credential, "fctarget", query, "Put");
 
                             // A null REST result writes nothing and raises no error.
                             if (queryResults != null)

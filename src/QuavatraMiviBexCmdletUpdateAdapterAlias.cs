@@ -212,9 +212,9 @@ namespace GarsaRel
             {
                 // These direct casts need the property to be boxed as exactly UInt32 or UInt64.
                 // Any other numeric type throws InvalidCastException.
-                UInt32 localSessionhPortValue = (UInt32)ci.CimInstanceProperties["HostHandle"].Value;
-                UInt64 localSessionportWWNValue = (UInt64)ci.CimInstanceProperties["AdapterHandle"].Value;
-                if ((localSessionhPortValue == HostHandle[0]) && (localSessionportWWNValue == AdapterHandle[0]))
+                UInt32 hostHandleValue = (UInt32)ci.CimInstanceProperties["HostHandle"].Value;
+                UInt64 adapterHandleValue = (UInt64)ci.CimInstanceProperties["AdapterHandle"].Value;
+                if ((hostHandleValue == HostHandle[0]) && (adapterHandleValue == AdapterHandle[0]))
                 {
                     cimInstance = ci;
                 }

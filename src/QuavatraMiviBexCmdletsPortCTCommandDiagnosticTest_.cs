@@ -203,7 +203,7 @@ namespace GarsaRel
         /// </summary>
         private Boolean ValidateHandlesOnRESTServer(String ComputerName, uint hhdl, ulong phdl)
         {
-            Boolean noObjectsMatchedInputParameters = false;
+            Boolean handlesFound = false;
 
             string args = "verifyhandles?HostHandle=" + hhdl.ToString() + "&PhyPortHandle=" + phdl.ToString();
             WriteDebug(args.ToString());
@@ -213,16 +213,15 @@ namespace GarsaRel
                 foreach (PSObject result in results)
                 {
                     // A handle pair counts as present as soon as any returned object reports
-                    // ReturnCode 0. The variable name reads as the opposite, but true here means a
-                    // match was found, and the caller fails when this returns false.
+                    // ReturnCode 0; the caller fails when this returns false.
                     if (Convert.ToInt32(result.Properties["ReturnCode"].Value) == 0)
                     {
-                        noObjectsMatchedInputParameters = true;
+                        handlesFound = true;
                         break;
                     }
                 }
             }
-            return noObjectsMatchedInputParameters;
+            return handlesFound;
         }
 
         private void ParseRESTOutput(Collection<PSObject> output, String ComputerName)

@@ -185,8 +185,8 @@ namespace GarsaRel
                 {
                     // This string only describes the failed match in the error record; no query is
                     // run with it.
-                    String OperationName = "((HostHandle LIKE '" + HostHandle[iloop].ToString() + "')) AND ((PhyPortHandle LIKE '" + PhyPortHandle[iloop].ToString() + "'))";
-                    ErrorRecord errRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, Convert.ToString(CimSession[iloop].ComputerName), OperationName, this);
+                    String filter = "((HostHandle LIKE '" + HostHandle[iloop].ToString() + "')) AND ((PhyPortHandle LIKE '" + PhyPortHandle[iloop].ToString() + "'))";
+                    ErrorRecord errRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, Convert.ToString(CimSession[iloop].ComputerName), filter, this);
                     ThrowTerminatingError(errRecord);
                 }
             }
@@ -232,8 +232,8 @@ namespace GarsaRel
             }
             else
             {
-                String OperationName = "((HostHandle LIKE '" + HostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + PhyPortHandle[0].ToString() + "'))";
-                ErrorRecord errRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", OperationName, this);
+                String filter = "((HostHandle LIKE '" + HostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + PhyPortHandle[0].ToString() + "'))";
+                ErrorRecord errRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", filter, this);
                 ThrowTerminatingError(errRecord);
             }
             // Close and Dispose are reached only on success, because ThrowTerminatingError and any
@@ -289,8 +289,8 @@ namespace GarsaRel
                             // stops the cmdlet before any reset is sent to that server.
                             if (!ValidateHandlesOnRESTServer(ComputerName[iloop], hostHandle[iloop], phyPortHandle[iloop]))
                             {
-                                String OperationName = "((HostHandle LIKE '" + hostHandle[iloop].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[iloop].ToString() + "'))";
-                                ErrorRecord errRecord = Utils.TerminateExceptionNoObjectFoundInOperationREST(Convert.ToString(ComputerName[iloop]), OperationName, this);
+                                String filter = "((HostHandle LIKE '" + hostHandle[iloop].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[iloop].ToString() + "'))";
+                                ErrorRecord errRecord = Utils.TerminateExceptionNoObjectFoundInOperationREST(Convert.ToString(ComputerName[iloop]), filter, this);
                                 ThrowTerminatingError(errRecord);
                             }
                             String requestUri = "portechodiagtest?HostHandle=" + hostHandle[iloop].ToString() + "&PhyPortHandle=" + phyPortHandle[iloop].ToString();

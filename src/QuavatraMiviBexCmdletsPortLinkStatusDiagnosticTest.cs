@@ -123,10 +123,10 @@ namespace GarsaRel
             bool retValue = false;
             // The handles are joined into the query string as plain decimal numbers. For example,
             // 1 and 5 give "verifyhandles?HostHandle=1&PhyPortHandle=5".
-            string requestMethod = "verifyhandles?HostHandle=" + hhdl + "&PhyPortHandle=" + phdl;
-            WriteDebug(requestMethod.ToString());
+            string query = "verifyhandles?HostHandle=" + hhdl + "&PhyPortHandle=" + phdl;
+            WriteDebug(query.ToString());
 
-            Collection<PSObject> response = Utils.ExecuteRESTMethod(ComputerName, credential, "fcport", requestMethod, "Get");
+            Collection<PSObject> response = Utils.ExecuteRESTMethod(ComputerName, credential, "fcport", query, "Get");
 
             if (response != null)
             {
@@ -1381,10 +1381,10 @@ namespace GarsaRel
                             // The handles are passed in the query string the same way as in the
                             // verify request. For example,
                             // "portlinkstatusdiagtest?HostHandle=1&PhyPortHandle=5".
-                            string requestMethod = "portlinkstatusdiagtest?HostHandle=" + hostHandle[i] + "&PhyPortHandle=" + phyPortHandle[i];
-                            WriteDebug(requestMethod.ToString());
+                            string query = "portlinkstatusdiagtest?HostHandle=" + hostHandle[i] + "&PhyPortHandle=" + phyPortHandle[i];
+                            WriteDebug(query.ToString());
 
-                            Collection<PSObject> response = Utils.ExecuteRESTMethod(ComputerName[i], credential, "fcport", requestMethod, "Post");
+                            Collection<PSObject> response = Utils.ExecuteRESTMethod(ComputerName[i], credential, "fcport", query, "Post");
 
                             // A null response produces no output for that server, and the loop
                             // moves on to the next one.

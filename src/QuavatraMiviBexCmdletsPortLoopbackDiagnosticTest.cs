@@ -226,10 +226,10 @@ namespace GarsaRel
             bool exists = false;
             // The handles travel as query-string values; the value 7 and 9 gives
             // "verifyhandles?HostHandle=7&PhyPortHandle=9".
-            string method = "verifyhandles?HostHandle=" + hhdl.ToString() + "&PhyPortHandle=" + phdl.ToString();
-            this.WriteDebug(method.ToString());
+            string query = "verifyhandles?HostHandle=" + hhdl.ToString() + "&PhyPortHandle=" + phdl.ToString();
+            this.WriteDebug(query.ToString());
 
-            Collection<PSObject> results = Utils.ExecuteRESTMethod(ComputerName,this.credential, "fcport", method,"Get");
+            Collection<PSObject> results = Utils.ExecuteRESTMethod(ComputerName,this.credential, "fcport", query,"Get");
             if (results != null)
             {
                 foreach (PSObject retObj in results)
@@ -540,7 +540,7 @@ namespace GarsaRel
                             // Enum values are sent as their integer values. Example: handles 1 and
                             // 2 with 5 tests start with
                             // "portloopbackdiagtest?HostHandle=1&PhyPortHandle=2&iNumberOfTest=5".
-                            String method = "portloopbackdiagtest?HostHandle=" + hostHandle[i].ToString() +
+                            String query = "portloopbackdiagtest?HostHandle=" + hostHandle[i].ToString() +
                                             "&PhyPortHandle=" + phyPortHandle[i].ToString() +
                                             "&iNumberOfTest=" + iNumberOfTest[i].ToString() +
                                             "&iTestType=" + ((int)iTestType[i]).ToString() +
@@ -550,11 +550,11 @@ namespace GarsaRel
                             if (iPatternType[i] == EnumPatternType.USER)
                             {
                                 // The pattern is appended as given, with no URL encoding.
-                                method = method + "&acTestPattern=" + acTestPattern[cnt];
+                                query = query + "&acTestPattern=" + acTestPattern[cnt];
                                 cnt++;
                             }
-                            this.WriteDebug(method.ToString());
-                            Collection<PSObject> results = Utils.ExecuteRESTMethod(this.ComputerName[i],this.credential, "fcport", method,"Post");
+                            this.WriteDebug(query.ToString());
+                            Collection<PSObject> results = Utils.ExecuteRESTMethod(this.ComputerName[i],this.credential, "fcport", query,"Post");
                             // A null result writes nothing for this computer and the loop
                             // continues with the next one.
                             if (results != null)

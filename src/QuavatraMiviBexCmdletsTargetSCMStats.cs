@@ -100,10 +100,10 @@ namespace GarsaRel{
         private bool ValidateHandlesOnRESTServer(string ComputerName, UInt32 hhdl, UInt64 phdl, UInt32 tgthdl)
         {
             bool returnStatus = false;
-            string LocationHandle = "verifyhandles?HostHandle=" + hhdl.ToString() +
+            string query = "verifyhandles?HostHandle=" + hhdl.ToString() +
                 "&PortHandle=" + phdl.ToString() + "&TargetHandle=" + tgthdl.ToString();
-            WriteDebug(LocationHandle.ToString());
-            Collection<PSObject> output = Utils.ExecuteRESTMethod(ComputerName, credential, "fctarget", LocationHandle, "Get");
+            WriteDebug(query.ToString());
+            Collection<PSObject> output = Utils.ExecuteRESTMethod(ComputerName, credential, "fctarget", query, "Get");
             if (output != null)
             {
                 foreach (PSObject tmp in output)
@@ -395,10 +395,10 @@ namespace GarsaRel{
                                 ThrowTerminatingError(error);
                             }
 
-                            string LocationHandle = "uscmstatistics?HostHandle=" + hostHandle[i].ToString() +
+                            string query = "uscmstatistics?HostHandle=" + hostHandle[i].ToString() +
                                 "&PortHandle=" + PortHandle[i].ToString() + "&TargetHandle=" + TargetHandle[i].ToString();
-                            WriteDebug(LocationHandle.ToString());
-                            Collection<PSObject> output = Utils.ExecuteRESTMethod(ComputerName[i], credential, "fctarget", LocationHandle, "Get");
+                            WriteDebug(query.ToString());
+                            Collection<PSObject> output = Utils.ExecuteRESTMethod(ComputerName[i], credential, "fctarget", query, "Get");
                             // A null reply from the service is skipped silently and no object is
                             // written for that computer.
                             if (output != null)

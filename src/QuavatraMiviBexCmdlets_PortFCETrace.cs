@@ -184,9 +184,9 @@ namespace GarsaRel
                 }
                 else
                 {
-                    string CimInstanceProperties = "((HostHandle LIKE " + '\'' + hostHandle[i].ToString() + '\'' + ")) AND ((PhyPortHandle LIKE " + '\'' + phyPortHandle[i].ToString() + '\'' + "))";
+                    string filter = "((HostHandle LIKE " + '\'' + hostHandle[i].ToString() + '\'' + ")) AND ((PhyPortHandle LIKE " + '\'' + phyPortHandle[i].ToString() + '\'' + "))";
                     ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperation(className, Convert.ToString(CimSession[i].ComputerName),
-                        CimInstanceProperties, this);
+                        filter, this);
                     ThrowTerminatingError(err);
                 }
             }
@@ -226,10 +226,10 @@ namespace GarsaRel
             }
             else
             {
-                string CimInstanceProperties = "((HostHandle LIKE " + '\'' + hostHandle[0].ToString() + '\'' + ")) AND " +
+                string filter = "((HostHandle LIKE " + '\'' + hostHandle[0].ToString() + '\'' + ")) AND " +
                     "((PhyPortHandle LIKE " + '\'' + phyPortHandle[0].ToString() + '\'' + "))";
                 ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost",
-                    CimInstanceProperties, this);
+                    filter, this);
                 // ThrowTerminatingError leaves the method, so the session is not closed on this
                 // path.
                 ThrowTerminatingError(err);
@@ -284,10 +284,10 @@ namespace GarsaRel
                             // port gives a not-found error instead.
                             if (!ValidateHandlesOnRESTServer(ComputerName[i], hostHandle[i], phyPortHandle[i]))
                             {
-                                string CimInstanceProperties = "((HostHandle LIKE " + '\'' + hostHandle[i].ToString() + '\'' + ")) AND " +
+                                string filter = "((HostHandle LIKE " + '\'' + hostHandle[i].ToString() + '\'' + ")) AND " +
                                   "((PhyPortHandle LIKE " + '\'' + phyPortHandle[i].ToString() + '\'' + "))";
                                 ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperationREST(Convert.ToString(ComputerName[i]),
-                                                                  CimInstanceProperties, this);
+                                                                  filter, this);
                                 ThrowTerminatingError(err);
                             }                            
 

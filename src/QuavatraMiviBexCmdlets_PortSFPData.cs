@@ -227,9 +227,9 @@ namespace GarsaRel
                 {
                     // This text is only shown in the error record as the handle pair that was
                     // searched for. It is not run as a query.
-                    string CimInstanceProperties = "((HostHandle LIKE " + '\'' + hostHandle[i].ToString() + '\'' + ")) AND ((PhyPortHandle LIKE " + '\'' + phyPortHandle[i].ToString() + '\'' + "))";
+                    string filter = "((HostHandle LIKE " + '\'' + hostHandle[i].ToString() + '\'' + ")) AND ((PhyPortHandle LIKE " + '\'' + phyPortHandle[i].ToString() + '\'' + "))";
                     ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperation(className, Convert.ToString(CimSession[i].ComputerName),
-                        CimInstanceProperties, this);
+                        filter, this);
                     ThrowTerminatingError(err);
                 }
             }
@@ -282,10 +282,10 @@ namespace GarsaRel
             }
             else
             {
-                string CimInstanceProperties = "((HostHandle LIKE " + '\'' + hostHandle[0].ToString() + '\'' + ")) AND " +
+                string filter = "((HostHandle LIKE " + '\'' + hostHandle[0].ToString() + '\'' + ")) AND " +
                     "((PhyPortHandle LIKE " + '\'' + phyPortHandle[0].ToString() + '\'' + "))";
                 ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost",
-                    CimInstanceProperties, this);
+                    filter, this);
                 // ThrowTerminatingError leaves the method, so the session is not closed on this
                 // path.
                 ThrowTerminatingError(err);
@@ -342,10 +342,10 @@ namespace GarsaRel
                             // gives a not-found error instead of an empty data reply.
                             if (!ValidateHandlesOnRESTServer(ComputerName[i], hostHandle[i], phyPortHandle[i]))
                             {
-                                string CimInstanceProperties = "((HostHandle LIKE " + '\'' + hostHandle[i].ToString() + '\'' + ")) AND " +
+                                string filter = "((HostHandle LIKE " + '\'' + hostHandle[i].ToString() + '\'' + ")) AND " +
                                   "((PhyPortHandle LIKE " + '\'' + phyPortHandle[i].ToString() + '\'' + "))";
                                 ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperationREST(Convert.ToString(ComputerName[i]),
-                                                                  CimInstanceProperties, this);
+                                                                  filter, this);
                                 ThrowTerminatingError(err);
                             }
                             var uri = "dmidata?HostHandle=" + hostHandle[i].ToString() + "&PhyPortHandle=" + phyPortHandle[i].ToString();

@@ -204,8 +204,8 @@ namespace GarsaRel
                 }
                 else
                 {
-                    string associationString = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i].ToString() + "'))";
-                    ErrorRecord nullErrorRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, Convert.ToString(CimSession[i].ComputerName), associationString, this);
+                    string filter = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i].ToString() + "'))";
+                    ErrorRecord nullErrorRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, Convert.ToString(CimSession[i].ComputerName), filter, this);
                     ThrowTerminatingError(nullErrorRecord);
                 }
             }
@@ -253,8 +253,8 @@ namespace GarsaRel
             }
             else
             {
-                string associationString = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
-                ErrorRecord nullErrorRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", associationString, this);
+                string filter = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+                ErrorRecord nullErrorRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", filter, this);
                 ThrowTerminatingError(nullErrorRecord);
             }
             localHost.Close();
@@ -314,8 +314,8 @@ namespace GarsaRel
                             // never reaches the reset endpoint.
                             if (!ValidateHandlesOnRESTServer(ComputerName[i], hostHandle[i], phyPortHandle[i]))
                             {
-                                string associationString = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i].ToString() + "'))";
-                                ErrorRecord nullErrorRecord = Utils.TerminateExceptionNoObjectFoundInOperationREST(Convert.ToString(ComputerName[i]), associationString, this);
+                                string filter = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i].ToString() + "'))";
+                                ErrorRecord nullErrorRecord = Utils.TerminateExceptionNoObjectFoundInOperationREST(Convert.ToString(ComputerName[i]), filter, this);
                                 ThrowTerminatingError(nullErrorRecord);
                             }
          

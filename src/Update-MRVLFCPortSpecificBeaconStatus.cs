@@ -109,9 +109,9 @@ namespace GarsaRel
             {
                 WriteDebug(_obj.ToString());
                 QuavatraMiviBexPortUpdateBeaconStatus _prop = new QuavatraMiviBexPortUpdateBeaconStatus();
-                int _retType = Convert.ToInt32(_obj.Properties["ReturnCode"].Value);
+                int _retCode = Convert.ToInt32(_obj.Properties["ReturnCode"].Value);
                 // unchecked keeps a negative ReturnCode's bits, so -1 reads as 4294967295.
-                _prop.ReturnValue = unchecked((UInt32)_retType);
+                _prop.ReturnValue = unchecked((UInt32)_retCode);
                 _prop.ResultMessage = Convert.ToString(_obj.Properties["ResultMessage"].Value);
                 _prop.PSComputerName = Convert.ToString(ComputerName);
                 WriteObject(_prop);
