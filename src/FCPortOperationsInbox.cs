@@ -112,7 +112,7 @@ namespace GarsaRel
                 {
                     // The loop stops at the first item whose ReturnCode is 0; a missing ReturnCode
                     // property makes this line throw rather than count as not found.
-                    ReturnCode = (int)(Convert.ToInt32(item.Properties["ReturnCode"].Value));
+                    ReturnCode = Convert.ToInt32(item.Properties["ReturnCode"].Value);
 
                     if (ReturnCode == 0)
                     {
@@ -495,7 +495,7 @@ namespace GarsaRel
             {
                 foreach (PSObject item in outputObject)
                 {
-                    ReturnCode = (int)(Convert.ToInt32(item.Properties["ReturnCode"].Value));
+                    ReturnCode = Convert.ToInt32(item.Properties["ReturnCode"].Value);
 
                     if (ReturnCode == 0)
                     {

@@ -329,8 +329,7 @@ namespace GarsaRel
 
                             // The handles are checked on the server first so a wrong pair gives a
                             // not-found error instead of a PUT against a missing port.
-                            bool validate = ValidateHandlesOnRESTServer(this.ComputerName[c], this.hostHandle[c], this.phyPortHandle[c]);
-                            if (!validate)
+                            if (!ValidateHandlesOnRESTServer(this.ComputerName[c], this.hostHandle[c], this.phyPortHandle[c]))
                             {
                                 string errortarget = "((HostHandle LIKE '" + this.hostHandle[c].ToString() + "')) AND ((PhyPortHandle LIKE '" + this.phyPortHandle[c].ToString() + "'))";
                                 ErrorRecord errorRecord = Utils.TerminateExceptionNoObjectFoundInOperationREST(Convert.ToString(this.ComputerName[c]), errortarget, this);

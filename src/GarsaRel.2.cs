@@ -180,14 +180,14 @@ namespace GarsaRel
 			// Each host handle is looked up only on the session at the same index, and a handle
 			// missing from its session stops processing, so earlier hosts in the list may already
 			// have been refreshed.
-			while ((int)num < this.hostHandle.Count<uint>())
+			while (num < this.hostHandle.Count<uint>())
 			{
-				IEnumerable<CimInstance> enumerable = this.CimSession[(int)num].EnumerateInstances("root\\qlgcfc", this.className);
+				IEnumerable<CimInstance> enumerable = this.CimSession[num].EnumerateInstances("root\\qlgcfc", this.className);
 				CimInstance cimInstance = null;
 				foreach (CimInstance cimInstance2 in enumerable)
 				{
 					// Only the first instance whose handle matches is used.
-					if (Convert.ToUInt32(cimInstance2.CimInstanceProperties["HostHandle"].Value) == this.HostHandle[(int)num])
+					if (Convert.ToUInt32(cimInstance2.CimInstanceProperties["HostHandle"].Value) == this.HostHandle[num])
 					{
 						cimInstance = cimInstance2;
 						break;
@@ -200,7 +200,7 @@ namespace GarsaRel
 				base.WriteVerbose("Added CIM Method Paramters");
 				if (cimInstance != null)
 				{
-					CimMethodResult cimMethodResult = this.CimSession[(int)num].InvokeMethod("root\\qlgcfc", cimInstance, "RefreshHost", cimMethodParametersCollection);
+					CimMethodResult cimMethodResult = this.CimSession[num].InvokeMethod("root\\qlgcfc", cimInstance, "RefreshHost", cimMethodParametersCollection);
 					base.WriteVerbose("Done Invoke Method");
 					base.WriteObject(new QuavatraMiviBexSyncHost
 					{
@@ -211,8 +211,8 @@ namespace GarsaRel
 				}
 				else
 				{
-					string nativeQuery = "(HostHandle LIKE '" + this.hostHandle[(int)num].ToString() + "')'";
-					ErrorRecord errorRecord = Utils.TerminateExceptionNoObjectFoundInOperation(this.className, Convert.ToString(this.CimSession[(int)num].ComputerName), nativeQuery, this);
+					string nativeQuery = "(HostHandle LIKE '" + this.hostHandle[num].ToString() + "')'";
+					ErrorRecord errorRecord = Utils.TerminateExceptionNoObjectFoundInOperation(this.className, Convert.ToString(this.CimSession[num].ComputerName), nativeQuery, this);
 					base.ThrowTerminatingError(errorRecord);
 				}
 				num += 1;
@@ -242,12 +242,11 @@ namespace GarsaRel
 			{
 				CimMethodResult cimMethodResult = cimSession.InvokeMethod("root\\qlgcfc", cimInstance, "RefreshHost", arguments);
 				base.WriteVerbose("Done Invoke Method");
-				QuavatraMiviBexSyncHostLocal sendToPowerShell = new QuavatraMiviBexSyncHostLocal
+				base.WriteObject(new QuavatraMiviBexSyncHostLocal
 				{
 					ReturnValue = Convert.ToUInt32(cimMethodResult.ReturnValue.Value),
 					ResultMessage = Convert.ToString(cimMethodResult.OutParameters["ResultMessage"].Value)
-				};
-				base.WriteObject(sendToPowerShell);
+				});
 			}
 			else
 			{
@@ -292,27 +291,27 @@ namespace GarsaRel
 						ushort num = 0;
 						// Each computer name must pass the IP address check, and its paired handle
 						// must be confirmed by the server, before the sync request is sent.
-						while ((int)num < this.ComputerName.Count<string>())
+						while (num < this.ComputerName.Count<string>())
 						{
-							if (!Utils.ValidateIPAddress(this.ComputerName[(int)num]))
+							if (!Utils.ValidateIPAddress(this.ComputerName[num]))
 							{
 								ErrorRecord invalidArg = Utils.TerminateExceptionInvalidArgument("MiviBexFC_ManagedLocalHost", "ComputerName", this);
 								base.ThrowTerminatingError(invalidArg);
 							}
-							if (!this.ValidateHandlesOnRESTServer(this.ComputerName[(int)num], this.hostHandle[(int)num]))
+							if (!this.ValidateHandlesOnRESTServer(this.ComputerName[num], this.hostHandle[num]))
 							{
-								string nativeQuery = "((HostHandle LIKE '" + this.hostHandle[(int)num].ToString() + "'))";
-								ErrorRecord errorRecord = Utils.TerminateExceptionNoObjectFoundInOperationREST(Convert.ToString(this.ComputerName[(int)num]), nativeQuery, this);
+								string nativeQuery = "((HostHandle LIKE '" + this.hostHandle[num].ToString() + "'))";
+								ErrorRecord errorRecord = Utils.TerminateExceptionNoObjectFoundInOperationREST(Convert.ToString(this.ComputerName[num]), nativeQuery, this);
 								base.ThrowTerminatingError(errorRecord);
 							}
-							string text = "sync?HostHandle=" + this.hostHandle[(int)num].ToString();
+							string text = "sync?HostHandle=" + this.hostHandle[num].ToString();
 							base.WriteDebug(text.ToString());
-							Collection<PSObject> collection = Utils.ExecuteRESTMethod(this.ComputerName[(int)num], this.credential, "host", text, "Get");
+							Collection<PSObject> collection = Utils.ExecuteRESTMethod(this.ComputerName[num], this.credential, "host", text, "Get");
 							// A null response produces no output object for that host and the loop
 							// moves on.
 							if (collection != null)
 							{
-								this.ParseRESTOutput(collection, this.ComputerName[(int)num]);
+								this.ParseRESTOutput(collection, this.ComputerName[num]);
 							}
 							num += 1;
 						}

@@ -94,7 +94,7 @@ namespace GarsaRel
             if (HostHandle.Count() != PhyPortHandle.Count())
             {
                 string message = ("Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match");
-                ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, message, (PSCmdlet)this);
+                ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, message, this);
                 ThrowTerminatingError(err);
             }
         }
@@ -171,7 +171,7 @@ namespace GarsaRel
             if (HostHandle.Count() != CimSession.Count())
             {
                 string message = ("Number of 'CimSesion'and  'HostHandle' arguments does not match");
-                ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, message, (PSCmdlet)this);
+                ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, message, this);
                 ThrowTerminatingError(err);
             }
 
@@ -227,7 +227,7 @@ namespace GarsaRel
                     // When no instance matches on session i, the run terminates there. Sessions
                     // before i have already produced output.
                     string vInstances = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i].ToString() + "'))";
-                    ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperation(className, Convert.ToString(CimSession[i].ComputerName), vInstances, (PSCmdlet)this);
+                    ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperation(className, Convert.ToString(CimSession[i].ComputerName), vInstances, this);
                     ThrowTerminatingError(err);
                 }
             }
@@ -285,7 +285,7 @@ namespace GarsaRel
             else
             {
                 string vInstances = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
-                ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", vInstances, (PSCmdlet)this);
+                ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", vInstances, this);
                 ThrowTerminatingError(err);
             }
 
@@ -316,7 +316,7 @@ namespace GarsaRel
                         {
                             WriteDebug("credential is null");
 
-                            ErrorRecord err = Utils.TerminateExceptionParamertNotFound("MiviBexFC_Adapter", "Credential", (PSCmdlet)this);
+                            ErrorRecord err = Utils.TerminateExceptionParamertNotFound("MiviBexFC_Adapter", "Credential", this);
                             ThrowTerminatingError(err);
                         }
                         else
@@ -329,7 +329,7 @@ namespace GarsaRel
                         if (HostHandle.Count() != ComputerName.Count())
                         {
                             string message = ("Number of 'ComputerName', 'HostHandle' and 'PhyPortHandle' arguments does not match");
-                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, message, (PSCmdlet)this);
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, message, this);
                             ThrowTerminatingError(err);
                         }
                         // Each computer is handled in turn and a failure stops the run. Pairs
@@ -340,7 +340,7 @@ namespace GarsaRel
 
                             if (!Utils.ValidateIPAddress(ComputerName[i]))
                             {
-                                ErrorRecord err = Utils.TerminateExceptionInvalidArgument(className, "ComputerName", (PSCmdlet)this);
+                                ErrorRecord err = Utils.TerminateExceptionInvalidArgument(className, "ComputerName", this);
                                 ThrowTerminatingError(err);
                             }
                             // The handle pair is checked with a GET before the PUT, so a
@@ -353,7 +353,7 @@ namespace GarsaRel
                                 // ((HostHandle LIKE '3')) AND ((PhyPortHandle LIKE '7')).
                                 string vInstances = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i].ToString() + "'))";
                                 ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperationREST(Convert.ToString(ComputerName[i]),
-                                vInstances, (PSCmdlet)this);
+                                vInstances, this);
                                 ThrowTerminatingError(err);
                             }
 

@@ -175,7 +175,7 @@ namespace GarsaRel{
             if (hostHandle.Count() != PhyPortHandle.Count())
             {
                 string message = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
-                ErrorRecord errorRecord = Utils.TerminateExceptionInvalidArgumentCount(className, message, (PSCmdlet)this);
+                ErrorRecord errorRecord = Utils.TerminateExceptionInvalidArgumentCount(className, message, this);
                 ThrowTerminatingError(errorRecord);
             }
 
@@ -184,7 +184,7 @@ namespace GarsaRel{
             if (hostHandle.Count() != CimSession.Count())
             {
                 string message = "Number of 'CimSession', 'HostHandle' and 'PhyPortHandle' arguments does not match";
-                ErrorRecord errorRecord = Utils.TerminateExceptionInvalidArgumentCount(className, message, (PSCmdlet)this);
+                ErrorRecord errorRecord = Utils.TerminateExceptionInvalidArgumentCount(className, message, this);
                 ThrowTerminatingError(errorRecord);
             }
 
@@ -206,7 +206,7 @@ namespace GarsaRel{
 
                     // An instance matches only when both handles are equal. A HostHandle match
                     // alone is not enough.
-                    if (instHostHandle == (UInt32)hostHandle[arg] && instPhyPortHandle == (UInt64)PhyPortHandle[arg])
+                    if (instHostHandle == hostHandle[arg] && instPhyPortHandle == PhyPortHandle[arg])
                     {
                         cimInstance = cimInstanceTemp;
                         break;
@@ -225,7 +225,7 @@ namespace GarsaRel{
                 #region CIM Invoke Method
                 // If no instance matches, the run stops at this pair, and the results already
                 // written for earlier pairs remain in the output.
-                if ((object)cimInstance != null)
+                if (cimInstance != null)
                 {
                     // The method is invoked with an empty parameter collection, because the
                     // selected instance already identifies the port.
@@ -258,7 +258,7 @@ namespace GarsaRel{
                     // and PhyPortHandle 7 give "((HostHandle LIKE '3')) AND ((PhyPortHandle LIKE
                     // '7'))".
                     string keys = "((HostHandle LIKE '" + hostHandle[arg].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[arg].ToString() + "'))";
-                    ErrorRecord errorRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, Convert.ToString(CimSession[arg].ComputerName), keys, (PSCmdlet)this);
+                    ErrorRecord errorRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, Convert.ToString(CimSession[arg].ComputerName), keys, this);
                     ThrowTerminatingError(errorRecord);
                 }
 
@@ -288,7 +288,7 @@ namespace GarsaRel{
 
                 // Only the first HostHandle and PhyPortHandle pair is used locally. Extra array
                 // elements are ignored.
-                if (instHostHandle == (UInt32)hostHandle[0] && instPhyPortHandle ==(UInt64)PhyPortHandle[0])
+                if (instHostHandle == hostHandle[0] && instPhyPortHandle ==PhyPortHandle[0])
                 {
                     cimInstance = cimInstanceTemp;
                 }
@@ -302,7 +302,7 @@ namespace GarsaRel{
             #endregion
 
             #region CIM Invoke Method
-            if ((object)cimInstance != null)
+            if (cimInstance != null)
             {
                 CimMethodResult result = localCimSession.InvokeMethod(nameSpace, cimInstance, operationName, cimMethodParamertersCollection);
                 WriteVerbose("Done Invoke Method");
@@ -326,7 +326,7 @@ namespace GarsaRel{
             else
             {
                 string keys = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
-                ErrorRecord errorRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", keys, (PSCmdlet)this);
+                ErrorRecord errorRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", keys, this);
                 ThrowTerminatingError(errorRecord);
             }
             #endregion
@@ -362,7 +362,7 @@ namespace GarsaRel{
                         if (hostHandle.Count() != phyPortHandle.Count())
                         {
                             string message = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
-                            ErrorRecord errorRecord = Utils.TerminateExceptionInvalidArgumentCount(className, message, (PSCmdlet)this);
+                            ErrorRecord errorRecord = Utils.TerminateExceptionInvalidArgumentCount(className, message, this);
                             ThrowTerminatingError(errorRecord);
                         }
 
@@ -373,7 +373,7 @@ namespace GarsaRel{
                         if (hostHandle.Count() != ComputerName.Count())
                         {
                             string message = "Number of 'ComputerName', 'HostHandle' and 'PhyPortHandle' arguments does not match";
-                            ErrorRecord errorRecord = Utils.TerminateExceptionInvalidArgumentCount(className, message, (PSCmdlet)this);
+                            ErrorRecord errorRecord = Utils.TerminateExceptionInvalidArgumentCount(className, message, this);
                             ThrowTerminatingError(errorRecord);
                         }
 
@@ -395,7 +395,7 @@ namespace GarsaRel{
                             if(!ValidateHandlesOnRESTServer(ComputerName[cimcount], hostHandle[cimcount], phyPortHandle[cimcount]))
                             {
                                 string keys = "((HostHandle LIKE '" + hostHandle[cimcount].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[cimcount].ToString() + "'))";
-                                ErrorRecord errorRecord = Utils.TerminateExceptionNoObjectFoundInOperationREST(Convert.ToString(ComputerName[cimcount]), keys, (PSCmdlet)this);
+                                ErrorRecord errorRecord = Utils.TerminateExceptionNoObjectFoundInOperationREST(Convert.ToString(ComputerName[cimcount]), keys, this);
                                 ThrowTerminatingError(errorRecord);
                             }
 

@@ -317,7 +317,7 @@ namespace GarsaRel
 						                      // Handles are verified on each server before the
 						                      // save call. A port that is not recognised
 						                      // terminates the run.
-						                      if (!ValidateHandlesOnRESTServer(ComputerName[index] , (UInt32)hostHandle[index], (UInt64) phyPortHandle[index]))
+						                      if (!ValidateHandlesOnRESTServer(ComputerName[index] , hostHandle[index], phyPortHandle[index]))
 						                      {
 							                      String errString = "((HostHandle LIKE '" + hostHandle[index].ToString() +
 								                        "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[index].ToString() +

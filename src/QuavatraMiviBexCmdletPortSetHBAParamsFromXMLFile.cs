@@ -281,7 +281,7 @@ namespace GarsaRel
 
 						                      // Each server must recognise the handle pair before
 						                      // settings are applied.
-						                      if (!ValidateHandlesOnRESTServer(ComputerName[index] , (UInt32)hostHandle[index], (UInt64) phyPortHandle[index]))
+						                      if (!ValidateHandlesOnRESTServer(ComputerName[index] , hostHandle[index], phyPortHandle[index]))
 						                      {
 							                      String errString = "((HostHandle LIKE '" + hostHandle[index].ToString() +
 								                        "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[index].ToString() +

@@ -254,12 +254,10 @@ namespace GarsaRel
                 CimMethodParametersCollection methodParameters = new CimMethodParametersCollection();
                 WriteVerbose("Created CIM Method Paramters");
 
-                CimMethodParameter parameter;
-                parameter = CimMethodParameter.Create(
+                methodParameters.Add(CimMethodParameter.Create(
                                 "FirmwareDumpFile",
                                 firmwareDumpFile[i],
-                                CimFlags.Parameter);
-                methodParameters.Add(parameter);
+                                CimFlags.Parameter));
                 WriteVerbose("Added CIM Method Paramters");
 
 
@@ -280,7 +278,7 @@ namespace GarsaRel
                     QuavatraMiviBexSaveRISCFirmwareDumpToFile rslt_ent = new QuavatraMiviBexSaveRISCFirmwareDumpToFile();
 
                     // PhyPortHandles could be single element or array
-                    bool PhyPortHandlesIsArray = ((Object)cimMethodResult.OutParameters["PhyPortHandles"].Value).GetType().IsArray;
+                    bool PhyPortHandlesIsArray = cimMethodResult.OutParameters["PhyPortHandles"].Value.GetType().IsArray;
                     List<string> PhyPortHandlesList = new List<string>();
                     if (PhyPortHandlesIsArray)
                     {
@@ -295,7 +293,7 @@ namespace GarsaRel
                     }
 
                     // ResultPerPort could be single element or array
-                    bool ResultPerPortIsArray = ((Object)cimMethodResult.OutParameters["ResultPerPort"].Value).GetType().IsArray;
+                    bool ResultPerPortIsArray = cimMethodResult.OutParameters["ResultPerPort"].Value.GetType().IsArray;
                     WriteDebug(" Creating list for Port String ");
                     List<string> ResultPerPortList = new List<string>();
                     if (ResultPerPortIsArray)
@@ -362,12 +360,10 @@ namespace GarsaRel
             //Make CIM InParams
             CimMethodParametersCollection methodParameters = new CimMethodParametersCollection();
             WriteVerbose("Created CIM Method Paramters");
-            CimMethodParameter parameter;
-            parameter = CimMethodParameter.Create(
+            methodParameters.Add(CimMethodParameter.Create(
                             "FirmwareDumpFile",
                             firmwareDumpFile[0],
-                            CimFlags.Parameter);
-            methodParameters.Add(parameter);
+                            CimFlags.Parameter));
             WriteVerbose("Added CIM Method Paramters");
 
 

@@ -2820,7 +2820,7 @@ namespace GarsaRel
                     // A remote TargetInfo can come back as a single value instead of an array.
                     // That case is wrapped into a one-element array below. A null value makes
                     // GetType throw.
-                    Boolean isArray = ((Object)port.CimInstanceProperties["TargetInfo"].Value).GetType().IsArray;
+                    Boolean isArray = port.CimInstanceProperties["TargetInfo"].Value.GetType().IsArray;
 
                     this.WriteDebug(" Creating list for Target String ");
                     List<String> targetInfoList = new List<String>();
@@ -2838,7 +2838,7 @@ namespace GarsaRel
                         targetInfoList.Add(Convert.ToString(port.CimInstanceProperties["TargetInfo"].Value));
                     }
 
-                    Boolean isArray1 = ((Object)port.CimInstanceProperties["TargetList"].Value).GetType().IsArray;
+                    Boolean isArray1 = port.CimInstanceProperties["TargetList"].Value.GetType().IsArray;
                     this.WriteDebug(" Creating list for Target List");
                     List<String> targetList = new List<String>();
                     if (isArray1)

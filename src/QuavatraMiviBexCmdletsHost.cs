@@ -248,7 +248,7 @@ namespace GarsaRel
                         // when a host with that value exists but was dropped by an earlier filter.
                         if (ie.Count() == 0)
                         {
-                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "HostHandle", Convert.ToString(host), (PSCmdlet)this);
+                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "HostHandle", Convert.ToString(host), this);
                             ThrowTerminatingError(errorrecord);
                         }
                         else
@@ -278,7 +278,7 @@ namespace GarsaRel
                         select obj;
                         if (ie.Count() == 0)
                         {
-                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "IsAdmin", Convert.ToString(isadmin), (PSCmdlet)this);
+                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "IsAdmin", Convert.ToString(isadmin), this);
                             ThrowTerminatingError(errorrecord);
                         }
                         else
@@ -306,7 +306,7 @@ namespace GarsaRel
                         select obj;
                         if (ie.Count() == 0)
                         {
-                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "OperatingSystem", Convert.ToString(os), (PSCmdlet)this);
+                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "OperatingSystem", Convert.ToString(os), this);
                             ThrowTerminatingError(errorrecord);
                         }
                         // Reached only when the query matched something, because
@@ -331,7 +331,7 @@ namespace GarsaRel
                         select obj;
                         if (ie.Count() == 0)
                         {
-                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "Architecture", Convert.ToString(arch), (PSCmdlet)this);
+                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "Architecture", Convert.ToString(arch), this);
                             ThrowTerminatingError(errorrecord);
                         }
                         foreach (QuavatraMiviBexHost host in ie)
@@ -354,7 +354,7 @@ namespace GarsaRel
                         select obj;
                         if (ie.Count() == 0)
                         {
-                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "MajorVersion", Convert.ToString(maj), (PSCmdlet)this);
+                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "MajorVersion", Convert.ToString(maj), this);
                             ThrowTerminatingError(errorrecord);
                         }
                         foreach (QuavatraMiviBexHost host in ie)
@@ -377,7 +377,7 @@ namespace GarsaRel
                         select obj;
                         if (ie.Count() == 0)
                         {
-                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "MinorVersion", Convert.ToString(min), (PSCmdlet)this);
+                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "MinorVersion", Convert.ToString(min), this);
                             ThrowTerminatingError(errorrecord);
                         }
                         foreach (QuavatraMiviBexHost host in ie)
@@ -400,7 +400,7 @@ namespace GarsaRel
                         select obj;
                         if (ie.Count() == 0)
                         {
-                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "ProductType", Convert.ToString(prd), (PSCmdlet)this);
+                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "ProductType", Convert.ToString(prd), this);
                             ThrowTerminatingError(errorrecord);
                         }
                         foreach (QuavatraMiviBexHost host in ie)
@@ -426,7 +426,7 @@ namespace GarsaRel
                         select obj;
                         if (ie.Count() == 0)
                         {
-                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "OsVersion", Convert.ToString(osv), (PSCmdlet)this);
+                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "OsVersion", Convert.ToString(osv), this);
                             ThrowTerminatingError(errorrecord);
                         }
                         foreach (QuavatraMiviBexHost host in ie)
@@ -449,7 +449,7 @@ namespace GarsaRel
                         select obj;
                         if (ie.Count() == 0)
                         {
-                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "BuildNumber", Convert.ToString(bld), (PSCmdlet)this);
+                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "BuildNumber", Convert.ToString(bld), this);
                             ThrowTerminatingError(errorrecord);
                         }
                         foreach (QuavatraMiviBexHost host in ie)
@@ -474,7 +474,7 @@ namespace GarsaRel
                         select obj;
                         if (ie.Count() == 0)
                         {
-                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "PlatformId", Convert.ToString(ptf), (PSCmdlet)this);
+                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "PlatformId", Convert.ToString(ptf), this);
                             ThrowTerminatingError(errorrecord);
                         }
                         foreach (QuavatraMiviBexHost host in ie)
@@ -497,7 +497,7 @@ namespace GarsaRel
                         select obj;
                         if (ie.Count() == 0)
                         {
-                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "ServicePackMajor", Convert.ToString(service), (PSCmdlet)this);
+                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "ServicePackMajor", Convert.ToString(service), this);
                             ThrowTerminatingError(errorrecord);
                         }
                         foreach (QuavatraMiviBexHost host in ie)
@@ -520,7 +520,7 @@ namespace GarsaRel
                         select obj;
                         if (ie.Count() == 0)
                         {
-                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "ServicePackMinor", Convert.ToString(service), (PSCmdlet)this);
+                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "ServicePackMinor", Convert.ToString(service), this);
                             ThrowTerminatingError(errorrecord);
                         }
                         foreach (QuavatraMiviBexHost host in ie)
@@ -543,7 +543,7 @@ namespace GarsaRel
                         select obj;
                         if (ie.Count() == 0)
                         {
-                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "SuiteMask", Convert.ToString(suite), (PSCmdlet)this);
+                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "SuiteMask", Convert.ToString(suite), this);
                             ThrowTerminatingError(errorrecord);
                         }
                         foreach (QuavatraMiviBexHost host in ie)
@@ -566,7 +566,7 @@ namespace GarsaRel
                         select obj;
                         if (ie.Count() == 0)
                         {
-                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "ProviderVersion", Convert.ToString(prvdrver), (PSCmdlet)this);
+                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "ProviderVersion", Convert.ToString(prvdrver), this);
                             ThrowTerminatingError(errorrecord);
                         }
                         foreach (QuavatraMiviBexHost host in ie)
@@ -589,7 +589,7 @@ namespace GarsaRel
                         select obj;
                         if (ie.Count() == 0)
                         {
-                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "HostName", Convert.ToString(name), (PSCmdlet)this);
+                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "HostName", Convert.ToString(name), this);
                             ThrowTerminatingError(errorrecord);
                         }
                         foreach (QuavatraMiviBexHost host in ie)
@@ -612,7 +612,7 @@ namespace GarsaRel
                         select obj;
                         if (ie.Count() == 0)
                         {
-                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "HostVersion", Convert.ToString(hver), (PSCmdlet)this);
+                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "HostVersion", Convert.ToString(hver), this);
                             ThrowTerminatingError(errorrecord);
                         }
                         foreach (QuavatraMiviBexHost host in ie)
@@ -636,7 +636,7 @@ namespace GarsaRel
                         select obj;
                         if (ie.Count() == 0)
                         {
-                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "AgentVersion", Convert.ToString(agent), (PSCmdlet)this);
+                            ErrorRecord errorrecord = Utils.TerminateException("MiviBexFC_ManagedLocalHost", "AgentVersion", Convert.ToString(agent), this);
                             ThrowTerminatingError(errorrecord);
                         }
                         foreach (QuavatraMiviBexHost host in ie)
@@ -839,7 +839,7 @@ namespace GarsaRel
                     List<string> val2 = new List<string>();
                     // Same rule as AdapterInfo: a single AdapterList value becomes a one-element
                     // array.
-                    if (((System.Object)cimInst.CimInstanceProperties["AdapterList"].Value).GetType().IsArray)
+                    if (cimInst.CimInstanceProperties["AdapterList"].Value.GetType().IsArray)
                     {
                         foreach (string temp in (String[])cimInst.CimInstanceProperties["AdapterList"].Value)
                         {
@@ -879,7 +879,7 @@ namespace GarsaRel
                         if (credential == null)
                         {
                             base.WriteDebug("credential is null");
-                            ErrorRecord errorrecord = Utils.TerminateExceptionParamertNotFound("MiviBexFC_ManagedLocalHost", "Credential", (PSCmdlet)this);
+                            ErrorRecord errorrecord = Utils.TerminateExceptionParamertNotFound("MiviBexFC_ManagedLocalHost", "Credential", this);
                             // Ends the command here; the address loop is never reached without a
                             // credential.
                             ThrowTerminatingError(errorrecord);
@@ -896,7 +896,7 @@ namespace GarsaRel
                         {
                             if (!Utils.ValidateIPAddress(ip))
                             {
-                                ErrorRecord errorrecord = Utils.TerminateExceptionInvalidArgument("MiviBexFC_ManagedLocalHost", "ComputerName", (PSCmdlet)this);
+                                ErrorRecord errorrecord = Utils.TerminateExceptionInvalidArgument("MiviBexFC_ManagedLocalHost", "ComputerName", this);
                                 // ThrowTerminatingError does not return, so the REST call below
                                 // never runs for an address that failed the check.
                                 ThrowTerminatingError(errorrecord);
@@ -931,9 +931,8 @@ namespace GarsaRel
 
             base.WriteVerbose("Before Printing");
 
-            int count;
             // Counts what is about to be written after filtering.
-            base.WriteVerbose("portObjects.Count = " + (count = hostObjects.Count));
+            base.WriteVerbose("portObjects.Count = " + hostObjects.Count);
             
 
             // Filtering that empties the set ends the command with an error first, so this branch

@@ -285,7 +285,7 @@ namespace GarsaRel
                 var methodParameters = new CimMethodParametersCollection();
 
                 methodParameters.Add(CimMethodParameter.Create("TargetWWPN", targetWWPN[i], CimFlags.In));
-                methodParameters.Add(CimMethodParameter.Create("iIteration", (int)iiteration[i], CimFlags.In));
+                methodParameters.Add(CimMethodParameter.Create("iIteration", iiteration[i], CimFlags.In));
                 // Reads through the iStopOnError property rather than the istopOnError field; both
                 // refer to the same array.
                 methodParameters.Add(CimMethodParameter.Create("iStopOnError", (int)iStopOnError[i], CimFlags.In));
@@ -344,7 +344,7 @@ namespace GarsaRel
             var methodParameters = new CimMethodParametersCollection();
 
             methodParameters.Add(CimMethodParameter.Create("TargetWWPN", targetWWPN[0], CimFlags.In));
-            methodParameters.Add(CimMethodParameter.Create("iIteration", (int)iiteration[0], CimFlags.In));
+            methodParameters.Add(CimMethodParameter.Create("iIteration", iiteration[0], CimFlags.In));
             methodParameters.Add(CimMethodParameter.Create("iStopOnError", (int)iStopOnError[0], CimFlags.In));
             methodParameters.Add(CimMethodParameter.Create("CTDiagType", (int)ctDiagType[0], CimFlags.In));
 

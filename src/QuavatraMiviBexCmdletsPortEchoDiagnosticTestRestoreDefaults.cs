@@ -99,9 +99,8 @@ namespace GarsaRel
             Boolean rtn = false;
             String requestUri = "verifyhandles?HostHandle=" + hhdl.ToString() + "&PhyPortHandle=" + phdl.ToString();
             WriteDebug(requestUri.ToString());
-            PSCredential crd = credential;
             Collection<PSObject> outputResult;
-            outputResult = Utils.ExecuteRESTMethod((String)ComputerName, crd, "fcport", requestUri, "Get");
+            outputResult = Utils.ExecuteRESTMethod(ComputerName, credential, "fcport", requestUri, "Get");
             if (outputResult != null)
             {
                 foreach (PSObject result in outputResult)
@@ -295,10 +294,9 @@ namespace GarsaRel
                             }
                             String requestUri = "portechodiagtest?HostHandle=" + hostHandle[iloop].ToString() + "&PhyPortHandle=" + phyPortHandle[iloop].ToString();
                             WriteDebug(requestUri.ToString());
-                            PSCredential crd = credential;
                             // The PUT to portechodiagtest does the reset; a null result writes
                             // nothing and the loop goes on to the next server.
-                            Collection<PSObject> outputResult = Utils.ExecuteRESTMethod(ComputerName[iloop], crd, "fcport", requestUri, "Put");
+                            Collection<PSObject> outputResult = Utils.ExecuteRESTMethod(ComputerName[iloop], credential, "fcport", requestUri, "Put");
                             if (outputResult != null)
                             {
                                 ParseRESTOutput(outputResult, ComputerName[iloop]);

@@ -325,7 +325,7 @@ namespace GarsaRel
                 inParams.Add(CimMethodParameter.Create("iPatternType", (int)ipatternType[i], 
                     CimFlags.Parameter));
                 // The loopback type is sent as unsigned while the other enums are sent as int.
-                inParams.Add(CimMethodParameter.Create("iLoopBackType", (uint)((EnumLoopbackType)iloopBackType[i]), 
+                inParams.Add(CimMethodParameter.Create("iLoopBackType", (uint)iloopBackType[i], 
                     CimFlags.Parameter));
                 inParams.Add(CimMethodParameter.Create("iDataSize", (int)idataSize[i],
                       CimFlags.Parameter));
@@ -429,7 +429,7 @@ namespace GarsaRel
                 CimFlags.Parameter));
             inParams.Add(CimMethodParameter.Create("iPatternType", (int)ipatternType[0],
                 CimFlags.Parameter));
-            inParams.Add(CimMethodParameter.Create("iLoopBackType", (uint)((EnumLoopbackType)iloopBackType[0]),
+            inParams.Add(CimMethodParameter.Create("iLoopBackType", (uint)iloopBackType[0],
                 CimFlags.Parameter));
             inParams.Add(CimMethodParameter.Create("iDataSize", (int)idataSize[0],
                  CimFlags.Parameter));

@@ -80,7 +80,7 @@ namespace GarsaRel
             string str = "verifyhandles?HostHandle=" + hhdl.ToString() +
                     "&PhyPortHandle=" + phdl.ToString();
             WriteDebug(str.ToString());
-            Collection<PSObject> output = Utils.ExecuteRESTMethod(ComputerName, (PSCredential)Credential, "fcport", str, "Get");
+            Collection<PSObject> output = Utils.ExecuteRESTMethod(ComputerName, Credential, "fcport", str, "Get");
             if (output != null)
             {
                 foreach (PSObject results in output)

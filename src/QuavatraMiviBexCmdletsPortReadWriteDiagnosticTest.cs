@@ -986,7 +986,7 @@ namespace GarsaRel
                         String URLGetEntry = "portreadwritebufferdiagtest?" +"HostHandle=" + hostHandle[i].ToString() + "&PhyPortHandle=" + phyPortHandle[i].ToString()
 						+ "&iNumberOfTest=" + ((int)iNumberOfTest[i]).ToString() + "&iPatternType=" + ((int)iPatternType[i]).ToString() + "&iTestIncrement="
                         +((int)iTestIncrement[i]).ToString()+ "&iDataSize="+((int)iDataSize[i]).ToString();
-                        if((int)iPatternType[i]== (int)EnumPatternType.USER)
+                        if(iPatternType[i]== EnumPatternType.USER)
                         {
                             // acTestIndex advances only for USER runs, so acTestPattern lines up
                             // with the USER entries of iPatternType in order, not with the run

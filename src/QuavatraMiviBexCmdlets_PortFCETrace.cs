@@ -295,7 +295,7 @@ namespace GarsaRel
                             // return value 2.
                             QuavatraMiviBexPortFCETrace obj = new QuavatraMiviBexPortFCETrace();
                             obj.ResultMessage = "Feature not supported on ESXi !!!";
-                            obj.ReturnValue = (UInt32)2;                            
+                            obj.ReturnValue = 2;                            
                             obj.PSComputerName = Convert.ToString(ComputerName[i]);
                             WriteObject(obj);
                         }

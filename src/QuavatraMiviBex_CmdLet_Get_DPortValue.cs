@@ -322,8 +322,7 @@ namespace GarsaRel
 
                             // Verifying the handles first turns a wrong handle pair into a
                             // not-found error naming both handles.
-                            bool validate = ValidateHandlesOnRESTServer(this.ComputerName[c], this.hostHandle[c], this.phyPortHandle[c]);
-                            if (!validate)
+                            if (!ValidateHandlesOnRESTServer(this.ComputerName[c], this.hostHandle[c], this.phyPortHandle[c]))
                             {
                                 string errortarget = "((HostHandle LIKE '" + this.hostHandle[c].ToString() + "')) AND ((PhyPortHandle LIKE '" + this.phyPortHandle[c].ToString() + "'))";
                                 ErrorRecord errorRecord = Utils.TerminateExceptionNoObjectFoundInOperationREST(Convert.ToString(this.ComputerName[c]), errortarget, this);
