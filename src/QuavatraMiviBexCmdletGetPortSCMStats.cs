@@ -254,7 +254,7 @@ namespace GarsaRel
             }
         }
 
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 i)
         {
             // A new session to the local machine is opened on every call and is not shared with
             // other records.
@@ -270,9 +270,7 @@ namespace GarsaRel
                 // Convert, which also accepts other numeric types.
                 uint tmp1 = (uint)v.CimInstanceProperties["HostHandle"].Value;
                 ulong tmp2 = (ulong)v.CimInstanceProperties["PhyPortHandle"].Value; ;
-                // Only the first element of each handle array is used on the local path; any
-                // further handles are never read.
-                if ((tmp1 == HostHandle[0]) && (tmp2 == PhyPortHandle[0]))
+                if ((tmp1 == HostHandle[i]) && (tmp2 == PhyPortHandle[i]))
                 {
                     instance = v;
                 }
@@ -325,7 +323,7 @@ namespace GarsaRel
             }
             else
             {
-                string s = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+                string s = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i].ToString() + "'))";
                 ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", s, this);
                 ThrowTerminatingError(err);
             }
@@ -410,7 +408,16 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != phyPortHandle.Count())
+                        {
+                            string error = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, error, this);
+                            ThrowTerminatingError(err);
+                        }
+                        for (UInt16 i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else
