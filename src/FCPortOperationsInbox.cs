@@ -205,10 +205,10 @@ namespace GarsaRel
         /**
          * This function executes when local CIM session is active
          **/
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 i)
         {
-            // A fresh local session is opened for each ProcessRecord call, so piped input creates
-            // one session per record.
+            // A fresh local session is opened for each handle pair, so each pair of each piped
+            // record gets its own session.
             CimSession LocalCimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 
             IEnumerable<CimInstance> col = LocalCimSession.EnumerateInstances(cimNamespace, className);
@@ -223,9 +223,7 @@ namespace GarsaRel
                 // remote path which uses Convert.
                 UInt32 hhdl = (UInt32)(s.CimInstanceProperties["HostHandle"].Value);
                 UInt64 phdl = (UInt64)(s.CimInstanceProperties["PhyPortHandle"].Value);
-                // Only the first HostHandle and PhyPortHandle are used locally; any further array
-                // entries are ignored without error.
-                if (hhdl == HostHandle[0] && phdl == PhyPortHandle[0])
+                if (hhdl == HostHandle[i] && phdl == PhyPortHandle[i])
                 {
                     cimInst = s;
                 }
@@ -249,9 +247,9 @@ namespace GarsaRel
             else
             {
                 String objectFoundIn = "((HostHandle LIKE '"
-                        + hostHandle[0].ToString() + "'))"
+                        + hostHandle[i].ToString() + "'))"
                         + " AND ((PhyPortHandle LIKE '"
-                        + phyPortHandle[0].ToString() +
+                        + phyPortHandle[i].ToString() +
                         "'))";
                 // ThrowTerminatingError does not return, so the Close and Dispose below are
                 // skipped when no instance matches and the local session is left open.
@@ -345,7 +343,16 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            string msg = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                            ThrowTerminatingError(err);
+                        }
+                        for (UInt16 i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
 
                 }
@@ -589,7 +596,7 @@ namespace GarsaRel
         /**
          * This function executes when local CIM session is active
          **/
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 i)
         {
             CimSession LocalCimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 
@@ -600,16 +607,14 @@ namespace GarsaRel
             {
                 UInt32 hhdl = (UInt32)(s.CimInstanceProperties["HostHandle"].Value);
                 UInt64 phdl = (UInt64)(s.CimInstanceProperties["PhyPortHandle"].Value);
-                if (hhdl == HostHandle[0] && phdl == PhyPortHandle[0])
+                if (hhdl == HostHandle[i] && phdl == PhyPortHandle[i])
                 {
                     cimInst = s;
                 }
             }
 
             CimMethodParametersCollection parameters = new CimMethodParametersCollection();
-            // Only the first AliasName is sent locally, matching the use of only the first handle
-            // pair.
-            parameters.Add(CimMethodParameter.Create("AliasName", aliasName[0], CimFlags.Parameter));
+            parameters.Add(CimMethodParameter.Create("AliasName", aliasName[i], CimFlags.Parameter));
             WriteVerbose("Created CIM Method Paramters");
 
             WriteVerbose("Added CIM Method Paramters");
@@ -626,9 +631,9 @@ namespace GarsaRel
             else
             {
                 String objectFoundIn = "((HostHandle LIKE '"
-                        + hostHandle[0].ToString() + "'))"
+                        + hostHandle[i].ToString() + "'))"
                         + " AND ((PhyPortHandle LIKE '"
-                        + phyPortHandle[0].ToString() +
+                        + phyPortHandle[i].ToString() +
                         "'))";
                 // As in the Get path, this throw skips the Close and Dispose below.
                 ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", objectFoundIn, this);
@@ -714,7 +719,22 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            string msg = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                            ThrowTerminatingError(err);
+                        }
+                        if (hostHandle.Count() != AliasName.Count())
+                        {
+                            string msg = "Number of 'AliasName', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                            ThrowTerminatingError(err);
+                        }
+                        for (UInt16 i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
 
                 }

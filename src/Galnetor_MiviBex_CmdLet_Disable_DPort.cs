@@ -228,10 +228,9 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Uses only the first element of each handle array; any further handles passed with no
-        /// session or host are ignored.
+        /// Uses the HostHandle / PhyPortHandle pair at index c on the local machine.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(ushort c)
         {
             CimSession cimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> cimInstanceEnumerator = cimSession.EnumerateInstances("root\\qlgcfc", className);
@@ -246,7 +245,7 @@ namespace GarsaRel
                 ulong pHandle = (ulong)cimInst.CimInstanceProperties["PhyPortHandle"].Value;
 
                 // No break, so when several instances match, the last one is used.
-                if (hHandle == HostHandle[0] && pHandle == PhyPortHandle[0])
+                if (hHandle == HostHandle[c] && pHandle == PhyPortHandle[c])
                 {
                     cimInstance = cimInst;
                 }
@@ -272,7 +271,7 @@ namespace GarsaRel
             {
                 // If no instance matches, the terminating error skips the Close and Dispose below,
                 // and the session is not released.
-                string errorMessage = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+                string errorMessage = "((HostHandle LIKE '" + hostHandle[c].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[c].ToString() + "'))";
                 ErrorRecord errorRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", errorMessage, this);
                 ThrowTerminatingError(errorRecord);
             }
@@ -351,7 +350,16 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (this.hostHandle.Count() != this.PhyPortHandle.Count())
+                        {
+                            string errorMessage = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord errorRecord = Utils.TerminateExceptionInvalidArgumentCount(className, errorMessage, this);
+                            ThrowTerminatingError(errorRecord);
+                        }
+                        for (ushort c = 0; c < this.hostHandle.Count(); c++)
+                        {
+                            ExecuteLocalCimsession(c);
+                        }
                     }
                 }
                 else

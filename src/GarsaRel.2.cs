@@ -219,10 +219,9 @@ namespace GarsaRel
 			}
 		}
 
-		private void ExecuteLocalCimsession()
+		private void ExecuteLocalCimsession(ushort num)
 		{
-			// With neither sessions nor computer names given, only the first host handle is used
-			// and any further handles are ignored.
+			// With neither sessions nor computer names given, the host handle at index num is used.
 			CimSession cimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 			IEnumerable<CimInstance> enumerable = cimSession.EnumerateInstances("root\\qlgcfc", this.className);
 			CimInstance cimInstance = null;
@@ -230,7 +229,7 @@ namespace GarsaRel
 			{
 				// Unlike the remote path, this casts the property straight to uint and keeps the
 				// last matching instance instead of the first.
-				if ((uint)cimInstance2.CimInstanceProperties["HostHandle"].Value == this.HostHandle[0])
+				if ((uint)cimInstance2.CimInstanceProperties["HostHandle"].Value == this.HostHandle[num])
 				{
 					cimInstance = cimInstance2;
 				}
@@ -250,7 +249,7 @@ namespace GarsaRel
 			}
 			else
 			{
-				string nativeQuery = "(HostHandle LIKE '" + this.hostHandle[0].ToString() + "')'";
+				string nativeQuery = "(HostHandle LIKE '" + this.hostHandle[num].ToString() + "')'";
 				ErrorRecord errorRecord = Utils.TerminateExceptionNoObjectFoundInOperation(this.className, "localhost", nativeQuery, this);
 				base.ThrowTerminatingError(errorRecord);
 			}
@@ -318,7 +317,10 @@ namespace GarsaRel
 					}
 					else
 					{
-						this.ExecuteLocalCimsession();
+						for (ushort num = 0; num < this.hostHandle.Count<uint>(); num++)
+						{
+							this.ExecuteLocalCimsession(num);
+						}
 					}
 				}
 				else

@@ -198,7 +198,7 @@ namespace GarsaRel
         /// Writes the object returned by CIM call to standard output
         /// Closes the CIM sessiion
         ///</summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 i)
         {
             // A local session is opened here and closed below. A terminating error or an exception
             // from the calls in between skips the close.
@@ -207,7 +207,6 @@ namespace GarsaRel
             CimInstance cimInstanceofclass = null;
 
             // Unlike the remote path, this loop has no break, so the last matching instance wins.
-            // Only the first handle pair is used, and any further elements are ignored.
             foreach (var cimInstance in cimInstanceObjects)
             {
                 // A direct unboxing cast throws if the provider returns the property with another
@@ -218,7 +217,7 @@ namespace GarsaRel
                  * Select appropriate instance of MiviBexFC_Port_Operations from enumerated instance based on HostHandle, PhyPortHandle 
                  * value selected by the user.
                  * */
-                if (instHostHandle == HostHandle[0] && instPhyPortHandle == PhyPortHandle[0])
+                if (instHostHandle == HostHandle[i] && instPhyPortHandle == PhyPortHandle[i])
                 {
                     cimInstanceofclass = cimInstance;
                 }
@@ -246,8 +245,8 @@ namespace GarsaRel
             }
             else
             {
-                string error = "((HostHandle LIKE '" + hostHandle[0].ToString()
-                                + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+                string error = "((HostHandle LIKE '" + hostHandle[i].ToString()
+                                + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i].ToString() + "'))";
                 var ErrRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", error, this);
                 ThrowTerminatingError(ErrRecord);
             }
@@ -332,7 +331,16 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            String errMsg = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            var ErrRecord = Utils.TerminateExceptionInvalidArgumentCount(className, errMsg, this);
+                            ThrowTerminatingError(ErrRecord);
+                        }
+                        for (UInt16 i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else
@@ -558,14 +566,13 @@ namespace GarsaRel
         /// Writes the object returned by CIM call to standard output
         /// Closes the CIM sessiion
         ///</summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 i)
         {
             CimSession cimsession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> cimInstanceObjects = cimsession.EnumerateInstances("root\\qlgcfc", className);
             CimInstance cimInstanceofclass = null;
 
-            // There is no break here, so the last matching instance is used. Only index 0 of each
-            // handle array is read.
+            // There is no break here, so the last matching instance is used.
             foreach (var cimInstance in cimInstanceObjects)
             {
                 UInt32 instHostHandle = (UInt32)cimInstance.CimInstanceProperties["HostHandle"].Value;
@@ -574,7 +581,7 @@ namespace GarsaRel
                  * Select appropriate instance of MiviBexFC_DPort_DiagTest from enumerated instance based on HostHandle, PhyPortHandle 
                  * value selected by the user.
                  * */
-                if (instHostHandle == HostHandle[0] && instPhyPortHandle == PhyPortHandle[0])
+                if (instHostHandle == HostHandle[i] && instPhyPortHandle == PhyPortHandle[i])
                 {
                     cimInstanceofclass = cimInstance;
                 }
@@ -601,8 +608,8 @@ namespace GarsaRel
             }
             else
             {
-                string error = "((HostHandle LIKE '" + hostHandle[0].ToString()
-                                + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+                string error = "((HostHandle LIKE '" + hostHandle[i].ToString()
+                                + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i].ToString() + "'))";
                 var ErrRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", error, this);
                 ThrowTerminatingError(ErrRecord);
             }
@@ -691,7 +698,16 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            String errMsg = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            var ErrRecord = Utils.TerminateExceptionInvalidArgumentCount(className, errMsg, this);
+                            ThrowTerminatingError(ErrRecord);
+                        }
+                        for (UInt16 i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else

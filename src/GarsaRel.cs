@@ -171,9 +171,9 @@ namespace GarsaRel
     }
 
     /// <summary>
-    /// Uses only index 0 of the handle arrays; extra pairs are ignored on the local path.
+    /// Uses the handle pair at index i; called once per pair on the local path.
     /// </summary>
-    private void ExecuteLocalCimsession()
+    private void ExecuteLocalCimsession(UInt16 i)
     {
       CimSession session = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
       IEnumerable<CimInstance> enumeratedInstances = session.EnumerateInstances("root\\qlgcfc", "MiviBexFC_Adapter_Operations");
@@ -184,7 +184,7 @@ namespace GarsaRel
       {
         uint cimHostHandleVal = (uint)cimInstance.CimInstanceProperties["HostHandle"].Value;
         ulong cimAdapterHandleVal = (ulong)cimInstance.CimInstanceProperties["AdapterHandle"].Value;
-        if (cimHostHandleVal == HostHandle[0] && cimAdapterHandleVal == AdapterHandle[0])
+        if (cimHostHandleVal == HostHandle[i] && cimAdapterHandleVal == AdapterHandle[i])
         {
           inst = cimInstance;
         }
@@ -205,7 +205,7 @@ namespace GarsaRel
       }
       else
       {
-        string queryStr = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((AdapterHandle LIKE '" + adapterHandle[0].ToString() + "'))";
+        string queryStr = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((AdapterHandle LIKE '" + adapterHandle[i].ToString() + "'))";
         ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", queryStr, this);
         ThrowTerminatingError(err);
       }
@@ -218,7 +218,7 @@ namespace GarsaRel
 
     /// <summary>
     /// Path choice: a CimSession selects the remote CIM path; otherwise ComputerName selects REST
-    /// and needs Credential; with neither, only the first HostHandle/AdapterHandle pair is used
+    /// and needs Credential; with neither, each HostHandle/AdapterHandle pair is used in turn
     /// against localhost.
     /// </summary>
     protected override void ProcessRecord()
@@ -284,7 +284,16 @@ namespace GarsaRel
           }
           else
           {
-            ExecuteLocalCimsession();
+            if (hostHandle.Count() != adapterHandle.Count())
+            {
+              string errMsg = "Number of 'HostHandle' arguments and 'AdapterHandle' arguments does not match";
+              ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, errMsg, this);
+              ThrowTerminatingError(err);
+            }
+            for (UInt16 i = 0; i < hostHandle.Count(); i++)
+            {
+              ExecuteLocalCimsession(i);
+            }
           }
         }
         else
@@ -489,7 +498,7 @@ namespace GarsaRel
       }
     }
 
-    private void ExecuteLocalCimsession()
+    private void ExecuteLocalCimsession(UInt16 i)
     {
       CimSession session = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
       IEnumerable<CimInstance> enumeratedInstances = session.EnumerateInstances("root\\qlgcfc", "MiviBexFC_Adapter_Operations");
@@ -498,7 +507,7 @@ namespace GarsaRel
       {
         uint cimHostHandleVal = (uint)cimInstance.CimInstanceProperties["HostHandle"].Value;
         ulong cimAdapterHandleVal = (ulong)cimInstance.CimInstanceProperties["AdapterHandle"].Value;
-        if (cimHostHandleVal == HostHandle[0] && cimAdapterHandleVal == AdapterHandle[0])
+        if (cimHostHandleVal == HostHandle[i] && cimAdapterHandleVal == AdapterHandle[i])
         {
           inst = cimInstance;
         }
@@ -506,9 +515,8 @@ namespace GarsaRel
       CimMethodParametersCollection inParams = new CimMethodParametersCollection();
       WriteVerbose("Created CIM Method Paramters");
       WriteVerbose("Added CIM Method Paramters");
-      // Only personalityType[0] is sent on the local path, matching the single handle pair used
-      // there.
-      inParams.Add(CimMethodParameter.Create("PersonalityType", (byte)personalityType[0], CimFlags.Parameter));
+      // personalityType[i] is sent with the handle pair at the same index.
+      inParams.Add(CimMethodParameter.Create("PersonalityType", (byte)personalityType[i], CimFlags.Parameter));
       if (inst != null)
       {
         CimMethodResult result = session.InvokeMethod("root\\qlgcfc", inst, "UpdatePersonalityType", inParams);
@@ -520,7 +528,7 @@ namespace GarsaRel
       }
       else
       {
-        string queryStr = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((AdapterHandle LIKE '" + adapterHandle[0].ToString() + "'))";
+        string queryStr = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((AdapterHandle LIKE '" + adapterHandle[i].ToString() + "'))";
         ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", queryStr, this);
         ThrowTerminatingError(err);
       }
@@ -594,7 +602,22 @@ namespace GarsaRel
           }
           else
           {
-            ExecuteLocalCimsession();
+            if (hostHandle.Count() != adapterHandle.Count())
+            {
+              string errMsg = "Number of 'HostHandle' arguments and 'AdapterHandle' arguments does not match";
+              ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, errMsg, this);
+              ThrowTerminatingError(err);
+            }
+            if (hostHandle.Count() != personalityType.Count())
+            {
+              string errMsg = "Number of 'HostHandle' arguments, 'AdapterHandle' arguments and 'PersonalityType' arguments does not match";
+              ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, errMsg, this);
+              ThrowTerminatingError(err);
+            }
+            for (UInt16 i = 0; i < hostHandle.Count(); i++)
+            {
+              ExecuteLocalCimsession(i);
+            }
           }
         }
         else

@@ -265,10 +265,9 @@ namespace GarsaRel
         /// <summary>
         /// This method is to execute the cmdlet on local machine
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(ushort cmdletCounter)
         {
-            // In the local path only the first element of HostHandle and PhyPortHandle is used.
-            // Any further elements are ignored.
+            // Only the HostHandle/PhyPortHandle pair at index cmdletCounter is handled here.
             CimSession localSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> queryInstance = localSession.EnumerateInstances("root\\qlgcfc", className);
             CimInstance oneInstance = null;
@@ -281,7 +280,7 @@ namespace GarsaRel
                 uint tempHostHandle = (uint)one_instance.CimInstanceProperties["HostHandle"].Value;
                 ulong tempPhyPortHandle = (ulong)one_instance.CimInstanceProperties["PhyPortHandle"].Value;
 
-                if (tempHostHandle == HostHandle[0] && tempPhyPortHandle == PhyPortHandle[0])
+                if (tempHostHandle == HostHandle[cmdletCounter] && tempPhyPortHandle == PhyPortHandle[cmdletCounter])
                 {
                     oneInstance = one_instance;
                 }
@@ -329,8 +328,8 @@ namespace GarsaRel
             }
             else
             {
-                string searchCriteria = "((HostHandle LIKE '" + hostHandle[0].ToString() +
-                    "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+                string searchCriteria = "((HostHandle LIKE '" + hostHandle[cmdletCounter].ToString() +
+                    "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[cmdletCounter].ToString() + "'))";
                 ErrorRecord errorRecordToThrow = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", searchCriteria, this);
                 ThrowTerminatingError(errorRecordToThrow);
             }
@@ -421,7 +420,16 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (Enumerable.Count(hostHandle) != Enumerable.Count(PhyPortHandle))
+                        {
+                            string errorMsg = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord errorRecordToThrow = Utils.TerminateExceptionInvalidArgumentCount(className, errorMsg, this);
+                            ThrowTerminatingError(errorRecordToThrow);
+                        }
+                        for (ushort cmdletCounter = 0; cmdletCounter < Enumerable.Count(hostHandle); cmdletCounter++)
+                        {
+                            ExecuteLocalCimsession(cmdletCounter);
+                        }
                     }
                 }
                 else

@@ -185,10 +185,9 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Local path: only the first handle pair is used; any further entries in the arrays are
-        /// ignored.
+        /// Local path: the handle pair at index i is used.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 i)
         {
             CimSession cs = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> _qlgchba = cs.EnumerateInstances("root\\qlgcfc", this.className);
@@ -202,7 +201,7 @@ namespace GarsaRel
                 uint localHHdl = (uint)(cimInstance.CimInstanceProperties["HostHandle"].Value);
                 ulong localPPortHdl = (ulong)(cimInstance.CimInstanceProperties["PhyPortHandle"].Value);
 
-                if ((localHHdl == this.hostHandle[0]) && (localPPortHdl == this.PhyPortHandle[0]))
+                if ((localHHdl == this.hostHandle[i]) && (localPPortHdl == this.PhyPortHandle[i]))
                 {
                     selectedObject = cimInstance;
                 }
@@ -226,7 +225,7 @@ namespace GarsaRel
             }
             else
             {
-                string _message = "((HostHandle LIKE '" + hostHandle[0] + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0] + "'))";
+                string _message = "((HostHandle LIKE '" + hostHandle[i] + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i] + "'))";
                 ErrorRecord _error = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", _message, this);
                 ThrowTerminatingError(_error);
             }
@@ -304,7 +303,16 @@ namespace GarsaRel
                     }
                     else //for local
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            string _message = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord _error = Utils.TerminateExceptionInvalidArgumentCount(this.className, _message, this);
+                            ThrowTerminatingError(_error);
+                        }
+                        for (UInt16 i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else

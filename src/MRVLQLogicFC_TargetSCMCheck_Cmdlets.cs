@@ -238,10 +238,9 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Targets only the first element of each handle array; any further elements passed in the
-        /// local case are ignored, and the counts are not checked against each other here.
+        /// Targets element i of each handle array; ProcessRecord checks the counts before the call.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(ushort i)
         {
             CimSession localCimsession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> enumeratedInstances = localCimsession.EnumerateInstances("root\\qlgcfc", this.className);
@@ -253,7 +252,7 @@ namespace GarsaRel
                 UInt32 temphostHandle = Convert.ToUInt32(obj.CimInstanceProperties["HostHandle"].Value);
                 UInt64 tempportHandle = Convert.ToUInt64(obj.CimInstanceProperties["PortHandle"].Value);
                 UInt32 temptargetHandle = Convert.ToUInt32(obj.CimInstanceProperties["TargetHandle"].Value);
-                if ((temphostHandle == HostHandle[0]) && (tempportHandle == PortHandle[0]) && (temptargetHandle == TargetHandle[0]))
+                if ((temphostHandle == HostHandle[i]) && (tempportHandle == PortHandle[i]) && (temptargetHandle == TargetHandle[i]))
                 {
                     cimInstanceObj = obj;
                 }
@@ -292,7 +291,7 @@ namespace GarsaRel
             }
             else
             {
-                string errMsg = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PortHandle LIKE '" + portHandle[0].ToString() + "')) AND ((TargetHandle LIKE '" + targetHandle[0].ToString() + "'))";
+                string errMsg = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((PortHandle LIKE '" + portHandle[i].ToString() + "')) AND ((TargetHandle LIKE '" + targetHandle[i].ToString() + "'))";
                 ErrorRecord errRec = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", errMsg, this);
                 ThrowTerminatingError(errRec);
             }
@@ -389,7 +388,24 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != portHandle.Count())
+                        {
+                            string errMsg = "Number of 'HostHandle' arguments and 'PortHandle' arguments does not match";
+                            ErrorRecord errRec = Utils.TerminateExceptionInvalidArgumentCount(className, errMsg, this);
+                            ThrowTerminatingError(errRec);
+                        }
+
+                        if (hostHandle.Count() != targetHandle.Count())
+                        {
+                            string errMsg = "Number of 'HostHandle' arguments, 'TargetHandle' arguments and 'PortHandle' arguments does not match";
+                            ErrorRecord errRec = Utils.TerminateExceptionInvalidArgumentCount(className, errMsg, this);
+                            ThrowTerminatingError(errRec);
+                        }
+
+                        for (ushort i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
 
 

@@ -261,10 +261,9 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Only index 0 of HostHandle and PhyPortHandle is used; extra elements are ignored and no
-        /// count check against each other is made on this path.
+        /// Uses element i of HostHandle and PhyPortHandle; the caller checks their counts.
         /// </summary>
-        void ExecuteLocalCimsession()
+        void ExecuteLocalCimsession(UInt16 i)
         {
             CimSession lcmsession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> cmI = lcmsession.EnumerateInstances("root\\qlgcfc",
@@ -280,7 +279,7 @@ namespace GarsaRel
                 UInt64 phdl = (UInt64)cmInstance.CimInstanceProperties["PhyPortHandle"].Value;
                 // No break, so when several instances match, the last one enumerated is the one
                 // invoked.
-                if ((hhdl == this.HostHandle[0]) && (phdl == this.PhyPortHandle[0]))
+                if ((hhdl == this.HostHandle[i]) && (phdl == this.PhyPortHandle[i]))
                 {
                     targetInstance = cmInstance;
                 }
@@ -302,7 +301,7 @@ namespace GarsaRel
             }
             else
             {
-                String searchQuery = "((HostHandle LIKE '" + this.hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + this.PhyPortHandle[0].ToString() + "'))";
+                String searchQuery = "((HostHandle LIKE '" + this.hostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" + this.PhyPortHandle[i].ToString() + "'))";
                 ErrorRecord errRecord = Utils.TerminateExceptionNoObjectFoundInOperation(this.className, "localhost", searchQuery, this);
                 // ThrowTerminatingError does not return, so the Close/Dispose below is skipped on
                 // this path and also when InvokeMethod throws.
@@ -317,7 +316,7 @@ namespace GarsaRel
 
         /// <summary>
         /// Dispatch: a CimSession selects remote CIM; otherwise ComputerName selects REST; with
-        /// neither, only the first HostHandle/PhyPortHandle pair is used against localhost. Only
+        /// neither, each HostHandle/PhyPortHandle pair is used against localhost. Only
         /// CimException is caught here; terminating errors and other exceptions propagate to the
         /// caller.
         /// </summary>
@@ -388,7 +387,11 @@ namespace GarsaRel
                     else
                     {
                         //local
-                        this.ExecuteLocalCimsession();
+                        this.ValidateInputArguments();
+                        for (UInt16 i = 0; i < this.hostHandle.Count<UInt32>(); i++)
+                        {
+                            this.ExecuteLocalCimsession(i);
+                        }
                     }
 
                 }

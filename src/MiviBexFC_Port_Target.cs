@@ -250,11 +250,8 @@ namespace GarsaRel
             }
         }
 
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(ushort i)
         {
-            // Only the first element of each handle array is used here; any further HostHandle,
-            // PortHandle or TargetHandle values passed without a session or computer name are
-            // ignored.
             var session = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             var query_t = session.EnumerateInstances("root\\qlgcfc", className);
 
@@ -268,7 +265,7 @@ namespace GarsaRel
                 ulong tphdl = (ulong)cimInstance.CimInstanceProperties["PortHandle"].Value;
                 uint tthdl = Convert.ToUInt32(cimInstance.CimInstanceProperties["TargetHandle"].Value);
 
-                if (thhdl == HostHandle[0] && tphdl == portHandle[0] && tthdl == targetHandle[0])
+                if (thhdl == HostHandle[i] && tphdl == portHandle[i] && tthdl == targetHandle[i])
                 {
                     cimInstanceAdapter = cimInstance;
                     break;
@@ -295,7 +292,7 @@ namespace GarsaRel
             }
             else
             {
-                string inputs = "((HostHandle LIKE '" + hostHandle[0].ToString() + "'))" + " AND " + "((PortHandle LIKE '" + portHandle[0].ToString() + "')) AND ((TargetHandle LIKE '" + targetHandle[0].ToString() + "'))";
+                string inputs = "((HostHandle LIKE '" + hostHandle[i].ToString() + "'))" + " AND " + "((PortHandle LIKE '" + portHandle[i].ToString() + "')) AND ((TargetHandle LIKE '" + targetHandle[i].ToString() + "'))";
                 ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", inputs, this);
                 ThrowTerminatingError(err);
             }
@@ -387,7 +384,22 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != portHandle.Count())
+                        {
+                            string ErrorMessage = "Number of 'HostHandle' arguments and 'PortHandle' arguments does not match";
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, ErrorMessage, this);
+                            ThrowTerminatingError(err);
+                        }
+                        if (hostHandle.Count() != targetHandle.Count())
+                        {
+                            string ErrorMessage = "Number of 'HostHandle' arguments, 'TargetHandle' arguments and 'PortHandle' arguments does not match";
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, ErrorMessage, this);
+                            ThrowTerminatingError(err);
+                        }
+                        for (ushort i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else

@@ -285,13 +285,13 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Runs the test against the local provider, using only index 0 of every argument array.
-        /// Extra elements are ignored, and the argument counts are never checked on this path. The
+        /// Runs the test against the local provider for handle pair i; ProcessRecord checks the
+        /// argument counts before the loop. The
         /// loop does not break on a match, so if several instances share the handle pair, the last
         /// one wins. The property values are cast directly, so a provider type other than
         /// uint/ulong would throw InvalidCastException here. The remote path uses Convert instead.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(ushort i)
         {
             CimSession mCimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> cimInstances = mCimSession.EnumerateInstances("root\\qlgcfc", className);
@@ -300,16 +300,16 @@ namespace GarsaRel
             {
                 uint hhdl = (uint)c.CimInstanceProperties["HostHandle"].Value;
                 ulong phdl = (ulong)c.CimInstanceProperties["PhyPortHandle"].Value;
-                if ((hhdl == HostHandle[0]) && (phdl == PhyPortHandle[0]))
+                if ((hhdl == HostHandle[i]) && (phdl == PhyPortHandle[i]))
                 {
                     ci = c;
                 }
             }
             CimMethodParametersCollection MethodParameters = new CimMethodParametersCollection();
-            MethodParameters.Add(CimMethodParameter.Create("TargetWWPN", targetWWPN[0], CimFlags.Parameter));
-            MethodParameters.Add(CimMethodParameter.Create("iIteration", iiteration[0], CimFlags.Parameter));
-            MethodParameters.Add(CimMethodParameter.Create("iStopOnError", (int)iStopOnError[0], CimFlags.Parameter));
-            MethodParameters.Add(CimMethodParameter.Create("iAddressType", (Int16)iaddressType[0], CimFlags.Parameter));
+            MethodParameters.Add(CimMethodParameter.Create("TargetWWPN", targetWWPN[i], CimFlags.Parameter));
+            MethodParameters.Add(CimMethodParameter.Create("iIteration", iiteration[i], CimFlags.Parameter));
+            MethodParameters.Add(CimMethodParameter.Create("iStopOnError", (int)iStopOnError[i], CimFlags.Parameter));
+            MethodParameters.Add(CimMethodParameter.Create("iAddressType", (Int16)iaddressType[i], CimFlags.Parameter));
             WriteVerbose("Created CIM Method Paramters");
             WriteVerbose("Added CIM Method Paramters");
             if (ci != null)
@@ -330,7 +330,7 @@ namespace GarsaRel
             }
             else
             {
-                string path = "((HostHandle LIKE " + "'" + hostHandle[0].ToString() + "'" + ")) AND ((PhyPortHandle LIKE " + "'" + phyPortHandle[0].ToString() + "'" + "))";
+                string path = "((HostHandle LIKE " + "'" + hostHandle[i].ToString() + "'" + ")) AND ((PhyPortHandle LIKE " + "'" + phyPortHandle[i].ToString() + "'" + "))";
                 ErrorRecord er = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", path, this);
                 ThrowTerminatingError(er);
             }
@@ -343,8 +343,8 @@ namespace GarsaRel
 
         /// <summary>
         /// Picks the transport per pipeline record. A non-null CimSession means remote CIM.
-        /// Otherwise a non-null ComputerName means REST. With neither, the local CIM path runs and
-        /// only element 0 of each array is used. Only CimException is caught, and it is written
+        /// Otherwise a non-null ComputerName means REST. With neither, the local CIM path runs once
+        /// per handle pair. Only CimException is caught, and it is written
         /// to the error stream. Terminating errors from the validation steps
         /// are not CimException, so they still stop the pipeline.
         /// </summary>
@@ -415,7 +415,11 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        ValidateInputArguments();
+                        for (ushort i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else

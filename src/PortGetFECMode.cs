@@ -205,10 +205,9 @@ namespace GarsaRel
 		}
 
 		/// <summary>
-		/// Only the first HostHandle and PhyPortHandle are used. Any extra values given to the
-		/// local path are ignored.
+		/// Uses the HostHandle and PhyPortHandle at index i on the local machine.
 		/// </summary>
-		private void ExecuteLocalCimsession()
+		private void ExecuteLocalCimsession(ushort i)
 		{
 			CimSession localSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 			IEnumerable<CimInstance> enumeratedInstances =
@@ -220,7 +219,7 @@ namespace GarsaRel
 				// the provider returns the properties in another CIM type.
 				uint qhhdl = (uint) cimInstance.CimInstanceProperties["HostHandle"].Value;
 				ulong qphdl = (ulong) cimInstance.CimInstanceProperties["PhyPortHandle"].Value;
-				if (qhhdl == HostHandle[0] && qphdl == PhyPortHandle[0])
+				if (qhhdl == HostHandle[i] && qphdl == PhyPortHandle[i])
 				{
 					// There is no break here, so when several instances match, the last one wins.
 					portInstance = cimInstance;
@@ -246,8 +245,8 @@ namespace GarsaRel
 			}
 			else
 			{
-				string str = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" +
-					phyPortHandle[0].ToString() + "'))";
+				string str = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" +
+					phyPortHandle[i].ToString() + "'))";
 				ErrorRecord error =
 					Utils.TerminateExceptionNoObjectFoundInOperation(className, 
 									                 "localhost", str, this);
@@ -335,7 +334,17 @@ namespace GarsaRel
 					}
 					else
 					{
-						ExecuteLocalCimsession();
+						if (hostHandle.Count() != PhyPortHandle.Count())
+						{
+							string str = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+							ErrorRecord error = Utils.TerminateExceptionInvalidArgumentCount(className, str, this);
+							ThrowTerminatingError(error);
+						}
+
+						for (ushort i = 0; i < hostHandle.Count(); i++)
+						{
+							ExecuteLocalCimsession(i);
+						}
 					}
 				}
 				else

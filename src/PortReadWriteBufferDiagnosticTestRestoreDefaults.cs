@@ -233,10 +233,10 @@ namespace GarsaRel
             }
         }
         /// <summary>
-        /// The local path uses only the first HostHandle and PhyPortHandle. Any further elements
-        /// are ignored, and no count check is made.
+        /// The local path uses HostHandle[i] and PhyPortHandle[i]. The caller checks the counts
+        /// and calls it once per pair.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(ushort i)
         {
             CimSession localCimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 
@@ -251,7 +251,7 @@ namespace GarsaRel
                 UInt64 iPhyPortHandle = (UInt64)(ci.CimInstanceProperties["PhyPortHandle"].Value);
 
                 // With no break here, the last matching instance is the one used.
-                if ((iHostHandle == HostHandle[0]) && (iPhyPortHandle == PhyPortHandle[0]))
+                if ((iHostHandle == HostHandle[i]) && (iPhyPortHandle == PhyPortHandle[i]))
                 {
                     cimInstance = ci;
                 }
@@ -284,7 +284,7 @@ namespace GarsaRel
             }
             else
             {
-                string vInstances = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+                string vInstances = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i].ToString() + "'))";
                 ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", vInstances, this);
                 ThrowTerminatingError(err);
             }
@@ -374,7 +374,11 @@ namespace GarsaRel
                     {
 
 
-                        ExecuteLocalCimsession();
+                        ValidateInputArguments();
+                        for (ushort i = 0; i < HostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
 
 
                     }

@@ -222,9 +222,9 @@ namespace GarsaRel
 		}
 
 		/// <summary>
-		/// Only the first element of each array is used, including Mode[0].
+		/// Element i of each array is used, including Mode[i].
 		/// </summary>
-		private void ExecuteLocalCimsession()
+		private void ExecuteLocalCimsession(ushort i)
 		{
 			CimSession localSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 			IEnumerable<CimInstance> enumeratedInstances =
@@ -236,7 +236,7 @@ namespace GarsaRel
 				// another CIM type.
 				uint qhhdl = (uint) cimInstance.CimInstanceProperties["HostHandle"].Value;
 				ulong qphdl = (ulong) cimInstance.CimInstanceProperties["PhyPortHandle"].Value;
-				if (qhhdl == HostHandle[0] && qphdl == PhyPortHandle[0])
+				if (qhhdl == HostHandle[i] && qphdl == PhyPortHandle[i])
 				{
 					// There is no break here, so the last matching instance is the one that gets
 					// modified.
@@ -246,7 +246,7 @@ namespace GarsaRel
 
 			// Using Create() notation
 			CimMethodParametersCollection methodParams = new CimMethodParametersCollection();
-			methodParams.Add(CimMethodParameter.Create("Mode", (byte)mode[0], CimFlags.Parameter));
+			methodParams.Add(CimMethodParameter.Create("Mode", (byte)mode[i], CimFlags.Parameter));
 
 			WriteVerbose("Created CIM Method Paramters");
 			WriteVerbose("Added CIM Method Paramters");
@@ -263,8 +263,8 @@ namespace GarsaRel
 			}
 			else
 			{
-				string str = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" +
-					phyPortHandle[0].ToString() + "'))";
+				string str = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" +
+					phyPortHandle[i].ToString() + "'))";
 				ErrorRecord error =
 					Utils.TerminateExceptionNoObjectFoundInOperation(className, 
 									                 "localhost", str, this);
@@ -360,7 +360,24 @@ namespace GarsaRel
 					}
 					else
 					{
-						ExecuteLocalCimsession();
+						if (hostHandle.Count() != PhyPortHandle.Count())
+						{
+							string str = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+							ErrorRecord error = Utils.TerminateExceptionInvalidArgumentCount(className, str, this);
+							ThrowTerminatingError(error);
+						}
+
+						if (hostHandle.Count() != mode.Count())
+						{
+							string str = "Number of 'Mode', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+							ErrorRecord error = Utils.TerminateExceptionInvalidArgumentCount(className, str, this);
+							ThrowTerminatingError(error);
+						}
+
+						for (ushort i = 0; i < hostHandle.Count(); i++)
+						{
+							ExecuteLocalCimsession(i);
+						}
 					}
 				}
 				else

@@ -288,10 +288,9 @@ namespace GarsaRel
             }
         }
 
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(ushort i)
         {
-            // Only the first element of each handle array is used on the local machine, and no
-            // count checks are made, so any extra handles are ignored.
+            // Handles the handle triple at index i. The caller has already checked the counts.
             string computerName = "localhost";
 
             CimSession cimSessionLocal = Microsoft.Management.Infrastructure.CimSession.Create(computerName);
@@ -308,7 +307,7 @@ namespace GarsaRel
                 ulong vHandle = (ulong)cimInstance.CimInstanceProperties["VirtualPortHandle"].Value;
                 // Unlike the remote path there is no break here, so if several instances match,
                 // the last one enumerated is used.
-                if ((hhdl == HostHandle[0]) && (phyHdle == PhyPortHandle[0]) && (vHandle == VirtualPortHandle[0]))
+                if ((hhdl == HostHandle[i]) && (phyHdle == PhyPortHandle[i]) && (vHandle == VirtualPortHandle[i]))
                 {
                     matchedInstanceLocal = cimInstance;
                 }
@@ -335,7 +334,7 @@ namespace GarsaRel
             }
             else
             {
-                string error = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "')) AND ((VirtualPortHandle LIKE '" + virtualPortHandle[0].ToString() + "'))";
+                string error = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i].ToString() + "')) AND ((VirtualPortHandle LIKE '" + virtualPortHandle[i].ToString() + "'))";
                 ErrorRecord er = Utils.TerminateExceptionNoObjectFoundInOperation(className,
                     computerName, error, this);
                 ThrowTerminatingError(er);
@@ -421,7 +420,22 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            string error = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord er = Utils.TerminateExceptionInvalidArgumentCount(className, error, this);
+                            ThrowTerminatingError(er);
+                        }
+                        if (hostHandle.Count() != VirtualPortHandle.Count())
+                        {
+                            string error = "Number of 'HostHandle' arguments and 'VirtualPortHandle' arguments does not match";
+                            ErrorRecord er = Utils.TerminateExceptionInvalidArgumentCount(className, error, this);
+                            ThrowTerminatingError(er);
+                        }
+                        for (ushort i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else

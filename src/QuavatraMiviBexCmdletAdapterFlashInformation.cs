@@ -221,10 +221,9 @@ namespace GarsaRel
 
         }
         /// <summary>
-        /// Uses only the first HostHandle and AdapterHandle; extra values are ignored on the local
-        /// path.
+        /// Uses the HostHandle and AdapterHandle at index uCtr on the local machine.
         /// </summary>
-        void ExecuteLocalCimsession() {
+        void ExecuteLocalCimsession(ushort uCtr) {
             Microsoft.Management.Infrastructure.CimSession cimsessn = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             var ports = cimsessn.EnumerateInstances(@"root\qlgcfc", "MiviBexFC_Adapter_Operations");
             Microsoft.Management.Infrastructure.CimInstance target = null;
@@ -237,7 +236,7 @@ namespace GarsaRel
 
 
                 // No break, so if several instances match, the last one is used.
-                if ((hhdl == HostHandle[0]) && (ahdl == AdapterHandle[0]))
+                if ((hhdl == HostHandle[uCtr]) && (ahdl == AdapterHandle[uCtr]))
                 {
                     target = port;
                 }
@@ -265,8 +264,8 @@ namespace GarsaRel
             }
             else
             {
-                string what = "((HostHandle LIKE '" + hostHandle[0].ToString() + "'))" + " AND " +
-                   "((AdapterHandle LIKE '" + adapterHandle[0].ToString() + "'))";
+                string what = "((HostHandle LIKE '" + hostHandle[uCtr].ToString() + "'))" + " AND " +
+                   "((AdapterHandle LIKE '" + adapterHandle[uCtr].ToString() + "'))";
                 ErrorRecord er = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", what, this);
                 // ThrowTerminatingError leaves the method, so the Close and Dispose below run only
                 // on success.
@@ -350,7 +349,16 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != adapterHandle.Count())
+                        {
+                            string Desription = "Number of 'HostHandle' arguments and 'AdapterHandle' arguments does not match";
+                            ErrorRecord er = Utils.TerminateExceptionInvalidArgumentCount(className, Desription, this);
+                            ThrowTerminatingError(er);
+                        }
+                        for (ushort uCtr = 0; uCtr < hostHandle.Count(); uCtr++)
+                        {
+                            ExecuteLocalCimsession(uCtr);
+                        }
 
                     }
                 }

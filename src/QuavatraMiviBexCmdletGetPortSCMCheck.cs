@@ -269,7 +269,7 @@ namespace GarsaRel{
         }
 
 
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 arg)
         {
             CimSession localCimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             string nameSpace = @"root\qlgcfc";
@@ -286,9 +286,7 @@ namespace GarsaRel{
                 UInt32 instHostHandle = (UInt32)(cimInstanceTemp.CimInstanceProperties["HostHandle"].Value);
                 UInt64 instPhyPortHandle = (UInt64)(cimInstanceTemp.CimInstanceProperties["PhyPortHandle"].Value);
 
-                // Only the first HostHandle and PhyPortHandle pair is used locally. Extra array
-                // elements are ignored.
-                if (instHostHandle == hostHandle[0] && instPhyPortHandle ==PhyPortHandle[0])
+                if (instHostHandle == hostHandle[arg] && instPhyPortHandle ==PhyPortHandle[arg])
                 {
                     cimInstance = cimInstanceTemp;
                 }
@@ -325,7 +323,7 @@ namespace GarsaRel{
             }
             else
             {
-                string keys = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+                string keys = "((HostHandle LIKE '" + hostHandle[arg].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[arg].ToString() + "'))";
                 ErrorRecord errorRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", keys, this);
                 ThrowTerminatingError(errorRecord);
             }
@@ -415,7 +413,16 @@ namespace GarsaRel{
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            string message = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord errorRecord = Utils.TerminateExceptionInvalidArgumentCount(className, message, this);
+                            ThrowTerminatingError(errorRecord);
+                        }
+                        for (UInt16 arg = 0; arg < hostHandle.Count(); arg++)
+                        {
+                            ExecuteLocalCimsession(arg);
+                        }
                     }
 
                 }

@@ -202,10 +202,9 @@ namespace GarsaRel
             }
         }
         /// <summary>
-        /// Only the first element of each handle array is used; extra handles passed without a
-        /// CimSession or ComputerName are ignored.
+        /// Uses element i of each handle array; ProcessRecord checks the counts before the call.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(ushort i)
         {
             /* session will be created for localhost. It will be a single instance cmdlet*/
             CimSession localCimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
@@ -223,7 +222,7 @@ namespace GarsaRel
 
                 // No break follows a match, so when several instances share the handle pair the
                 // last one enumerated is used.
-                if (hostHandle == HostHandle[0] && phyPortHandle == PhyPortHandle[0])
+                if (hostHandle == HostHandle[i] && phyPortHandle == PhyPortHandle[i])
                 {
                     inst = instance;
                 }
@@ -257,8 +256,8 @@ namespace GarsaRel
             }
             else
             {   //String for not matching object condition.
-                string txt = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" +
-                    phyPortHandle[0].ToString() + "'))";
+                string txt = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" +
+                    phyPortHandle[i].ToString() + "'))";
                 ErrorRecord erRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", txt, this);
                 ThrowTerminatingError(erRecord);
             }
@@ -355,7 +354,16 @@ namespace GarsaRel
                     {
                         /* The CIM based local execution is happening where neither CimSession nor ComputerName is 
                          * passed as argument */
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            string text = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord erRecord = Utils.TerminateExceptionInvalidArgumentCount(className, text, this);
+                            ThrowTerminatingError(erRecord);
+                        }
+                        for (ushort i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else

@@ -254,10 +254,9 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Only index 0 of each handle array is used on the local machine; any further elements are
-        /// ignored.
+        /// Uses the handle pair at index i on the local machine; called once per pair.
         /// </summary>
-        void ExecuteLocalCimsession()
+        void ExecuteLocalCimsession(ushort i)
         {
             CimSession localSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> enumInstances = localSession.EnumerateInstances("root\\qlgcfc", className);
@@ -271,8 +270,8 @@ namespace GarsaRel
 
                 // The loop does not break, so the last matching instance wins if there are
                 // duplicates.
-                if (hh == HostHandle[0] &&
-                ph == PhyPortHandle[0])
+                if (hh == HostHandle[i] &&
+                ph == PhyPortHandle[i])
                 {
                     cimInstance = inst;
                 }
@@ -332,8 +331,8 @@ namespace GarsaRel
             else
             {
                 //Terminate Operation
-                String value = "((HostHandle LIKE '" + hostHandle[0].ToString() + "'))" +
-                " AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+                String value = "((HostHandle LIKE '" + hostHandle[i].ToString() + "'))" +
+                " AND ((PhyPortHandle LIKE '" + phyPortHandle[i].ToString() + "'))";
                 ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", value, this);
                 ThrowTerminatingError(err);
             }
@@ -420,7 +419,16 @@ namespace GarsaRel
                 else
                 {
                     //If CimSession is null and ComputerName is null,
-                    ExecuteLocalCimsession();
+                    if (HostHandle.Count() != PhyPortHandle.Count())
+                    {
+                        String message = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                        ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, message, this);
+                        ThrowTerminatingError(err);
+                    }
+                    for(ushort i = 0; i < HostHandle.Count(); i++)
+                    {
+                        ExecuteLocalCimsession(i);
+                    }
                 }
             }
             else

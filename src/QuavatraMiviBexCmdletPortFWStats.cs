@@ -99,8 +99,8 @@ namespace GarsaRel
                 {
                     portFWStatsObjects.Clear();
                     // Each requested handle must match at least one object, or the whole command
-                    // stops with a terminating error. A handle given twice adds its matches twice.
-                    foreach (uint _hostHandle in hostHandle)
+                    // stops with a terminating error. A handle given twice adds its matches once.
+                    foreach (uint _hostHandle in hostHandle.Distinct())
                     {
                         var filteredPFWObjectsOnHandle = portFWStatsObjectsUnfiltered.Where(obj => obj.HostHandle.Equals(_hostHandle));
 
@@ -127,7 +127,7 @@ namespace GarsaRel
                     // The list is cleared because it still holds the host-filtered objects, which
                     // were copied above as this pass's input.
                     portFWStatsObjects.Clear();
-                    foreach (ulong _phyPortHandle in phyPortHandle)
+                    foreach (ulong _phyPortHandle in phyPortHandle.Distinct())
                     {
                         var filteredPFWObjectsOnPortHandle = portFWStatsObjectsUnfiltered.Where(obj => obj.PhyPortHandle.Equals(_phyPortHandle));
 

@@ -359,10 +359,9 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Queries this machine only. It uses just element 0 of HostHandle and PhyPortHandle, and
-        /// any further elements are ignored.
+        /// Queries this machine only, for element rcount of HostHandle and PhyPortHandle.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 rcount)
         {
 
             // A new session to "localhost" is opened on every call and closed only after a result
@@ -380,7 +379,7 @@ namespace GarsaRel
 
                 // The loop has no break, so when several instances match, the last one seen is
                 // used.
-                if (thisHostHandle == hostHandle[0] && thisPhyPortHandle == PhyPortHandle[0])
+                if (thisHostHandle == hostHandle[rcount] && thisPhyPortHandle == PhyPortHandle[rcount])
                 {
                     InstanceToUse = cimInstance;
                 }
@@ -465,7 +464,7 @@ namespace GarsaRel
             }
             else
             {
-                String strErrMessage = "((HostHandle LIKE '" + hostHandle[0] + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0] + "'))";
+                String strErrMessage = "((HostHandle LIKE '" + hostHandle[rcount] + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[rcount] + "'))";
                 ErrorRecord errorRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", strErrMessage, this);
                 ThrowTerminatingError(errorRecord);
             }            
@@ -543,7 +542,16 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            String strMessage = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord errorRecord = Utils.TerminateExceptionInvalidArgumentCount(className, strMessage, this);
+                            ThrowTerminatingError(errorRecord);
+                        }
+                        for (UInt16 rcount = 0; rcount < hostHandle.Count(); rcount++)
+                        {
+                            ExecuteLocalCimsession(rcount);
+                        }
                     }
                 }
                 else

@@ -242,10 +242,9 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Uses only the first handle pair; extra elements are ignored when no session or computer
-        /// name is given.
+        /// Uses handle pair i when no session or computer name is given.
         /// </summary>
-        void ExecuteLocalCimsession()
+        void ExecuteLocalCimsession(ushort i)
         {
             // Closed at the end, but only when the port is found and the call returns normally.
             Microsoft.Management.Infrastructure.CimSession CimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
@@ -259,7 +258,7 @@ namespace GarsaRel
                 UInt32 hhdl = (UInt32)(v.CimInstanceProperties["HostHandle"].Value);
                 UInt64 phdl = (UInt64)(v.CimInstanceProperties["PhyPortHandle"].Value);
                 // No break, so the last matching instance is the one used.
-                if (hhdl == HostHandle[0] && phdl == PhyPortHandle[0])
+                if (hhdl == HostHandle[i] && phdl == PhyPortHandle[i])
                 {
                     cimInstanceRetVal = v;
                 }
@@ -282,7 +281,7 @@ namespace GarsaRel
             }
             else
             {
-                string errMsg = "((" + "HostHandle" + " LIKE " + "'" + hostHandle[0].ToString() + "'" + ")) AND ((" + "PhyPortHandle" + " LIKE " + "'" + phyPortHandle[0].ToString() + "'" + "))";
+                string errMsg = "((" + "HostHandle" + " LIKE " + "'" + hostHandle[i].ToString() + "'" + ")) AND ((" + "PhyPortHandle" + " LIKE " + "'" + phyPortHandle[i].ToString() + "'" + "))";
                 ErrorRecord errorRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", errMsg, this);
                 ThrowTerminatingError(errorRecord);
             }
@@ -361,7 +360,16 @@ namespace GarsaRel
 
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            string errMsg = ("Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match");
+                            ErrorRecord errorRecord = Utils.TerminateExceptionInvalidArgumentCount(className, errMsg, this);
+                            ThrowTerminatingError(errorRecord);
+                        }
+                        for (ushort i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
 
                 }//if (CimSession == null)

@@ -211,10 +211,10 @@ namespace GarsaRel
          }
 
          /// <summary>
-         /// Used when neither CimSession nor ComputerName is given. Only element 0 of each array is
-         /// used, and any extra entries are ignored.
+         /// Used when neither CimSession nor ComputerName is given. The element at position index of
+         /// each array is used.
          /// </summary>
-         private void ExecuteLocalCimsession()
+         private void ExecuteLocalCimsession(UInt16 index)
          {
                           // A session is created per call and closed at the end. If the
                           // terminating error below is thrown, Close and Dispose are skipped.
@@ -229,14 +229,14 @@ namespace GarsaRel
 			             UInt32 phhnd = (UInt32)(ll.CimInstanceProperties["HostHandle"].Value);
 			             UInt64 pphndl = (UInt64)(ll.CimInstanceProperties["PhyPortHandle"].Value);
 			             // No break here, so when several instances match, the last one wins.
-			             if ((phhnd == HostHandle[0]) && (pphndl == PhyPortHandle[0] ))
+			             if ((phhnd == HostHandle[index]) && (pphndl == PhyPortHandle[index] ))
 				                  {
 					                       thisinstance = ll;
 				            }
 		             }
 
 		             CimMethodParametersCollection inParams = new CimMethodParametersCollection ();
-		             inParams.Add (CimMethodParameter.Create ("hbaConfigXMLFile", hbaConfigXMLFile[0], Microsoft.Management.Infrastructure.CimFlags.In));
+		             inParams.Add (CimMethodParameter.Create ("hbaConfigXMLFile", hbaConfigXMLFile[index], Microsoft.Management.Infrastructure.CimFlags.In));
 
 		             WriteVerbose("Created CIM Method Paramters");
 
@@ -255,8 +255,8 @@ namespace GarsaRel
 		            }
 		            else
 		            {
-                              String errString = "((HostHandle LIKE '" + hostHandle[0].ToString() +
-                                                               "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() +
+                              String errString = "((HostHandle LIKE '" + hostHandle[index].ToString() +
+                                                               "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[index].ToString() +
                                                                "'))";
                               ErrorRecord  recObj = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", errString, this);
 		                    ThrowTerminatingError(recObj);
@@ -343,7 +343,24 @@ namespace GarsaRel
 				                       }
 			                   }
 			                   else
-				                        ExecuteLocalCimsession();
+			                   {
+				                       if (hostHandle.Count() != phyPortHandle.Count())
+				                       {
+						                      String returnErrorString = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+						                      ErrorRecord tmer = Utils.TerminateExceptionInvalidArgumentCount(className,returnErrorString,this);
+						                      ThrowTerminatingError(tmer);
+				                       }
+				                       if (hostHandle.Count() != hbaConfigXMLFile.Count())
+				                       {
+						                      String returnErrorString = "Number of 'hbaConfigXMLFile', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+						                      ErrorRecord tmer = Utils.TerminateExceptionInvalidArgumentCount(className,returnErrorString,this);
+						                      ThrowTerminatingError(tmer);
+				                       }
+				                       for(UInt16 index=0;index < hostHandle.Count();index++)
+				                       {
+						                      ExecuteLocalCimsession(index);
+				                       }
+			                   }
 			             }
 			             else
 				                 ExecuteRemoteCimsession(); // Native PowerShell Remoting

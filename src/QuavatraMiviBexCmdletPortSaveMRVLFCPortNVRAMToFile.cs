@@ -199,10 +199,9 @@ namespace GarsaRel
             }           
         }
         /// <summary>
-        /// Only the first entry of each array is used; any extra handles or paths given without
-        /// sessions are ignored.
+        /// Uses the entry at position index of HostHandle, PhyPortHandle and FilePath.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 index)
         {
             CimSession csession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> instanceList = csession.EnumerateInstances("root\\qlgcfc", className);
@@ -214,14 +213,14 @@ namespace GarsaRel
                 // type.
                 UInt32 hHdl = (UInt32)wmiInst.CimInstanceProperties["HostHandle"].Value;
                 UInt64 pHdl = (UInt64)wmiInst.CimInstanceProperties["PhyPortHandle"].Value;
-                if ((hHdl == HostHandle[0])&&(pHdl == PhyPortHandle[0]))
+                if ((hHdl == HostHandle[index])&&(pHdl == PhyPortHandle[index]))
                 {	                    
                         // No break here, so when several instances match, the last one is used.
                         enumeratedInstance = wmiInst;
                 }
             }
             CimMethodParametersCollection inputParams = new CimMethodParametersCollection();
-            inputParams.Add(CimMethodParameter.Create("FilePath", filePath[0], CimFlags.In));
+            inputParams.Add(CimMethodParameter.Create("FilePath", filePath[index], CimFlags.In));
             WriteVerbose("Created CIM Method Paramters");
             WriteVerbose("Added CIM Method Paramters");
             if(enumeratedInstance != null)
@@ -236,7 +235,7 @@ namespace GarsaRel
             }
             else
             {
-                var data ="((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+                var data ="((HostHandle LIKE '" + hostHandle[index].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[index].ToString() + "'))";
                 var ec = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", data, this);
                 // The terminating error leaves the method before Close and Dispose run, so the
                 // local session is not released on this path.
@@ -331,7 +330,22 @@ namespace GarsaRel
                     }
                     else
                     {
-                    ExecuteLocalCimsession();
+                        if (hostHandle.Count()!=(PhyPortHandle.Count()))
+                        {
+                            string msg = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            var ec = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                            ThrowTerminatingError(ec);
+                        }
+                        if ((hostHandle.Count()) != filePath.Count())
+                        {
+                            string msg = "Number of 'FilePath', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                            var ec = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                            ThrowTerminatingError(ec);
+                        }
+                        for (UInt16 index = 0; index < hostHandle.Count(); index++)
+                        {
+                            ExecuteLocalCimsession(index);
+                        }
                     }
                         
                 }

@@ -234,10 +234,9 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Used when neither CimSession nor ComputerName is given; only index 0 of each array is
-        /// used, so extra handles are ignored.
+        /// Used when neither CimSession nor ComputerName is given; handles the entries at index ndx.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 ndx)
         {
             CimSession session = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> enumeratedInstances = session.EnumerateInstances("root\\qlgcfc", className);
@@ -251,7 +250,7 @@ namespace GarsaRel
                 UInt64 tmpPhdl = (UInt64)eI.CimInstanceProperties["PhyPortHandle"].Value;
 
                 // No break, so if several instances match, the last one is used.
-                if (tmpHhdl == HostHandle[0] && tmpPhdl == PhyPortHandle[0])
+                if (tmpHhdl == HostHandle[ndx] && tmpPhdl == PhyPortHandle[ndx])
                 {
                     adapterObject = eI;
                 }
@@ -259,7 +258,7 @@ namespace GarsaRel
 
             CimMethodParametersCollection methodParameters = new CimMethodParametersCollection();
 
-            methodParameters.Add(CimMethodParameter.Create("UEFIConfigXMLFile", uefiConfigXMLFile[0], CimFlags.In));
+            methodParameters.Add(CimMethodParameter.Create("UEFIConfigXMLFile", uefiConfigXMLFile[ndx], CimFlags.In));
             WriteVerbose("Created CIM Method Paramters");
 
             WriteVerbose("Added CIM Method Paramters");
@@ -276,8 +275,8 @@ namespace GarsaRel
 
             else
             {
-                string selectClauseString = "((" + "HostHandle" + " LIKE '" + hostHandle[0] + "'))"
-                    + " AND ((" + "PhyPortHandle" + " LIKE '" + phyPortHandle[0] + "'))";
+                string selectClauseString = "((" + "HostHandle" + " LIKE '" + hostHandle[ndx] + "'))"
+                    + " AND ((" + "PhyPortHandle" + " LIKE '" + phyPortHandle[ndx] + "'))";
                 ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperation(className,
                     "localhost", selectClauseString, this);
                 // ThrowTerminatingError leaves the method, so the session below is not closed on
@@ -370,7 +369,26 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            string errorMsg = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className,
+                                errorMsg, this);
+                            ThrowTerminatingError(err);
+                        }
+
+                        if (hostHandle.Count() != uefiConfigXMLFile.Count())
+                        {
+                            string errorMsg = "Number of 'UEFIConfigXMLFile', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className,
+                                errorMsg, this);
+                            ThrowTerminatingError(err);
+                        }
+
+                        for (UInt16 ndx = 0; ndx < hostHandle.Count(); ndx++)
+                        {
+                            ExecuteLocalCimsession(ndx);
+                        }
                     }
                 }
                 else

@@ -221,11 +221,11 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Uses only the first element of each array; any extra entries are ignored. The session is
+        /// Uses the entries at index sessionIndex of each array. The session is
         /// created here and closed at the end. If the port is not found, the terminating error
         /// exits before Close and Dispose run.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 sessionIndex)
         {
             CimSession session = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 
@@ -238,7 +238,7 @@ namespace GarsaRel
                 // typed differently from UInt32/UInt64 throws InvalidCastException here.
                 UInt32 hostHandle = (UInt32)cimobject.CimInstanceProperties["HostHandle"].Value;
                 UInt64 phyPortHandle = (UInt64)cimobject.CimInstanceProperties["PhyPortHandle"].Value;
-                if (hostHandle == HostHandle[0] && phyPortHandle == PhyPortHandle[0])
+                if (hostHandle == HostHandle[sessionIndex] && phyPortHandle == PhyPortHandle[sessionIndex])
                 {
                     // There is no break, so when several instances match, the last one is used.
                     ciminstance = cimobject;
@@ -249,7 +249,7 @@ namespace GarsaRel
 
             // Setup method parameters
             CimMethodParametersCollection inParams = new CimMethodParametersCollection();
-            inParams.Add(CimMethodParameter.Create("bootConfigXMLFile", bootconfigXMLFile[0], CimFlags.In));
+            inParams.Add(CimMethodParameter.Create("bootConfigXMLFile", bootconfigXMLFile[sessionIndex], CimFlags.In));
 
             WriteVerbose("Created CIM Method Paramters");
 
@@ -271,7 +271,7 @@ namespace GarsaRel
             }
             else
             {
-                string tmpStr = "((HostHandle LIKE '" + this.hostHandle[0] + "')) AND ((PhyPortHandle LIKE '" + this.phyPortHandle[0] + "'))";
+                string tmpStr = "((HostHandle LIKE '" + this.hostHandle[sessionIndex] + "')) AND ((PhyPortHandle LIKE '" + this.phyPortHandle[sessionIndex] + "'))";
                 ErrorRecord error = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", tmpStr, this);
                 ThrowTerminatingError(error);
             }
@@ -361,7 +361,24 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            string err = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord error = Utils.TerminateExceptionInvalidArgumentCount(className, err, this);
+                            ThrowTerminatingError(error);
+                        }
+
+                        if (hostHandle.Count() != bootconfigXMLFile.Count())
+                        {
+                            string err = "Number of 'bootConfigXMLFile', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord error = Utils.TerminateExceptionInvalidArgumentCount(className, err, this);
+                            ThrowTerminatingError(error);
+                        }
+
+                        for (UInt16 sessionIndex = 0; sessionIndex < hostHandle.Count(); sessionIndex++)
+                        {
+                            ExecuteLocalCimsession(sessionIndex);
+                        }
                     }
                 }
                 else

@@ -183,9 +183,9 @@ namespace GarsaRel
          }
 
          /// <summary>
-         /// Local fallback that uses only index 0 of each array. Other entries are ignored.
+         /// Local fallback that uses the entry at position index of each array.
          /// </summary>
-         private void ExecuteLocalCimsession()
+         private void ExecuteLocalCimsession(UInt16 index)
          {
                           // If the terminating error below is thrown, Close and Dispose are
                           // skipped.
@@ -199,7 +199,7 @@ namespace GarsaRel
 			             UInt32 phhnd = (UInt32)(ll.CimInstanceProperties["HostHandle"].Value);
 			             UInt64 pphndl = (UInt64)(ll.CimInstanceProperties["PhyPortHandle"].Value);
 			             // No break here, so the last matching instance is used.
-			             if ((phhnd == HostHandle[0]) && (pphndl == PhyPortHandle[0] ))
+			             if ((phhnd == HostHandle[index]) && (pphndl == PhyPortHandle[index] ))
 				                  {
 					                       thisinstance = ll;
 				            }
@@ -207,7 +207,7 @@ namespace GarsaRel
 
 		             CimMethodParametersCollection inParams = new CimMethodParametersCollection ();
 		             // Reads the backing field, which holds the same array as hbaConfigXMLFile.
-		             inParams.Add (CimMethodParameter.Create ("hbaConfigXMLFile", hbaconfigXMLFile[0], Microsoft.Management.Infrastructure.CimFlags.In));
+		             inParams.Add (CimMethodParameter.Create ("hbaConfigXMLFile", hbaconfigXMLFile[index], Microsoft.Management.Infrastructure.CimFlags.In));
 
 		             WriteVerbose("Created CIM Method Paramters");
 
@@ -224,8 +224,8 @@ namespace GarsaRel
 		            }
 		            else
 		            {
-                              String errString = "((HostHandle LIKE '" + hostHandle[0].ToString() +
-                                                               "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() +
+                              String errString = "((HostHandle LIKE '" + hostHandle[index].ToString() +
+                                                               "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[index].ToString() +
                                                                "'))";
                               ErrorRecord  recObj = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", errString, this);
 		                    ThrowTerminatingError(recObj);
@@ -306,7 +306,24 @@ namespace GarsaRel
 				                       }
 			                   }
 			                   else
-				                        ExecuteLocalCimsession();
+			                   {
+				                        if (hostHandle.Count() != phyPortHandle.Count())
+				                        {
+				                            String returnErrorString = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+				                            ErrorRecord tmer = Utils.TerminateExceptionInvalidArgumentCount(className,returnErrorString,this);
+				                            ThrowTerminatingError(tmer);
+				                        }
+				                        if (hostHandle.Count() != hbaConfigXMLFile.Count())
+				                        {
+				                            String returnErrorString = "Number of 'hbaConfigXMLFile', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+				                            ErrorRecord tmer = Utils.TerminateExceptionInvalidArgumentCount(className,returnErrorString,this);
+				                            ThrowTerminatingError(tmer);
+				                        }
+				                        for(UInt16 index=0;index < hostHandle.Count();index++)
+				                        {
+				                            ExecuteLocalCimsession(index);
+				                        }
+			                   }
 			             }
 			             else
 				                 ExecuteRemoteCimsession(); // Native PowerShell Remoting

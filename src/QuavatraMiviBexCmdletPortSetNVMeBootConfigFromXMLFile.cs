@@ -266,10 +266,10 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Runs without a CimSession or ComputerName, against "localhost". Only the first element
-        /// of each array argument is used, and any further elements are ignored.
+        /// Runs without a CimSession or ComputerName, against "localhost". Element i of each
+        /// array argument is used.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 i)
         {
             CimSession c = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 
@@ -283,9 +283,9 @@ namespace GarsaRel
                 // the properties as exactly uint and ulong.
                 UInt32 hhndl = (UInt32)inst.CimInstanceProperties["HostHandle"].Value;
                 UInt64 phndl = (UInt64)inst.CimInstanceProperties["PhyPortHandle"].Value;
-                if (hhndl == HostHandle[0])
+                if (hhndl == HostHandle[i])
                 {
-                    if (phndl == PhyPortHandle[0])
+                    if (phndl == PhyPortHandle[i])
                     {
                         tarinst = inst;
 
@@ -295,7 +295,7 @@ namespace GarsaRel
 
             CimMethodParametersCollection parameters = new CimMethodParametersCollection();
 
-            parameters.Add(CimMethodParameter.Create("NVMeConfigXMLFile", nvmeConfigXMLFile[0], CimFlags.Parameter));
+            parameters.Add(CimMethodParameter.Create("NVMeConfigXMLFile", nvmeConfigXMLFile[i], CimFlags.Parameter));
 
             WriteVerbose("Created CIM Method Paramters");
             WriteVerbose("Added CIM Method Paramters");
@@ -316,7 +316,7 @@ namespace GarsaRel
             }
             else
             {
-                string msg = "((HostHandle LIKE '" + hostHandle[0] + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0] + "'))";
+                string msg = "((HostHandle LIKE '" + hostHandle[i] + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i] + "'))";
                 ErrorRecord errRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", msg, this);
                 ThrowTerminatingError(errRecord);
             }
@@ -403,7 +403,24 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            string msg = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord errRecord = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                            ThrowTerminatingError(errRecord);
+                        }
+
+                        if (hostHandle.Count() != nvmeConfigXMLFile.Count())
+                        {
+                            string msg = "Number of 'NVMeConfigXMLFile', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord errRecord = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                            ThrowTerminatingError(errRecord);
+                        }
+
+                        for (UInt16 i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else

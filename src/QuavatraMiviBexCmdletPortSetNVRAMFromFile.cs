@@ -193,9 +193,9 @@ namespace GarsaRel
             }           
         }
         /// <summary>
-        /// Uses only index 0 of each array; extra entries are ignored on the local route.
+        /// Uses the element at position index of each array on the local route.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 index)
         {
             CimSession csession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> instanceList = csession.EnumerateInstances("root\\qlgcfc", className);
@@ -206,14 +206,14 @@ namespace GarsaRel
                 // throws InvalidCastException.
                 UInt32 hHdl = (UInt32)wmiInst.CimInstanceProperties["HostHandle"].Value;
                 UInt64 pHdl = (UInt64)wmiInst.CimInstanceProperties["PhyPortHandle"].Value;
-                if ((hHdl == HostHandle[0])&&(pHdl == PhyPortHandle[0]))
+                if ((hHdl == HostHandle[index])&&(pHdl == PhyPortHandle[index]))
                 {	                    
                         // Without a break, the last matching instance wins.
                         enumeratedInstance = wmiInst;
                 }
             }
             CimMethodParametersCollection inputParams = new CimMethodParametersCollection();
-            inputParams.Add(CimMethodParameter.Create("FilePath", filePath[0], CimFlags.In));
+            inputParams.Add(CimMethodParameter.Create("FilePath", filePath[index], CimFlags.In));
             WriteVerbose("Created CIM Method Paramters");
             WriteVerbose("Added CIM Method Paramters");
             if(enumeratedInstance != null)
@@ -228,7 +228,7 @@ namespace GarsaRel
             }
             else
             {
-                var data ="((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+                var data ="((HostHandle LIKE '" + hostHandle[index].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[index].ToString() + "'))";
                 var ec = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", data, this);
                 // Throwing here skips Close and Dispose, so the local session is left open.
                 ThrowTerminatingError(ec);
@@ -313,7 +313,22 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count()!=(PhyPortHandle.Count()))
+                        {
+                            string msg = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            var ec = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                            ThrowTerminatingError(ec);
+                        }
+                        if ((hostHandle.Count()) != filePath.Count())
+                        {
+                            string msg = "Number of 'FilePath', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                            var ec = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                            ThrowTerminatingError(ec);
+                        }
+                        for (UInt16 index = 0; index < hostHandle.Count(); index++)
+                        {
+                            ExecuteLocalCimsession(index);
+                        }
                     }
                         
                 }

@@ -232,9 +232,9 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Local-machine path; only index 0 of each array is used, so extra handles are ignored.
+        /// Local-machine path; index ndx of each array is used.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 ndx)
         {
             CimSession session = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> enumeratedInstances = session.EnumerateInstances("root\\qlgcfc", className);
@@ -248,7 +248,7 @@ namespace GarsaRel
                 UInt64 tmpPhdl = (UInt64)eI.CimInstanceProperties["PhyPortHandle"].Value;
 
                 // No break, so the last matching instance is used.
-                if (tmpHhdl == HostHandle[0] && tmpPhdl == PhyPortHandle[0])
+                if (tmpHhdl == HostHandle[ndx] && tmpPhdl == PhyPortHandle[ndx])
                 {
                     adapterObject = eI;
                 }
@@ -256,7 +256,7 @@ namespace GarsaRel
 
             CimMethodParametersCollection methodParameters = new CimMethodParametersCollection();
 
-            methodParameters.Add(CimMethodParameter.Create("UEFIConfigXMLFile", uefiConfigXMLFile[0], CimFlags.In));
+            methodParameters.Add(CimMethodParameter.Create("UEFIConfigXMLFile", uefiConfigXMLFile[ndx], CimFlags.In));
             WriteVerbose("Created CIM Method Paramters");
 
             WriteVerbose("Added CIM Method Paramters");
@@ -273,8 +273,8 @@ namespace GarsaRel
 
             else
             {
-                string selectClauseString = "((" + "HostHandle" + " LIKE '" + hostHandle[0] + "'))"
-                    + " AND ((" + "PhyPortHandle" + " LIKE '" + phyPortHandle[0] + "'))";
+                string selectClauseString = "((" + "HostHandle" + " LIKE '" + hostHandle[ndx] + "'))"
+                    + " AND ((" + "PhyPortHandle" + " LIKE '" + phyPortHandle[ndx] + "'))";
                 ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperation(className,
                     "localhost", selectClauseString, this);
                 // The terminating error skips the Close and Dispose below.
@@ -364,7 +364,26 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            string errorMsg = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className,
+                                errorMsg, this);
+                            ThrowTerminatingError(err);
+                        }
+
+                        if (hostHandle.Count() != uefiConfigXMLFile.Count())
+                        {
+                            string errorMsg = "Number of 'UEFIConfigXMLFile', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className,
+                                errorMsg, this);
+                            ThrowTerminatingError(err);
+                        }
+
+                        for (UInt16 ndx = 0; ndx < hostHandle.Count(); ndx++)
+                        {
+                            ExecuteLocalCimsession(ndx);
+                        }
                     }
                 }
                 else

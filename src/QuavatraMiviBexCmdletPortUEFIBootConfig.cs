@@ -248,10 +248,10 @@ namespace GarsaRel
             }
         }
 
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 i)
         {
-            // This creates a new session for each ProcessRecord call, so piped input opens one
-            // local session per record.
+            // This creates a new session for each handle pair, so piped input opens one
+            // local session per pair per record.
             CimSession cimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> getInstance = cimSession.EnumerateInstances("root\\qlgcfc", className);
             CimInstance getCimInstance = null;
@@ -262,9 +262,9 @@ namespace GarsaRel
                 // type.
                 uint hhdl32 = (uint)cimInstance.CimInstanceProperties["HostHandle"].Value;
                 ulong phdl = (ulong)cimInstance.CimInstanceProperties["PhyPortHandle"].Value;
-                // Only the first handle pair is used locally, and extra elements are ignored.
+                // Only the i-th handle pair is matched on each call.
                 // There is no break, so if several instances match, the last one wins.
-                if (hhdl32 == HostHandle[0] && phdl == PhyPortHandle[0])
+                if (hhdl32 == HostHandle[i] && phdl == PhyPortHandle[i])
                 {
                     getCimInstance = cimInstance;
                 }
@@ -306,7 +306,7 @@ namespace GarsaRel
             }
             else
             {
-                String objectKeys = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+                String objectKeys = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i].ToString() + "'))";
                 ErrorRecord errorRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", objectKeys, this);
                 ThrowTerminatingError(errorRecord);
             }
@@ -389,7 +389,16 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            String errorString = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord errorRecord = Utils.TerminateExceptionInvalidArgumentCount(className, errorString, this);
+                            ThrowTerminatingError(errorRecord);
+                        }
+                        for (UInt16 i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else

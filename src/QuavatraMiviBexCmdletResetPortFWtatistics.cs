@@ -234,10 +234,10 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Runs against "localhost" when no session or address is bound. Only the first HostHandle
-        /// and PhyPortHandle are used.
+        /// Runs against "localhost" when no session or address is bound, for HostHandle[i] and
+        /// PhyPortHandle[i].
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 i)
         {
             CimSession c = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 
@@ -251,9 +251,9 @@ namespace GarsaRel
                 // values.
                 UInt32 hhndl = (UInt32)inst.CimInstanceProperties["HostHandle"].Value;
                 UInt64 phndl = (UInt64)inst.CimInstanceProperties["PhyPortHandle"].Value;
-                if (hhndl == HostHandle[0])
+                if (hhndl == HostHandle[i])
                 {
-                    if (phndl == PhyPortHandle[0])
+                    if (phndl == PhyPortHandle[i])
                     {
                         tarinst = inst;
                     }
@@ -281,7 +281,7 @@ namespace GarsaRel
             }
             else
             {
-                string msg = "((HostHandle LIKE '" + hostHandle[0] + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0] + "'))";
+                string msg = "((HostHandle LIKE '" + hostHandle[i] + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i] + "'))";
                 ErrorRecord errRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", msg, this);
                 ThrowTerminatingError(errRecord);
             }
@@ -361,7 +361,16 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            string msg = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord errRecord = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                            ThrowTerminatingError(errRecord);
+                        }
+                        for (UInt16 i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else

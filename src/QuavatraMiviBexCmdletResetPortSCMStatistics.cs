@@ -212,9 +212,9 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Only the first handle pair is reset on the local machine; any extra entries are ignored.
+        /// Resets the handle pair at index count on the local machine.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 count)
         {
             CimSession cimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> result = cimSession.EnumerateInstances("root\\qlgcfc", className);
@@ -225,7 +225,7 @@ namespace GarsaRel
                 // the last match is the one reset.
                 UInt32 hostHandle = (UInt32)(instance.CimInstanceProperties["HostHandle"].Value);
                 UInt64 phyPortHandle = (UInt64)(instance.CimInstanceProperties["PhyPortHandle"].Value);
-                if ((hostHandle == HostHandle[0]) && (phyPortHandle == PhyPortHandle[0]))
+                if ((hostHandle == HostHandle[count]) && (phyPortHandle == PhyPortHandle[count]))
                 {
                     cimInstanceToPass = instance;
                 }
@@ -245,7 +245,7 @@ namespace GarsaRel
             }
             else
             {
-                string inputString = "((HostHandle LIKE '" + hostHandle[0] + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0] + "'))";
+                string inputString = "((HostHandle LIKE '" + hostHandle[count] + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[count] + "'))";
                 ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", inputString, this);
                 ThrowTerminatingError(err);
             }
@@ -323,7 +323,17 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != phyPortHandle.Count())
+                        {
+                            string errMsg = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, errMsg, this);
+                            ThrowTerminatingError(err);
+                        }
+
+                        for (UInt16 count = 0; count < hostHandle.Count(); count++)
+                        {
+                            ExecuteLocalCimsession(count);
+                        }
                     }
                 }
                 else

@@ -243,7 +243,7 @@ namespace GarsaRel
         /// Runs the save through a new CIM session to the local machine and writes a result without
         /// a computer name.
         /// </summary>
-        void ExecuteLocalCimsession()
+        void ExecuteLocalCimsession(UInt16 i)
         {
             CimSession session = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> enumeratedInstances = session.EnumerateInstances("root\\qlgcfc", className);
@@ -256,9 +256,8 @@ namespace GarsaRel
                 UInt32 hhndl = (UInt32)cimIns.CimInstanceProperties["HostHandle"].Value;
                 UInt64 ahndl = (UInt64)cimIns.CimInstanceProperties["AdapterHandle"].Value;
 
-                // Only the first element of each parameter array is used on the local path, and
-                // there is no break, so if several instances match, the last one enumerated wins.
-                if ((hhndl == HostHandle[0]) && (ahndl == AdapterHandle[0]))
+                // There is no break, so if several instances match, the last one enumerated wins.
+                if ((hhndl == HostHandle[i]) && (ahndl == AdapterHandle[i]))
                 {
                     cimInstance = cimIns;
                 }
@@ -269,9 +268,9 @@ namespace GarsaRel
 
             WriteVerbose("Added CIM Method Paramters");
 
-            cimParams.Add(CimMethodParameter.Create("ConfigType", (uint)configType[0], CimFlags.Parameter));
+            cimParams.Add(CimMethodParameter.Create("ConfigType", (uint)configType[i], CimFlags.Parameter));
 
-            cimParams.Add(CimMethodParameter.Create("ConfigFileName", configFileName[0], CimFlags.Parameter));
+            cimParams.Add(CimMethodParameter.Create("ConfigFileName", configFileName[i], CimFlags.Parameter));
 
 
             if (cimInstance != null)
@@ -286,7 +285,7 @@ namespace GarsaRel
             }
             else
             {
-                string msg = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((AdapterHandle LIKE '" + adapterHandle[0].ToString() + "'))";
+                string msg = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((AdapterHandle LIKE '" + adapterHandle[i].ToString() + "'))";
                 ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", msg, this);
                 ThrowTerminatingError(err);
             }
@@ -387,7 +386,31 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != adapterHandle.Count())
+                        {
+                            string msg = "Number of 'HostHandle' arguments and 'AdapterHandle' arguments does not match";
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                            ThrowTerminatingError(err);
+                        }
+
+                        if (hostHandle.Count() != configFileName.Count())
+                        {
+                            string msg = "Number of 'HostHandle', 'AdapterHandle' and 'ConfigFileName' arguments does not match";
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                            ThrowTerminatingError(err);
+                        }
+
+                        if (hostHandle.Count() != configType.Count())
+                        {
+                            string msg = "Number of 'HostHandle', 'AdapterHandle', 'ConfigFileName' and 'ConfigType' arguments does not match";
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                            ThrowTerminatingError(err);
+                        }
+
+                        for (UInt16 i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else

@@ -331,7 +331,7 @@ namespace GarsaRel
         }
 
         //Execute Cmdlet on local machine.
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 i)
         {
             //make cimsession to localhost
             CimSession localMachine = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
@@ -348,10 +348,8 @@ namespace GarsaRel
                 // AdapterHandle as UInt64; any other stored type throws InvalidCastException.
                 uint hhdl = (UInt32)(cimAdapterOperationsInstance.CimInstanceProperties["HostHandle"].Value);
                 ulong ahdl = (UInt64)(cimAdapterOperationsInstance.CimInstanceProperties["AdapterHandle"].Value);
-                // Only the first element of each array is used locally; further handles or file
-                // names are ignored. The loop does not break, so if several instances match, the
-                // last one wins.
-                if (hhdl == HostHandle[0] && ahdl == AdapterHandle[0])
+                // The loop does not break, so if several instances match, the last one wins.
+                if (hhdl == HostHandle[i] && ahdl == AdapterHandle[i])
                 {
                     cimAdapterOperationsInstanceFound = cimAdapterOperationsInstance;
                 }
@@ -362,7 +360,7 @@ namespace GarsaRel
             WriteVerbose("Created CIM Method Paramters");
             methodParameters.Add(CimMethodParameter.Create(
                             "FirmwareDumpFile",
-                            firmwareDumpFile[0],
+                            firmwareDumpFile[i],
                             CimFlags.Parameter));
             WriteVerbose("Added CIM Method Paramters");
 
@@ -394,7 +392,7 @@ namespace GarsaRel
             {
                 // ThrowTerminatingError leaves the method, so the session close and dispose below
                 // are not reached on this path.
-                String criteria = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((AdapterHandle LIKE '" + adapterHandle[0].ToString() + "'))";
+                String criteria = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((AdapterHandle LIKE '" + adapterHandle[i].ToString() + "'))";
                 ErrorRecord errOut = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", criteria, this);
                 ThrowTerminatingError(errOut);
             }
@@ -490,7 +488,24 @@ namespace GarsaRel
                     else
                     {
                         //client wants to execute operation on localhost.
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != adapterHandle.Count())
+                        {
+                            string msg = "Number of 'HostHandle' arguments and 'AdapterHandle' arguments does not match";
+                            ErrorRecord errOut = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                            ThrowTerminatingError(errOut);
+                        }
+
+                        if (hostHandle.Count() != firmwareDumpFile.Count())
+                        {
+                            string msg = "Number of 'FirmwareDumpFile', 'HostHandle' arguments and 'AdapterHandle' arguments does not match";
+                            ErrorRecord errOut = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                            ThrowTerminatingError(errOut);
+                        }
+
+                        for (UInt16 i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     } // end if no args passed in
                 }
                 else

@@ -205,9 +205,9 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Uses only the first element of every array; extra handles, files or types are ignored.
+        /// Uses element i of every array; called once per index.
         /// </summary>
-        void ExecuteLocalCimsession()
+        void ExecuteLocalCimsession(UInt16 i)
         {
 
                 CimSession cimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
@@ -221,7 +221,7 @@ namespace GarsaRel
                     UInt32 HostHandle = (UInt32)ciminstance.CimInstanceProperties["HostHandle"].Value;
                     UInt64 AdapterHandle = (UInt64)ciminstance.CimInstanceProperties["AdapterHandle"].Value;
                     // No break, so if several instances match, the last one is used.
-                    if(HostHandle == this.HostHandle[0] && AdapterHandle == this.AdapterHandle[0])
+                    if(HostHandle == this.HostHandle[i] && AdapterHandle == this.AdapterHandle[i])
                     {
                         cimInstance = ciminstance;
                     }
@@ -231,8 +231,8 @@ namespace GarsaRel
                 WriteVerbose("Created CIM Method Paramters");
                 WriteVerbose("Added CIM Method Paramters");
 
-                cimMethodParamCollec.Add(CimMethodParameter.Create("ConfigType",(uint) configType[0],CimFlags.Parameter));
-                cimMethodParamCollec.Add(CimMethodParameter.Create("ConfigFileName",configFileName[0],CimFlags.Parameter));
+                cimMethodParamCollec.Add(CimMethodParameter.Create("ConfigType",(uint) configType[i],CimFlags.Parameter));
+                cimMethodParamCollec.Add(CimMethodParameter.Create("ConfigFileName",configFileName[i],CimFlags.Parameter));
 
                 if(cimInstance != null)
                 {
@@ -247,7 +247,7 @@ namespace GarsaRel
                 }
                 else
                 {
-                    String strWQLKey = "((HostHandle LIKE '"+hostHandle[0].ToString()+"')) AND ((AdapterHandle LIKE '"+adapterHandle[0].ToString()+"'))";
+                    String strWQLKey = "((HostHandle LIKE '"+hostHandle[i].ToString()+"')) AND ((AdapterHandle LIKE '"+adapterHandle[i].ToString()+"'))";
                     ErrorRecord error = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", strWQLKey,this);
                     // The throw skips the Close and Dispose below, leaving the session open on
                     // this path.
@@ -347,7 +347,30 @@ namespace GarsaRel
 
                     }else
                     {
-                        ExecuteLocalCimsession();
+                        if(hostHandle.Count() != adapterHandle.Count())
+                        {
+                            string message = "Number of 'HostHandle' arguments and 'AdapterHandle' arguments does not match";
+                            ErrorRecord error = Utils.TerminateExceptionInvalidArgumentCount(className,message,this);
+                            ThrowTerminatingError(error);
+                        }
+
+                        if(hostHandle.Count() != configFileName.Count())
+                        {
+                            string message = "Number of 'ConfigFileName', 'HostHandle' arguments and 'AdapterHandle' arguments does not match";
+                            ErrorRecord error = Utils.TerminateExceptionInvalidArgumentCount(className,message,this);
+                            ThrowTerminatingError(error);
+                        }
+                        if(hostHandle.Count() != configType.Count())
+                        {
+                            string message = "Number of 'ConfigType', 'HostHandle' arguments and 'AdapterHandle' arguments does not match";
+                            ErrorRecord error = Utils.TerminateExceptionInvalidArgumentCount(className,message,this);
+                            ThrowTerminatingError(error);
+                        }
+
+                        for(UInt16 i=0;i<hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }else
                 {

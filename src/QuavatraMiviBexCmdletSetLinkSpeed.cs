@@ -264,10 +264,9 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Handles only the first element of each array; any further elements are ignored when no
-        /// session or computer name is given.
+        /// Handles the elements at index indx of each array on the local machine.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(ushort indx)
         {
 
             CimSession cimsession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
@@ -284,13 +283,13 @@ namespace GarsaRel
                 UInt32 thdl = Convert.ToUInt32(cur_chd.CimInstanceProperties["TargetHandle"].Value);
 
 
-                if ((hhdl == HostHandle[0]) && (phdl == PortHandle[0]) && (thdl == TargetHandle[0]))
+                if ((hhdl == HostHandle[indx]) && (phdl == PortHandle[indx]) && (thdl == TargetHandle[indx]))
                 {
                     o_chd = cur_chd;
                 }
             }
             CimMethodParametersCollection paramCol = new CimMethodParametersCollection();
-            paramCol.Add(CimMethodParameter.Create("LinkSpeed", (ushort)LinkSpeed[0], CimFlags.Parameter));
+            paramCol.Add(CimMethodParameter.Create("LinkSpeed", (ushort)LinkSpeed[indx], CimFlags.Parameter));
             WriteVerbose("Created CIM Method Paramters");
             WriteVerbose("Added CIM Method Paramters");
             if (o_chd != null)
@@ -309,7 +308,7 @@ namespace GarsaRel
             }
             else
             {
-                string message = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PortHandle LIKE '" + portHandle[0].ToString() + "')) AND ((TargetHandle LIKE '" + targetHandle[0].ToString() + "'))";
+                string message = "((HostHandle LIKE '" + hostHandle[indx].ToString() + "')) AND ((PortHandle LIKE '" + portHandle[indx].ToString() + "')) AND ((TargetHandle LIKE '" + targetHandle[indx].ToString() + "'))";
                 ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", message, this);
                 ThrowTerminatingError(err);
             }
@@ -405,7 +404,31 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != portHandle.Count())
+                        {
+                            String strerr = "Number of 'HostHandle' arguments and 'PortHandle' arguments does not match";
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, strerr, this);
+                            ThrowTerminatingError(err);
+                        }
+
+                        if (hostHandle.Count() != targetHandle.Count())
+                        {
+                            String strerr = "Number of 'HostHandle' arguments, 'TargetHandle' arguments and 'PortHandle' arguments does not match";
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, strerr, this);
+                            ThrowTerminatingError(err);
+                        }
+                        if (hostHandle.Count() != linkSpeed.Count())
+                        {
+
+                            String strerr = "Number of 'HostHandle' arguments, 'TargetHandle' arguments, 'LinkSpeed' arguments and 'PortHandle' arguments does not match";
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, strerr, this);
+                            ThrowTerminatingError(err);
+                        }
+
+                        for (ushort indx = 0; indx < hostHandle.Count(); indx++)
+                        {
+                            ExecuteLocalCimsession(indx);
+                        }
                     }
                 }
                 else

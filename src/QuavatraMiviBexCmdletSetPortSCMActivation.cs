@@ -287,10 +287,9 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Uses only the first element of each array; any further handles or activations passed
-        /// with no session or computer name are ignored.
+        /// Runs on the local machine for the handle pair and activation at index i.
         /// </summary>
-        void ExecuteLocalCimsession()
+        void ExecuteLocalCimsession(ushort i)
         {
             // Session opened here and closed at the end; the closing lines are never reached if
             // the port is not found or the call throws.
@@ -305,7 +304,7 @@ namespace GarsaRel
                 UInt32 hhdl = (UInt32)(v.CimInstanceProperties["HostHandle"].Value);
                 UInt64 phdl = (UInt64)(v.CimInstanceProperties["PhyPortHandle"].Value);
                 // No break here, so if more than one instance matches, the last one wins.
-                if (hhdl == HostHandle[0] && phdl == PhyPortHandle[0])
+                if (hhdl == HostHandle[i] && phdl == PhyPortHandle[i])
                 {
                     cimInstanceRetVal = v;
                 }
@@ -314,7 +313,7 @@ namespace GarsaRel
 
             Microsoft.Management.Infrastructure.CimMethodParametersCollection methodOptions = new Microsoft.Management.Infrastructure.CimMethodParametersCollection();
 
-            methodOptions.Add(Microsoft.Management.Infrastructure.CimMethodParameter.Create("CongestionProfileActivation", (Byte)congestionProfileActivation[0], Microsoft.Management.Infrastructure.CimFlags.Parameter));
+            methodOptions.Add(Microsoft.Management.Infrastructure.CimMethodParameter.Create("CongestionProfileActivation", (Byte)congestionProfileActivation[i], Microsoft.Management.Infrastructure.CimFlags.Parameter));
 
             WriteVerbose("Created CIM Method Paramters");
 
@@ -334,7 +333,7 @@ namespace GarsaRel
             }
             else
             {
-                string errMsg = "((" + "HostHandle" + " LIKE " + "'" + hostHandle[0].ToString() + "'" + ")) AND ((" + "PhyPortHandle" + " LIKE " + "'" + phyPortHandle[0].ToString() + "'" + "))";
+                string errMsg = "((" + "HostHandle" + " LIKE " + "'" + hostHandle[i].ToString() + "'" + ")) AND ((" + "PhyPortHandle" + " LIKE " + "'" + phyPortHandle[i].ToString() + "'" + "))";
                 ErrorRecord errorRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", errMsg, this);
                 ThrowTerminatingError(errorRecord);
             }
@@ -424,7 +423,24 @@ namespace GarsaRel
 
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            string errMsg = ("Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match");
+                            ErrorRecord errorRecord = Utils.TerminateExceptionInvalidArgumentCount(className, errMsg, this);
+                            ThrowTerminatingError(errorRecord);
+                        }
+
+                        if (hostHandle.Count() != CongestionProfileActivation.Count())
+                        {
+                            string errMsg = ("Number of 'CongestionProfileActivation', 'HostHandle' and 'PhyPortHandle' arguments does not match");
+                            ErrorRecord errorRecord = Utils.TerminateExceptionInvalidArgumentCount(className, errMsg, this);
+                            ThrowTerminatingError(errorRecord);
+                        }
+
+                        for (ushort i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
 
                 }//if (CimSession == null)

@@ -199,10 +199,9 @@ namespace GarsaRel
             }
         }
         /// <summary>
-        /// Only the first element of HostHandle, AdapterHandle and AliasName is used. Any further
-        /// elements are ignored.
+        /// The element at position index of HostHandle, AdapterHandle and AliasName is used.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 index)
         {
             CimSession localSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> cimInstances = localSession.EnumerateInstances(cimNamespace, className);
@@ -214,7 +213,7 @@ namespace GarsaRel
                 // Any other numeric type throws InvalidCastException.
                 UInt32 hostHandleValue = (UInt32)ci.CimInstanceProperties["HostHandle"].Value;
                 UInt64 adapterHandleValue = (UInt64)ci.CimInstanceProperties["AdapterHandle"].Value;
-                if ((hostHandleValue == HostHandle[0]) && (adapterHandleValue == AdapterHandle[0]))
+                if ((hostHandleValue == HostHandle[index]) && (adapterHandleValue == AdapterHandle[index]))
                 {
                     cimInstance = ci;
                 }
@@ -223,7 +222,7 @@ namespace GarsaRel
             WriteVerbose("Created CIM Method Paramters");
             WriteVerbose("Added CIM Method Paramters");
 
-            inParams.Add(CimMethodParameter.Create("AliasName", aliasName[0], CimFlags.Parameter));
+            inParams.Add(CimMethodParameter.Create("AliasName", aliasName[index], CimFlags.Parameter));
 
             if (cimInstance != null)
             {
@@ -238,7 +237,7 @@ namespace GarsaRel
             }
             else
             {
-                string operationInstanceFilter = "((HostHandle LIKE '" + hostHandle[0] + "')) AND ((AdapterHandle LIKE '" + adapterHandle[0] + "'))";
+                string operationInstanceFilter = "((HostHandle LIKE '" + hostHandle[index] + "')) AND ((AdapterHandle LIKE '" + adapterHandle[index] + "'))";
                 ErrorRecord CimNoObjectFoundInOperation = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", operationInstanceFilter, this);
                 ThrowTerminatingError(CimNoObjectFoundInOperation);
             }
@@ -321,7 +320,22 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != adapterHandle.Count())
+                        {
+                            string invalidArgumentHandleCountMessage = "Number of 'HostHandle' arguments and 'AdapterHandle' arguments does not match.";
+                            ErrorRecord invalidArgumentHandleCountRecord = Utils.TerminateExceptionInvalidArgumentCount(className, invalidArgumentHandleCountMessage, this);
+                            ThrowTerminatingError(invalidArgumentHandleCountRecord);
+                        }
+                        if (hostHandle.Count() != aliasName.Count())
+                        {
+                            string invalidArgumentAliasNameCountMessage = "Number of 'AliasName', 'HostHandle' arguments and 'AdapterHandle' arguments does not match.";
+                            ErrorRecord invalidArgumentAliasNameCountRecord = Utils.TerminateExceptionInvalidArgumentCount(className, invalidArgumentAliasNameCountMessage, this);
+                            ThrowTerminatingError(invalidArgumentAliasNameCountRecord);
+                        }
+                        for (UInt16 index = 0; index < hostHandle.Count(); index++)
+                        {
+                            ExecuteLocalCimsession(index);
+                        }
                     }
                 }
                 else

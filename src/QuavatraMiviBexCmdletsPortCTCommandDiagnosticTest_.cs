@@ -317,10 +317,10 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Without sessions or computer names, only entry 0 of each argument array is used, and no
-        /// count validation runs on this path.
+        /// Without sessions or computer names, entry i of each argument array is run on the local
+        /// machine; the caller validates the counts before calling this for each entry.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 i)
         {
             CimSession localCimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> enumeratedInstances =
@@ -335,7 +335,7 @@ namespace GarsaRel
                 UInt32 hHost = (UInt32)curInstance.CimInstanceProperties["HostHandle"].Value;
                 UInt64 phyport = (UInt64)curInstance.CimInstanceProperties["PhyPortHandle"].Value;
 
-                if (hHost == HostHandle[0] && phyport == PhyPortHandle[0])
+                if (hHost == HostHandle[i] && phyport == PhyPortHandle[i])
                 {
                     myObject = curInstance;
                 }
@@ -343,10 +343,10 @@ namespace GarsaRel
 
             var methodParameters = new CimMethodParametersCollection();
 
-            methodParameters.Add(CimMethodParameter.Create("TargetWWPN", targetWWPN[0], CimFlags.In));
-            methodParameters.Add(CimMethodParameter.Create("iIteration", iiteration[0], CimFlags.In));
-            methodParameters.Add(CimMethodParameter.Create("iStopOnError", (int)iStopOnError[0], CimFlags.In));
-            methodParameters.Add(CimMethodParameter.Create("CTDiagType", (int)ctDiagType[0], CimFlags.In));
+            methodParameters.Add(CimMethodParameter.Create("TargetWWPN", targetWWPN[i], CimFlags.In));
+            methodParameters.Add(CimMethodParameter.Create("iIteration", iiteration[i], CimFlags.In));
+            methodParameters.Add(CimMethodParameter.Create("iStopOnError", (int)iStopOnError[i], CimFlags.In));
+            methodParameters.Add(CimMethodParameter.Create("CTDiagType", (int)ctDiagType[i], CimFlags.In));
 
             WriteVerbose("Created CIM Method Paramters");
             WriteVerbose("Added CIM Method Paramters");
@@ -365,7 +365,7 @@ namespace GarsaRel
             }
             else
             {
-                String opName = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+                String opName = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i].ToString() + "'))";
                 ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", opName, this);
                 ThrowTerminatingError(err);
             }
@@ -452,7 +452,11 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        ValidateInputArguments();
+                        for (UInt16 i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else

@@ -192,10 +192,10 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Only the first HostHandle and PhyPortHandle are used on the local machine; any further
-        /// elements are ignored, though ValidateInputArguments is not called here.
+        /// Uses the HostHandle and PhyPortHandle at index iloop on the local machine; the caller
+        /// runs ValidateInputArguments first.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(ushort iloop)
         {
             CimSession qtobjCimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 
@@ -209,7 +209,7 @@ namespace GarsaRel
                 UInt32 inputHhdl = (UInt32)(instanceProperties["HostHandle"].Value);
                 UInt64 inputPhdl = (UInt64)(instanceProperties["PhyPortHandle"].Value);
                 // There is no break, so if several instances match, the last one is used.
-                if ((inputHhdl == HostHandle[0]) && (inputPhdl == PhyPortHandle[0]))
+                if ((inputHhdl == HostHandle[iloop]) && (inputPhdl == PhyPortHandle[iloop]))
                 {
                     matchFoundObj = namedInstance;
                 }
@@ -231,7 +231,7 @@ namespace GarsaRel
             }
             else
             {
-                String filter = "((HostHandle LIKE '" + HostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + PhyPortHandle[0].ToString() + "'))";
+                String filter = "((HostHandle LIKE '" + HostHandle[iloop].ToString() + "')) AND ((PhyPortHandle LIKE '" + PhyPortHandle[iloop].ToString() + "'))";
                 ErrorRecord errRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", filter, this);
                 ThrowTerminatingError(errRecord);
             }
@@ -305,7 +305,11 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        ValidateInputArguments();
+                        for (ushort iloop = 0; iloop < hostHandle.Count(); ++iloop)
+                        {
+                            ExecuteLocalCimsession(iloop);
+                        }
                     }
                 }
                 else

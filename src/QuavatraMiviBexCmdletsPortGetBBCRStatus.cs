@@ -197,10 +197,10 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Without sessions or computer names, only the first HostHandle and PhyPortHandle are
-        /// used. Any further elements are ignored.
+        /// Without sessions or computer names, this handles the u-th HostHandle and PhyPortHandle
+        /// pair; it is called once per pair.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(ushort u)
         {
             CimSession localSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 
@@ -215,7 +215,7 @@ namespace GarsaRel
                 UInt32 hhdl = (UInt32)cimInstance.CimInstanceProperties["HostHandle"].Value;
                 ulong phdl = (ulong)cimInstance.CimInstanceProperties["PhyPortHandle"].Value;
 
-                if (hhdl == HostHandle[0] && phdl == PhyPortHandle[0])
+                if (hhdl == HostHandle[u] && phdl == PhyPortHandle[u])
                 {
                     instance = cimInstance;
                 }
@@ -252,8 +252,8 @@ namespace GarsaRel
             }
             else
             {
-                string ExceptionMessage = "(" + "(HostHandle LIKE '" + hostHandle[0].ToString()
-                    + "'))" + " AND " + "(" + "(PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+                string ExceptionMessage = "(" + "(HostHandle LIKE '" + hostHandle[u].ToString()
+                    + "'))" + " AND " + "(" + "(PhyPortHandle LIKE '" + phyPortHandle[u].ToString() + "'))";
 
                 ErrorRecord exceptionErrorRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", ExceptionMessage, this);
                 ThrowTerminatingError(exceptionErrorRecord);
@@ -276,7 +276,16 @@ namespace GarsaRel
                 {
                     if (ComputerName == null)
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            string ExceptionMessage = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord exceptionErrorRecord = Utils.TerminateExceptionInvalidArgumentCount(className, ExceptionMessage, this);
+                            ThrowTerminatingError(exceptionErrorRecord);
+                        }
+                        for (ushort u = 0; u < hostHandle.Count(); u++)
+                        {
+                            ExecuteLocalCimsession(u);
+                        }
                     }
                     else
                     {

@@ -889,10 +889,9 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Opens its own session to localhost and tests only the first handle pair. Any further
-        /// entries in HostHandle or PhyPortHandle are not used on this path.
+        /// Opens its own session to localhost and tests the handle pair at index i.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 i)
         {
             CimSession cimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 
@@ -910,7 +909,7 @@ namespace GarsaRel
                 UInt64 curPHDL = (UInt64)Ins.CimInstanceProperties["PhyPortHandle"].Value;
                 // The loop does not break, so if several instances match, the last one seen is
                 // used.
-                if (curHHNDL == HostHandle[0] && curPHDL == PhyPortHandle[0])
+                if (curHHNDL == HostHandle[i] && curPHDL == PhyPortHandle[i])
                 {
                     instance = Ins;
                 }
@@ -924,7 +923,7 @@ namespace GarsaRel
             // "localhost".
             if (instance == null)
             {
-                string message = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+                string message = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i].ToString() + "'))";
                 ErrorRecord error = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", message, this);
                 ThrowTerminatingError(error);
             }
@@ -1396,7 +1395,11 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        ValidateInputArguments();
+                        for (UInt16 i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else

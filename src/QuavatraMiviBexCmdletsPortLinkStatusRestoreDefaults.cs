@@ -179,10 +179,10 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Used when neither CimSession nor ComputerName is given. Only the first handle pair is
-        /// handled and any others are ignored.
+        /// Used when neither CimSession nor ComputerName is given. Handles the handle pair at the
+        /// given index.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 index)
         {
             CimSession localSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             var instances = localSession.EnumerateInstances("root\\qlgcfc", className);
@@ -194,7 +194,7 @@ namespace GarsaRel
                 // match wins.
                 UInt32 hhandle = (UInt32)item.CimInstanceProperties["HostHandle"].Value;
                 UInt64 phandle = (UInt64)item.CimInstanceProperties["PhyPortHandle"].Value;
-                if ((hhandle == HostHandle[0]) && (phandle == PhyPortHandle[0]))
+                if ((hhandle == HostHandle[index]) && (phandle == PhyPortHandle[index]))
                 {
                     cimObject = item;
                 }
@@ -216,7 +216,7 @@ namespace GarsaRel
             }
             else
             {
-                string keys = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+                string keys = "((HostHandle LIKE '" + hostHandle[index].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[index].ToString() + "'))";
                 ErrorRecord errorRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", keys, this);
                 ThrowTerminatingError(errorRecord);
             }
@@ -284,7 +284,11 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        ValidateInputArguments();
+                        for (UInt16 index = 0; index < hostHandle.Count(); index++)
+                        {
+                            ExecuteLocalCimsession(index);
+                        }
                     }
                 }
                 else

@@ -15,8 +15,7 @@ namespace GarsaRel
 {   
 /// <summary>
 /// Three paths, chosen in ProcessRecord: CimSession given runs one test per session, ComputerName
-/// given goes through the REST service, neither runs only the first element of each array on
-/// localhost.
+/// given goes through the REST service, neither runs one test per handle pair on localhost.
 /// </summary>
 [Cmdlet(VerbsLifecycle.Start, "MRVLFCPortLoopbackDiagnosticTest", DefaultParameterSetName = "CIM")]
 [OutputType(typeof(QuavatraMiviBexPortLoopbackDiagnosticTest))]
@@ -394,10 +393,10 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Only index 0 of every argument array is used here; any further elements are ignored, and
-        /// the count checks in ValidateInputArguments are not run.
+        /// Runs the test for handle pair i on localhost; ProcessRecord runs ValidateInputArguments
+        /// before the loop.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(ushort i)
         {
             CimSession lCimSession;
             lCimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
@@ -415,7 +414,7 @@ namespace GarsaRel
             {
                 UInt32 HHandle = (uint)entry.CimInstanceProperties["HostHandle"].Value;
                 UInt64 PPHandle = (ulong)entry.CimInstanceProperties["PhyPortHandle"].Value;
-                if ((HHandle == this.HostHandle[0]) && (PPHandle == this.PhyPortHandle[0]))
+                if ((HHandle == this.HostHandle[i]) && (PPHandle == this.PhyPortHandle[i]))
                 {
                     LpInstance = entry;
                 }
@@ -423,21 +422,21 @@ namespace GarsaRel
 
             CimMethodParametersCollection inParams = new CimMethodParametersCollection();
 
-            inParams.Add(CimMethodParameter.Create("iNumberOfTest", inumberOfTest[0],
+            inParams.Add(CimMethodParameter.Create("iNumberOfTest", inumberOfTest[i],
                 CimFlags.Parameter));
-            inParams.Add(CimMethodParameter.Create("iTestType", (int)itestType[0],
+            inParams.Add(CimMethodParameter.Create("iTestType", (int)itestType[i],
                 CimFlags.Parameter));
-            inParams.Add(CimMethodParameter.Create("iPatternType", (int)ipatternType[0],
+            inParams.Add(CimMethodParameter.Create("iPatternType", (int)ipatternType[i],
                 CimFlags.Parameter));
-            inParams.Add(CimMethodParameter.Create("iLoopBackType", (uint)iloopBackType[0],
+            inParams.Add(CimMethodParameter.Create("iLoopBackType", (uint)iloopBackType[i],
                 CimFlags.Parameter));
-            inParams.Add(CimMethodParameter.Create("iDataSize", (int)idataSize[0],
+            inParams.Add(CimMethodParameter.Create("iDataSize", (int)idataSize[i],
                  CimFlags.Parameter));
-            // The first pattern is used because only one test runs here.
-            if (acTestPattern != null && iPatternType[0] == EnumPatternType.USER)
+            // As on the remote path, each USER test takes the next pattern.
+            if (acTestPattern != null && iPatternType[i] == EnumPatternType.USER)
             {
 
-                inParams.Add(CimMethodParameter.Create("acTestPattern", acTestPattern[0],
+                inParams.Add(CimMethodParameter.Create("acTestPattern", acTestPattern[iPatternType.Take(i).Count(t => t == EnumPatternType.USER)],
                     CimFlags.Parameter));
             }
 
@@ -470,7 +469,7 @@ namespace GarsaRel
             }
             else
             {
-                String inputArgument = "((HostHandle LIKE '" + hostHandle[0] + "'))" + " AND " + "((PhyPortHandle LIKE '" + phyPortHandle[0] + "'))";
+                String inputArgument = "((HostHandle LIKE '" + hostHandle[i] + "'))" + " AND " + "((PhyPortHandle LIKE '" + phyPortHandle[i] + "'))";
                 ErrorRecord argumentExceptionRecord = Utils.TerminateExceptionNoObjectFoundInOperation
                     (this.className, "localhost", inputArgument, this);
                 this.ThrowTerminatingError(argumentExceptionRecord);
@@ -565,7 +564,11 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        ValidateInputArguments();
+                        for (ushort i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else

@@ -198,10 +198,10 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// This path runs when neither sessions nor computer names are given. Only the first handle
-        /// pair is used, and any further elements are ignored.
+        /// This path runs when neither sessions nor computer names are given. It uses the handle
+        /// pair at index i.
         /// </summary>
-        void ExecuteLocalCimsession()
+        void ExecuteLocalCimsession(UInt16 i)
         {
             CimSession LocalSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 
@@ -218,7 +218,7 @@ namespace GarsaRel
                 ulong phdl = (ulong)Obj.CimInstanceProperties["PhyPortHandle"].Value;
                 // There is no break, so if several instances match, the last one wins. In the
                 // remote path the first match wins.
-                if (hhdl == HostHandle[0] && phdl == PhyPortHandle[0])
+                if (hhdl == HostHandle[i] && phdl == PhyPortHandle[i])
                 {
                     ObjInstance = Obj;
                 }
@@ -247,7 +247,7 @@ namespace GarsaRel
             }
             else
             {
-                string keyStr = "((HostHandle LIKE '" + HostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + PhyPortHandle[0].ToString() + "'))";
+                string keyStr = "((HostHandle LIKE '" + HostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" + PhyPortHandle[i].ToString() + "'))";
 
                 ErrorRecord errorRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", keyStr, this);
                 // Close and Dispose below are skipped when this throws, so the local session is
@@ -329,7 +329,11 @@ namespace GarsaRel
                     else
                     {
                         //  No Remote ....local CimSesion
-                        ExecuteLocalCimsession();
+                        ValidateInputArguments();
+                        for (UInt16 i = 0; i < HostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        };
                     }
                 }
                 else

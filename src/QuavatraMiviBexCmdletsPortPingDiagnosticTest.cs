@@ -243,7 +243,7 @@ namespace GarsaRel
         }
         //**************************************************************************
         // Function to Create and Execute the command on CimSession
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 handleIndex)
         {
             //Local execution
             CimSession session = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
@@ -256,15 +256,15 @@ namespace GarsaRel
                 UInt32 hostHandle = (UInt32)element.CimInstanceProperties["HostHandle"].Value;
                 UInt64 phyPortHandle = (UInt64)element.CimInstanceProperties["PhyPortHandle"].Value;
                 // There is no break here, so if several instances match, the last one wins.
-                if (hostHandle == HostHandle[0] && phyPortHandle == PhyPortHandle[0])
+                if (hostHandle == HostHandle[handleIndex] && phyPortHandle == PhyPortHandle[handleIndex])
                 {
                     instance = element;
                 }
             }
             CimMethodParametersCollection cimMethodParametersCollection = new CimMethodParametersCollection();
-            cimMethodParametersCollection.Add(CimMethodParameter.Create("TargetWWPN", _TargetWWPN[0], CimFlags.In));
-            cimMethodParametersCollection.Add(CimMethodParameter.Create("iIteration", _iIteration[0], CimFlags.In));
-            cimMethodParametersCollection.Add(CimMethodParameter.Create("iStopOnError", (int)_iStopOnError[0], CimFlags.In));
+            cimMethodParametersCollection.Add(CimMethodParameter.Create("TargetWWPN", _TargetWWPN[handleIndex], CimFlags.In));
+            cimMethodParametersCollection.Add(CimMethodParameter.Create("iIteration", _iIteration[handleIndex], CimFlags.In));
+            cimMethodParametersCollection.Add(CimMethodParameter.Create("iStopOnError", (int)_iStopOnError[handleIndex], CimFlags.In));
             WriteVerbose("Created CIM Method Paramters");
             WriteVerbose("Added CIM Method Paramters");
             if (instance != null)
@@ -283,7 +283,7 @@ namespace GarsaRel
             }
             else
             {
-                String strObjectName = "((HostHandle LIKE '" + _hostHandle[0] + "')) AND ((PhyPortHandle LIKE '" + _phyPortHandle[0] + "'))";
+                String strObjectName = "((HostHandle LIKE '" + _hostHandle[handleIndex] + "')) AND ((PhyPortHandle LIKE '" + _phyPortHandle[handleIndex] + "'))";
 
                 ErrorRecord er = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", strObjectName, this);
                 // ThrowTerminatingError does not return, so the session is not closed on this path
@@ -360,7 +360,13 @@ namespace GarsaRel
                         } //iteration for all Hosts/PhyPorts
                     }
                     else
-                        ExecuteLocalCimsession();
+                    {
+                        ValidateInputArguments();
+                        for (UInt16 handleIndex = 0; handleIndex < _hostHandle.Count(); handleIndex++)
+                        {
+                            ExecuteLocalCimsession(handleIndex);
+                        }
+                    }
                 }
                 else
                     //Remote execution

@@ -231,10 +231,10 @@ namespace GarsaRel
             }
         }
         /// <summary>
-        /// Without CimSession or ComputerName, only the first HostHandle and PhyPortHandle are
-        /// used, and any further entries are ignored.
+        /// Without CimSession or ComputerName, runs the test locally for the HostHandle and
+        /// PhyPortHandle at index i.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(ushort i)
         {
             CimSession localSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 
@@ -249,7 +249,7 @@ namespace GarsaRel
                 // converted as in the remote path.
                 uint hdl = (uint) item.CimInstanceProperties["HostHandle"].Value;
                 UInt64 phdl = (UInt64) item.CimInstanceProperties["PhyPortHandle"].Value;
-                if ((hdl == HostHandle[0]) && (phdl == PhyPortHandle[0]))
+                if ((hdl == HostHandle[i]) && (phdl == PhyPortHandle[i]))
                 {
                     classInstance1 = item;
                 }
@@ -290,7 +290,7 @@ namespace GarsaRel
             }
             else
             {
-                string propertyName = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+                string propertyName = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i].ToString() + "'))";
                 ErrorRecord error = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", propertyName, this);
                 ThrowTerminatingError(error);
             }
@@ -372,7 +372,16 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            string strError1 = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord error = Utils.TerminateExceptionInvalidArgumentCount(className, strError1, this);
+                            ThrowTerminatingError(error);
+                        }
+                        for (ushort i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else

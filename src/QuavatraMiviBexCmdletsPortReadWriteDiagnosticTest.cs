@@ -688,7 +688,7 @@ namespace GarsaRel
     }
 
 	// Below method is used to invoke the method from local system.
-	private void ExecuteLocalCimsession()
+	private void ExecuteLocalCimsession(ushort i)
     {
 
 
@@ -703,11 +703,9 @@ namespace GarsaRel
 			// path uses Convert instead, which also accepts other numeric types.
 			uint hdl = (uint)ob.CimInstanceProperties["HostHandle"].Value;
 			ulong phdl = (ulong)ob.CimInstanceProperties["PhyPortHandle"].Value;
-			// Only the first element of each per-run array is used on the local path. Later
-			// elements are ignored, and ValidateInputArguments is not called here. Unlike the
-			// remote path, the loop does not stop at the first match, so the last matching
-			// instance wins.
-			if (hdl == HostHandle[0] && phdl == PhyPortHandle[0])
+			// Unlike the remote path, the loop does not stop at the first match, so the last
+			// matching instance wins.
+			if (hdl == HostHandle[i] && phdl == PhyPortHandle[i])
 			{
 				iReadWriteDiagTestInstance = ob;
 			}
@@ -715,19 +713,20 @@ namespace GarsaRel
 
 		//Create method parameters.
 		CimMethodParametersCollection cmpc = new CimMethodParametersCollection();
-		cmpc.Add(CimMethodParameter.Create("iNumberOfTest", iNumberOfTest[0], CimFlags.In));
+		cmpc.Add(CimMethodParameter.Create("iNumberOfTest", iNumberOfTest[i], CimFlags.In));
 
-		cmpc.Add(CimMethodParameter.Create("iTestIncrement", iTestIncrement[0], CimFlags.In));
+		cmpc.Add(CimMethodParameter.Create("iTestIncrement", iTestIncrement[i], CimFlags.In));
 
-		cmpc.Add(CimMethodParameter.Create("iPatternType", (int)iPatternType[0], CimFlags.In));
+		cmpc.Add(CimMethodParameter.Create("iPatternType", (int)iPatternType[i], CimFlags.In));
 
-		cmpc.Add(CimMethodParameter.Create("iDataSize", (int)iDataSize[0], CimFlags.In));
-		// A null first pattern on a USER run stops the command before the method is invoked.
-		if (acTestPattern != null && iPatternType[0] == EnumPatternType.USER)
+		cmpc.Add(CimMethodParameter.Create("iDataSize", (int)iDataSize[i], CimFlags.In));
+		// As on the remote path, each USER run takes the next pattern; a null one stops the
+		// command before the method is invoked.
+		if (acTestPattern != null && iPatternType[i] == EnumPatternType.USER)
         {
-            if (acTestPattern[0] != null)
+            if (acTestPattern[iPatternType.Take(i).Count(t => t == EnumPatternType.USER)] != null)
             {
-                cmpc.Add(CimMethodParameter.Create("acTestPattern", acTestPattern[0], CimFlags.In));
+                cmpc.Add(CimMethodParameter.Create("acTestPattern", acTestPattern[iPatternType.Take(i).Count(t => t == EnumPatternType.USER)], CimFlags.In));
             }
             else
             {
@@ -916,7 +915,7 @@ namespace GarsaRel
         }
         else
         {
-			String query = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+			String query = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i].ToString() + "'))";
 			ErrorRecord error = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", query, this);
             this.ThrowTerminatingError(error);
         }
@@ -1023,7 +1022,11 @@ namespace GarsaRel
                 }
                 else
                 {
-                    ExecuteLocalCimsession();
+                    ValidateInputArguments();
+                    for (ushort i = 0; i < hostHandle.Count(); i++)
+                    {
+                        ExecuteLocalCimsession(i);
+                    }
                 }
             }
             else

@@ -195,10 +195,9 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// With no CimSession and no ComputerName, only HostHandle[0] and PhyPortHandle[0] are
-        /// used; any further array elements are ignored.
+        /// With no CimSession and no ComputerName, HostHandle[i] and PhyPortHandle[i] are used.
         /// </summary>
-        void ExecuteLocalCimsession()
+        void ExecuteLocalCimsession(ushort i)
         {
             CimSession localSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> enumInstances = localSession.EnumerateInstances("root\\qlgcfc", className);
@@ -213,8 +212,8 @@ namespace GarsaRel
 
                 // The loop does not break, so when several instances match, the last one is the
                 // one used.
-                if (hh == HostHandle[0] &&
-                ph == PhyPortHandle[0])
+                if (hh == HostHandle[i] &&
+                ph == PhyPortHandle[i])
                 {
                     cimInstance = inst;
                 }
@@ -244,8 +243,8 @@ namespace GarsaRel
             else
             {
                 //Terminate Operation
-                String value = "((HostHandle LIKE '" + hostHandle[0].ToString() + "'))" +
-                    " AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+                String value = "((HostHandle LIKE '" + hostHandle[i].ToString() + "'))" +
+                    " AND ((PhyPortHandle LIKE '" + phyPortHandle[i].ToString() + "'))";
                 ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", value, this);
                 ThrowTerminatingError(err);
             }
@@ -336,7 +335,16 @@ namespace GarsaRel
                 else
                 {
                     //If CimSession is null and ComputerName is null,
-                    ExecuteLocalCimsession();
+                    if (HostHandle.Count() != PhyPortHandle.Count())
+                    {
+                        String message = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                        ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, message, this);
+                        ThrowTerminatingError(err);
+                    }
+                    for(ushort i = 0; i < HostHandle.Count(); i++)
+                    {
+                        ExecuteLocalCimsession(i);
+                    }
                 }
             }
             else

@@ -266,10 +266,9 @@ namespace GarsaRel{
             }
         }
         /// <summary>
-        /// Uses only index 0 of each handle array; extra values given without a session or computer
-        /// name are ignored.
+        /// Uses index i of each handle array; ProcessRecord calls it once per handle triple.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(ushort i)
         {
             // The session is created per call and closed at the end, but a terminating error or
             // exception above skips the close and dispose.
@@ -282,7 +281,7 @@ namespace GarsaRel{
                 UInt64 tmpPortHandle = Convert.ToUInt64(cimInstance.CimInstanceProperties["PortHandle"].Value);
                 UInt32 tmpTargetHandle = Convert.ToUInt32(cimInstance.CimInstanceProperties["TargetHandle"].Value);
 
-                if (tmpHostHandle == HostHandle[0] && tmpPortHandle == PortHandle[0] && tmpTargetHandle == TargetHandle[0])
+                if (tmpHostHandle == HostHandle[i] && tmpPortHandle == PortHandle[i] && tmpTargetHandle == TargetHandle[i])
                 {
                     // Unlike the remote path this does not break, so if several instances match,
                     // the last one is used.
@@ -330,7 +329,7 @@ namespace GarsaRel{
             }
             else
             {
-                string tmpMsg = @"((HostHandle LIKE '" + hostHandle[0] + @"')) AND ((PortHandle LIKE '" + portHandle[0] + @"')) AND ((TargetHandle LIKE '" + targetHandle[0] + @"'))";
+                string tmpMsg = @"((HostHandle LIKE '" + hostHandle[i] + @"')) AND ((PortHandle LIKE '" + portHandle[i] + @"')) AND ((TargetHandle LIKE '" + targetHandle[i] + @"'))";
                 ErrorRecord error = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", tmpMsg, this);
                 ThrowTerminatingError(error);
             }
@@ -410,7 +409,22 @@ namespace GarsaRel{
                     else
                     {
                         //Run it locally
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != portHandle.Count())
+                        {
+                            String msg = "Number of 'HostHandle' arguments and 'PortHandle' arguments does not match";
+                            ErrorRecord error = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                            ThrowTerminatingError(error);
+                        }
+                        if (hostHandle.Count() != targetHandle.Count())
+                        {
+                            String msg = "Number of 'HostHandle' arguments, 'TargetHandle' arguments and 'PortHandle' arguments does not match";
+                            ErrorRecord error = Utils.TerminateExceptionInvalidArgumentCount(className, msg, this);
+                            ThrowTerminatingError(error);
+                        }
+                        for (ushort i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else

@@ -198,10 +198,9 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Only index 0 of each array is used; extra entries are ignored and no length check is
-        /// made here.
+        /// Uses index i of each array; ProcessRecord checks the lengths before the call.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 i)
         {
 
             string computerName = "localhost";
@@ -222,7 +221,7 @@ namespace GarsaRel
                 UInt64 virtualPortHandle = (UInt64)eCIMInstance.CimInstanceProperties["VirtualPortHandle"].Value;
 
                 // No break, so if several instances match, the last one is used.
-                if (hostHandle == this.HostHandle[0] && phyPortHandle == this.PhyPortHandle[0] && virtualPortHandle == this.VirtualPortHandle[0])
+                if (hostHandle == this.HostHandle[i] && phyPortHandle == this.PhyPortHandle[i] && virtualPortHandle == this.VirtualPortHandle[i])
                 {
                     cimInstance = eCIMInstance;
                 }
@@ -230,7 +229,7 @@ namespace GarsaRel
 
             //Create the new Method parameters of type MiviBexFC_VPort_Operations.UpdateVPortAlias
             CimMethodParametersCollection cimMethodParamCollection = new CimMethodParametersCollection();
-            cimMethodParamCollection.Add(CimMethodParameter.Create("AliasName", this.AliasName[0], Microsoft.Management.Infrastructure.CimFlags.In));
+            cimMethodParamCollection.Add(CimMethodParameter.Create("AliasName", this.AliasName[i], Microsoft.Management.Infrastructure.CimFlags.In));
             this.WriteVerbose("Created CIM Method Paramters");
 
             this.WriteVerbose("Added CIM Method Paramters");
@@ -252,7 +251,7 @@ namespace GarsaRel
             {
                 // Built only for the error text, so the failure message shows which handle triple
                 // was searched for.
-                string query = "((HostHandle LIKE '" + this.hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + this.phyPortHandle[0].ToString() + "')) AND ((VirtualPortHandle LIKE '" + this.virtualPortHandle[0].ToString() + "'))";
+                string query = "((HostHandle LIKE '" + this.hostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" + this.phyPortHandle[i].ToString() + "')) AND ((VirtualPortHandle LIKE '" + this.virtualPortHandle[i].ToString() + "'))";
                 ErrorRecord errorRecord = Utils.TerminateExceptionNoObjectFoundInOperation(this.className, computerName, query, this);
                 this.ThrowTerminatingError(errorRecord);
             }
@@ -348,7 +347,31 @@ namespace GarsaRel
                     }
                     else
                     {
-                        this.ExecuteLocalCimsession();
+                        if (HostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            string message = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord errorRecord = Utils.TerminateExceptionInvalidArgumentCount(this.className, message, this);
+                            ThrowTerminatingError(errorRecord);
+                        }
+
+                        if (HostHandle.Count() != VirtualPortHandle.Count())
+                        {
+                            string message = "Number of 'HostHandle' arguments and 'VirtualPortHandle' arguments does not match";
+                            ErrorRecord errorRecord = Utils.TerminateExceptionInvalidArgumentCount(this.className, message, this);
+                            ThrowTerminatingError(errorRecord);
+                        }
+
+                        if (HostHandle.Count() != AliasName.Count())
+                        {
+                            string message = "Number of 'HostHandle' and 'AliasName' arguments does not match";
+                            ErrorRecord errorRecord = Utils.TerminateExceptionInvalidArgumentCount(this.className, message, this);
+                            ThrowTerminatingError(errorRecord);
+                        }
+
+                        for (UInt16 i = 0; i < hostHandle.Count(); i++)
+                        {
+                            this.ExecuteLocalCimsession(i);
+                        }
                     }
 
                 }

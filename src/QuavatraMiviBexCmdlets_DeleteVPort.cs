@@ -260,10 +260,10 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Works on the local host and uses only index 0 of HostHandle, PhyPortHandle, WWPN and
+        /// Works on the local host and uses index i of HostHandle, PhyPortHandle, WWPN and
         /// DoNotRefreshHost.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(ushort i)
         {
             CimSession CimSessions = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             //Enumerate All CIM instances of the Class
@@ -277,19 +277,19 @@ namespace GarsaRel
             {
                 UInt32 instHHDL = (UInt32)cimInstance.CimInstanceProperties["HostHandle"].Value;
                 UInt64 instPHDL = (UInt64)cimInstance.CimInstanceProperties["PhyPortHandle"].Value;
-                if (instHHDL == HostHandle[0] && instPHDL == PhyPortHandle[0])
+                if (instHHDL == HostHandle[i] && instPHDL == PhyPortHandle[i])
                 {
                     getFCPortInstance = cimInstance;
                 }
             }
 
             CimMethodParametersCollection cimParams = new CimMethodParametersCollection();
-            cimParams.Add(CimMethodParameter.Create("WWPN", WWPN[0], CimFlags.In));
+            cimParams.Add(CimMethodParameter.Create("WWPN", WWPN[i], CimFlags.In));
           
-            // On this path a non-null array always supplies element 0.
-            if (DoNotRefreshHost != null )
+            // DoNotRefreshHost is sent whenever it holds index i, as on the remote path.
+            if (DoNotRefreshHost != null && i <= doNotRefreshHost.Length - 1)
             {
-                cimParams.Add(CimMethodParameter.Create("DoNotRefreshHost", DoNotRefreshHost[0], CimFlags.In));
+                cimParams.Add(CimMethodParameter.Create("DoNotRefreshHost", DoNotRefreshHost[i], CimFlags.In));
 
             }
             WriteVerbose("Created CIM Method Paramters");
@@ -309,7 +309,7 @@ namespace GarsaRel
             }
             else
             {
-                string compAppend = "((HostHandle LIKE '" + hostHandle[0] + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0] + "'))";
+                string compAppend = "((HostHandle LIKE '" + hostHandle[i] + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i] + "'))";
                 var error = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", compAppend, this);
                 ThrowTerminatingError(error);
             }
@@ -378,7 +378,16 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            string strDescription = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            var error = Utils.TerminateExceptionInvalidArgumentCount(className, strDescription, this);
+                            ThrowTerminatingError(error);
+                        }
+                        for (ushort i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else

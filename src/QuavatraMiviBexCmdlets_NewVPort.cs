@@ -286,10 +286,9 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Works on the local host and uses only index 0 of every array. Any further entries are
-        /// ignored.
+        /// Works on the local host and uses index i of every array.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(ushort i)
         {
             CimSession CimSessions = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             //Enumerate All CIM instances of the Class
@@ -303,21 +302,21 @@ namespace GarsaRel
             {
                 UInt32 instHHDL = (UInt32)cimInstance.CimInstanceProperties["HostHandle"].Value;
                 UInt64 instPHDL = (UInt64)cimInstance.CimInstanceProperties["PhyPortHandle"].Value;
-                if (instHHDL == HostHandle[0] && instPHDL == PhyPortHandle[0])
+                if (instHHDL == HostHandle[i] && instPHDL == PhyPortHandle[i])
                 {
                     getFCPortInstance = cimInstance;
                 }
             }       
 
             CimMethodParametersCollection cimParams = new CimMethodParametersCollection();
-            // Unlike the remote path, here a non-null array always supplies its first element.
-            if (NoOfVPortsToBeCreated != null)
+            // As on the remote path, an optional value is sent only when the array holds index i.
+            if (NoOfVPortsToBeCreated != null && i <= noOfVPortsToBeCreated.Length - 1)
             {
-                cimParams.Add(CimMethodParameter.Create("NoOfVPortsToBeCreated", NoOfVPortsToBeCreated[0], CimFlags.In));
+                cimParams.Add(CimMethodParameter.Create("NoOfVPortsToBeCreated", NoOfVPortsToBeCreated[i], CimFlags.In));
             }
-            if (DoNotRefreshHost != null)
+            if (DoNotRefreshHost != null && i <= doNotRefreshHost.Length - 1)
             {
-                cimParams.Add(CimMethodParameter.Create("DoNotRefreshHost", DoNotRefreshHost[0], CimFlags.In));
+                cimParams.Add(CimMethodParameter.Create("DoNotRefreshHost", DoNotRefreshHost[i], CimFlags.In));
 
             }
             WriteVerbose("Created CIM Method Paramters");
@@ -338,7 +337,7 @@ namespace GarsaRel
             }
             else
             {
-                string compAppend = "((HostHandle LIKE '" + hostHandle[0] + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0] + "'))";
+                string compAppend = "((HostHandle LIKE '" + hostHandle[i] + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i] + "'))";
                 var error = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", compAppend, this);
                 ThrowTerminatingError(error);
             }
@@ -414,7 +413,16 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            string strDescription = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            var error = Utils.TerminateExceptionInvalidArgumentCount(className, strDescription, this);
+                            ThrowTerminatingError(error);
+                        }
+                        for (ushort i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else

@@ -82,8 +82,8 @@ namespace GarsaRel
         private PSCredential credential;
 
         /// <summary>
-        /// One path per port, taken by index on the remote CIM path. Only the first entry is used
-        /// locally. On the REST path it is not used.
+        /// One path per port, taken by index on the remote CIM and local paths. On the REST path
+        /// it is not used.
         /// </summary>
         [Parameter(Position = 5,
                    ValueFromPipeline = true, ValueFromPipelineByPropertyName = true, Mandatory = true)]
@@ -194,7 +194,7 @@ namespace GarsaRel
         /// <summary>
         /// Cmdlet execution on local CIM Session
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 i)
         {
             CimSession session = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             var instanceNames = session.EnumerateInstances("root\\qlgcfc", className);
@@ -206,13 +206,13 @@ namespace GarsaRel
                 UInt32 thhdl = (UInt32)inst.CimInstanceProperties["HostHandle"].Value;
                 UInt64 tphdl = (UInt64)inst.CimInstanceProperties["PhyPortHandle"].Value;
                 // There is no break here, so if several instances match, the last one is used.
-                if (thhdl == HostHandle[0] && tphdl == PhyPortHandle[0])
+                if (thhdl == HostHandle[i] && tphdl == PhyPortHandle[i])
                 {
                     instance = inst;
                 }
             }
             CimMethodParametersCollection methodParams = new CimMethodParametersCollection();
-            methodParams.Add(CimMethodParameter.Create("FilePath", filePath[0], Microsoft.Management.Infrastructure.CimFlags.Parameter));
+            methodParams.Add(CimMethodParameter.Create("FilePath", filePath[i], Microsoft.Management.Infrastructure.CimFlags.Parameter));
             WriteVerbose("Created CIM Method Paramters");
             WriteVerbose("Added CIM Method Paramters");
             if (instance != null)
@@ -226,8 +226,8 @@ namespace GarsaRel
             }
             else
             {
-                string filter = "((HostHandle LIKE " + '\'' + hostHandle[0].ToString() + '\'' + ")) AND " +
-                    "((PhyPortHandle LIKE " + '\'' + phyPortHandle[0].ToString() + '\'' + "))";
+                string filter = "((HostHandle LIKE " + '\'' + hostHandle[i].ToString() + '\'' + ")) AND " +
+                    "((PhyPortHandle LIKE " + '\'' + phyPortHandle[i].ToString() + '\'' + "))";
                 ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost",
                     filter, this);
                 // ThrowTerminatingError leaves the method, so the session is not closed on this
@@ -303,7 +303,22 @@ namespace GarsaRel
                     }
                     else
                     {
-                        this.ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            string errString = "Number of \'HostHandle\' arguments and \'PhyPortHandle\' arguments does not match";
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, errString, this);
+                            ThrowTerminatingError(err);
+                        }
+                        if (hostHandle.Count() != filePath.Count())
+                        {
+                            string errString = "Number of \'FilePath\', \'HostHandle\' arguments and \'PhyPortHandle\' arguments does not match";
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, errString, this);
+                            ThrowTerminatingError(err);
+                        }
+                        for (UInt16 i = 0; i < hostHandle.Count(); i++)
+                        {
+                            this.ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else

@@ -11,8 +11,8 @@ namespace GarsaRel
 {
     /// <summary>
     /// Cmdlet that reads a port's transceiver diagnostic data. With CimSession it runs over those
-    /// sessions, with ComputerName it goes through the REST server, and with neither it runs once
-    /// on a local CIM session.
+    /// sessions, with ComputerName it goes through the REST server, and with neither it runs for
+    /// each handle pair on a local CIM session.
     /// </summary>
     [Cmdlet(VerbsCommon.Get, "MRVLFCPortDMIData", DefaultParameterSetName = "CIM")]
     [OutputType(typeof(QuavatraMiviBexPortSFPData))]
@@ -41,7 +41,7 @@ namespace GarsaRel
 
 
         /// <summary>
-        /// Paired by index with HostHandle. Only the first entry is used on the local path.
+        /// Paired by index with HostHandle.
         /// </summary>
         [Parameter(Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true, Mandatory = true)]
         /// <summary>
@@ -237,7 +237,7 @@ namespace GarsaRel
         /// <summary>
         /// Cmdlet execution on local CIM Session
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 i)
         {
             CimSession session = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             var instanceNames = session.EnumerateInstances("root\\qlgcfc", className);
@@ -249,7 +249,7 @@ namespace GarsaRel
                 UInt32 thhdl = (UInt32)inst.CimInstanceProperties["HostHandle"].Value;
                 UInt64 tphdl = (UInt64)inst.CimInstanceProperties["PhyPortHandle"].Value;
                 // There is no break here, so if several instances match, the last one is used.
-                if (thhdl == HostHandle[0] && tphdl == PhyPortHandle[0])
+                if (thhdl == HostHandle[i] && tphdl == PhyPortHandle[i])
                 {
                     instance = inst;
                 }
@@ -282,8 +282,8 @@ namespace GarsaRel
             }
             else
             {
-                string filter = "((HostHandle LIKE " + '\'' + hostHandle[0].ToString() + '\'' + ")) AND " +
-                    "((PhyPortHandle LIKE " + '\'' + phyPortHandle[0].ToString() + '\'' + "))";
+                string filter = "((HostHandle LIKE " + '\'' + hostHandle[i].ToString() + '\'' + ")) AND " +
+                    "((PhyPortHandle LIKE " + '\'' + phyPortHandle[i].ToString() + '\'' + "))";
                 ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost",
                     filter, this);
                 // ThrowTerminatingError leaves the method, so the session is not closed on this
@@ -361,7 +361,16 @@ namespace GarsaRel
                     }
                     else
                     {
-                        this.ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            string errString = "Number of \'HostHandle\' arguments and \'PhyPortHandle\' arguments does not match";
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, errString, this);
+                            ThrowTerminatingError(err);
+                        }
+                        for (UInt16 i = 0; i < hostHandle.Count(); i++)
+                        {
+                            this.ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else

@@ -193,10 +193,10 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Only index 0 of the handles is used. With several matching instances, the last one is
+        /// Index i of the handles is used. With several matching instances, the last one is
         /// kept because there is no break.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 i)
         {
             CimSession cSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             var query = cSession.EnumerateInstances(cimNamespace, className);
@@ -207,7 +207,7 @@ namespace GarsaRel
                 // InvalidCastException.
                 UInt32 hdl = (uint)n.CimInstanceProperties["HostHandle"].Value;
                 UInt64 adpthdl = (ulong)n.CimInstanceProperties["AdapterHandle"].Value;
-                if ((hdl == hostHandle[0]) && (adpthdl == adapterHandle[0]))
+                if ((hdl == hostHandle[i]) && (adpthdl == adapterHandle[i]))
                 {
                     mrInstance = n;
                 }
@@ -229,7 +229,7 @@ namespace GarsaRel
             }
             else
             {
-                String strError = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((AdapterHandle LIKE '" + adapterHandle[0].ToString() + "'))";
+                String strError = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((AdapterHandle LIKE '" + adapterHandle[i].ToString() + "'))";
                 // The terminating error skips the Close and Dispose that follow.
                 ErrorRecord errRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", strError, this);
                 ThrowTerminatingError(errRecord);
@@ -300,7 +300,16 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != adapterHandle.Count())
+                        {
+                            string error = "Number of 'HostHandle' arguments and 'AdapterHandle' arguments does not match.";
+                            ErrorRecord errRecord = Utils.TerminateExceptionInvalidArgumentCount(className, error, this);
+                            ThrowTerminatingError(errRecord);
+                        }
+                        for (UInt16 i = 0; i < hostHandle.Count(); ++i)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else

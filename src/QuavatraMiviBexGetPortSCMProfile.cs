@@ -241,10 +241,9 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Without a CimSession or ComputerName, only the first handle pair is used and any further
-        /// entries are ignored.
+        /// Without a CimSession or ComputerName, the handle pair at index count is used locally.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 count)
         {
             CimSession cimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> result = cimSession.EnumerateInstances("root\\qlgcfc", className);
@@ -256,7 +255,7 @@ namespace GarsaRel
                 // matching instance wins.
                 UInt32 hostHandle = (UInt32)(instance.CimInstanceProperties["HostHandle"].Value);
                 UInt64 phyPortHandle = (UInt64)(instance.CimInstanceProperties["PhyPortHandle"].Value);
-                if ((hostHandle == HostHandle[0]) && (phyPortHandle == PhyPortHandle[0]))
+                if ((hostHandle == HostHandle[count]) && (phyPortHandle == PhyPortHandle[count]))
                 {
                     cimInstanceToPass = instance;
                 }
@@ -283,7 +282,7 @@ namespace GarsaRel
             }
             else
             {
-                string inputString = "((HostHandle LIKE '" + hostHandle[0] + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0] + "'))";
+                string inputString = "((HostHandle LIKE '" + hostHandle[count] + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[count] + "'))";
                 ErrorRecord err = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", inputString, this);
                 ThrowTerminatingError(err);
             }
@@ -365,7 +364,16 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != phyPortHandle.Count())
+                        {
+                            string errMsg = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, errMsg, this);
+                            ThrowTerminatingError(err);
+                        }
+                        for (UInt16 count = 0; count < hostHandle.Count(); count++)
+                        {
+                            ExecuteLocalCimsession(count);
+                        }
                     }
                 }
                 else

@@ -320,7 +320,7 @@ namespace GarsaRel
                 }
             }
         }
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(ushort i)
         {
 
             CimSession cs = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
@@ -332,15 +332,13 @@ namespace GarsaRel
                 // The remote path uses Convert and also accepts other numeric types.
                 UInt32 hostHdl = (UInt32)inst.CimInstanceProperties["HostHandle"].Value;
                 UInt64 physPortHdl = (UInt64)inst.CimInstanceProperties["PhyPortHandle"].Value;
-                // Only the first element of each array is used in the local case. Any further
-                // handles or file names passed in are ignored.
-                if ((hostHdl == hostHandle[0]) && (physPortHdl == phyPortHandle[0]))
+                if ((hostHdl == hostHandle[i]) && (physPortHdl == phyPortHandle[i]))
                 {
                     objInstance = inst;
                 }
             }
             CimMethodParametersCollection inputParams = new CimMethodParametersCollection();
-            inputParams.Add(CimMethodParameter.Create("NVMeConfigXMLFile", nvmeConfigXMLFile[0], CimFlags.Parameter));
+            inputParams.Add(CimMethodParameter.Create("NVMeConfigXMLFile", nvmeConfigXMLFile[i], CimFlags.Parameter));
             WriteVerbose("Created CIM Method Paramters");
             WriteVerbose("Added CIM Method Paramters");
 
@@ -355,7 +353,7 @@ namespace GarsaRel
             }
             else
             {
-                String InstanceName = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+                String InstanceName = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i].ToString() + "'))";
                 ErrorRecord error = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", InstanceName, this);
                 ThrowTerminatingError(error);
             }
@@ -437,7 +435,22 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            String strMessage = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, strMessage, this);
+                            ThrowTerminatingError(err);
+                        }
+                        if (hostHandle.Count() != nvmeConfigXMLFile.Count())
+                        {
+                            String strMessage = "Number of 'NVMeConfigXMLFile', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord err = Utils.TerminateExceptionInvalidArgumentCount(className, strMessage, this);
+                            ThrowTerminatingError(err);
+                        }
+                        for (ushort i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else

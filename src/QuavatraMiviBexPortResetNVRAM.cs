@@ -211,11 +211,11 @@ namespace GarsaRel
             }
         }
         /// <summary>
-        /// Only the first handle pair is used here; any further entries are ignored. The session is
+        /// Handle pair i is used here; ProcessRecord calls this once per pair. The session is
         /// opened to "localhost" and is closed only after a successful invoke. A terminating error
         /// skips the Close and Dispose calls.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(ushort i)
         {
             CimSession localHost = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> enumeratedInstances = localHost.EnumerateInstances("root\\qlgcfc", className);
@@ -228,7 +228,7 @@ namespace GarsaRel
                 // handler does not catch.
                 UInt32 cimHst = (UInt32)(cimInstance.CimInstanceProperties)["HostHandle"].Value;
                 UInt64 cimPhy = (UInt64)(cimInstance.CimInstanceProperties)["PhyPortHandle"].Value;
-                if ((cimHst == HostHandle[0]) && (cimPhy == PhyPortHandle[0]))
+                if ((cimHst == HostHandle[i]) && (cimPhy == PhyPortHandle[i]))
                 {
                     instance = cimInstance;
                 }
@@ -253,7 +253,7 @@ namespace GarsaRel
             }
             else
             {
-                string filter = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+                string filter = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i].ToString() + "'))";
                 ErrorRecord nullErrorRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", filter, this);
                 ThrowTerminatingError(nullErrorRecord);
             }
@@ -336,7 +336,16 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if(hostHandle.Count() != phyPortHandle.Count())
+                        {
+                            string errMsg = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord invalidArgumentErrorRecord = Utils.TerminateExceptionInvalidArgumentCount(className, errMsg, this);
+                            ThrowTerminatingError(invalidArgumentErrorRecord);
+                        }
+                        for (ushort i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else

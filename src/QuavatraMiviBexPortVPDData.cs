@@ -227,10 +227,10 @@ namespace GarsaRel
             }
         }
         /// <summary>
-        /// Only HostHandle[0] and PhyPortHandle[0] are used. The local session is released only on
+        /// Uses HostHandle[i] and PhyPortHandle[i]. The local session is released only on
         /// success, since the terminating error for a missing instance skips Close and Dispose.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(ushort i)
         {
             CimSession localHost = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> enumeratedInstances = localHost.EnumerateInstances("root\\qlgcfc", className);
@@ -242,7 +242,7 @@ namespace GarsaRel
                 // throw InvalidCastException, which the catch below does not handle.
                 UInt32 cimHst = (UInt32)(cimInstance.CimInstanceProperties)["HostHandle"].Value;
                 UInt64 cimPhy = (UInt64)(cimInstance.CimInstanceProperties)["PhyPortHandle"].Value;
-                if ((cimHst == HostHandle[0]) && (cimPhy == PhyPortHandle[0]))
+                if ((cimHst == HostHandle[i]) && (cimPhy == PhyPortHandle[i]))
                 {
                     instance = cimInstance;
                 }
@@ -281,7 +281,7 @@ namespace GarsaRel
             }
             else
             {
-                string filter = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+                string filter = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i].ToString() + "'))";
                 ErrorRecord nullErrorRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", filter, this);
                 ThrowTerminatingError(nullErrorRecord);
             }
@@ -362,7 +362,16 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if(hostHandle.Count() != phyPortHandle.Count())
+                        {
+                            string errMsg = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord invalidArgumentErrorRecord = Utils.TerminateExceptionInvalidArgumentCount(className, errMsg, this);
+                            ThrowTerminatingError(invalidArgumentErrorRecord);
+                        }
+                        for (ushort i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else

@@ -267,10 +267,9 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Uses only the first element of HostHandle, AdapterHandle and FirmwareDumpFile. Any
-        /// further elements are ignored.
+        /// Uses element j of HostHandle, AdapterHandle and FirmwareDumpFile.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 j)
         {
             var CimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 
@@ -284,7 +283,7 @@ namespace GarsaRel
                 // or an InvalidCastException is thrown.
                 uint hostHandle = (uint)CimInstance.CimInstanceProperties["HostHandle"].Value;
                 ulong adapterHandle = (ulong)CimInstance.CimInstanceProperties["AdapterHandle"].Value;
-                if ((HostHandle[0] == hostHandle) && (AdapterHandle[0] == adapterHandle))
+                if ((HostHandle[j] == hostHandle) && (AdapterHandle[j] == adapterHandle))
                 {
                     instance = CimInstance;
                 }
@@ -293,7 +292,7 @@ namespace GarsaRel
             WriteVerbose("Created CIM Method Paramters");
 
             WriteVerbose("Added CIM Method Paramters");
-            parameters.Add(CimMethodParameter.Create("FirmwareDumpFile", this.firmwareDumpFile[0], CimFlags.Parameter));
+            parameters.Add(CimMethodParameter.Create("FirmwareDumpFile", this.firmwareDumpFile[j], CimFlags.Parameter));
 
             if (instance != null)
             {
@@ -320,7 +319,7 @@ namespace GarsaRel
             {
                 // Reached only when no instance matched. ThrowTerminatingError throws, so the
                 // lines after this block run only on success.
-                string filter = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((AdapterHandle LIKE '" + adapterHandle[0].ToString() + "'))";
+                string filter = "((HostHandle LIKE '" + hostHandle[j].ToString() + "')) AND ((AdapterHandle LIKE '" + adapterHandle[j].ToString() + "'))";
                 ErrorRecord record = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost",  filter, this);
                 ThrowTerminatingError(record);
             }
@@ -418,7 +417,22 @@ namespace GarsaRel
                     }
                     else if (ComputerName == null) //Executed locally via CIM
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != adapterHandle.Count())
+                        {
+                            string message = "Number of 'HostHandle' arguments and 'AdapterHandle' arguments does not match";
+                            ErrorRecord record = Utils.TerminateExceptionInvalidArgumentCount(className, message, this);
+                            ThrowTerminatingError(record);
+                        }
+                        if (hostHandle.Count() != firmwareDumpFile.Count())
+                        {
+                            string message = "Number of 'FirmwareDumpFile', 'HostHandle' arguments and 'AdapterHandle' arguments does not match";
+                            ErrorRecord record = Utils.TerminateExceptionInvalidArgumentCount(className, message, this);
+                            ThrowTerminatingError(record);
+                        }
+                        for (UInt16 j = 0; j < hostHandle.Count(); j++)
+                        {
+                            ExecuteLocalCimsession(j);
+                        }
                     }
                 }
                 else //Executed via CIM Session

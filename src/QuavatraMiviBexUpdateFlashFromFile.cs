@@ -225,10 +225,10 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Used when neither CimSession nor ComputerName is given. Only element 0 of each array is
-        /// used here, and any further handles or file names are ignored.
+        /// Used when neither CimSession nor ComputerName is given. Element i of each array is used
+        /// here; ProcessRecord checks the counts before the call.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 i)
         {
             CimSession cSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             var query = cSession.EnumerateInstances("root\\qlgcfc", "MiviBexFC_Adapter_Operations");
@@ -241,7 +241,7 @@ namespace GarsaRel
                 UInt32 hdl = (uint)n.CimInstanceProperties["HostHandle"].Value;
                 UInt64 adpthdl = (ulong)n.CimInstanceProperties["AdapterHandle"].Value;
                 // There is no break here, so if several instances match, the last one wins.
-                if ((hdl == hostHandle[0]) && (adpthdl == adapterHandle[0]))
+                if ((hdl == hostHandle[i]) && (adpthdl == adapterHandle[i]))
                 {
                     mrInstance = n;
                 }
@@ -249,7 +249,7 @@ namespace GarsaRel
             var methodParameters = new CimMethodParametersCollection();
             WriteVerbose("Created CIM Method Paramters");
             WriteVerbose("Added CIM Method Paramters");
-            methodParameters.Add(CimMethodParameter.Create("FileName", fileName[0], CimFlags.Parameter));
+            methodParameters.Add(CimMethodParameter.Create("FileName", fileName[i], CimFlags.Parameter));
             if (mrInstance != null)
             {
                 CimMethodResult result = cSession.InvokeMethod("root\\qlgcfc", mrInstance, "UpdateFlashFromFile", methodParameters);
@@ -261,7 +261,7 @@ namespace GarsaRel
             }
             else
             {
-                String strError = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((AdapterHandle LIKE '" + adapterHandle[0].ToString() + "'))";
+                String strError = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((AdapterHandle LIKE '" + adapterHandle[i].ToString() + "'))";
                 ErrorRecord errRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", strError, this);
                 ThrowTerminatingError(errRecord);
             }
@@ -343,7 +343,22 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != adapterHandle.Count())
+                        {
+                            string error = "Number of 'HostHandle' arguments and 'AdapterHandle' arguments does not match"; ;
+                            ErrorRecord errRecord = Utils.TerminateExceptionInvalidArgumentCount(className, error, this);
+                            ThrowTerminatingError(errRecord);
+                        }
+                        if (hostHandle.Count() != fileName.Count())
+                        {
+                            string error = "Number of 'FileName', 'HostHandle' arguments and 'AdapterHandle' arguments does not match";
+                            ErrorRecord errRecord = Utils.TerminateExceptionInvalidArgumentCount(className, error, this);
+                            ThrowTerminatingError(errRecord);
+                        }
+                        for (UInt16 i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else

@@ -226,9 +226,9 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Only index 0 of each handle array is used when neither a session nor a host is given.
+        /// Handles the handle pair at index c when neither a session nor a host is given.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(ushort c)
         {
             CimSession cimSession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> cimInstanceEnumerator = cimSession.EnumerateInstances("root\\qlgcfc", className);
@@ -242,7 +242,7 @@ namespace GarsaRel
                 ulong pHandle = (ulong)cimInst.CimInstanceProperties["PhyPortHandle"].Value;
 
                 // Without a break, the last matching instance wins when more than one matches.
-                if (hHandle == HostHandle[0] && pHandle == PhyPortHandle[0])
+                if (hHandle == HostHandle[c] && pHandle == PhyPortHandle[c])
                 {
                     cimInstance = cimInst;
                 }
@@ -267,7 +267,7 @@ namespace GarsaRel
             else
             {
                 // The terminating error leaves this method before the Close and Dispose below.
-                string errorMessage = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+                string errorMessage = "((HostHandle LIKE '" + hostHandle[c].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[c].ToString() + "'))";
                 ErrorRecord errorRecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", errorMessage, this);
                 ThrowTerminatingError(errorRecord);
             }
@@ -344,7 +344,16 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (this.hostHandle.Count() != this.PhyPortHandle.Count())
+                        {
+                            string errorMessage = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord errorRecord = Utils.TerminateExceptionInvalidArgumentCount(className, errorMessage, this);
+                            ThrowTerminatingError(errorRecord);
+                        }
+                        for (ushort c = 0; c < this.hostHandle.Count(); c++)
+                        {
+                            ExecuteLocalCimsession(c);
+                        }
                     }
                 }
                 else

@@ -238,10 +238,10 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// This is the local path, which uses only the first element of HostHandle, PhyPortHandle
-        /// and BBCreditRecoveryCount; any further elements are ignored.
+        /// This is the local path for the HostHandle, PhyPortHandle and BBCreditRecoveryCount
+        /// elements at index jj.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 jj)
         {
             CimSession cimsession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 
@@ -256,14 +256,14 @@ namespace GarsaRel
                 // already be exactly UInt32 and UInt64 or an InvalidCastException is thrown.
                 uint hhdl = (UInt32)(item.CimInstanceProperties["HostHandle"].Value);
                 UInt64 phdl = (UInt64)(item.CimInstanceProperties["PhyPortHandle"].Value);
-                if (hhdl == HostHandle[0] && phdl == PhyPortHandle[0])
+                if (hhdl == HostHandle[jj] && phdl == PhyPortHandle[jj])
                 {                  
                         cimInstance = item;
                 }
 
             }
             CimMethodParametersCollection cimMethodParameters = new CimMethodParametersCollection();
-            cimMethodParameters.Add(CimMethodParameter.Create("BBCreditRecoveryCount", Convert.ToUInt16(this.bbCreditRecoveryCount[0]),
+            cimMethodParameters.Add(CimMethodParameter.Create("BBCreditRecoveryCount", Convert.ToUInt16(this.bbCreditRecoveryCount[jj]),
                  Microsoft.Management.Infrastructure.CimFlags.Parameter));
             WriteVerbose("Created CIM Method Paramters");
             WriteVerbose("Added CIM Method Paramters");
@@ -284,7 +284,7 @@ namespace GarsaRel
             }
             else
             {
-                string Operation = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+                string Operation = "((HostHandle LIKE '" + hostHandle[jj].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[jj].ToString() + "'))";
                 ErrorRecord errorrecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", Operation, this);
                 ThrowTerminatingError(errorrecord);
             }
@@ -378,7 +378,22 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            String message = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord errorRecord = Utils.TerminateExceptionInvalidArgumentCount(className,message, this);
+                            ThrowTerminatingError(errorRecord);
+                        }
+                        if (hostHandle.Count() != bbCreditRecoveryCount.Count())
+                        {
+                            String message = "Number of 'BBCreditRecoveryCount', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord errorRecord = Utils.TerminateExceptionInvalidArgumentCount(className, message, this);
+                            ThrowTerminatingError(errorRecord);
+                        }
+                        for (UInt16 jj = 0; jj < hostHandle.Count(); jj++)
+                        {
+                            ExecuteLocalCimsession(jj);
+                        }
                     }
                 }
                 else
@@ -614,21 +629,20 @@ namespace GarsaRel
             }
         }
 
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 jj)
         {
             CimSession cimsession = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
 
             IEnumerable<CimInstance> witems = cimsession.EnumerateInstances("root\\qlgcfc", className);
             CimInstance cimInstance = null;
 
-            // If several instances match, the last one wins, and only the first element of each
-            // handle array is used.
+            // If several instances match, the last one wins.
             foreach (CimInstance item in witems)
             {
                 // These direct casts require the CIM values to be exactly UInt32 and UInt64.
                 uint hhdl = (UInt32)(item.CimInstanceProperties["HostHandle"].Value);
                 UInt64 phdl = (UInt64)(item.CimInstanceProperties["PhyPortHandle"].Value);
-                if (hhdl == HostHandle[0] && phdl == PhyPortHandle[0])
+                if (hhdl == HostHandle[jj] && phdl == PhyPortHandle[jj])
                 {                 
                         cimInstance = item;
                 }
@@ -653,7 +667,7 @@ namespace GarsaRel
             }
             else
             {
-                string Operation = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+                string Operation = "((HostHandle LIKE '" + hostHandle[jj].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[jj].ToString() + "'))";
                 ErrorRecord errorrecord = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", Operation, this);
                 ThrowTerminatingError(errorrecord);
             }
@@ -732,7 +746,16 @@ namespace GarsaRel
                     }
                     else
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            String message = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord errorRecord = Utils.TerminateExceptionInvalidArgumentCount(className,message, this);
+                            ThrowTerminatingError(errorRecord);
+                        }
+                        for (UInt16 jj = 0; jj < hostHandle.Count(); jj++)
+                        {
+                            ExecuteLocalCimsession(jj);
+                        }
                     }
                 }
                 else

@@ -283,7 +283,7 @@ namespace GarsaRel
 		/// <summary>
 		/// This method executes the operation using a local CIM session
 		/// </summary>
-		private void ExecuteLocalCimsession()
+		private void ExecuteLocalCimsession(UInt16 i)
 		{
 			// The session is closed only after a result is written. A terminating error or an
 			// exception skips Close and Dispose.
@@ -297,7 +297,7 @@ namespace GarsaRel
 				UInt32 hdl = (UInt32)c.CimInstanceProperties["HostHandle"].Value;
 				UInt64 phdl = (UInt64)c.CimInstanceProperties["PhyPortHandle"].Value;
 				// There is no break, so if several instances match, the last one found is used.
-				if ((hdl == HostHandle[0]) && (phdl == PhyPortHandle[0]))
+				if ((hdl == HostHandle[i]) && (phdl == PhyPortHandle[i]))
 				{
 					instance = c;
 				}
@@ -352,7 +352,7 @@ namespace GarsaRel
 			}
 			else
 			{
-				String instanceName = "((HostHandle LIKE '" + hostHandle[0].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0].ToString() + "'))";
+				String instanceName = "((HostHandle LIKE '" + hostHandle[i].ToString() + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i].ToString() + "'))";
 				ErrorRecord er = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", instanceName, this);
 				ThrowTerminatingError(er);
 			}
@@ -429,7 +429,16 @@ namespace GarsaRel
 					}
 					else
 					{
-						ExecuteLocalCimsession();
+						if (hostHandle.Count() != phyPortHandle.Count())
+						{
+							string error = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+							ErrorRecord er = Utils.TerminateExceptionInvalidArgumentCount(className, error, this);
+							ThrowTerminatingError(er);
+						}
+						for (UInt16 i = 0; i < hostHandle.Count(); i++)
+						{
+							ExecuteLocalCimsession(i);
+						}
 					}
 
 				}

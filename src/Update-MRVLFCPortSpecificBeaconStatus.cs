@@ -191,9 +191,9 @@ namespace GarsaRel
         }
 
         /// <summary>
-        /// Local path uses only the first handle pair and first requested state.
+        /// Local path uses handle pair i and requested state i.
         /// </summary>
-        private void ExecuteLocalCimsession()
+        private void ExecuteLocalCimsession(UInt16 i)
         {
             CimSession cs = Microsoft.Management.Infrastructure.CimSession.Create("localhost");
             IEnumerable<CimInstance> _qlgchba = cs.EnumerateInstances("root\\qlgcfc", this.className);
@@ -204,7 +204,7 @@ namespace GarsaRel
                 uint localHHdl = (uint)(cimInstance.CimInstanceProperties["HostHandle"].Value);
                 ulong localPPortHdl = (ulong)(cimInstance.CimInstanceProperties["PhyPortHandle"].Value);
 
-                if ((localHHdl == this.hostHandle[0]) && (localPPortHdl == this.PhyPortHandle[0]))
+                if ((localHHdl == this.hostHandle[i]) && (localPPortHdl == this.PhyPortHandle[i]))
                 {
                     selectedObject = cimInstance;
                 }
@@ -213,7 +213,7 @@ namespace GarsaRel
             CimMethodParametersCollection _mtdparms = new CimMethodParametersCollection();
             // Here the parameter is added before the instance lookup, unlike the remote path;
             // order has no effect since the collection is used only after the lookup.
-            _mtdparms.Add(CimMethodParameter.Create("BeaconStatus", (uint)(beaconStatus[0]), CimFlags.Parameter));
+            _mtdparms.Add(CimMethodParameter.Create("BeaconStatus", (uint)(beaconStatus[i]), CimFlags.Parameter));
             WriteVerbose("Created CIM Method Paramters");
 
             WriteVerbose("Added CIM Method Paramters");
@@ -230,7 +230,7 @@ namespace GarsaRel
             }
             else
             {
-                string _message = "((HostHandle LIKE '" + hostHandle[0] + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[0] + "'))";
+                string _message = "((HostHandle LIKE '" + hostHandle[i] + "')) AND ((PhyPortHandle LIKE '" + phyPortHandle[i] + "'))";
                 ErrorRecord _error = Utils.TerminateExceptionNoObjectFoundInOperation(className, "localhost", _message, this);
                 ThrowTerminatingError(_error);
             }
@@ -311,7 +311,22 @@ namespace GarsaRel
                     }
                     else //for local
                     {
-                        ExecuteLocalCimsession();
+                        if (hostHandle.Count() != PhyPortHandle.Count())
+                        {
+                            string _message = "Number of 'HostHandle' arguments and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord _error = Utils.TerminateExceptionInvalidArgumentCount(this.className, _message, this);
+                            ThrowTerminatingError(_error);
+                        }
+                        if (hostHandle.Count() != beaconStatus.Count())
+                        {
+                            string _message = "Number of 'BeaconStatus', 'HostHandle' and 'PhyPortHandle' arguments does not match";
+                            ErrorRecord _error = Utils.TerminateExceptionInvalidArgumentCount(this.className, _message, this);
+                            ThrowTerminatingError(_error);
+                        }
+                        for (UInt16 i = 0; i < hostHandle.Count(); i++)
+                        {
+                            ExecuteLocalCimsession(i);
+                        }
                     }
                 }
                 else

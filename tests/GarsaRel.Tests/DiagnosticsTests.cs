@@ -118,6 +118,16 @@ public sealed class DiagnosticsTests(HostFixture host)
         });
 
     [Fact]
+    public void EachUserRunTakesTheNextPatternLocallyAsOverSessions()
+    {
+        foreach (var way in new[] { "", " -CimSession $s,$s" })
+        {
+            var runs = host.Run("Start-MRVLFCPortReadWriteBufferDiagnosticTest 1,1 2001,2002 -iNumberOfTest 1,1 -iTestIncrement 1,1 -iPatternType USER,USER -iDataSize DataSize_8,DataSize_8 -acTestPattern A1,ZZ" + way);
+            Assert.Equal(new[] { 0L, 1L }, runs.Select(o => N(o, "ReturnValue")));
+        }
+    }
+
+    [Fact]
     public void ResetReadWriteBufferTestRestoresTheDefaults()
     {
         host.Run("Start-MRVLFCPortReadWriteBufferDiagnosticTest 1 2003 -iNumberOfTest 1 -iTestIncrement 3 -iPatternType USER -iDataSize DataSize_16 -acTestPattern 0A0B -CimSession $s");

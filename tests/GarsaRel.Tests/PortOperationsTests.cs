@@ -174,7 +174,7 @@ public sealed class PortOperationsTests(HostFixture host)
         // one value for two ports is refused before the first port is changed
         string mode = V(One("Get-MRVLFCFECMode 1 2001", ""), "Mode");
         foreach (var command in commands.Where(c => c.Contains(" -") && !c.Contains("FCETrace")))
-            foreach (var two in new[] { " -CimSession $s,$s", " -ComputerName 127.0.0.1,127.0.0.1 -Credential $cred" })
+            foreach (var two in new[] { "", " -CimSession $s,$s", " -ComputerName 127.0.0.1,127.0.0.1 -Credential $cred" })
             {
                 var e = Assert.ThrowsAny<RuntimeException>(() => host.Run($"{command} -HostHandle 1,1 -PhyPortHandle 2001,2002{two}"));
                 Assert.StartsWith("InvalidArgumentCount,", e.ErrorRecord.FullyQualifiedErrorId);

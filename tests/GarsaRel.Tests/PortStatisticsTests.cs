@@ -49,6 +49,11 @@ public sealed class PortStatisticsTests(HostFixture host)
         });
 
     [Fact]
+    public void GetPortFWStatsGivesEachPortOnceWhenTheHostHandleRepeats()
+        => Assert.Equal(new[] { (string)Port(2001)["PortName"], (string)Port(2002)["PortName"] },
+            host.Run("Get-MRVLFCPortFWStats -HostHandle 1,1 -PhyPortHandle 2001,2002").Select(o => Value(o, "PortName")));
+
+    [Fact]
     public void GetPortDriverStatsGivesTheDriverCountersOfThePort()
         => Each("Get-MRVLFCPortDriverStats -HostHandle 1 -PhyPortHandle 2001", o =>
         {
@@ -147,7 +152,7 @@ public sealed class PortStatisticsTests(HostFixture host)
     {
         foreach (var way in Ways)
             Throws("Get-MRVLFCPortSCMProfile -HostHandle 1 -PhyPortHandle 9999" + way, "'9999'");
-        foreach (var way in Ways.Skip(1))
+        foreach (var way in Ways)
             Throws("Get-MRVLFCPortSCMStats -HostHandle 1,1 -PhyPortHandle 2001" + way, "arguments does not match");
     }
 }

@@ -96,6 +96,18 @@ public sealed class TargetsAndVirtualPortsTests(HostFixture host)
     }
 
     [Fact]
+    public void NewAndRemoveVPortRunEachPairLocally()
+    {
+        var before = VPortNames(2001);
+        Assert.Equal(2, host.Run("New-MRVLFCVPort -HostHandle 1,1 -PhyPortHandle 2001,2002 -NoOfVPortsToBeCreated 2,1").Count);
+        var made = VPortNames(2001).Except(before).ToArray();
+        Assert.Equal(2, made.Length);
+        Assert.Equal(3, host.Run($"Remove-MRVLFCVPort -HostHandle 1,1,1 -PhyPortHandle 2001,2001,2002 -WWPN {made[0]},{made[1]},{Assert.Single(VPortNames(2002))}").Count);
+        Assert.Equal(before, VPortNames(2001));
+        Assert.Empty(VPortNames(2002));
+    }
+
+    [Fact]
     public void RemoveVPortTakesTheNamedVPortAway()
     {
         host.Run("New-MRVLFCVPort -HostHandle 1 -PhyPortHandle 2002 -NoOfVPortsToBeCreated 2");
