@@ -724,9 +724,10 @@ namespace GarsaRel
 		// command before the method is invoked.
 		if (acTestPattern != null && iPatternType[i] == EnumPatternType.USER)
         {
-            if (acTestPattern[iPatternType.Take(i).Count(t => t == EnumPatternType.USER)] != null)
+            int acTestIndex = iPatternType.Take(i).Count(t => t == EnumPatternType.USER);
+            if (acTestPattern[acTestIndex] != null)
             {
-                cmpc.Add(CimMethodParameter.Create("acTestPattern", acTestPattern[iPatternType.Take(i).Count(t => t == EnumPatternType.USER)], CimFlags.In));
+                cmpc.Add(CimMethodParameter.Create("acTestPattern", acTestPattern[acTestIndex], CimFlags.In));
             }
             else
             {
